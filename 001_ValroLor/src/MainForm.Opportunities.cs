@@ -1,0 +1,101 @@
+using System.IO.Compression;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Windows.Forms;
+
+namespace ValroLor
+{
+    public partial class MainForm
+    {
+        /// <summary>
+        /// Builds the guided tour for the Brazil (Comex) screen. Each Add pairs a control with one
+        /// text per language, in the order English, French, Spanish, German, Chinese; every call
+        /// here keeps that order, so a text placed in the wrong slot shows up under the wrong
+        /// language. Steps appear in the order they are added, which follows the screen's workflow:
+        /// scope filters first, then the fetch, import and save actions, then the mode and result
+        /// views.
+        /// </summary>
+        private void DescribeBrazilMarketTour(ModuleTourBuilder tour)
+        {
+            tour.Add(oppYear,"Choose the Comex annual import file year. Available coverage depends on the official source revision.","Choisissez l'année du fichier annuel Comex. La couverture dépend de la révision officielle.","Elija el año del archivo anual Comex. La cobertura depende de la revisión oficial.","Wählen Sie das Jahr der jährlichen Comex-Importdatei. Die Abdeckung hängt von der offiziellen Revision ab.","选择 Comex 年度进口文件年份。覆盖范围取决于官方来源修订。");
+            // The month-range steps are shared with the Europe tour, so their wording must stay
+            // true for both the Comex and the Eurostat month controls. The two steps are inserted
+            // here, between year and product code, so the tour walks the period before the product
+            // filter.
+            DescribeOpportunityMonthRange(tour,oppMonthFrom,oppMonthTo);
+            // The text promises a 2 to 8 digit prefix, which means a prefix match rather than an
+            // exact code. This contrasts with the Eurostat product step, which asks for one exact
+            // code. If either filter's matching rule changes, its text must change in all five
+            // languages.
+            tour.Add(oppNcm,"Filter by a 2–8 digit NCM product prefix. These are official product categories, not manufacturer or brand market shares.","Filtrez par préfixe NCM de 2 à 8 chiffres : catégories officielles, pas parts de fabricant ou marque.","Filtre por prefijo NCM de 2 a 8 dígitos: categorías oficiales, no cuota de fabricante o marca.","Filtern Sie nach 2- bis 8-stelligem NCM-Präfix. Dies sind Produktkategorien, keine Hersteller- oder Markenanteile.","按2至8位 NCM 产品前缀筛选。这是官方产品类别，不是制造商或品牌份额。");
+            tour.Add(oppPartner,"Optionally enter the Comex origin-country code. Leave blank for all origins in the selected product and period scope.","Indiquez éventuellement le code pays d'origine Comex. Vide inclut toutes origines du périmètre produit/période.","Introduzca opcionalmente el código Comex de origen. Vacío incluye todos los orígenes del producto y periodo.","Geben Sie optional den Comex-Ursprungscode ein. Leer umfasst alle Herkünfte im Produkt- und Zeitraumfilter.","可填写 Comex 原产国代码。留空则包含所选产品及期间的所有原产地。");
+            // The download and CSV-import steps both apply the current filters. The tour says the
+            // download can take minutes, and that importing does not fetch a newer official file.
+            // If either behaviour changes, these warnings would mislead users.
+            tour.Add(oppDownload,"Streams the official annual Comex file and filters the chosen scope. It can take several minutes; review source coverage and statistical unit codes.","Lit en flux le fichier annuel officiel et filtre le périmètre. Cela peut durer plusieurs minutes ; vérifiez couverture et unités statistiques.","Descarga por flujo el archivo anual oficial y filtra el alcance. Puede tardar minutos; revise cobertura y unidades estadísticas.","Liest die offizielle Jahresdatei als Datenstrom und filtert den Bereich. Kann Minuten dauern; prüfen Sie Abdeckung und statistische Einheiten.","流式读取官方 Comex 年度文件并筛选所选范围，可能耗时数分钟。请核查来源覆盖和统计单位代码。");
+            tour.Add(oppCsv,"Imports a Comex CSV you choose using the current filters. Verify file origin and revision; importing does not fetch the latest official file.","Importe le CSV Comex choisi avec les filtres actuels. Vérifiez origine et révision ; l'import ne télécharge pas le fichier officiel récent.","Importa el CSV Comex elegido con filtros actuales. Verifique origen y revisión; no obtiene el último archivo oficial.","Importiert eine gewählte Comex-CSV mit aktuellen Filtern. Prüfen Sie Herkunft und Revision; die neueste offizielle Datei wird nicht abgerufen.","按当前筛选导入您选择的 Comex CSV。请核查文件来源及修订；导入不会获取最新官方文件。");
+            tour.Add(oppSaveMarket,"Saves the current unsaved Comex report locally. Requires write access and a loaded current report.","Enregistre localement le rapport Comex courant non sauvegardé. Exige écriture et rapport chargé.","Guarda localmente el informe Comex actual. Requiere escritura y un informe cargado.","Speichert den aktuellen Comex-Bericht lokal. Erfordert Schreibrecht und einen geladenen aktuellen Bericht.","在本地保存当前尚未保存的 Comex 报告。需要写入权限及已加载的当前报告。");
+            tour.Add(oppLoadSavedMarket,"Loads saved Comex market snapshots for offline review. Treat saved source revisions as historical evidence.","Charge les instantanés Comex sauvegardés pour lecture hors ligne. Leurs révisions restent des preuves historiques.","Carga copias Comex guardadas para revisión sin conexión. Sus revisiones son evidencia histórica.","Lädt gespeicherte Comex-Schnappschüsse zur Offlineprüfung. Gespeicherte Revisionen sind historische Belege.","加载已保存 Comex 市场快照供离线审阅。已保存来源修订属于历史证据。");
+            // The return-to-current step states that no new data is downloaded. It relies on the
+            // in-memory report surviving while saved snapshots are shown.
+            tour.Add(oppCurrentMarket,"Returns from saved Comex snapshots to the current in-memory report without downloading new data.","Revient au rapport Comex courant en mémoire sans télécharger de nouvelles données.","Vuelve de copias guardadas al informe Comex en memoria sin descargar datos nuevos.","Kehrt zum aktuellen Comex-Bericht im Speicher zurück, ohne neue Daten zu laden.","从已保存 Comex 快照返回内存中的当前报告，不会下载新数据。");
+            tour.Add(oppMarketMode,"Shows whether the displayed Comex values are current results or saved snapshots, with available scope and coverage information.","Indique résultats courants ou instantanés sauvegardés, avec périmètre et couverture disponibles.","Indica resultados actuales o copias guardadas, con alcance y cobertura disponibles.","Zeigt aktuelle Ergebnisse oder gespeicherte Schnappschüsse mit Bereich und Abdeckung.","标明显示的是当前 Comex 结果还是已保存快照，并提供可用范围及覆盖信息。");
+            // The last step covers the result grid, so users see every column after learning the
+            // filters. The named dictionary, NCM_UNIDADE, stays untranslated in all five texts
+            // because it is an official identifier.
+            tour.Add(oppMarketResults,"Review period, NCM, statistical unit, origin, quantity, net kg, USD FOB, freight, insurance and revision. Check units in the official NCM_UNIDADE dictionary before comparing quantities.","Examinez période, NCM, unité, origine, quantité, kg nets, USD FOB, fret, assurance et révision. Vérifiez les unités dans NCM_UNIDADE.","Revise periodo, NCM, unidad, origen, cantidad, kg netos, USD FOB, flete, seguro y revisión. Verifique unidades en NCM_UNIDADE.","Prüfen Sie Zeitraum, NCM, Einheit, Herkunft, Menge, Nettokg, USD FOB, Fracht, Versicherung und Revision. Einheiten im NCM_UNIDADE-Verzeichnis prüfen.","核查期间、NCM、统计单位、原产地、数量、净重、美元 FOB、运费、保险及修订。比较数量前请查官方 NCM_UNIDADE 单位字典。");
+        }
+        /// <summary>
+        /// This is static and takes the two controls as parameters, so both screens can reuse it
+        /// with their own month pickers. Its step texts describe the rules 1 to 12 and "to is not
+        /// before from"; the texts state these rules but do not enforce them.
+        /// </summary>
+        private static void DescribeOpportunityMonthRange(ModuleTourBuilder tour,Control from,Control to)
+        {
+            tour.Add(from,"Set the first included month (1–12) within the selected year. Compare reports using equal periods.","Définissez le premier mois inclus (1–12) dans l'année choisie. Comparez des périodes égales.","Fije el primer mes incluido (1–12) del año elegido. Compare periodos iguales.","Wählen Sie den ersten enthaltenen Monat (1–12) im gewählten Jahr. Vergleichen Sie gleiche Zeiträume.","设置所选年份内包含的起始月份（1至12）。比较报告时请使用相同期间。");
+            tour.Add(to,"Set the last included month (1–12), at or after the first month. Recent months may be unavailable or incomplete at the source.","Définissez le dernier mois (1–12), au moins égal au premier. Les mois récents peuvent manquer ou être incomplets.","Fije el último mes (1–12), igual o posterior al primero. Los recientes pueden faltar o estar incompletos.","Wählen Sie den letzten Monat (1–12), frühestens den Startmonat. Aktuelle Monate können fehlen oder unvollständig sein.","设置包含的结束月份（1至12），不得早于起始月份。近期月份可能尚无数据或不完整。");
+        }
+        /// <summary>
+        /// Builds the tour for the Europe screen. TED search steps come first, then the Eurostat
+        /// scope, the fetch and save actions, and the saved-scope browsing steps. It uses the same
+        /// language order per call as the Brazil tour.
+        /// </summary>
+        private void DescribeEuropeOpportunityTour(ModuleTourBuilder tour)
+        {
+            tour.Add(oppTedCountry,"Optionally filter TED publications by a three-letter country code such as FRA. Confirm country semantics in the official notice.","Filtrez éventuellement TED par code pays à trois lettres, comme FRA. Confirmez sa signification dans l'avis officiel.","Filtre opcionalmente TED por código de país de tres letras, como FRA. Confirme su significado en el aviso oficial.","Filtern Sie TED optional nach dreistelligem Ländercode wie FRA. Prüfen Sie die Bedeutung in der offiziellen Bekanntmachung.","可用 FRA 等三位国家代码筛选 TED 公告。国家字段含义须在官方公告中确认。");
+            tour.Add(oppTedKeywords,"Enter optional TED search keywords. A keyword hit is a research lead and does not prove a requested brand or compatible part.","Saisissez les mots-clés TED facultatifs. Un résultat n'établit ni marque demandée ni pièce compatible.","Introduzca palabras clave TED opcionales. Una coincidencia no prueba marca solicitada ni pieza compatible.","Geben Sie optionale TED-Suchbegriffe ein. Ein Treffer belegt weder geforderte Marke noch passendes Teil.","填写可选 TED 搜索关键词。命中仅为研究线索，不证明公告要求该品牌或零件适配。");
+            tour.Add(oppTedCategory,"Choose a curated product category mapped to CPV search codes, or leave empty for no category filter. Check the actual lot and item requirements manually.","Choisissez une catégorie liée aux codes CPV, ou vide pour aucun filtre. Vérifiez manuellement lots et articles demandés.","Elija una categoría asociada a CPV o vacía sin filtro. Revise manualmente requisitos de lotes y artículos.","Wählen Sie eine kuratierte Kategorie mit CPV-Suchcodes oder leer ohne Filter. Prüfen Sie Los- und Positionsanforderungen manuell.","选择映射到 CPV 搜索代码的整理类别，或留空不按类别筛选。须人工核查实际标段和项目要求。");
+            // The 1 to 3 page bound is stated in every language. If the page control's range
+            // changes, all five texts must be updated with it.
+            tour.Add(oppTedPages,"Limits TED search to 1–3 pages. Coverage is bounded; a short result list does not establish that all relevant notices were found.","Limite TED à 1–3 pages. La couverture est bornée ; une liste courte ne prouve pas l'exhaustivité.","Limita TED a 1–3 páginas. La cobertura es acotada; una lista corta no prueba que estén todos los avisos.","Begrenzt TED auf 1–3 Seiten. Eine kurze Ergebnisliste beweist keine vollständige Suche.","将 TED 搜索限制为1至3页。覆盖有限；结果较少不代表已找到所有相关公告。");
+            tour.Add(oppEuroYear,"Choose the Eurostat classification year. Product codes and annual labels can change; keep the year with your comparisons.","Choisissez l'année de nomenclature Eurostat. Codes et libellés peuvent changer ; conservez l'année pour comparer.","Elija el año de clasificación Eurostat. Códigos y etiquetas pueden cambiar; conserve el año al comparar.","Wählen Sie das Eurostat-Klassifikationsjahr. Codes und Bezeichnungen können wechseln; beachten Sie das Jahr beim Vergleich.","选择 Eurostat 分类年份。产品代码及年度名称可能变化，比较时须保留年份背景。");
+            // This is the same helper the Brazil tour uses, here applied to the Eurostat month
+            // controls, so the wording for both screens is identical.
+            DescribeOpportunityMonthRange(tour,oppEuroFrom,oppEuroTo);
+            // The reporter text says EU27 expands to individual member reporters, and that a WORLD
+            // partner includes intra-EU trade. Both statements describe how results are meant to
+            // be read, so the text must stay aligned with how the query treats these codes.
+            tour.Add(oppEuroReporter,"Enter a supported reporter country code, or EU27 for individual EU member reporters. WORLD partner includes intra-EU trade; do not interpret it as extra-EU only.","Saisissez un pays déclarant ou EU27 pour ses membres individuels. Le partenaire WORLD inclut les échanges intra-UE, pas seulement extra-UE.","Introduzca un país declarante o EU27 para sus miembros individuales. WORLD incluye comercio intra-UE, no solo extra-UE.","Geben Sie einen Meldelandcode oder EU27 für einzelne Mitgliedsländer ein. WORLD enthält Binnenhandel und bedeutet nicht nur Extra-EU.","输入支持的报告国代码，或用 EU27 列出各成员国。WORLD 伙伴包含欧盟内部贸易，不应视为仅欧盟外贸易。");
+            // Only one exact HS6 or CN8 code is accepted here, unlike the NCM prefix filter on the
+            // Brazil screen. The tour warns against prefix searches and against mixing
+            // classifications.
+            tour.Add(oppEuroProduct,"Enter one exact HS6 or CN8 product code. Prefix searches and combining different product classifications are not supported by this scope.","Saisissez un code exact HS6 ou CN8. Ce périmètre ne combine pas nomenclatures ni recherches par préfixe.","Introduzca un código HS6 o CN8 exacto. Este alcance no admite prefijos ni combinar clasificaciones distintas.","Geben Sie einen exakten HS6- oder CN8-Code ein. Präfixsuche und Klassifikationsmischung sind in diesem Bereich nicht vorgesehen.","输入一个准确的 HS6 或 CN8 产品代码。此范围不支持前缀搜索或混合不同产品分类。");
+            tour.Add(oppEuroPartner,"Set one partner country code or WORLD. Keep origin scope consistent when comparing reports.","Définissez un pays partenaire ou WORLD. Gardez le même périmètre d'origine pour comparer.","Fije un país socio o WORLD. Mantenga el mismo alcance de origen al comparar.","Setzen Sie einen Partnercode oder WORLD. Vergleichen Sie Berichte mit gleichem Herkunftsbereich.","设置一个伙伴国代码或 WORLD。比较报告时应保持原产地范围一致。");
+            tour.Add(oppEuroDownload,"Downloads the selected bounded monthly Eurostat import scope. Review EUR/CIF, 100 kg and supplementary units separately; missing values are not zero.","Télécharge le périmètre mensuel Eurostat choisi. Distinguez EUR/CIF, 100 kg et unités supplémentaires ; manquant n'est pas zéro.","Descarga el alcance mensual Eurostat elegido. Separe EUR/CIF, 100 kg y unidades suplementarias; faltante no es cero.","Lädt den begrenzten monatlichen Eurostat-Importbereich. EUR/CIF, 100 kg und Zusatzmengen getrennt prüfen; fehlend ist nicht null.","下载所选有界月度 Eurostat 进口范围。请分别查看欧元/CIF、100千克及补充单位；缺失值不等于零。");
+            tour.Add(oppEuroSave,"Saves this exact current Eurostat scope and revision locally. It does not merge other scopes or refresh official data.","Enregistre ce périmètre exact et sa révision localement sans fusionner d'autres périmètres ni actualiser la source.","Guarda este alcance exacto y revisión localmente sin combinar otros alcances ni actualizar la fuente.","Speichert genau diesen aktuellen Eurostat-Bereich samt Revision lokal, ohne andere Bereiche zu mischen oder offiziell zu aktualisieren.","在本地保存当前这一准确 Eurostat 范围及修订，不合并其他范围，也不刷新官方数据。");
+            // Listing saved scopes does not replace the current result; loading is a separate,
+            // explicit step (oppEuroLoadSaved). The texts of these two steps state that split, so
+            // merging the actions would make them wrong.
+            tour.Add(oppEuroListSaved,"Lists metadata for locally saved Eurostat scopes. Listing preserves the current result; choose a scope and load it explicitly.","Liste les métadonnées des périmètres locaux sans remplacer le résultat courant. Choisissez puis chargez explicitement un périmètre.","Lista metadatos de alcances locales sin reemplazar el resultado actual. Elija y cargue uno explícitamente.","Listet Metadaten lokaler Eurostat-Bereiche und erhält aktuelle Ergebnisse. Wählen und laden Sie einen Bereich ausdrücklich.","列出本地已保存 Eurostat 范围的元数据，保留当前结果。请选择范围后明确加载。");
+            // Saved scopes that overlap are kept separate. The step warns against summing them,
+            // because the tour texts do not mention any deduplication across scopes.
+            tour.Add(oppEuroSavedScopes,"Select one saved reporter, partner, product, period and revision. Overlapping saved scopes stay separate and must not be summed blindly.","Sélectionnez déclarant, partenaire, produit, période et révision sauvegardés. Les périmètres qui se chevauchent restent séparés ; ne les additionnez pas sans contrôle.","Seleccione declarante, socio, producto, periodo y revisión guardados. Los alcances superpuestos siguen separados; no los sume sin revisar.","Wählen Sie gespeichertes Meldeland, Partner, Produkt, Zeitraum und Revision. Überlappende Bereiche bleiben getrennt und dürfen nicht ungeprüft summiert werden.","选择已保存报告国、伙伴、产品、期间及修订。重叠范围保持独立，不应直接相加。");
+            tour.Add(oppEuroLoadSaved,"Loads the selected exact saved Eurostat scope for offline review. It does not query the official source.","Charge le périmètre Eurostat sauvegardé sélectionné en lecture hors ligne sans interroger la source officielle.","Carga el alcance Eurostat guardado seleccionado sin conexión y sin consultar la fuente oficial.","Lädt den ausgewählten gespeicherten Eurostat-Bereich offline, ohne die offizielle Quelle abzufragen.","离线加载所选准确 Eurostat 已保存范围，不会查询官方来源。");
+            tour.Add(oppEuroCurrent,"Returns to the current in-memory Eurostat report. Use Download to obtain a fresh official result.","Revient au rapport Eurostat courant en mémoire. Téléchargez pour un nouveau résultat officiel.","Vuelve al informe Eurostat en memoria. Use Descargar para obtener datos oficiales nuevos.","Kehrt zum aktuellen Eurostat-Bericht im Speicher zurück. Für frische offizielle Daten verwenden Sie Herunterladen.","返回内存中的当前 Eurostat 报告。获取最新官方结果须另行下载。");
+            tour.Add(oppEuroMode,"Shows current versus saved mode, exact Eurostat scope and available coverage. Review it before comparing or exporting values.","Indique mode courant ou sauvegardé, périmètre exact et couverture Eurostat. Vérifiez avant comparaison ou export.","Muestra modo actual o guardado, alcance exacto y cobertura. Revíselo antes de comparar o exportar.","Zeigt aktuellen oder gespeicherten Modus, exakten Bereich und Abdeckung. Vor Vergleich oder Export prüfen.","显示当前或已保存模式、准确 Eurostat 范围及覆盖。比较或导出前请核对。");
+            // Blank status means "not supplied", and missing values are not zero. The same point
+            // appears in the download step, so both texts should change together.
+            tour.Add(oppEuroResults,"Inspect reporter, period, product, partner, indicator, value, unit/valuation, source status, annual classification and revision. Blank status means not supplied, and missing values are not zero.","Examinez déclarant, période, produit, partenaire, indicateur, valeur, unité, statut, nomenclature et révision. Statut vide signifie non fourni ; manquant n'est pas zéro.","Revise declarante, periodo, producto, socio, indicador, valor, unidad, estado, clasificación y revisión. Estado vacío es no suministrado; faltante no es cero.","Prüfen Sie Meldeland, Zeitraum, Produkt, Partner, Kennzahl, Wert, Einheit, Status, Klassifikation und Revision. Leerer Status heißt nicht geliefert; fehlend ist nicht null.","核查报告国、期间、产品、伙伴、指标、数值、单位/估值、来源状态、年度分类及修订。状态空白表示未提供，缺失值不等于零。");
+        }
+    }
+}
