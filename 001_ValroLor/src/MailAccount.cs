@@ -2,13 +2,6 @@ using System;
 
 namespace ValroLor
 {
-    /// SSL/TLS on 465 (implicit) or STARTTLS on 587 (explicit), as each provider requires.
-    public enum MailSecurity
-    {
-        Ssl,
-        StartTls,
-    }
-
     /// One sending address and how to reach it. The password is not here.
     public sealed class MailAccount
     {

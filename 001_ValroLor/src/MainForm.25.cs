@@ -14,15 +14,6 @@ using System.Runtime.Serialization.Json;
 
 namespace ValroLor {
   public partial class MainForm : Form {
-    bool CatalogueFinderSelected {
-      get { return mainTabs != null && mainTabs.SelectedTab == pgCatalog; }
-    }
-    static bool FinderReadAllowed {
-      get {
-        return (!OperatingModeGate.CatalogReadOnly || !EmployeeAccess.Active)
-          && (!EmployeeAccess.Active || EmployeeAccess.Has("catalog.search"));
-      }
-    }
     bool consistentFinderReady;
     // ERP state
     ErpStore erp;
@@ -44,14 +35,10 @@ namespace ValroLor {
     ImsDoc sCur; bool sReadOnly;
     // ---------------------------------------------------
     #endregion
-    // The culture used to display money and sortable amounts (US layout)
-    static readonly System.Globalization.CultureInfo UI = System.Globalization.CultureInfo.InvariantCulture;
     Data data;
     TextBox details;
     ListView listView;
     Label status, listSummary;
-    int curPart;   // current part shown in the details panel
-    string listSource;
     TabPage pgLanded;
     TabPage pgTransit;
 

@@ -292,8 +292,8 @@ public partial class MainForm : Form
     private readonly Dictionary<TabPage, Panel> employeeBodies = new Dictionary<TabPage, Panel>();
     private readonly Dictionary<TabPage, Label> employeeNotices = new Dictionary<TabPage, Label>();
     private readonly Dictionary<TabPage, string> employeeActions = new Dictionary<TabPage, string>();
-    private readonly List<AccountState> cShown = new List<AccountState>();
-    private readonly List<object> cItemTags = new List<object>();
+    private List<AccountState> cShown = new List<AccountState>();
+    private List<object> cItemTags = new List<object>();
     private string cKeep = "";
     private bool fairHotelAnyDestination = true;
     private string fairHotelModeEditionId = "";
@@ -312,20 +312,20 @@ public partial class MainForm : Form
     private List<ImsItem> invShown = new List<ImsItem>();
 
     #region IMS state
-    private readonly List<int> catHits = new List<int>();
-    private readonly List<string[]> invRowTexts = new List<string[]>();
+    private List<int> catHits = new List<int>();
+    private List<string[]> invRowTexts = new List<string[]>();
     private string invQtyText = ""; // pqty, used only by the 4-row Stock sizing
-    private readonly List<ImsItem> sFindHits = new List<ImsItem>();
-    private readonly List<ImsDoc> sDocsShown = new List<ImsDoc>();
-    private readonly Label[] rTiles = new Label[5];
+    private List<ImsItem> sFindHits = new List<ImsItem>();
+    private List<ImsDoc> sDocsShown = new List<ImsDoc>();
+    private Label[] rTiles = new Label[5];
     private DateTime rAutoDay = DateTime.Today;
     private string sDocNeedsKey = "";
     #endregion
 
     #region Private fields (tracking and draft)
 
-    private readonly List<string> listNos = new List<string>();
-    private readonly List<string> listDescs = new List<string>();
+    private List<string> listNos = new List<string>();
+    private List<string> listDescs = new List<string>();
     private string lastSeller = "";
     #endregion
 
@@ -377,7 +377,6 @@ public partial class MainForm : Form
     private bool oppEuropeIncludeReview = true;
     private string oppNationalSourceId = "";
     private int oppNationalLegacyPages = 3;
-    private Dictionary<string, OpportunityNationalUiState> oppNationalStates = new Dictionary<string, OpportunityNationalUiState>();
     private OpportunityProfile oppProfile = new OpportunityProfile();
     private List<OpportunityNotice> oppNotices = new List<OpportunityNotice>();
     private List<OpportunityNotice> oppSavedNotices = new List<OpportunityNotice>();
@@ -446,7 +445,6 @@ public partial class MainForm : Form
     private string tkPlanShown = "";
     private string tkActShown = "";
     private List<string> trLineCodes = new List<string>();
-    private int trSortCol = 6;
     private int tkBoxGridW = 350;
     private readonly HashSet<int> trUserCols = new HashSet<int>();
     private List<FairResult> fairShown = new List<FairResult>();

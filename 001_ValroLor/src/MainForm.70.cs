@@ -170,7 +170,7 @@ namespace ValroLor {
                 a.UserName = login.Text.Trim();
                 a.SmtpHost = smtpHost.Text.Trim();
                 a.SmtpPort = (int)smtpPort.Value;
-                a.SmtpSecurity = security.SelectedIndex == 1 ? MailSecurity.StartTls : MailSecurity.Implicit;
+                a.SmtpSecurity = security.SelectedIndex == 1 ? MailSecurity.StartTls : MailSecurity.Ssl;
                 a.ImapHost = imapHost.Text.Trim();
                 a.ImapPort = (int)imapPort.Value;
                 // A sent copy needs an IMAP server, so the box is ignored while the IMAP host is

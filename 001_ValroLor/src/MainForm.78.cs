@@ -13,12 +13,8 @@ namespace ValroLor
         FairEdition fairHotelEdition;
         FairHotelsView fairHotelsView;
         bool fairSavedMode;
-        readonly Dictionary<FairResult, FairSavedSupplier> fairSavedRows =
-            new Dictionary<FairResult, FairSavedSupplier>();
 
         Panel fairEmptyPanel;
-        ImsStore ims;
-        TextBox details;
         ComboBox fairSupplierRole, fairEvidenceScope;
         Button fairEnrichButton;
         FairStore fairStore;
@@ -42,7 +38,6 @@ namespace ValroLor
         Button fairLiveButton, fairDirectoryButton, fairCancelButton, fairLiveStatusButton;
         Button fairSearchButton, fairSourcesButton, fairUpdateButton, fairProfileButton, fairShortlistButton, fairExportButton, fairSupplierButton, fairChangesButton;
         ListView fairResults;
-        List<FairResult> fairShown;
 
         // The fair archive shares the loaded project's local IMS data boundary.
         bool FairEnsureStore()

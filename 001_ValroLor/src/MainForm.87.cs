@@ -31,14 +31,5 @@ namespace ValroLor
         }
 
         enum GlobalSource { Part, Stock, Customer, Document }
-
-        internal struct RiskMarkGeo
-        {
-            public float X;
-            public float PoleTop, PoleBottom;
-            public float TickTop, TickBottom;
-            public bool InBox;
-            public int Box;
-        }
     }
 }

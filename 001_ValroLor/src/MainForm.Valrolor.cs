@@ -149,7 +149,6 @@ namespace ValroLor {
         private string partListClipboardPendingPath;
         private ToolStripMenuItem companySetupMenu;
         private bool companySetupShowing;
-        private bool consistentFinderReady;
         private bool finderChanging;
         private bool finderLoading;
         private bool finderLastAllowed;
@@ -168,17 +167,6 @@ namespace ValroLor {
         private FlowLayoutPanel finderFilters;
         private Label finderScopeLabel;
         private Label finderFamilyLabel;
-        /// <summary>
-        /// Timers are readonly, so they are created once and never replaced. Stopping and disposing
-        /// them does not require a null check.
-        /// </summary>
-        private readonly Timer consistentFinderAccessTimer;
-        /// <summary>
-        /// Last query typed for each key, most likely per brand, so switching back restores the
-        /// search.
-        /// </summary>
-        private readonly Dictionary<string, string> finderQueries;
-        private string finderCurrentBrand;
         private Panel catalogueMachinePanel;
         private ComboBox catalogueEngineFamily;
         private ComboBox catalogueEngineModel;
@@ -188,8 +176,6 @@ namespace ValroLor {
         private Button catalogueFindApplications;
         private Control hyundaiMachineControl;
         private HyundaiCatalog hyundaiMachineCatalogue;
-        private readonly List<Label> catalogueEngineLabels;
-        private readonly List<CatalogueBatchRow> catalogueBatchRows;
         private BrandFinderSession catalogueBatchSession;
         private string catalogueBatchBrand;
         private TabPage pgCurrency;
@@ -251,17 +237,10 @@ namespace ValroLor {
         private ListView deutzSourceList;
         private DeutzCatalog deutzCatalog;
         private bool deutzLoaded;
-        private List<DeutzSource> deutzRegistry;
-        private readonly Timer deutzTimer;
         private DesktopDiagnostics desktopDiagnostics;
         private ToolStripMenuItem diagnosticMenu;
         private Timer diagnosticTimer;
         private string employeeLoadProblem;
-        private readonly Dictionary<TabPage,Panel> employeeBodies;
-        private readonly Dictionary<TabPage,Label> employeeNotices;
-        private readonly Dictionary<TabPage,string> employeeActions;
-        private ErpStore erp;
-        private TabPage pgClients;
         private Button cImportSheet;
         private TextBox cSearch;
         private Label cSearchL;
@@ -282,10 +261,7 @@ namespace ValroLor {
         private Label cAccLine;
         private ContextMenuStrip cItemMenu;
         private ToolStripMenuItem cVoidMenu;
-        private List<AccountState> cShown;
-        private List<object> cItemTags;
         private AccountState cCur;
-        private string cKeep;
         private bool cUserSplit;
         private bool cRefreshing;
         private AccLineLabel sAccLine;
@@ -295,7 +271,6 @@ namespace ValroLor {
         /// it are meant to be rejected, not stored.
         /// </summary>
         private static readonly decimal BigAmount = 999999999999.99m;
-        private FairEdition fairHotelEdition;
 
         private TabControl fairWorkspaceTabs;
         private TabPage fairExhibitorsPage;
@@ -303,7 +278,6 @@ namespace ValroLor {
         private Label fairHotelChooseHint;
         private Button fairHotelChooseButton;
 
-        private FairHotelsView fairHotelsView;
 
         private ComboBox fairHotelEditionPicker;
         private Label fairHotelEditionPickerLabel;
@@ -317,22 +291,13 @@ namespace ValroLor {
         private RadioButton fairHotelModeAny;
         private Panel fairHotelEditionBar;
         private HotelChoiceBar fairHotelChoiceBar;
-        private bool fairHotelAnyDestination;
         private bool fairHotelModeChosen;
         private bool fairHotelSyncingMode;
-        private string fairHotelModeEditionId;
 
         private FairSavedSupplierStore fairSavedStore;
-        private bool fairSavedMode;
         private Button fairSavedBrowseButton;
         private Button fairSavedNotesButton;
         private Button fairRestoreSupplierButton;
-        /// <summary>
-        /// Saved-supplier data keyed by FairResult. These keys use reference identity unless
-        /// FairResult overrides equality, so rebuilt result objects do not find their old entries.
-        /// </summary>
-        private readonly Dictionary<FairResult, FairSavedSupplier> fairSavedRows;
-        private readonly Dictionary<FairResult, string> fairSavedLegacyIds;
 
         private FinderDetailRecord finderDetailRecord;
         private Panel finderDetailSurface;
@@ -344,13 +309,10 @@ namespace ValroLor {
         private Button finderDetailCopyNumber;
         private Button finderDetailCopyAll;
         private Button finderDetailHelp;
-        private readonly List<string> finderSectionBodies;
         private bool finderWritingDetail;
         private bool finderFillingSections;
         private bool finderDetailTrial;
         private Button finderInventoryButton;
-        private readonly Timer finderInventoryAccessTimer;
-        private readonly FinderInventoryLookup.TypedStockLookup finderTypedStock;
         private Button finderSavedButton;
         private ContextMenuStrip finderSavedMenu;
         private string finderSavedMenuPath;
@@ -366,15 +328,11 @@ namespace ValroLor {
         private Size tourCanvasMinimum;
         private ToolStripMenuItem guidedTips;
         private SpotlightTour finderTour;
-        private bool finderTourNavigating;
         private bool finderTourOriginalTimer;
         private TabPage guidedTourActivePage;
-        private readonly Dictionary<TabControl, TabPage> guidedTourOriginalTabs;
-        private readonly Dictionary<ScrollableControl, Point> finderTourScrolls;
         private Button finderFirstStep;
         private Button fairFirstStep;
         private Button opportunityFirstStep;
-        private Panel fairEmptyPanel;
         private ToolStripMenuItem gettingStartedMenu;
         private HashSet<string> gettingStartedMarks;
         private ToolStripMenuItem globalSearchMenu;
@@ -383,28 +341,11 @@ namespace ValroLor {
         private ListView dashboardRows;
         private Button dashboardRefresh;
         private string dashboardPermissions;
-        private ImportedPartDocument reviewedImportResults;
-        private ICatalogReadStore reviewedImportCatalog;
-        private readonly Dictionary<ImportedPartLine,int> reviewedImportFinderParts;
-        private readonly Dictionary<string,List<string[]>> reviewedImportLinks;
         /// <summary>
         /// Held as object so the kept import state does not depend on the concrete types.
         /// </summary>
         private object keptImportDocument, keptImportCatalog, keptImportData;
-        private ImsStore ims;
-        /// <summary>
-        /// Open file stream that acts as a lock on the store. Other processes are kept out only
-        /// while this stream stays open, so close it only when the store is released.
-        /// </summary>
-        private System.IO.FileStream imsLock;
-        private TabControl mainTabs;
         private TabPage pgFinder;
-        private TabPage pgInv;
-        private TabPage pgSales;
-        private TabPage pgRep;
-        private Button btnAddStock;
-        private Button btnAddInvoice;
-        private Label finderStock;
 
         // ---------------- inventory page ----------------
         private TextBox invSearch;
@@ -417,11 +358,9 @@ namespace ValroLor {
 
         private GroupBox invForm;
         private Label invMode;
-        private string invModeKey;
         private int invItemId;
         private bool refreshingInv;
-        private TextBox fCat, fNumber, fBrand, fName, fLocation, fSalePrice, fReorder, fQty, fCost,
-                        fSupplier, fDocRef, fNote, fReason;
+        private TextBox fSalePrice,fReorder,fQty,fCost,                        fSupplier,fDocRef,fNote,fReason;
         private ListBox fCatList;
         private ListView fHist;
         private CheckBox fOpening;
@@ -434,9 +373,6 @@ namespace ValroLor {
         private ErrorProvider inventoryFieldErrors;
         private Label inventoryErrorSummary;
 
-        private List<ImsItem> invShown;
-        private List<int> catHits;
-        private List<string[]> invRowTexts;
         private bool invColumnsQueued, invTopFitting;
         private int invTopWidth;
         private bool invColumnsUser, invColumnsFitting;
@@ -451,7 +387,6 @@ namespace ValroLor {
         private bool invSortDescending;
         private bool invSortChosen;
         private string invEditWarehouse;
-        private string invQtyText;
         private decimal invQtyShown;
         private bool invQtyEditable, catalogueLoadFailed;
 
@@ -481,21 +416,15 @@ namespace ValroLor {
         private int sListUserWidth;
         private bool sSplitDragging;
         private bool sSplitBusy;
-        private ImsDoc sCur;
-        private bool sReadOnly;
-        private List<ImsItem> sFindHits;
-        private List<ImsDoc> sDocsShown;
         private ImsItem sQtyItem;
 
         // ---------------- reports page ----------------
         private DateTimePicker rFrom, rTo;
         private Button rRefresh, rCopy;
-        private Label[] rTiles;
         private FlowLayoutPanel rTileRow;
         private TabControl rTabs;
         private ListView rSales, rLow, rJournal, rAudit, rInvoices;
         private Label lrFrom, lrTo;
-        private DateTime rAutoDay;
         /// <summary>
         /// Fixed en-US culture for formatting and parsing on screen, so numbers and dates do not
         /// change with the Windows regional settings. LIC below holds the same culture for the
@@ -511,7 +440,6 @@ namespace ValroLor {
         private static readonly int[] SalesDocWidths = { 66, 82, 66, 66, 60, 72, 70 };
         private int[] sDocNeeds;
         private int sDocStatusHead;
-        private string sDocNeedsKey;
         /// <summary>
         /// Incremented each time the document list is rebuilt, so delayed work can tell it belongs
         /// to an older list and stop.
@@ -525,35 +453,24 @@ namespace ValroLor {
         private Button inventoryQuoteButton;
         private Label inventoryQuoteHint;
 
-        private Data data;
         private ComboBox brandBox, langBox, makeBox, typeBox, modelBox;
         private TabControl tabs;
         private TabPage tp, tm, tl;
         private SplitContainer split;
-        private TextBox partBox, machPartBox, details, listBox;
-        private ListView partList, engList, machParts, listView;
-        private Label status, machInfo, fitInfo, legend, brandLabel, langLabel, hint1,
-                      lblStep1, lblStep2, lblStep3, lblStep4, lblStep5, lblStep6, hint3, hintList, listSummary;
+        private TextBox partBox,machPartBox,listBox;
+        private ListView partList,engList,machParts;
+        private Label machInfo,fitInfo,legend,brandLabel,langLabel,hint1,                      lblStep1,lblStep2,lblStep3,lblStep4,lblStep5,lblStep6,hint3,hintList;
         private FlowLayoutPanel catPanel;
         private Button stockBtn, lookupBtn, copyBtn, openInvBtn, saveXlsBtn,
                        sellerBtn, rfqBtn, docsBtn;
-        private List<string> listNos, listDescs;
-        private string lastSeller, lastInvoicePath;
-        private List<string> listLines, listAsked;
-        private Timer typeTimer;
-        private List<int> partHits, machPartHits, listHits;
-        private List<Machine> engHits;
-        private List<string> makeKeys, typeKeys;
-        private List<Data.FitRow> fitRows;
+        private string lastInvoicePath;
         private Machine curMachine;
-        private int curCat, curPart;
         private bool filling;
         /// <summary>
         /// Relative path, resolved against the process working directory, not the executable
         /// folder.
         /// </summary>
         private string dataFile = "Data\\ALL.txt";
-        private string version = null;
         /// <summary>
         /// Colours for fit ratings, indexed from best to worst. The marker in each comment shows
         /// which rating maps to which entry, so the order must match the code that converts a
@@ -571,16 +488,13 @@ namespace ValroLor {
         private Button shopBtn;
         private Panel topLeft, topRight;
         private FlowLayoutPanel plateRow;
-        private int plateWidth;
         private bool plateBusy, machineLegendBusy;
-        private string machText;
 
         /// <summary>
         /// Pale yellow background that marks duplicate lines in the parts list.
         /// </summary>
         private static readonly Color ListDuplicateBack = Color.FromArgb(0xFF, 0xED, 0xA8);
         private bool compactShown;
-        private string listSource;
 
         public string ShotFile, ShotPart, ShotMachine, ShotMachPart;
 
@@ -589,7 +503,6 @@ namespace ValroLor {
 
         private Button lcAssessmentB;
         private Button lcReviewedCustomsB, lcExpenseReviewB, lcProductReviewB;
-        private string lcAssessmentTab;
         private Button lcCalculationDetails;
         private bool reflowingLandedIssues;
         private Button lcRouteB;
@@ -598,12 +511,10 @@ namespace ValroLor {
         private Label lcRouteLegend;
         private LinkLabel lcRouteWarning;
         private bool lcRouteBusy;
-        private string lcRouteOriginLoaded, lcRouteDestLoaded, lcRouteNamedLoaded;
         private int lcRouteKindBefore;
         private Button lcProfileEditor;
 
         // ---------------- Landed cost page ----------------
-        private TabPage pgLanded;
 
         private LandedStore lcStore;
         private Shipment lcCur;
@@ -616,7 +527,6 @@ namespace ValroLor {
         /// whether there are unsaved changes. lcSavedTrack does the same for tracking data.
         /// </summary>
         private byte[] lcSavedXml;
-        private string lcScreenSig;
 
         // Editor controls.
         private ComboBox lcList;
@@ -639,7 +549,6 @@ namespace ValroLor {
             lcMarginB, lcCopyLines, lcPickLine, lcCustRatesB, lcActualsB;
 
         private Panel lcJourney;
-        private Stage lcStage;
         private ToolTip lcTip;
 
         private TabControl lcTabs;
@@ -650,7 +559,6 @@ namespace ValroLor {
         private DataGridView lcLines;
         private ListView lcTax;
         private ListBox lcIssues;
-        private List<ShipmentInfo> lcShown;
         private static readonly Color CYours = Color.FromArgb(0, 80, 190);
         private static readonly Color COther = Color.FromArgb(70, 120, 200);
         private static readonly Color CConfirm = Color.FromArgb(200, 92, 0);
@@ -674,15 +582,10 @@ namespace ValroLor {
         /// it, and it is never cleared. lcCountryLanguage is -1 until a list has been loaded.
         /// </summary>
         private static readonly Dictionary<int,List<string>> lcCountryItems = new Dictionary<int,List<string>>();
-        private int lcCountryLanguage = -1;
-        private float lcBoxTop = 1.6f;
 
         private RectangleF lcRiskTop, lcRiskPole;
-        private string lcRiskTipShown;
         private Button manufacturerFinderButton;
-        private readonly Dictionary<TabPage,List<string>> moduleTourMissing;
 
-        private readonly Dictionary<TabPage,int> moduleTourCoverage;
         private ComboBox oppRegion, oppTedCategory, oppEuroReporter, oppEuroSavedScopes;
 
         private TextBox oppTedCountry, oppTedKeywords, oppEuroProduct, oppEuroPartner;
@@ -693,12 +596,11 @@ namespace ValroLor {
         private ListView oppEuroResults;
         private Label oppEuroMode;
         private Button oppEuroDownload, oppEuroSave, oppEuroListSaved, oppEuroLoadSaved, oppEuroCurrent;
-        private List<OpportunityNotice> oppBrazilNotices, oppEuropeNotices;
         private TedQuery oppTedQuery;
         private TedReport oppTedReport;
         private EurostatReport oppEuroReport, oppEuroSavedReport;
         private bool oppEuropeSelected, oppShowSavedEurostat;
-        private bool oppBrazilIncludeReview, oppEuropeIncludeReview, oppBrazilProfileOnly, oppEuropeProfileOnly;
+        private bool oppBrazilProfileOnly,oppEuropeProfileOnly;
         private int oppBrazilEligibility, oppEuropeEligibility;
         private ComboBox oppNationalSource;
         internal static Func<string, IOpportunityNationalSource> OpportunityNationalSourceOverride;
@@ -706,9 +608,7 @@ namespace ValroLor {
         private TextBox oppNationalKeywords, oppNationalCountry;
         private FlowLayoutPanel oppNationalFilters;
         private Control oppNationalMarketPanel;
-        private string oppNationalSourceId;
         private bool oppNationalLoading;
-        private int oppNationalLegacyPages;
         /// <summary>
         /// Per-source UI state. The keys ignore case, so source ids that differ only in case share
         /// one entry.
@@ -731,11 +631,7 @@ namespace ValroLor {
         private Button oppSearch, oppCancel, oppProfileButton, oppVerify, oppOpen, oppMatch,
         oppSave, oppExport, oppSources, oppReload, oppReadDocument, oppDownload, oppCsv,
         oppSaveMarket, oppLoadSavedMarket, oppCurrentMarket;
-        private OpportunityProfile oppProfile;
-        private List<OpportunityNotice> oppNotices, oppSavedNotices;
         private ComexReport oppMarketReport;
-        private List<ComexObservation> oppSavedMarket;
-        private List<ComexReport> oppSavedMarketReports;
         private bool oppShowSavedMarket;
         private UnifiedPartCatalog oppCatalog;
         private PncpReport oppLastReport;
@@ -768,24 +664,17 @@ namespace ValroLor {
         private Button oppDibbsButton, oppUsKeysButton, oppCensusDownload, oppCensusSave, oppCensusList, oppCensusLoad, oppCensusCurrent;
         private Form oppUsKeysDialog;
         private Form oppUsResearchDialog;
-        private List<OpportunityNotice> oppUsNotices;
         private SamQuery oppSamQuery;
         private SamReport oppSamReport;
         private CensusReport oppCensusReport, oppCensusSavedReport;
-        private bool oppShowSavedCensus, oppUsIncludeReview, oppUsProfileOnly;
+        private bool oppShowSavedCensus,oppUsProfileOnly;
         private int oppUsEligibility;
 
         private int oppSelectedRegion;
         private int oppSamTypesView;
-        private string oppSamCompetitionTypes;
-        private string oppSamHistoricalTypes;
-        private int[] oppRegionViews;
 
-        private DateTime[] oppRegionFrom;
-        private DateTime[] oppRegionTo;
         private Button partListImageBtn;
 
-        private List<MainForm.OtherBrandHit> listOther;
 
         private MainForm.OtherBrandHit listOtherSelected;
         private Button listRfqBtn;
@@ -809,26 +698,11 @@ namespace ValroLor {
 
         private PerkinsCatalog perkinsCatalogue;
         private Button invPhoneSnapshot;
-        private readonly List<PlanFeatureNotice> planFeatureNotices;
         private PictureBox brandMark;
         private Label brandName;
         private Button planButton;
-        private readonly Dictionary<string, Panel> planBodies;
-        private readonly Dictionary<string, Label> planNotices;
-        private readonly Dictionary<TabPage, Panel> planPageBodies;
-        private readonly Dictionary<TabPage, string> planPageFeatures;
-        /// <summary>
-        /// Two separate lock objects. Catalogue building and the prepared-state dictionaries can
-        /// then be locked on their own, without one holding up the other.
-        /// </summary>
-        private readonly object preparedCatalogueGate = new object();
 
-        private readonly object preparedStateGate = new object();
         private CatalogueCacheManager preparedCatalogueManager;
-        private readonly Dictionary<string, CompositePartCatalog> preparedComposites;
-        private readonly Dictionary<UnifiedPartCatalog, ManufacturerCandidateSession> preparedManufacturerSessions;
-        private readonly Dictionary<string, PreparedBrand> preparedBrands;
-        private readonly Dictionary<string, PreparedPacks> preparedPacks;
         private CompositePartCatalog activePreparedCatalogue;
         private string activePreparedStamp;
         private Data trialPreparedData;
@@ -878,7 +752,6 @@ namespace ValroLor {
         private Action unifiedCatalogLayout;
         private int readableNeedUsed;
 
-        private int readableTabFrame;
         private int readabilityLaidOut;
         private bool readabilityLanguage;
         private bool fairSplitByUser;
@@ -914,9 +787,7 @@ namespace ValroLor {
         private static readonly Color RfqGreen = Color.FromArgb(0, 130, 60);
         private static readonly Color RfqRed = Color.FromArgb(185, 30, 30);
 
-        private readonly HashSet<string> rfqOpenWindows;
         private Button finderRequestMissing;
-        private string missingFinderQuery, missingFinderBrand;
         private bool rfqRecordFailed;
         private bool salesDocumentsReady;
         private bool salesRegistrationLoading;
@@ -925,8 +796,6 @@ namespace ValroLor {
         private ComboBox sDocumentLanguage;
         private Button sRegistrationEdit, sCopyDocument, sDocumentDetails;
         private Label sDocumentHelp, sRegistrationCountryLabel, sCountryDocumentHelp, sDocumentLanguageLabel;
-        private readonly List<Control> sLegacyRegistrationLabels;
-        private string sRegistrationJson, sRegistrationCustomerName, sDocumentMetadata;
         private ToolTip salesDocumentTips;
         private Button salesEditLine, salesShare;
         private ToolStripMenuItem sharedRecordPublish;
@@ -942,9 +811,6 @@ namespace ValroLor {
         private DateTimePicker sdBuyerDeadline;
         private Button sdPublish, sdSaveLocal;
         private Label sdBuyerPublic;
-        private Dictionary<string, object> sdBuyer;
-        private string sdBuyerLocal, sdMessageInvite;
-        private Dictionary<string, object> sdBuyerUnsent;
         /// <summary>
         /// Field names, in order, for a buyer request line. The order also sets the column order
         /// when the fields are turned into columns or rows.
@@ -959,9 +825,7 @@ namespace ValroLor {
         private bool sdQuoteProfilePresent;
         private DataGridView sdQuoteRequests;
 
-        private readonly Dictionary<string, List<object>> sdOfferGroups;
         #pragma warning disable CS0414
-        private string sdActiveOfferLine;
         #pragma warning restore CS0414
         private bool sdOffersLoading;
         private ListBox sdConnections;
@@ -974,7 +838,6 @@ namespace ValroLor {
         private DateTimePicker sdQuoteValidity;
         private Button sdSubmit;
         private Dictionary<string, object> sdSupplierView;
-        private string sdSession, sdConnection;
         private object sdShownRevision, sdEditingRevision;
         /// <summary>
         /// Field names, in order, for a supplier quote line. Like the buyer line fields, the order
@@ -998,18 +861,8 @@ namespace ValroLor {
         private TabPage sdBuyingPage, sdSupplyingPage;
         private Label sdStatus;
         private bool sdBusy, sdLoading;
-        /// <summary>
-        /// Guards active on the supplier desk. While any guard is present, work that must not
-        /// overlap with it is held back.
-        /// </summary>
-        private readonly List<MainForm.SdGuard> sdGuards;
 
-        private readonly Dictionary<Control, string> sdLabels;
-        private readonly Dictionary<DataGridViewColumn, string> sdColumns;
-        private readonly List<DataGridView> sdBuyerGrids;
-        private readonly List<DataGridView> sdSupplierGrids;
 
-        private readonly SupportHelpActions supportActions;
         private ToolStripMenuItem supportContact, supportBug, supportTour, supportIllustrated;
         private TabPage lcTabTrack;
 
@@ -1029,7 +882,6 @@ namespace ValroLor {
         private Label tkLFree;
         private DataGridView tkBoxes, tkSteps;
         private DateTimePicker tkPlanD, tkActD;
-        private List<string> tkLineCodes;
         private bool tkBusy;
         private byte[] lcSavedTrack;
 
@@ -1041,16 +893,12 @@ namespace ValroLor {
         private Panel tkTop, tkLeft, tkRight;
         private bool tkStacked;
 
-        private string[] tkEtaTexts;
-        private string tkPlanShown, tkActShown;
-        private TabPage pgTransit;
         private ListView trList;
         private CheckBox trShowDone;
         private ComboBox trLine;
         private TextBox trSearch, trQuick;
         private Label trLLine, trLSearch, trStatus, trLQuick, trQuickHint, trEmpty;
         private Button trRefresh, trOpen, trTrack, trCopy, trClose, trQuickB;
-        private List<string> trLineCodes;
         /// <summary>
         /// The transit list starts sorted on column 4, newest first. trUserCols records columns the
         /// user resized by hand, so automatic fitting leaves them alone.
@@ -1058,47 +906,22 @@ namespace ValroLor {
         private int trSortCol = 4;
         private bool trSortDesc = true;
         private List<Shipment> trAll;
-        private int tkBoxGridW;
         private bool tkFitting;
         private bool tkRelayoutPosted, trShowing, trQuickResult, trFitting;
-        private readonly HashSet<int> trUserCols;
 
-        private ComboBox fairSupplierRole, fairEvidenceScope;
         private Label fairSupplierRoleLabel, fairEvidenceScopeLabel;
-        private Button fairEnrichButton;
         private Button fairMoreFiltersButton;
         private Control fairAdvancedFilters;
         private bool? fairTourAdvancedOriginal;
         private TabPage pgFairs;
-        private FairStore fairStore;
-        private bool fairBusy, fairOpened;
-        private volatile bool fairClosing;
-        private bool fairLiveMode;
-        private volatile bool fairLiveCancelled;
-        private BackgroundWorker fairLiveWorker;
-        private FairLiveReport fairLiveReport;
-        private ProgressBar fairLiveProgress;
+        private bool fairOpened;
         private FairCatalogState fairCatalogState;
-        private List<FairCatalogEntry> fairCatalogEntries;
-        private bool fairCatalogBusy, fairSelectingEdition, fairRenderingResults;
+        private bool fairSelectingEdition;
         private EventHandler fairPlanChanged;
         private Timer fairAutomaticTimer;
-        private CheckedListBox fairBrands;
-        private TextBox fairCustomBrands, fairCountry, fairCategory, fairWords, fairDetails;
-        private DateTimePicker fairFrom, fairTo;
-        private CheckBox fairUpcoming, fairPossible, fairAllBrands, fairShortlistOnly;
-        private ComboBox fairEditionPicker;
         private Label fairEditionLabel, fairEditionSummary;
-        private Label fairCatalogStatus, fairEmptyHint;
-        private Button fairCatalogRefreshButton, fairHotelButton;
-        private Label fairTitle, fairIntro, fairBrandLabel, fairCustomLabel, fairCountryLabel,
-            fairCategoryLabel, fairWordsLabel, fairFromLabel, fairToLabel, fairStatus;
-        private Button fairLiveButton, fairDirectoryButton, fairCancelButton, fairLiveStatusButton,
-            fairSearchButton, fairSourcesButton, fairUpdateButton, fairProfileButton, fairShortlistButton,
-            fairExportButton, fairSupplierButton, fairChangesButton;
-        private ListView fairResults;
-        private List<FairResult> fairShown;
-        private readonly string[] fairColumns;
+        private Label fairCatalogStatus;
+        private Label fairTitle,fairBrandLabel,fairCustomLabel,fairCountryLabel,            fairCategoryLabel,fairFromLabel,fairToLabel;
 
         private Button salesIncomingOrder, salesFutureOrders, salesShippingLabels;
         private TrialLookupPace trialLookupPace;
@@ -1106,7 +929,6 @@ namespace ValroLor {
         private ToolStripMenuItem trialCompanyMenu;
         private Button vaultPrevious, vaultNext;
         private FinderDetailRecord pagingRecord;
-        private readonly List<TrialVaultDetails.Cursor> vaultPages;
         private int vaultPage;
         private bool vaultLoading, vaultFormShown;
         private CatalogueDownloader vaultReader;
@@ -1126,7 +948,6 @@ namespace ValroLor {
         private Label volvoSummary, volvoNote;
         private Button volvoOpenSource, volvoImport;
         private UnifiedPartCatalog volvoSearchCatalog;
-        private readonly Timer volvoAccessTimer;
 
         private ComboBox whInventory, whSales;
         private Label whInventoryLabel, whSalesLabel;
@@ -1137,9 +958,6 @@ namespace ValroLor {
         private ToolStripMenuItem workspaceHome;
         private ToolStripLabel workspaceTitle;
         private FlowLayoutPanel workspaceTourChoices;
-        private readonly Dictionary<TabPage, Button> workspaceTourButtons;
-        private readonly List<ToolStripMenuItem> workspaceGroups;
-        private readonly List<WorkspaceRoute> workspaceRoutes;
         private bool refreshingWorkspaceNavigation;
 
         /// <summary>

@@ -96,6 +96,7 @@ namespace ValroLor
         Shipments
     }
 
+    /// SSL/TLS on 465 (implicit) or STARTTLS on 587 (explicit), as each provider requires.
     public enum MailSecurity { Ssl, StartTls, None }
 
     /// <summary>

@@ -65,7 +65,7 @@ namespace ValroLor
                 try { if (!HoldCancel && this.cancelled()) { aborted = true; client.Close(); } }
                 catch (Exception) { }
             }, null, 250, 250);
-            if (security == MailSecurity.Auto)
+            if (security == MailSecurity.Ssl)
                 try { StartTls(); } catch { Cleanup(); throw; }
         }
 

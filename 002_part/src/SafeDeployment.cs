@@ -48,10 +48,10 @@ internal static class SafeDeployment {
     static void NoLinks(string path) { for (var p = Full(path); !String.IsNullOrEmpty(p); p = Path.GetDirectoryName(p)) if ((Directory.Exists(p) || File.Exists(p)) && (File.GetAttributes(p) & FileAttributes.ReparsePoint) != 0) throw new IOException("Linked or redirected installation paths are not supported: " + p); }
     /// <summary>
     /// Each segment is checked before combining, so "a//b", "./x" or "..\x" is refused even where
-    /// the full path would still resolve inside Root. The trailing backslash in the prefix test
+    /// the full path would still resolve inside Root. The trailing separator in the prefix test
     /// stops a sibling such as "Root-old" from passing as a child.
     /// </summary>
-    static string UnderRoot(string relative) { if (Path.IsPathRooted(relative) || relative.Split(new[] { '/', '\\' }).Any(x => x == ".." || x == "." || x == "")) throw new IOException("Invalid managed path."); var p = Full(Path.Combine(Root, relative.Replace('/', '\\'))); if (!p.StartsWith(Root + "\\", StringComparison.OrdinalIgnoreCase)) throw new IOException("Managed path leaves the installation."); NoLinks(p); return p; }
+    static string UnderRoot(string relative) { if (Path.IsPathRooted(relative) || relative.Split(new[] { '/', '\\' }).Any(x => x == ".." || x == "." || x == "")) throw new IOException("Invalid managed path."); var p = Full(Path.Combine(Root, relative.Replace('/', '\\'))); if (!p.StartsWith(Root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) throw new IOException("Managed path leaves the installation."); NoLinks(p); return p; }
     static void ValidateRoot(string target) {
         Root = Full(target);
         var productionRoot = Full(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", "TellelioNordara"));
@@ -59,7 +59,7 @@ internal static class SafeDeployment {
         // Production installs are per-user and must match the product location exactly.
         var isolatedTestRoot = false;
         var tempRoot = Full(Path.GetTempPath());
-        if (Root.StartsWith(tempRoot + "\\TellelioNordara-Installer-Smoke-", StringComparison.OrdinalIgnoreCase)) {
+        if (Root.StartsWith(tempRoot + Path.DirectorySeparatorChar + "TellelioNordara-Installer-Smoke-", StringComparison.OrdinalIgnoreCase)) {
             var group = Root;
             while (!Paths.Equals(Path.GetDirectoryName(group), tempRoot) && Path.GetDirectoryName(group) != null) group = Path.GetDirectoryName(group);
             var marker = Path.Combine(group, ".isolated-installer-test");
