@@ -68,7 +68,7 @@ static class CarrierFileLink {
     }
 
     internal static void Save(string preference, string file, Action guard) {
-        SupplierDeskStore.Atomic(preference, Encoding.UTF8.GetBytes(LocalFile(file)), guard);
+        SupplierDeskStore.Atomic(preference, Encoding.UTF8.GetBytes(LocalFile(file)), guard, false);
     }
 }
 }

@@ -611,10 +611,10 @@ namespace ValroLor
 
         static string FamilyName()
         {
-            // For Korean, a YaHei face is preferred when installed, otherwise Segoe UI is used.
+            // For Chinese (index 4), a YaHei face is preferred when installed, otherwise Segoe UI is used.
             // The check results are cached per name for the whole process, because enumerating
             // installed fonts is slow.
-            if (L.Cur == L.Ko) foreach (string name in new[] { "Microsoft YaHei UI", "Microsoft YaHei" })
+            if (L.Cur == 4) foreach (string name in new[] { "Microsoft YaHei UI", "Microsoft YaHei" })
                 if (Installed(name)) return name;
             return "Segoe UI";
         }

@@ -877,6 +877,15 @@ namespace ValroLor
             if (english == nq) { english = null; return null; }
             return acc;
         }
+        // The machine tab's name filter: every typed word occurs in the catalogue name, or one
+        // reading from TranslateQuery does, each of its groups by any one word ("=" marks a whole
+        // word).
+        public static bool Match(string name, string[] words, List<List<string[]>> alts)
+        {
+            string nm = (name ?? "").ToLowerInvariant();
+            return words.All(w => nm.Contains(w)) || alts != null && alts.Any(alt => alt.All(g => g.Any(a =>
+                a.StartsWith("=") ? MainForm.HasWord(nm, a.Substring(1)) : nm.Contains(a))));
+        }
         private bool IsEnglishWord(string t)
         {
             int i = 0, j = Words.Length;

@@ -40,17 +40,17 @@ namespace ValroLor
         /// ascending order. Events without type, type code, event classifier code or a parsable
         /// date-time are skipped and counted.
         /// </summary>
-        public static List<TrackEvent> Read(string json, out int skipped) { return Read(json, out skipped, false); }
+        public static List<ValroLor.TrackEvent> Read(string json, out int skipped) { return Read(json, out skipped, false); }
 
-        internal static List<TrackEvent> Read(string json, out int skipped, bool strictJson)
+        internal static List<ValroLor.TrackEvent> Read(string json, out int skipped, bool strictJson)
         {
             skipped = 0;
             var root = MiniJson.Parse(json, strictJson) as List<object>;
             if (root == null) throw new FormatException("JSON: an array of events was expected");
-            var list = new List<TrackEvent>();
+            var list = new List<ValroLor.TrackEvent>();
             foreach (var el in root)
             {
-                var e = new TrackEvent
+                var e = new ValroLor.TrackEvent
                 {
                     Id = MiniJson.Str(el, "eventID"),
                     Kind = MiniJson.Str(el, "eventType"),
@@ -138,7 +138,7 @@ namespace ValroLor
         /// that port AND the container leg is laden; laden LOAD/DISC elsewhere are transhipment.
         /// DELIVERED is bound from an actual laden DROP after discharge; without one, the actual
         /// gate-out full after customs release counts as delivery.</summary>
-        public static Dictionary<string, Milestone> Map(List<TrackEvent> evs, string pol, string pod,
+        public static Dictionary<string, Milestone> Map(List<ValroLor.TrackEvent> evs, string pol, string pod,
                                                         string destCountry, bool customsReleasedKnown)
         {
             // Without a known POL, the first laden LOAD or any DEPA in time order supplies it;
@@ -154,7 +154,7 @@ namespace ValroLor
             pol = pol ?? ""; pod = pod ?? "";
             var ms = new Dictionary<string, Milestone>();
             var created = new Dictionary<string, DateTimeOffset>();
-            Action<string, TrackEvent, bool> bind = (code, e, firstActual) =>
+            Action<string, ValroLor.TrackEvent, bool> bind = (code, e, firstActual) =>
             {
                 e.MappedTo = code;
                 Milestone m;

@@ -18,8 +18,6 @@ using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
 using System.Data;
 using System.Linq;
-using static ValroLor.ReaderCore;
-using static ValroLor.Composer;
 
 namespace ValroLor {
 public static partial class ErpTests {

@@ -18,6 +18,9 @@ namespace ValroLor
 	{
 		static StringBuilder o;
 		static int fails;
+		static readonly CultureInfo IC = CultureInfo.InvariantCulture;
+		/// <summary>Les langues par leur rang dans L.Codes (en, fr, es, de).</summary>
+		enum Lang { En, Fr, Es, De }
 		[DllImport("user32.dll", EntryPoint = "GetWindowLong")]
 		static extern int GetWindowLong(IntPtr hWnd, int nIndex);
 		static void Ok(bool c, string msg)
@@ -90,6 +93,21 @@ namespace ValroLor
 
 		// ------------------------------------------------------------ DONNÉES DE TEST
 
+		/// <summary>Un jeu de test: le stock, le comptable client, l'article vendu et le dossier sur disque.</summary>
+		internal sealed class World
+		{
+			public ImsStore Ims;
+			public ErpStore Erp;
+			public ImsItem Item;
+			public string Dir;
+		}
+		/// <summary>The shorter call the checks use: no bank, no due date, no allocation, no note.</summary>
+		static PayRow RecordPayment(this ErpStore erp, int customerId, string date, string mode, decimal amount,
+			string reference = "", string bank = "", string expected = "", IList<KeyValuePair<string, decimal>> alloc = null)
+		{
+			return erp.RecordPayment(customerId, date, mode, amount, reference, bank, expected, alloc, "");
+		}
+
 		static World NewWorld(string root, string name)
 		{
 			string dir = Path.Combine(root, name);
@@ -102,7 +120,7 @@ namespace ValroLor
 			return new World { Ims = ims, Erp = erp, Item = it, Dir = dir };
 		}
 		/// <summary>Recharge le monde depuis les fichiers: ce qui compte, c'est ce qui arrive au disque.</summary>
-		static World Reload(World w, bool readOnly)
+		static World Reload(World w, bool readOnly = false)
 		{
 			ImsStore ims = new ImsStore(w.Dir) { ReadOnly = readOnly }; ims.Load();
 			ErpStore erp = new ErpStore(ims); erp.Load();

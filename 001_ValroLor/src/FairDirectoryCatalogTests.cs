@@ -159,7 +159,7 @@ namespace ValroLor
 			FairDirectoryCatalog.UtcNowOverride = () => clock;
 			FairDirectoryCatalog.FetchOverride = delegate(string url) {
 				requests++;
-				if (url != "https://brivador.com/downloads/trade-fairs-catalog-v2.json")
+				if (url != FairDirectoryCatalog.FeedUrl)
 				{
 					throw new Exception("Unexpected feed URL.");
 				}

@@ -93,6 +93,15 @@ namespace ValroLor {
             return definition != null && edition.Id == definition.Key + "-" + edition.Year.ToString(CultureInfo.InvariantCulture) && edition.Fair == definition.Name && definition.MatchesCountry(edition.Country) ? definition : null;
         }
 
+        /// <summary>
+        /// Position of the edition's series in the curated list above; editions of no known
+        /// series sort after all of them.
+        /// </summary>
+        public static int SortKey(FairEdition edition) {
+            FairSeriesDefinition definition = ForEdition(edition);
+            return definition == null ? Definitions.Length : Array.IndexOf(Definitions, definition);
+        }
+
         public static string KeyFor(FairEdition edition) {
             FairSeriesDefinition definition = ForEdition(edition);
             return definition == null ? "" : definition.Key;

@@ -114,8 +114,8 @@ namespace ValroLor {
             var projection = Items.Values.ToDictionary(x => x.Id, x => new ImsItem {
                 Id = x.Id, Brand = x.Brand, Number = x.Number,
                 Name = x.Name, Location = x.Location, SalePrice = x.SalePrice,
-                Created = x.Created, Qty = x.Qty, AvgCost = x.AvgCost, DueCost = x.DueCost,
-                Post = x.Post, Loss = x.Loss
+                Created = x.Created, Qty = x.Qty, AvgCost = x.AvgCost, Reorder = x.Reorder,
+                Notes = x.Notes
             });
             // This is a dry run of average cost and quantity over the whole journal plus the new
             // rows, applied to copies of the items. checked turns a decimal overflow into an

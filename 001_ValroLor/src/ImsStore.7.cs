@@ -312,7 +312,7 @@ namespace ValroLor {
                     // In stocktake lines a bare "id" is an item ID; elsewhere "id" is not treated
                     // as an item reference.
                     if(entry.Key=="item"||entry.Key=="itemId"||entry.Key=="item_id"||entry.Key=="ItemId"||(stocktake&&lines&&entry.Key=="id")) {
-                        if(DeletionReferenceId(Convert.ToString(entry.Value,IC),id))return true;
+                        if(DeletionReferenceId(System.Convert.ToString(entry.Value,IC),id))return true;
                         continue;
                     }
                     // A string under "draft" holds nested JSON and is scanned as such.

@@ -43,7 +43,7 @@ public static class IncomingOrderDraft {
  /// The reviewed brand wins over the explicit brand, which wins over a single document brand. Empty
  /// means no brand, and callers reject that.
  /// </summary>
- internal static string Brand(ImportedPartLine line,ImportedPartDocument document){string value=!string.IsNullOrWhiteSpace(line.ReviewedBrand)?line.ReviewedBrand:!string.IsNullOrWhiteSpace(line.ExplicitBrand)?line.ExplicitBrand:document.BrandMode==DocumentBrandMode.Single?document.SingleBrand:"";return string.IsNullOrWhiteSpace(value)?"":BrandCatalogRules.CanonicalBrand(value);}
+ internal static string Brand(ImportedPartLine line,ImportedPartDocument document){string value=!string.IsNullOrWhiteSpace(line.ReviewedBrand)?line.ReviewedBrand:!string.IsNullOrWhiteSpace(line.ExplicitBrand)?line.ExplicitBrand:document.BrandMode==ImportedBrandMode.Single?document.SingleBrand:"";return string.IsNullOrWhiteSpace(value)?"":BrandCatalogRules.CanonicalBrand(value);}
  internal static string Hash(string text){using(var sha=SHA256.Create())return BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(text))).Replace("-","").ToLowerInvariant();}
  internal static string PersistedText(string value){return(value??"").Replace('\t',' ').Replace('\r',' ').Replace('\n',' ');}
  /// <summary>

@@ -111,7 +111,7 @@ namespace ValroLor
       if(!pdf)
       {
         var book=new XlsxBook();var sh=book.Add(sheet);sh.Landscape=true;sh.FreezeRows=1;sh.Width(1,28);sh.Width(2,105);sh.Width(3,26);int row=1;
-        foreach(var r in rows){for(int c=0;c<r.Length;c++)sh.Text(row,c+1,r[c],row==1?XStyle.Title:XStyle.Small);row++;}
+        foreach(var r in rows){for(int c=0;c<r.Length;c++)sh.Text(row,c+1,r[c],row==1?XStyle.Title16:XStyle.Wrap);row++;}
         bytes=book.Save();
       }
       else

@@ -137,6 +137,15 @@ namespace ValroLor
    if(!r.PaymentsKnown)Add(r,"information","payment_unknown",LandedReviewText.T("payment"),"details");
   }
 
+  /// <summary>
+  /// The customs problems of a reviewed shipment under a heading line; nothing when there are none.
+  /// </summary>
+  public static IEnumerable<string> Warnings(Shipment s,string heading)
+  {
+   var problems=LandedCustomsRules.Problems(s,Profile(s,LandedCustomsRules.ProfileFor(s))).Distinct().ToList();
+   if(problems.Count==0)return problems;
+   return new[]{heading}.Concat(problems).ToList();
+  }
   public static TaxProfile Profile(Shipment s,TaxProfile current)
   {
    // A frozen profile replaces the current one only for reviewed shipments with status final or

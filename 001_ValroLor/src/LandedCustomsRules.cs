@@ -211,7 +211,7 @@ namespace ValroLor
                 // Only positive Estonian charges from arrival on are flagged. The flag is skipped
                 // when an expense is not applicable, already added to customs value, computed by
                 // type, or decided.
-                if (!profile.UserDefined && sel.Country == "EE" && e.Current > 0 && e.Stage >= Stage.Arrival && e.Treatment != "not_applicable" && e.CustomsAdjustment != "add" && !(t != null && t.Computed) && !decided)
+                if (!profile.UserDefined && sel.Country == "EE" && e.Current > 0 && e.Stage >= Stage.DestPort && e.Treatment != "not_applicable" && e.CustomsAdjustment != "add" && !(t != null && t.Computed) && !decided)
                     yield return LandedCustomsText.T("vatTreatment") + ": " + (e.Description ?? e.Type);
                 // This source check runs for every country, not just Estonia.
                 if ((e.VatBaseTreatment == "first_destination" || e.VatBaseTreatment == "known_onward") && string.IsNullOrWhiteSpace(e.VatBaseSource))

@@ -132,7 +132,7 @@ public static class LandedEngine
             r.Errors.Add(L.F("lcE_mode",s.Incoterm,s.Incoterm=="FOB"||s.Incoterm=="FAS"?"FCA":(s.Incoterm=="CFR"?"CPT":"CIP"),L.T("lcMode_"+s.Mode)));
             if(s.Lines.Count==0)r.Errors.Add(L.T("lcE_nolines"));
             if ((s.NamedPlace ?? "").Trim()=="")r.Blockers.Add(L.T("lcB_place"));
-            if(s.PlaceKind==PlaceKind.None)r.Warnings.Add(L.T("lcW_placekind"));
+            if(s.PlaceKind==PlaceKind.Unspecified)r.Warnings.Add(L.T("lcW_placekind"));
             else if(!LandedRules.PlaceFits(s.Incoterm,s.PlaceKind))r.Errors.Add(L.F("lcE_placefit",s.Incoterm,L.T("lcPK_"+s.PlaceKind)));
             bool ddp=s.Incoterm=="DDP";
             decimal j=Rate(s.InvoiceFx,s.InvoiceCurrency,s.ReportCurrency);
@@ -308,10 +308,10 @@ public static class LandedEngine
                     // inside the price and adds only charges from before the main carriage.
                     if(r.Basis=="CIF"){
                         if(x.InCv&&stage<=Stage.MainCarriage&&smuggled)sign=1m;
-                        if(stage>=Stage.DischargeArrival&&bearBuyer)sign=-1m;
+                        if(stage>=Stage.DestPort&&bearBuyer)sign=-1m;
                     } else {
                         if(x.InCv&&stage==Stage.MainCarriage&&bearBuyer)sign=-1m;
-                        if(stage>=Stage.DischargeArrival&&bearBuyer)sign=-1m;
+                        if(stage>=Stage.DestPort&&bearBuyer)sign=-1m;
                         if(x.InCv&&stage<Stage.MainCarriage&&smuggled)sign=1m;
                     }
                     // An explicit customs adjustment chosen in review overrides the sign worked
@@ -351,7 +351,7 @@ public static class LandedEngine
                     r.Warnings.Add(L.T("lcW_ins"));
                 if((new[]{"DAP","DPU","DDP"}.Contains(s.Incoterm)||
                     ((s.Incoterm=="CPT"||s.Incoterm=="CIP")&&s.PlaceKind==PlaceKind.BuyerPremises))&&r.Basis=="CIF")
-                {var post=r.Expenses.Where(x=>{var tt=LandedRules.TypeOf(x.E.Type);return tt!=null&&tt.Stage>=Stage.DischargeArrival&&!tt.Computed&&(x.Payer==Party.Seller||x.E.InSupplierInvoice)&&x.AmountRep>0;});
+                {var post=r.Expenses.Where(x=>{var tt=LandedRules.TypeOf(x.E.Type);return tt!=null&&tt.Stage>=Stage.DestPort&&!tt.Computed&&(x.Payer==Party.Seller||x.E.InSupplierInvoice)&&x.AmountRep>0;});
                 if(!post.Any())r.Warnings.Add(L.F("lcW_dterm",s.Incoterm));}
             }
 
@@ -543,5 +543,11 @@ public static class LandedEngine
         }
 
         static string Label(Expense e){return(e.Description??"")!=""?e.Description:e.Type;}
+
+        /// <summary>An amount read from an imported list: currency codes and symbols around the number are dropped.</summary>
+        public static decimal ParseMoney(string text){
+            string t=System.Text.RegularExpressions.Regex.Replace(text??"",@"[^0-9.,'\-+\s\u00A0\u202F]","").Trim();
+            return ImsStore.ParseNumber(t);
+        }
         }
     }

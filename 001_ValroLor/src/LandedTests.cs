@@ -473,9 +473,9 @@ namespace ValroLor
                 && LandedFx.ErrorType("{\"result\":\"error\",\"terms-of-use\":\"t\",\"error-type\":\"quota-reached\"}") == "quota-reached",
                 "an error answer is never read as rates; its error type is recognised");
             // no answer at all (no connection) falls back; a secure-channel failure reports a service problem
-            Ok(LandedFx.Classify(WebExceptionStatus.NameResolutionFailure) == FxFail.Net
-                && LandedFx.Classify(WebExceptionStatus.ConnectFailure) == FxFail.Net
-                && LandedFx.Classify(WebExceptionStatus.Timeout) == FxFail.Net
+            Ok(LandedFx.Classify(WebExceptionStatus.NameResolutionFailure) == FxFail.Offline
+                && LandedFx.Classify(WebExceptionStatus.ConnectFailure) == FxFail.Offline
+                && LandedFx.Classify(WebExceptionStatus.Timeout) == FxFail.Offline
                 && LandedFx.Classify(WebExceptionStatus.SecureChannelFailure) == FxFail.Service
                 && LandedFx.Classify(WebExceptionStatus.ProtocolError) == FxFail.Service,
                 "no answer from the network = 'no internet' message; a secure-channel or HTTP error = service message (and the open feed is tried)");
@@ -615,7 +615,7 @@ namespace ValroLor
             // The notes are reset to their saved value, so only the attachment differs when the
             // forced save runs.
             try { rec.Notes = "linefeed"; rec.Expenses[0].Attachment = @"docs\x.pdf";
-                  ls.Save(rec, "attachment", force: true); allowed = true; }
+                  ls.Save(rec, "attachment", allowReceived: true); allowed = true; }
             catch (Exception) { }
             Ok(refused && allowed, "a received shipment is never rewritten, except to add a document");
 

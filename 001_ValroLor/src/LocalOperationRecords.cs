@@ -98,7 +98,7 @@ namespace ValroLor {
             LocalRecordsReader.Section moves = reader.Sections
                 .Single(s => s.FileName == "moves.tsv");
             List<ImsMove> journal = ImsStore.ParseWarehouseJournal(
-                reader.Rows(moves).Where(r => r.Length >= 4
+                reader.Rows(moves, "", false).Where(r => r.Length >= 4
                     && (r[3] == "XIN" || r[3] == "XOUT")));
             ImsStore.ValidateWarehouseJournal(journal);
             var posted = new Dictionary<string, WarehouseTransfer>(
@@ -235,7 +235,7 @@ namespace ValroLor {
             LocalRecordsReader reader, string workspace) {
             LocalRecordsReader.Section s = reader.Sections
                 .Single(x => x.FileName == "payments.tsv");
-            foreach (string[] r in reader.Rows(s)) {
+            foreach (string[] r in reader.Rows(s, "", false)) {
                 // Only rows of fourteen or more columns tagged "currency-v1" in column 13 have a
                 // sidecar; all other payments are skipped.
                 if (r.Length <= 13 || r[13] != "currency-v1") continue;

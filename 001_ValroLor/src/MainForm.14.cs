@@ -36,7 +36,7 @@ namespace ValroLor{
             }
             else{
             using var dialog=new Form{Text="Volvo · "+Cf("catalogues"),Icon=Icon,Size=new Size(ReadableLegacyWidth,600),MinimumSize=new Size(InvSaveLeft,420),StartPosition=FormStartPosition.CenterParent,Font=this.Font};
-            var sources=VolvoCatalog.Load(VolvoCatalog.DefaultDirectory,true).Sources;var list=MakeList(3,390,200,160);SetColumns(list,"colName","colBrand","dz.rights");var desc=new TextBox{Dock=DockStyle.Bottom,Height=160,ReadOnly=true,Multiline=true,ScrollBars=ScrollBars.Both,WordWrap=true};
+            var sources=VolvoCatalog.Load(VolvoCatalog.DefaultDirectory,true).Sources;var list=MakeList(3,new[]{390,200,160});SetColumns(list,"colName","colBrand","dz.rights");var desc=new TextBox{Dock=DockStyle.Bottom,Height=160,ReadOnly=true,Multiline=true,ScrollBars=ScrollBars.Both,WordWrap=true};
             var controls=new FlowLayoutPanel{Dock=DockStyle.Bottom,AutoSize=true,WrapContents=true};var import=FinderButton("managing");import.Text=VolvoText.T("Import catalogue");var privateSource=new CheckBox{Text=Cf("privateImport"),AutoSize=true,Margin=new Padding(8,7,4,2)};var open=FinderButton("sources");open.Text=VolvoText.T("Open source");controls.Controls.AddRange(new Control[]{import,privateSource,open});
             foreach(var s in sources)list.Items.Add(new ListViewItem(new[]{s.Title,s.Publisher,s.Rights}){Tag=s});
             list.SelectedIndexChanged+=(_,e)=>{if(!FinderReadAllowed||list.SelectedItems.Count==0){desc.Clear();return;}var s=(VolvoSource)list.SelectedItems[0].Tag;desc.Text=s.Title+"\r\n"+s.Publisher+" · "+s.Edition+"\r\n"+s.Url+"\r\n\r\n"+s.Scope+"\r\n"+s.Evidence;};

@@ -379,41 +379,40 @@ namespace ValroLor
 
         private IEnumerable<GlobalHit> SearchWorkspace(GlobalSource source, string query)
         {
-            // Each area stops after 15 matches, which fits the "more" text. Rows are scanned in
-            // display order, so the first 15 visible matches win.
+            // Each area stops after 15 matches, which fits the "more" text. Stock and customers are
+            // scanned by id and documents newest first, as the sales list shows them.
             int emitted = 0;
             switch (source)
             {
                 case GlobalSource.Stock:
-                    for (int row = 0; row < ims.ItemRows.Count && emitted < 15; row++)
+                    foreach (ImsItem item in ims.Items.Values.OrderBy(x => x.Id))
                     {
-                        ImsItem item = ims.Items[ims.ItemRows[row].Id];
+                        if (emitted >= 15) break;
                         if (LifecycleInventoryVisible(item) && SearchMatches(query, item.Number, item.Name))
                             { emitted++; yield return new GlobalHit { Source = source, Id = item.Id, Title = item.Number, Detail = item.Name }; }
                     }
                     break;
                 case GlobalSource.Customer:
-                    for (int row = 0; emitted < 15 && row < erp.Customers.Rows.Count; row++)
+                    foreach (ImsCustomer c in ims.Customers.Values.OrderBy(x => x.Id))
                     {
-                        DataRow r = erp.Customers.Row(row);
-                        string id = ErpStore.Str(r, "CustomerID");
-                        string name = ErpStore.Str(r, "CustomerName");
-                        if (SearchMatches(query, id, name, ErpStore.Str(r, "Phone"), ErpStore.Str(r, "Mobile"),
-                            ErpStore.Str(r, "Email"), ErpStore.Str(r, "Address"), ErpStore.Str(r, "VATNumber")))
-                            { emitted++; yield return new GlobalHit { Source = source, Id = id, Title = id + " — " + name, Detail = ErpStore.Str(r, "Email") + " " + ErpStore.Str(r, "Phone")}; }
+                        if (emitted >= 15) break;
+                        string id = c.Id.ToString(CultureInfo.InvariantCulture);
+                        string name = c.Name;
+                        if (SearchMatches(query, id, name, c.Phone, c.Email, c.Address, c.Nif, c.Registration))
+                            { emitted++; yield return new GlobalHit { Source = source, Id = c.Id, Title = id + " — " + name, Detail = c.Email + " " + c.Phone}; }
                     }
                     break;
                 case GlobalSource.Document:
-                    for (int row = 0; row < ims.DocRows.Count && emitted < 15; row++)
+                    foreach (ImsDoc doc in ims.Docs.OrderByDescending(d => d.Created))
                     {
-                        ImsDoc doc = ims.Docs[ims.DocRows[row].No];
+                        if (emitted >= 15) break;
                         // A document whose customer no longer exists still matches, with an empty
                         // name.
-                        string name = ims.Customers.ContainsKey(doc.CustId) ? ims.Customers[doc.CustId].Name : "";
-                        // The document kind is matched as a formatted number, together with
+                        string name = ims.Customers.ContainsKey(doc.CustomerId) ? ims.Customers[doc.CustomerId].Name : "";
+                        // The document type code (FAC, PRO, QUO) is matched together with
                         // number, customer id, customer name and date.
-                        if (SearchMatches(query, L.Kind(doc.Type).ToString(CultureInfo.InvariantCulture), doc.No, doc.CustId, name, doc.Date))
-                            { emitted++; yield return new GlobalHit { Source = source, Key = doc.No, Id = doc.CustId, Title = L.Kind(doc.Type) + " " + doc.No, Detail = name + "   " + doc.Date + "   " + doc.Ttc.ToString("N2")}; }
+                        if (SearchMatches(query, doc.Type, doc.No, doc.CustomerId.ToString(CultureInfo.InvariantCulture), name, doc.Date))
+                            { emitted++; yield return new GlobalHit { Source = source, Key = doc.No, Id = doc.CustomerId, Title = doc.Type + " " + doc.No, Detail = name + "   " + doc.Date + "   " + doc.Ttc.ToString("N2")}; }
                     }
                     break;
             }

@@ -55,7 +55,7 @@ namespace ValroLor
             invImportB.Click += (s, e) => ImportCsv();
             invCopyB.Click += (s, e) => CopyListView(invList);
 
-            invList = List(new[] { 110, 90, 230, 80, 70, 90, 90, 100, 70, 200 }, anchored: true);
+            invList = List(new[] { 110, 90, 230, 80, 70, 90, 90, 100, 70, 200 }, true);
             invList.MultiSelect = true;
             for (int i = 4; i <= 8; i++)
                 invList.Columns[i].TextAlign = HorizontalAlignment.Right;

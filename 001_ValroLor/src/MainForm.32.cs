@@ -279,7 +279,7 @@ public partial class MainForm : Form {
     // Searching starts at two cleaned characters; shorter text leaves the current list as it is.
     if (q.Length < 2) return;
     engHits = data.Machines
-      .Where(m => Data.Clean(m.ModelFamily).Contains(q) || m.Models.Any(x => Data.Clean(x).Contains(q))
+      .Where(m => Data.Clean(m.ModelFamily).Contains(q) || m.Models.Any(x => Data.Clean(x.Tok).Contains(q))
         || m.EngineLabel.IndexOf(modelBox.Text.Trim(), StringComparison.OrdinalIgnoreCase) >= 0)
       .OrderBy(m => m.Family == "" ? 1 : 0).ThenBy(m => m.Emissions.Replace("UL Emissions Compliant", ""))
       .ThenBy(m => m.ModelFamily, new NaturalOrder()).Take(200).ToList();

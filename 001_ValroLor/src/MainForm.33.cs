@@ -117,16 +117,16 @@ public partial class MainForm : Form {
         // empty search does not list every fitting part.
         if (fitRows.Count > 0 && (curCat != -2 || q.Length >= 2)) {
             string[] words = q.ToLowerInvariant().Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
-            string[] alts = q.Length >= 2 ? data.TranslateQuery(q, out altName) : null;
+            List<List<string[]>> alts = q.Length >= 2 ? data.TranslateQuery(q, out altName) : null;
             int oi = Array.IndexOf(data.CatCode, "other");
             // Sort is best fit first, then category, translated name and number.
             var rows = fitRows.Where(r => (curCat == -2 || r.Cat == curCat) && Data.Match(data.Name[r.Part], words, alts))
                               .OrderByDescending(r => r.Fit).ThenBy(r => r.Cat).ThenBy(r => data.TrName(data.Name[r.Part])).ThenBy(r => data.Number[r.Part])
                               .ToList();
-            fitInfo.Text = (rows.Any(r => r.Fit == Data.FIT) ? L.F("fitCountsPlate",
-                rows.Count(r => r.Fit == Data.FIT), rows.Count(r => r.Fit == Data.FIT_FAMILY)) : "") +
-                           L.F("fitCounts", rows.Count(r => r.Fit == Data.FIT), rows.Count(r => r.Fit == Data.FIT_GEN),
-                               rows.Count(r => r.Fit == Data.FIT_EMIS), rows.Count(r => r.Fit == Data.FIT_ANY));
+            fitInfo.Text = (rows.Any(r => r.Fit >= Data.FitCpl) ? L.F("fitCountsPlate",
+                rows.Count(r => r.Fit == Data.FitEsn), rows.Count(r => r.Fit == Data.FitCpl)) : "") +
+                           L.F("fitCounts", rows.Count(r => r.Fit == Data.FitVerified), rows.Count(r => r.Fit == Data.FitPossible),
+                               rows.Count(r => r.Fit == Data.FitVerify), rows.Count(r => r.Fit == Data.FitUnknown));
             // Only the first 400 rows are listed, while the counts above cover all matches;
             // machPartHits holds the part index of each shown row.
             foreach (Data.FitRow row in rows.Take(400)) {
@@ -135,7 +135,7 @@ public partial class MainForm : Form {
                 ListViewItem it = new ListViewItem(new string[] {
                     "", data.Number[row.Part], data.TrName(data.Name[row.Part]), ev,
                     data.EquivCount(row.Part).ToString(),
-                    data.Stock.Count > 0 ? data.FinderStockText(row.Part) : ""
+                    data.Stock.Count > 0 ? data.FinderStockText(row.Part, null) : ""
                 });
                 it.Tag = row.Fit;
                 machParts.Items.Add(it);

@@ -432,7 +432,7 @@ namespace ValroLor
         }
 
         // A word may not be glued to another word.
-        static bool HasWord(string text, string w)
+        internal static bool HasWord(string text, string w)
         {
             for (int i = text.IndexOf(w, StringComparison.Ordinal); i >= 0; i = text.IndexOf(w, i + 1, StringComparison.Ordinal))
             {

@@ -65,7 +65,7 @@ public partial class MainForm : Form {
         if (args.Length>2 && args[0]=="--machtest") {
             var mt=Data.Load(packPath);var o=new System.Text.StringBuilder();
             string q=Data.Clean(args[1]);
-            foreach (var m in mt.Machines.Where(x => x.Matches(q)).Take(6)) {
+            foreach (var m in mt.Machines.Where(x => Data.Clean(x.Model).Contains(q)).Take(6)) {
                 int gi=m.Generation;
                 o.AppendLine("MACHINE "+m.Make+" "+m.Model+" ["+m.ModelFamily+", "+m.Type+"] | "
                     +m.Years+" ("+m.YearCheck+") | "+m.EngineLabel+" | models "
@@ -89,12 +89,12 @@ public partial class MainForm : Form {
                     +fr.Count(r=>r.Fit==3)+", possible "+fr.Count(r=>r.Fit==2)
                     +", check ESN "+fr.Count(r=>r.Fit==1)+", unknown "+fr.Count(r=>r.Fit==0));
                 o.AppendLine("   categories: "+string.Join(", ",fr.GroupBy(r=>r.Cat)
-                    .OrderByDescending(x=>x.Count()).Select(x=>mt.CatName(x.Key)+"x"+x.Count()).ToArray()));
+                    .OrderByDescending(x=>x.Count()).Select(x=>(x.Key>=0&&x.Key<mt.CatCode.Length?mt.CatCode[x.Key]:"-")+"x"+x.Count()).ToArray()));
                 string w=args[2].ToLowerInvariant();
                 // Only category 4 is listed. An empty filter word matches every part; otherwise it
                 // matches on name or number, case-insensitively.
                 foreach (var r in fr.Where(x=>x.Cat==4 && (w==""||(mt.Name[x.Part]??"").ToLowerInvariant().Contains(w) || mt.Number[x.Part].ToLowerInvariant().Contains(w)))
-                        .OrderByDescending(x=>x.Fit).ThenBy(x=>mt.LocalisedName(mt.Name[x.Part])).Take(14))
+                        .OrderByDescending(x=>x.Fit).ThenBy(x=>mt.Name[x.Part]).Take(14))
                     o.AppendLine("   ["+r.Fit+"] "+mt.Number[r.Part].PadRight(10)+" "+(mt.Name[r.Part]??"").PadRight(34)+" "+r.Evidence+(r.Sources>1?"  ["+r.Sources+" src]":""));
             }
             File.WriteAllText(Path.Combine(exeDir,"selftest.txt"),o.ToString(),Encoding.UTF8);return 0;
@@ -186,15 +186,15 @@ if (args.Length>0 && args[0]=="--imstest") {
             // money with thousand separators, comma AND dot decimal marks, and the German style
             foreach (var clo in new[]{"5200,5=5200.5","5 200,50=5200.5","5200.5=5200.5","1,234.56=1234.56","1.234,56=1234.56","1.234.567=1234567","1,234,567=1234567","3,6=3.6","0.125=0.125","19=19","-12,5=-12.5","5 200=5200","3600=3600"}.Select(n=>n.Split('='))){
                 decimal v=0;
-                string why=grab(()=>v=ImsStore.ParseNum(clo[0]));
+                string why=grab(()=>v=ImsStore.ParseNumber(clo[0]));
                 ok(why==null && v==decimal.Parse(clo[1],CultureInfo.InvariantCulture),"number '"+clo[0]+"' -> "+(why??v.ToString(CultureInfo.InvariantCulture)));}
             // the ways a price or quantity really gets mistyped must be refused and say why
             foreach (var clo in new[]{"3.600","3,600","12a","1,2,3","1.23.4","--5",","}) {
-                string refusal=grab(()=>ImsStore.ParseNum(clo));
+                string refusal=grab(()=>ImsStore.ParseNumber(clo));
                 ok(refusal!=null,"number '"+clo+"' is refused ("+refusal+")");}
             var s0=new ImsStore(dir);
             // A store that was never loaded must refuse before creating any file.
-            ok(grab(()=>s0.DocAdd(new ImsDoc{Type="FAC",CustName="x"}))==L.T("imsNotLoaded") && !File.Exists(Path.Combine(dir,"items.tsv")),"a store that was not loaded refuses to write");
+            ok(grab(()=>s0.Validate(new ImsDoc{Type="FAC",CustName="x"}))==L.T("imsNotLoaded") && !File.Exists(Path.Combine(dir,"items.tsv")),"a store that was not loaded refuses to write");
             var s=new ImsStore(dir);s.Load();TestGuard.SyntheticCompany(s);var a=s.AddItem("Cummins","3978818","BEARING,MAIN","A-12",5200,5,20,3000,"Supplier X", true,"main","");
             ok(a.Qty==20 && a.AvgCost==3000 && s.Moves.Last().Type=="INI","new item with opening stock 20 @ 3000 (INI)");
             s.Receive(a.Id,10,3600,"Supplier Y","SUP-1","","IN","main");
@@ -205,20 +205,20 @@ if (args.Length>0 && args[0]=="--imstest") {
             string yday=DateTime.Today.AddDays(-1).ToString("yyyy-MM-dd",CultureInfo.InvariantCulture);
             var d=new ImsDoc{Type="FAC",Date=today,CustName="Client Test",CustAddress="Alger",TvaRate=19,Payment="VIREMENT"};
             d.Lines.Add(new ImsLine{ItemId=a.Id,Number=a.Number,Name=a.Name,Qty=5,Price=5200});
-            string rj=grab(()=>s.DocAdd(d));
+            string rj=grab(()=>s.Validate(d));
             ok(rj==L.F("imsErrSetting",L.T("set_capital")) && d.No=="" && s.Docs.Count==0, "an invoice needs the company's share capital first: "+rj);
             s.Settings["capital"]="100 000 DA";s.SaveSettings();
             d.CustAddress="";
-            rj=grab(()=>s.DocAdd(d));ok(rj==L.T("imsErrAddress") && d.No=="","an invoice needs the customer's address");
+            rj=grab(()=>s.Validate(d));ok(rj==L.T("imsErrAddress") && d.No=="","an invoice needs the customer's address");
             d.CustAddress="Alger";
             d.CustPro=true;
-            rj=grab(()=>s.DocAdd(d));ok(rj==L.T("imsErrPro") && d.No=="","a business customer needs RC, NIF, NIS and activity");
+            rj=grab(()=>s.Validate(d));ok(rj==L.T("imsErrPro") && d.No=="","a business customer needs RC, NIF, NIS and activity");
             d.CustPro=false;
             // An open stock-movement file must stop an invoice before any document
             // number is taken - otherwise the shelf would be moved while the
             // paper is never written.
             using (var held=new FileStream(Path.Combine(dir,"moves.tsv"),FileMode.Open,FileAccess.ReadWrite,FileShare.None)) {
-                string rb=grab(()=>s.DocAdd(d));
+                string rb=grab(()=>s.Validate(d));
                 ok(rb==L.F("imsErrFileBusy","moves.tsv") && d.No=="" && s.Docs.Count==0 && a.Qty==30 && !s.Settings.ContainsKey("seq.FAC."+year),
                     "a file open elsewhere stops the invoice before anything is used up");}
             s.Validate(d);
@@ -233,14 +233,14 @@ if (args.Length>0 && args[0]=="--imstest") {
             // The line keeps the average cost at the moment of sale, 3200, so later receipts do
             // not change this profit.
             ok(d.Profit==10000 && d.Lines[0].Cost==3200,"profit (5200 - 3200) x 5 = 10000 with cost snapshot 3200 (got "+d.Profit+")");
-            ok(grab(()=>s.DocAdd(d))==L.T("imsErrAlreadySaved") && a.Qty==25 && s.Docs.Count==1,"the same invoice cannot be saved twice");
+            ok(grab(()=>s.Validate(d))==L.T("imsErrAlreadySaved") && a.Qty==25 && s.Docs.Count==1,"the same invoice cannot be saved twice");
             ok(ImsStore.SellerOf(d)["capital"]=="100 000 DA" && ImsStore.SellerOf(d)["nif"]=="000000000000001","the synthetic company details are kept on the invoice");
             var d2=new ImsDoc{Type="FAC",Date=today,CustName="X",CustAddress="Y"};d2.Lines.Add(new ImsLine{ItemId=a.Id,Qty=100,Price=1});
-            ok(grab(()=>s.DocAdd(d2))!=null && a.Qty==25 && s.Docs.Count==1 && d2.No=="","refuses to sell more than the stock");
+            ok(grab(()=>s.Validate(d2))!=null && a.Qty==25 && s.Docs.Count==1 && d2.No=="","refuses to sell more than the stock");
             var d3=new ImsDoc{Type="FAC",Date=DateTime.Today.AddDays(1).ToString("yyyy-MM-dd",CultureInfo.InvariantCulture),CustName="X",CustAddress="Y"};d3.Lines.Add(new ImsLine{ItemId=a.Id,Qty=1,Price=1});
-            ok(grab(()=>s.DocAdd(d3))==L.T("imsErrFutureDate"),"an invoice cannot be dated tomorrow");
+            ok(grab(()=>s.Validate(d3))==L.T("imsErrFutureDate"),"an invoice cannot be dated tomorrow");
             d3.Date=yday;
-            rj=grab(()=>s.DocAdd(d3));ok(rj==L.F("imsErrDateOrder",today) && d3.No=="","an invoice cannot be dated before the last invoice");
+            rj=grab(()=>s.Validate(d3));ok(rj==L.F("imsErrDateOrder",today) && d3.No=="","an invoice cannot be dated before the last invoice");
             // cash: stamp duty
             var c1=new ImsDoc{Type="FAC",Date=today,CustName="Client Cash",CustAddress="Blida",TvaRate=19,Payment="CASH"};
             c1.Lines.Add(new ImsLine{ItemId=a.Id,Number=a.Number,Name=a.Name,Qty=5,Price=5200});
@@ -275,7 +275,7 @@ if (args.Length>0 && args[0]=="--imstest") {
             ok(grab(()=>s.Adjust(a.Id,8,"cas","main",20))==L.F("imsErrQtyMoved","20","19") && a.Qty==19 && s.Moves.Count==movesBefore,
                 "a count typed while the stock was 20 is refused once it is 19, nothing is written");
             // a barcode typed as a count is refused, not stored as a figure that cannot be read back.
-            ok(grab(()=>s.Adjust(a.Id,ImsStore.MF*1000,"barcode","main"))==ImsStore.QuantityTooLarge()
+            ok(grab(()=>s.Adjust(a.Id,ImsStore.MaxQuantity*1000,"barcode","main"))==ImsStore.QuantityTooLarge()
                 && grab(()=>s.Adjust(a.Id,4000000000m,"barcode","main"))==ImsStore.QuantityTooLarge()
                 && a.Qty==19 && s.Moves.Count==movesBefore,
                 "a barcode typed as a count (above 1,000,000,000) is refused, nothing is written");
@@ -283,7 +283,7 @@ if (args.Length>0 && args[0]=="--imstest") {
             // card must avoid rewriting it.
             using (var held=new FileStream(Path.Combine(dir,"items.tsv"),FileMode.Open,FileAccess.Read,FileShare.Read)) {
                 // Saving a card that was not changed must not rewrite the whole file.
-                rj=grab(()=>s.EditItem(a.Id,a.Name,a.Location,a.SalePrice,a.TvaRate,a.Category));
+                rj=grab(()=>s.EditItem(a.Id,a.Name,a.Location,a.SalePrice,a.Reorder,a.Notes));
             }
             ok(rj==null,"a card saved with nothing changed does not rewrite items.tsv"+(rj==null?"":": "+rj));
             s.Cancel(d,"customer returned the goods");
@@ -297,7 +297,7 @@ if (args.Length>0 && args[0]=="--imstest") {
                 "a cancelled invoice stays in the sales of its date and is deducted on its cancellation date");
             var pb=new ImsDoc{Type="PRO",Date=today,CustName="Z",Payment="TERME",DueDate=yday};
             pb.Lines.Add(new ImsLine{ItemId=a.Id,Qty=1,Price=1});
-            ok(grab(()=>s.DocAdd(pb))==L.T("imsErrDue"),"payment on account needs a settlement date on or after the document date");
+            ok(grab(()=>s.Validate(pb))==L.T("imsErrDue"),"payment on account needs a settlement date on or after the document date");
             var p=new ImsDoc{Type="PRO",Date=today,CustName="Client P",TvaRate=19,Payment="TERME",DueDate=DateTime.Today.AddDays(30).ToString("yyyy-MM-dd",CultureInfo.InvariantCulture)};
             p.Lines.Add(new ImsLine{ItemId=a.Id,Number=a.Number,Name=a.Name,Qty=2,Price=5000});
             s.Validate(p);
@@ -346,11 +346,11 @@ if (args.Length>0 && args[0]=="--imstest") {
             File.WriteAllText(Path.Combine(bad,"docs.tsv"),"\0\0\0\0");
             var s5=new ImsStore(bad);
             rj=grab(()=>s5.Load());
-            ok(rj==L.F("imsBadFile","docs.tsv") && !s5.Loaded && grab(()=>s5.DocAdd(d))==L.T("imsNotLoaded") && !File.Exists(Path.Combine(bad,"items.tsv")),
+            ok(rj==L.F("imsBadFile","docs.tsv") && !s5.Loaded && grab(()=>s5.Validate(d))==L.T("imsNotLoaded") && !File.Exists(Path.Combine(bad,"items.tsv")),
                "a damaged docs.tsv stops the loading; nothing is saved");
             // a second copy of the software must not be able to write
             var ro=new ImsStore(dir){ReadOnly=true};ro.Load();
-            ok(grab(()=>ro.DocAdd(new ImsDoc()))==L.T("imsReadOnly") && ro.Items[a.Id].Qty==23,"a second copy is read-only");
+            ok(grab(()=>ro.Validate(new ImsDoc()))==L.T("imsReadOnly") && ro.Items[a.Id].Qty==23,"a second copy is read-only");
             // importing: one new article and one entry against an article that exists
             var batch=new List<ImsImportRow>{
                 new ImsImportRow{Number="3978818",Qty=4,Cost=3000},
@@ -370,7 +370,7 @@ if (args.Length>0 && args[0]=="--imstest") {
             ok(FrenchWords.Dinars(1234.565m)=="Mille deux cent trente-quatre dinars algériens et cinquante-sept centimes","words: "+FrenchWords.Dinars(1234.565m));
             foreach (long n in new long[]{1,21,71,77,80,81,91,99,100,200,201,1000,2000,21000,80000,1000000,2500000,1980})
                 o.AppendLine("   "+n+" = "+FrenchWords.Number(n));
-            o.AppendLine("invoice "+ImsPrint.Write(re3,re3.Docs.First(x=>!x.IsBL),false)+"\r\nBL "+ImsPrint.Write(re3,re3.Docs.First(x=>x.IsBL),true)+
+            o.AppendLine("invoice "+ImsPrint.Write(re3,re3.Docs.First(x=>x.Type=="FAC"),false)+"\r\nBL "+ImsPrint.Write(re3,re3.Docs.First(x=>x.BlNo!=""),true)+
                 "\r\ncancelled "+ImsPrint.Write(re3,re3.Docs.First(x=>x.Status=="cancelled"),false)+
                 "\r\nproforma "+ImsPrint.Write(re3,re3.Docs.First(x=>x.Type=="PRO"),false));
             // The verdict goes at the very top, after all checks have run, so that a reader of the

@@ -66,7 +66,7 @@ namespace ValroLor {
             bool sea = LandedRules.SeaOnly.Contains(lcCur.Incoterm);
             // The place-kind box is hidden for sea-only terms, except when a kind is set that does
             // not fit the term, so the user can still change it.
-            lcPlaceKind.Visible = !sea || lcCur.PlaceKind != PlaceKind.None && !LandedRules.PlaceFits(lcCur.Incoterm, lcCur.PlaceKind);
+            lcPlaceKind.Visible = !sea || lcCur.PlaceKind != PlaceKind.Unspecified && !LandedRules.PlaceFits(lcCur.Incoterm, lcCur.PlaceKind);
             TaxProfile profile = LandedAssessment.Profile(lcCur, LandedCustomsRules.ProfileFor(lcCur));
             lcLFiles.Visible = lcFiles.Visible = profile.Steps.Any(x => x.Kind == "perfile");
             lcResale.Visible = profile.Steps.Any(x => x.Condition == "resale");
@@ -129,7 +129,7 @@ namespace ValroLor {
                 // FOB/FAS imply a port, CFR/CIF a destination and EXW an origin. Other terms keep
                 // the current kind. The cast assumes PlaceKind values follow the combo's item
                 // order.
-                PlaceKind kind = lcCur.Incoterm == "FOB" || lcCur.Incoterm == "FAS" ? PlaceKind.Port : lcCur.Incoterm == "CFR" || lcCur.Incoterm == "CIF" ? PlaceKind.Destination : lcCur.Incoterm == "EXW" ? PlaceKind.Origin : lcCur.PlaceKind;
+                PlaceKind kind = lcCur.Incoterm == "FOB" || lcCur.Incoterm == "FAS" ? PlaceKind.OriginTerminal : lcCur.Incoterm == "CFR" || lcCur.Incoterm == "CIF" ? PlaceKind.DestTerminal : lcCur.Incoterm == "EXW" ? PlaceKind.SellerPremises : lcCur.PlaceKind;
                 lcPlaceKind.SelectedIndex = (int)kind; Touched(); HeaderChanged(); UpdateRouteUi();
             }
         }

@@ -371,7 +371,7 @@ namespace ValroLor
 			ExpenseType t = LandedRules.TypeOf(sel.Key);
 			// From the customs stage onward, new expenses default to the customs currency. Earlier
 			// stages default to the invoice currency.
-			string cur = t.Stage >= Stage.AtCustoms ? lcCur.CustomsCurrency : lcCur.InvoiceCurrency;
+			string cur = t.Stage >= Stage.Customs ? lcCur.CustomsCurrency : lcCur.InvoiceCurrency;
 			lcCur.Expenses.Add(new Expense { Id = NewExpenseId(), Type = t.Code, Description = sel.Text, Stage = t.Stage, Currency = cur, Fx = DefaultFx(cur, null) });
 			Touched();
 			ShowStage();
@@ -383,7 +383,7 @@ namespace ValroLor
 			if (Locked()) return;
 			string d = Prompt(L.T("lcAskCustom"), "");
 			if (string.IsNullOrEmpty((d ?? "").Trim())) return;
-			string cur = lcStage >= Stage.AtCustoms ? lcCur.CustomsCurrency : lcCur.InvoiceCurrency;
+			string cur = lcStage >= Stage.Customs ? lcCur.CustomsCurrency : lcCur.InvoiceCurrency;
 			Expense e = new Expense { Id = NewExpenseId(), Type = "CUSTOM", Description = d.Trim(), Stage = lcStage, Currency = cur, Fx = DefaultFx(cur, null),
 				Payer = (Party)(lcCur.UserIsBuyer ? 1 : 0), PayerOverridden = true, OverrideReason = L.T("lcCustomReason") };
 			StampOverride(e);

@@ -354,7 +354,7 @@ namespace ValroLor
             keep.Font = new Font(Font, FontStyle.Bold);
             // With nothing listed, keep and the select buttons are disabled.
             keep.Enabled = list.Items.Count > 0;
-            keep.Click += delegate { RfqReviewKeep(form, list); };
+            keep.Click += delegate { RfqReviewKeep(form, list, targets); };
             var save = RfqButton(btns, "saveList");
             save.Margin = new Padding(3, 3, 18, 3);
             save.Click += delegate { RfqReviewSaveList(form, list, targets); };

@@ -148,7 +148,7 @@ namespace ValroLor
         // can be reached directly. The allowed list goes to the wizard, which limits the modes it
         // offers.
         SpreadsheetMode[] allowed = new SpreadsheetMode[] {
-          SpreadsheetMode.Inventory,
+          SpreadsheetMode.Stock,
           SpreadsheetMode.Customers,
           SpreadsheetMode.Prices
         }.Where(SpreadsheetAccess).ToArray();
@@ -162,16 +162,16 @@ namespace ValroLor
           // The wizard can return a different mode from the one requested, so access is checked
           // against the mode actually chosen.
           if (!SpreadsheetAccess(plan.Mode)) throw new InvalidOperationException(SpreadsheetWords.Get("noaccess"));
-          if (plan.Mode == SpreadsheetMode.Inventory) WarehouseEnsureInventoryTarget();
+          if (plan.Mode == SpreadsheetMode.Stock) WarehouseEnsureInventoryTarget();
           // The target warehouse is compared with the one the plan was built for. If it changed
           // while the wizard was open, the import is refused rather than written to a different
           // warehouse.
-          if (plan.Mode == SpreadsheetMode.Inventory && WarehouseInventoryWriteId() != plan.Warehouse)
+          if (plan.Mode == SpreadsheetMode.Stock && WarehouseInventoryWriteId() != plan.Warehouse)
             throw new InvalidOperationException(SpreadsheetWords.Get("filechanged"));
           // The change count decides the checklist entry, the refresh and the message. Zero
           // changes skips the stock refresh.
           int changed = plan.Apply(ims, EnrichSpreadsheetStock, Path.GetFileName(file));
-          if (plan.Mode == SpreadsheetMode.Inventory && changed > 0)
+          if (plan.Mode == SpreadsheetMode.Stock && changed > 0)
             RecordChecklistAction("import");
           // Customer imports always refresh the client list, even when nothing changed.
           if (plan.Mode == SpreadsheetMode.Customers) RefreshClients();

@@ -329,18 +329,18 @@ public partial class MainForm : Form {
                         this.ims.Guard();
                         // Granting redistribution requires non-blank proof.
                         if (allow.Checked && proof.Text.Trim() == "") {
-                            Quiet.Box(dialog, L.T("fairProofRequired"), L.T("fairSources")); return;
+                            Quiet.Box(dialog, L.T("fairProofRequired"), L.T("fairSources"), MessageBoxButtons.OK, MessageBoxIcon.None); return;
                         }
                         // A blank URL is accepted and clears the setting. A non-blank one must
                         // pass FairIsSafeUrl.
                         if ((feedUrl.Text.Trim() != "" && !FairIsSafeUrl(feedUrl.Text.Trim())) ||
                             (discoveryUrl.Text.Trim() != "" && !FairIsSafeUrl(discoveryUrl.Text.Trim()))) {
-                            Quiet.Box(dialog, L.T("fairUnsafeUrl"), L.T("fairSources")); return;
+                            Quiet.Box(dialog, L.T("fairUnsafeUrl"), L.T("fairSources"), MessageBoxButtons.OK, MessageBoxIcon.None); return;
                         }
                         // Update permission for an edition can only be given together with
                         // redistribution permission and proof.
                         if (updateAllowed.Checked && (!allow.Checked || proof.Text.Trim() == "")) {
-                            Quiet.Box(dialog, L.T("fairProofRequired"), L.T("fairSources")); return;
+                            Quiet.Box(dialog, L.T("fairProofRequired"), L.T("fairSources"), MessageBoxButtons.OK, MessageBoxIcon.None); return;
                         }
                         // Re-check immediately before the first persisted mutation.
                         PlanAccess.Require("tradefairs");
@@ -376,7 +376,7 @@ public partial class MainForm : Form {
                         // The answer is passed to Import as the completeness flag. The removed
                         // count reported afterwards depends on that flag.
                         bool complete = Quiet.Box(dialog, L.T("fairCompleteQuestion"), L.T("fairSources"),
-                            MessageBoxButtons.YesNo) == DialogResult.Yes;
+                            MessageBoxButtons.YesNo, MessageBoxIcon.None) == DialogResult.Yes;
                         try {
                             // Rights are checked again after the file and question dialogs, since
                             // they may have changed while those dialogs were open.

@@ -275,6 +275,7 @@ namespace ValroLor {
   sealed class CustomsProofChoice {
    public string Id="";
    public List<string> Lines=new List<string>();
+   public string Source="";
   }
   sealed class ReviewedWarehouseChoice {
    public string Id;

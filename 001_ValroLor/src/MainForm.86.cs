@@ -7,7 +7,7 @@ namespace ValroLor
 {
     public partial class MainForm : Form
     {
-        private sealed class NumberMatchScope{public MainForm.NumberItemScope itemScope; public MainForm.NumberRowScope rowScope; public MainForm.NumberLookupScope lookup; public string number; public NumberMatchScope(){} public bool Matches(System.Int32 h){return lookup.form.data.Norm[h] == Data.Clean(number) || Data.Clean(lookup.form.data.Number[h]) == Data.Clean(number);}}
+        private sealed class NumberMatchScope{public MainForm form; public string number; public NumberMatchScope(){} public bool Matches(System.Int32 h){return form.data.Norm[h] == Data.Clean(number) || Data.Clean(form.data.Number[h]) == Data.Clean(number);}}
 
         private sealed class FinderAccessScope{public System.EventHandler finderAccessChanged; public FinderAccessScope(){} public void Unsubscribe(System.Object sender, System.Windows.Forms.FormClosedEventArgs e){PlanAccess.Changed -= finderAccessChanged; EmployeeAccess.Changed -= finderAccessChanged;}}
 

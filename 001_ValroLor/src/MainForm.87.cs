@@ -9,7 +9,7 @@ namespace ValroLor
 {
     public partial class MainForm : Form
     {
-        async void RfqAa_CrashSweep()
+        internal async void ReviewPendingCrash()
         {
             try {
                 string path = CrashReports.PendingPath;

@@ -18,7 +18,7 @@ namespace ValroLor
             List<ImsImportRow> rows = new List<ImsImportRow>();
             List<string> bad = new List<string>();
             int scanned = 0, existing = 0, unclassifiable = 0;
-            InvoiceImportList list = null;
+            InvoiceImport.ListRead list = null;
             Cursor oldCur = Cursor.Current;
             Cursor.Current = Cursors.WaitCursor;
             try
@@ -39,7 +39,7 @@ namespace ValroLor
                 for (int i = 0; i < src.Length; i++)
                 {
                     if (src[i].Trim() == "") continue;
-                    string[] c = SplitCsv(src[i], sep);
+                    string[] c = SplitCsv(src[i], sep).ToArray();
                     // Rows whose first cell has no digit, such as headers, are skipped without
                     // counting as scanned or bad.
                     if (!Data.Clean(c[0]).Any(char.IsDigit))

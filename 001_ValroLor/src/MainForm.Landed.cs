@@ -325,7 +325,7 @@ namespace ValroLor
 
             List<string> bad = new List<string>();
             int n = 0;
-            InvoiceListing list = null;
+            InvoiceImport.ListRead list = null;
             try
             {
                 list = InvoiceImport.ListRows(d.FileName, 100000);

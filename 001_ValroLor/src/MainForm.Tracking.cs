@@ -332,7 +332,7 @@ namespace ValroLor {
                 string code = PodOf(tkPod.Text);
                 tkPod.Items.Clear();
                 string c = LandedRoute.DischargeCountry(lcCur).Trim().ToUpperInvariant();
-                bool ocean = lcCur != null && (lcCur.Mode == TransportMode.Ocean || lcCur.Mode == TransportMode.Multimodal);
+                bool ocean = lcCur != null && (lcCur.Mode == TransportMode.Sea || lcCur.Mode == TransportMode.Multimodal);
                 // Ports are listed only for ocean or multimodal shipments with a two-letter
                 // destination country.
                 if (ocean && c.Length == 2) foreach (var p in Ports.Search(c, "", 30000)) tkPod.Items.Add(Ports.Shown(p));
@@ -347,7 +347,7 @@ namespace ValroLor {
         internal static string PodOf(string text) { return Ports.StoredValue(text); }
         private void SearchPodSuggestions() {
             if (tkBusy || tkPod == null || lcCur == null) return;
-            bool ocean = lcCur.Mode == TransportMode.Ocean || lcCur.Mode == TransportMode.Multimodal;
+            bool ocean = lcCur.Mode == TransportMode.Sea || lcCur.Mode == TransportMode.Multimodal;
             string text = tkPod.Text; int start = tkPod.SelectionStart; bool wasBusy = tkBusy; tkBusy = true;
             try {
                 tkPod.BeginUpdate(); tkPod.Items.Clear();
@@ -363,7 +363,7 @@ namespace ValroLor {
         }
         private void PickDischargePort() {
             // 港口选择只对海运/多式联运、且目的国已知时开放。
-            if (lcCur == null || (lcCur.Mode != TransportMode.Ocean && lcCur.Mode != TransportMode.Multimodal))
+            if (lcCur == null || (lcCur.Mode != TransportMode.Sea && lcCur.Mode != TransportMode.Multimodal))
                 return;
             string code = LandedRoute.DischargeCountry(lcCur).Trim().ToUpperInvariant();
             if (code.Length != 2) return;
@@ -464,13 +464,13 @@ namespace ValroLor {
             string canon; int printedCheck;
             var st = Iso6346.Validate(raw, out canon, out printedCheck);
             // A malformed number is reported and not added.
-            if (st == Iso6346Status.Malformed) { notes.Add(L.F("tkBoxBadShape", (raw ?? "").Trim())); return false; }
+            if (st == Iso6346.BadShape) { notes.Add(L.F("tkBoxBadShape", (raw ?? "").Trim())); return false; }
             var t = Tk;
             // Duplicates are compared on the canonical form, so different spacing or case still
             // counts as the same box.
             if (t.Boxes.Any(b => b.Number == canon)) { notes.Add(L.F("tkBoxTwice", Iso6346.Pretty(canon))); return false; }
             bool kept = false;
-            if (st == Iso6346Status.CheckMismatch) {
+            if (st == Iso6346.BadCheck) {
                 if (Quiet.Box(this, L.F("tkBoxBadCheck", Iso6346.Pretty(canon), printedCheck),
                     "Northwind Tools", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes) return false;
                 kept = true;

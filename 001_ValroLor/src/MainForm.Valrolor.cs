@@ -566,15 +566,25 @@ namespace ValroLor {
 
         private static readonly CultureInfo LIC = CultureInfo.GetCultureInfo("en-US");
         /// <summary>
-        /// Column captions for the line grid, one row per interface language. Every row must list
-        /// the same five captions in the same order, because a column index chooses the same field
-        /// in each language.
+        /// The columns of the goods-line grid, in display order: name, caption key, width and kind
+        /// ("t" editable text, "c" check box, "r" read-only result). ShowLinesGrid and LineEdited
+        /// address the cells by these names.
         /// </summary>
         private static readonly string[][] LineCols = {
-            new[] { "Value", "Basis", "Country", "Value per article", "Articles on the line" },
-            new[] { "Erlös", "Grundlage", "Ursprung", "Wert je Artikel", "Artikel in der Position" },
-            new[] { "Valor", "Base", "Origen", "Valor por artículo", "Artículos de la línea" },
-            new[] { "Valeur", "Base", "Origine", "Valeur par article", "Articles de la ligne" }
+            new[] { "num", "colNumber", "110", "r" }, new[] { "name", "colName", "180", "r" },
+            new[] { "qty", "colQty", "60", "t" }, new[] { "price", "lcColUnitPrice", "85", "t" },
+            new[] { "ucost", "lcColUnitCost", "85", "t" }, new[] { "kg", "lcColKg", "60", "t" },
+            new[] { "cbm", "lcColCbm", "55", "t" }, new[] { "share", "lcColShare", "60", "t" },
+            new[] { "hs6", "lcColHs6", "65", "t" }, new[] { "nat", "lcColNat", "95", "t" },
+            new[] { "duty", "lcColDuty", "60", "t" }, new[] { "dutyok", "lcColOk", "35", "c" },
+            new[] { "pref", "lcColPref", "60", "t" }, new[] { "prefok", "lcColOk", "35", "c" },
+            new[] { "daps", "lcColDaps", "70", "t" }, new[] { "vat", "lcColVat", "55", "t" },
+            new[] { "spec", "lcColSpec", "85", "t" }, new[] { "landed", "lcColLanded", "95", "r" },
+            new[] { "goodsu", "lcColGoodsU", "85", "r" }, new[] { "frtu", "lcColFreightU", "85", "r" },
+            new[] { "taxu", "lcColTaxU", "85", "r" }, new[] { "othu", "lcColOtherU", "85", "r" },
+            new[] { "sell", "lcColSell", "85", "t" }, new[] { "sellexp", "lcColSellExp", "85", "t" },
+            new[] { "margin", "lcColMargin", "65", "r" }, new[] { "markup", "lcColMarkup", "65", "r" },
+            new[] { "profit", "lcColProfit", "85", "r" }, new[] { "net", "lcColNet", "85", "r" }
         };
 
         /// <summary>
@@ -816,8 +826,7 @@ namespace ValroLor {
         /// when the fields are turned into columns or rows.
         /// </summary>
         private static readonly string[] SdLineFields = {
-            "line_id", "position", "part_number", "description", "quantity",
-            "unit", "cost", "tax", "delivery", "notes", "condition"
+            "brand", "reference", "description", "unit", "quantity"
         };
         private Label sdWorkspacePreference;
         private Dictionary<string, object> sdQuoteBusinessProfile;
@@ -844,9 +853,8 @@ namespace ValroLor {
         /// decides the column order.
         /// </summary>
         private static readonly string[] SdQuoteFields = {
-            "quote_id", "position", "line_id", "part_number", "description",
-            "supplier_code", "condition", "cost", "tax", "delivery", "valid_until",
-            "notes", "reference"
+            "reference", "manufacturer", "offeredReference", "description", "unit",
+            "quantity", "unitPrice", "availability", "leadTime", "remarks"
         };
         private Label sdBuyerClockHeader, sdSupplierClockHeader;
         private Button sdBuyerTimeZoneButton, sdSupplierTimeZoneButton;

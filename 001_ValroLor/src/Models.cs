@@ -134,6 +134,6 @@ namespace ValroLor
     {
         Plain, Bold, Bold11, Title22, Title22Right, Title16, Head, Boxed,
         Num0, Num1, Num2, Num3, TextRed, TotalNum0, TotalNum1, TotalNum2, TotalNum3, TotalText,
-        Note, Wrap, HeadFit, Fit
+        Note, Wrap, HeadFit, Fit, TextRedWrap, Title, Small
     }
 }

@@ -770,12 +770,12 @@ namespace ValroLor {
                         // A role mapped twice keeps its first column; a negative column means
                         // unmapped.
                         if (kv.Value < 0 || hd.Roles.ContainsKey(kv.Key)) continue;
-                        double f; bool said = map.Factors.TryGetValue(kv.Value, out f) && f > 0;
+                        double f; bool stated = map.Factors.TryGetValue(kv.Value, out f) && f > 0;
                         hd.Roles[kv.Key] = kv.Value;
-                        hd.Said[kv.Value] = said;
+                        hd.Said[kv.Value] = stated;
                         // A size column with no factor gets 0, so its unit is later guessed from
                         // the magnitude; any other column gets 1.
-                        hd.F[kv.Value] = said ? f : (IsSize(kv.Key) ? 0 : 1);
+                        hd.F[kv.Value] = stated ? f : (IsSize(kv.Key) ? 0 : 1);
                         hd.Title[kv.Value] = TextAt(sheets[iSheet], map.HeaderRow, kv.Value) ?? InvoiceImport.Col(kv.Value);
                     }
                     // A chosen header still needs a part or name column and a quantity column,

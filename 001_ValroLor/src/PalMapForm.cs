@@ -5,7 +5,7 @@ using System.Globalization;
 using System.Text;
 using System.Linq;
 using System.Windows.Forms;
-using ValroLor.Xlsx;
+using static ValroLor.Xlsx;
 
 namespace ValroLor
 {

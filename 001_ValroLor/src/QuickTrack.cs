@@ -191,12 +191,12 @@ namespace ValroLor {
             var verdict = Iso6346.Validate(compact, out want, out got);
             // Any verdict other than Pass makes the number a box; Validate is relied on to return
             // Pass for numbers that do not read as boxes.
-            if (verdict != Iso6346.Verdict.Pass) {
+            if (verdict != Iso6346.BadShape) {
                 r.Kind = "C";
                 r.Number = want;
                 r.Shown = Iso6346.Pretty(want);
                 // Expected is set from got only when the check digit alone is wrong.
-                if (verdict == Iso6346.Verdict.CheckDigit) { r.CheckDigitWrong = true; r.Expected = got; }
+                if (verdict == Iso6346.BadCheck) { r.CheckDigitWrong = true; r.Expected = got; }
                 Fill(r, Carriers.Guess("", new[] { want }), true);
                 return r;
             }
@@ -206,7 +206,7 @@ namespace ValroLor {
             if (g.Basis == "bl-prefix") { r.Kind = "B"; r.Number = r.Shown = compact; Fill(r, g, false); return r; }
 
             // A box number that is not well formed is not taken for a BL.
-            bool Box(string n) { string want2; int got2; return Iso6346.Validate(n, out want2, out got2) != Iso6346.Verdict.Pass || BoxText.ReadsAsBox(n, true); }
+            bool Box(string n) { string want2; int got2; return Iso6346.Validate(n, out want2, out got2) != Iso6346.BadShape || BoxText.ReadsAsBox(n, true); }
             // A 22-character run is read as two boxes back to back when both halves read as boxes.
             bool looksLikeBox = apart && compact.Length >= 10 && compact.Length <= 12 && DigitCategory(compact.Substring(0, 4)) && BoxText.SerialLike(compact.Substring(4))
                 || compact.Length == 22 && Box(compact.Substring(0, 11)) && Box(compact.Substring(11));

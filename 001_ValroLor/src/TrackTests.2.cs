@@ -250,10 +250,10 @@ namespace ValroLor
                 }, null);
                 docInfo = new List<string>(); docBad = new List<string>();
                 // ShowDossiers blocks while its window is open, so checks are made from the
-                // timer's Tick through Watch. Stop and Dispose sit in finally so the timer cannot
+                // timer's Tick (bfa.tgv). Stop and Dispose sit in finally so the timer cannot
                 // fire after the window is gone.
                 ticks = 0; seen = false; timer = new Timer { Interval = 100 };
-                timer.Tick += Watch;
+                timer.Tick += new bfa { tgn = new FormRef { m = m }, pl = pl }.tgv;
                 timer.Start();
                 try { call("ShowDossiers", new object[] { "Test Supplier" }); } finally { timer.Stop(); timer.Dispose(); }
                 // seen stays false if the window never opened, and that alone fails the check even

@@ -54,13 +54,13 @@ namespace ValroLor
             pg.Append("BT /").Append(bold ? "F2" : "F1").Append(' ').Append(F(size)).Append(" Tf ")
                 .Append(F(x)).Append(' ').Append(F(y)).Append(" Td (").Append(PdfTable.Esc(s)).Append(") Tj ET\n");
         }
-        public static double TextW(string s, double size, bool bold) { return PdfTable.TextW(PdfTable.Fit(s).Replace('\u00A0', ' '), (float)size, bold); }
+        public static double TextW(string s, double size, bool bold = false) { return PdfTable.TextW(PdfTable.Fit(s).Replace('\u00A0', ' '), (float)size, bold); }
         public static List<string> Wrap(string s, double width, double size, bool bold)
         {
             return PdfTable.Wrap(s, (float)width, (float)size, bold);
         }
         // 幅に収まらない分だけ切り、末尾に…を足す。
-        public static string Cut(string s, double width, double size, bool bold)
+        public static string Cut(string s, double width, double size, bool bold = false)
         {
             // Line breaks become spaces because the string is drawn as a single line.
             s = PdfTable.Fit(s ?? "").Replace('\r', ' ').Replace('\n', ' ');

@@ -46,14 +46,14 @@ namespace ValroLor
             // This is checked before any socket is opened, so a refused setup leaves nothing to
             // close.
             if (security == MailSecurity.None && !IsLoopback(host))
-                throw new MailException(MailFailure.Setup, "Unencrypted mail connections are only allowed to this computer.", null);
+                throw new MailException(MailFailure.Setup, "Unencrypted mail connections are only allowed to this computer.", "");
             client = new TcpClient { ReceiveTimeout = timeoutMs, SendTimeout = timeoutMs };
             try
             {
                 IAsyncResult open = client.BeginConnect(host, port, null, null);
                 // BeginConnect with a wait is what puts a time limit on connecting. Socket errors
                 // during the connect become Network failures.
-                if (!open.AsyncWaitHandle.WaitOne(timeoutMs)) { client.Close(); throw new MailException(MailFailure.Timeout, "No answer from " + host + ":" + port + ".", null); }
+                if (!open.AsyncWaitHandle.WaitOne(timeoutMs)) { client.Close(); throw new MailException(MailFailure.Timeout, "No answer from " + host + ":" + port + ".", ""); }
                 client.EndConnect(open);
             }
             catch (SocketException e) { client.Close(); throw new MailException(MailFailure.Network, "Cannot reach " + host + ":" + port + " (" + e.SocketErrorCode + ").", e); }
@@ -90,7 +90,7 @@ namespace ValroLor
         protected string ReadLine()
         {
             // Cancel is checked before each read and write unless it is being held.
-            if (!HoldCancel && cancelled()) throw new MailException(MailFailure.Cancelled, "Cancelled.", null);
+            if (!HoldCancel && cancelled()) throw new MailException(MailFailure.Cancelled, "Cancelled.", "");
             List<byte> line = new List<byte>();
             // This is the limit for the whole line, on top of the socket's own receive timeout on
             // each byte.
@@ -99,14 +99,14 @@ namespace ValroLor
             {
                 for (; ; )
                 {
-                    if (DateTime.UtcNow > limit) throw new MailException(MailFailure.Timeout, host + " stopped answering.", null);
+                    if (DateTime.UtcNow > limit) throw new MailException(MailFailure.Timeout, host + " stopped answering.", "");
                     int b = stream.ReadByte();
-                    if (b < 0) throw new MailException(MailFailure.Network, host + " closed the connection.", null);
+                    if (b < 0) throw new MailException(MailFailure.Network, host + " closed the connection.", "");
                     if (b == 10) break;
                     if (b != 13) line.Add((byte)b);
                     // Lines longer than 65536 bytes are refused, so a server cannot make the
                     // buffer grow without end.
-                    if (line.Count > 65536) throw new MailException(MailFailure.Network, host + " sent an over-long line.", null);
+                    if (line.Count > 65536) throw new MailException(MailFailure.Network, host + " sent an over-long line.", "");
                 }
             }
             catch (IOException e) { throw Timeout(e); }
@@ -116,7 +116,7 @@ namespace ValroLor
         protected void Write(string line) { WriteBytes(Encoding.UTF8.GetBytes(line + "\r\n")); }
         protected void WriteBytes(byte[] data)
         {
-            if (!HoldCancel && cancelled()) throw new MailException(MailFailure.Cancelled, "Cancelled.", null);
+            if (!HoldCancel && cancelled()) throw new MailException(MailFailure.Cancelled, "Cancelled.", "");
             try { stream.Write(data, 0, data.Length); stream.Flush(); }
             catch (IOException e) { throw Timeout(e); }
             catch (ObjectDisposedException e) { throw Broken(e); }
@@ -164,7 +164,7 @@ namespace ValroLor
                 if (account.SmtpSecurity == MailSecurity.StartTls)
                 {
                     if (!capabilities.Any(c => c.Equals("STARTTLS", StringComparison.OrdinalIgnoreCase)))
-                        throw new MailException(MailFailure.Security, host + " does not offer STARTTLS on port " + account.SmtpPort + ".", null);
+                        throw new MailException(MailFailure.Security, host + " does not offer STARTTLS on port " + account.SmtpPort + ".", "");
                     // The capability list is read again after TLS starts. Whatever the server
                     // offered before encryption is dropped, including AUTH.
                     Write("STARTTLS"); Expect(Reply(), 220, MailFailure.Security); StartTls(); Hello();
@@ -222,7 +222,7 @@ namespace ValroLor
                 Reset();
                 // A refused recipient is either a spent quota or a bad recipient. SendingLimit
                 // decides which, from the code and the server text.
-                throw new MailException(SendingLimit(rcpt.Code, rcpt.Text) ? MailFailure.Limit : MailFailure.Refused, "The server refused " + to + ".", rcpt.Text);
+                throw new MailException(SendingLimit(rcpt.Code, rcpt.Text) ? MailFailure.Refused : MailFailure.Recipient, "The server refused " + to + ".", rcpt.Text);
             }
             Write("DATA"); Expect(Reply(), 354, MailFailure.Refused);
             byte[] stuffed = DotStuffed(message);

@@ -15,7 +15,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
-using ValroLor.Resources;
 using Microsoft.Web.WebView2;
 using Microsoft.Web.WebView2.Core;
 

@@ -207,6 +207,49 @@ using(var r=(HttpWebResponse)q.GetResponse())return r.StatusCode==HttpStatusCode
 }
 });
 }
+volatile bool paused;
+/// <summary>
+/// True while consented trial counts wait to be sent.
+/// </summary>
+internal bool HasQueued{get{return TrialPacket()!=null;}}
+/// <summary>
+/// Sends the queued trial counts unless the service has asked to pause collection.
+/// </summary>
+internal Task Drain(){return paused?Task.FromResult(0):FlushTrial();}
+/// <summary>
+/// Asks the diagnostics service whether it collects now: "open" or "paused", null when it cannot
+/// be asked. Nothing is sent while neither option is on.
+/// </summary>
+internal string Check()
+{
+if(!Enabled(false)&&!Enabled(true))return null;
+try
+{
+var q=(HttpWebRequest)WebRequest.Create("https://diagnostics.example/api/desktop/diagnostics/status");
+q.Method="GET";q.AllowAutoRedirect=false;q.UseDefaultCredentials=false;q.Timeout=7000;q.ReadWriteTimeout=7000;q.KeepAlive=false;
+using(var r=(HttpWebResponse)q.GetResponse())
+{
+if(r.StatusCode!=HttpStatusCode.OK)return null;
+using(var reader=new StreamReader(r.GetResponseStream(),Encoding.ASCII))
+{
+// The answer is one short word; anything longer is not a status.
+var buffer=new char[17];int n=reader.ReadBlock(buffer,0,buffer.Length);
+return n<buffer.Length?new string(buffer,0,n).Trim():null;
+}
+}
+}
+catch(WebException){return null;}
+catch(IOException){return null;}
+catch(InvalidOperationException){return null;}
+}
+/// <summary>
+/// "paused" holds queued counts back, "open" lets them go; any other answer changes nothing.
+/// </summary>
+internal void ApplyRemoteStatus(string status)
+{
+if(status=="paused")paused=true;
+else if(status=="open")paused=false;
+}
 /// <summary>
 /// Cancels pending sends and drops unsent usage counts.
 /// </summary>

@@ -191,7 +191,7 @@ internal sealed class InventoryOfferReviewForm : Form {
         ims = store; part = reference; warehouse = warehouseId ?? ""; require = guard;
         this.Font = font; Text = ManufacturerText.T("stock"); Size = new Size(1180, 620); MinimumSize = new Size(900, 480);
         AutoScaleMode = AutoScaleMode.Font; StartPosition = FormStartPosition.CenterParent; BackColor = Color.FromArgb(247, 248, 243);
-        ManufacturerPickerForm.Columns(stock, "manufacturer", "offeredReference", "description", "quantity", "unit", "currency", "unitPrice", "issue");
+        ManufacturerPickerForm.Columns(stock, new[] { "manufacturer", "offeredReference", "description", "quantity", "unit", "currency", "unitPrice", "issue" });
         stock.Columns["quantity"].HeaderText = ManufacturerText.T("cStock"); stock.Columns["unitPrice"].HeaderText = L.T("colSalePrice");
         FlowLayoutPanel heading = new FlowLayoutPanel { Dock = DockStyle.Top, AutoSize = true, WrapContents = true, Padding = new Padding(8), BackColor = Color.FromArgb(245, 234, 193) };
         heading.Controls.Add(TextAccessController.Content(new Label { AutoSize = true, UseMnemonic = false, Text = part.Brand + " · " + part.DisplayNumber + " · " + (warehouse == "" ? WarehouseText.T("whAll") : ims.WarehouseName(warehouse)) }));

@@ -93,6 +93,16 @@ namespace ValroLor
         public LocationSnapshot NamedLocation = new LocationSnapshot();
         public string SupplierCountry = "";
 
+        /// <summary>Final and received shipments keep their calculation (frozen, dated by the declaration).</summary>
+        public bool CalculationLocked { get { return Status == "final" || Status == "received"; } }
+        /// <summary>Review warnings of the open shipment; worked out on screen, never saved.</summary>
+        [XmlIgnore] public List<string> Warnings = new List<string>();
+        /// <summary>The customs rate recorded for one currency pair, 0 when none.</summary>
+        public decimal CustomsRate(string from, string to)
+        {
+            foreach (FxRate r in CustomsRates) if (r.From == from && r.To == to && r.Rate > 0) return r.Rate;
+            return 0m;
+        }
     }
 
     /// <summary>

@@ -376,6 +376,30 @@ namespace ValroLor
             return copy;
         }
 
+        /// <summary>
+        /// Copies the customs review of goods lines (tariff, origin, duty, preference) onto the
+        /// shipment's lines with the same ids; lines are neither added nor removed.
+        /// </summary>
+        public static void ReplaceLines(Shipment s, List<ShipLine> reviewed)
+        {
+            foreach (ShipLine line in reviewed)
+            {
+                ShipLine x = s.Lines.FirstOrDefault(z => z.Id == line.Id);
+                if (x == null) continue;
+                x.Hs6 = line.Hs6; x.Hs6Flag = line.Hs6Flag; x.OriginCountry = line.OriginCountry; x.DutyKind = line.DutyKind;
+                x.DutyRate = line.DutyRate; x.DutySpecificRate = line.DutySpecificRate; x.DutySpecificBasisQuantity = line.DutySpecificBasisQuantity;
+                x.DutySpecificUnit = line.DutySpecificUnit; x.DutySupplementaryQuantity = line.DutySupplementaryQuantity;
+                x.DutySupplementaryUnit = line.DutySupplementaryUnit; x.DutyReviewed = line.DutyReviewed; x.DutyConfirmed = line.DutyConfirmed;
+                x.DutySource = line.DutySource; x.PrefRate = line.PrefRate; x.PrefEligible = line.PrefEligible;
+            }
+        }
+
+        /// <summary>The origin claims recorded on every saved shipment.</summary>
+        public List<LandedOriginClaim> LandedOrigins()
+        {
+            return LoadAll().SelectMany(s => s.OriginClaims ?? new List<LandedOriginClaim>()).ToList();
+        }
+
         public List<ShipmentInfo> Family(string id)
         {
             var all = List();
