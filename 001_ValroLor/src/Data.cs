@@ -1299,7 +1299,9 @@ namespace ValroLor
             char[] sep = { ';', ',', '\t', '|' };
             foreach (string line in File.ReadAllLines(file, System.Text.Encoding.Default))
             {
-                string[] f = line.Split(sep).Select(x => x.Trim().Trim('"')).Where(x => x != "").ToArray();
+                // A comma separates fields only in a line without a semicolon, tab or pipe, so a
+                // decimal comma survives in the other layouts.
+                string[] f = line.Split(line.IndexOfAny(new[] { ';', '\t', '|' }) >= 0 ? new[] { ';', '\t', '|' } : sep).Select(x => x.Trim().Trim('"')).Where(x => x != "").ToArray();
                 // A first field with no digit is taken as a header or note and skipped.
                 if (f.Length == 0 || !f[0].Any(char.IsDigit)) continue;  // not a part number: a header
                 string part = StockKey(f[0]);

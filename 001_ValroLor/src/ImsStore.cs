@@ -180,9 +180,9 @@ namespace ValroLor {
   static readonly CultureInfo IC=CultureInfo.InvariantCulture;
   public static readonly string[] SettingKeys=new string[]{"company","address","phone","email","nif","nis","rc","ai","pro","activity","stamp","tva_rate","timbre","currency"};
   public static readonly string[] RequiredSettings={"company","nif","rc"};
-  public static readonly string[] PayCodes=new string[]{"Espèces","Chèque / Effet","Virement bancaire","CCP"};
-  public static readonly string[] PayKeys=new string[]{"Cash","Cheque","Transfer","CCP"};
-  public static readonly string[] PayFrench=new string[]{"Espèces","Chèque","Virement","CCP"};
+  public static readonly string[] PayCodes=new string[]{"CASH","CHEQUE","VIREMENT","TERME"};
+  public static readonly string[] PayKeys=new string[]{"payCash","payCheque","payTransfer","payTerm"};
+  public static readonly string[] PayFrench=new string[]{"Espèces","Chèque","Virement","À terme"};
   public static string Override;
   static readonly object InventoryDeletionSync=new object();
   internal static Action<string> WarehouseCheckpoint;

@@ -509,7 +509,9 @@ namespace ValroLor
         /// A supplier's invoice, quotation or parts list, whatever its format: its lines, its
         /// rows of cells, the lines that carry a part reference and the company block above the
         /// table. Never throws: a file that cannot be read comes back with Error set. A picture or
-        /// a scanned PDF comes back without error but Scanned (its text needs OCR).
+        /// a scanned PDF comes back without error but Scanned (its text needs OCR); a picture that
+        /// does not open, or a PDF with neither text nor a scanned page, says so (invPicture,
+        /// invScanned).
         /// </summary>
         public static ImportResult Read(string path)
         {
@@ -570,6 +572,8 @@ namespace ValroLor
                 List<PdfRow> pdf = PdfText.Rows(path, out scanned, out locked, out partial);
                 if (locked) { r.Protected = true; throw new ReadProblem("invProtected"); }
                 if (pdf.Count == 0 && partial) throw new ReadProblem("invPdfHeavy");
+                // No text and no scanned page that OCR could read.
+                if (pdf.Count == 0 && !scanned) throw new ReadProblem("invScanned");
                 r.Truncated = partial;
                 // Pages without text are pictures: the OCR reader takes them from here.
                 r.Scanned = r.OcrReviewNeeded = scanned;
@@ -577,8 +581,9 @@ namespace ValroLor
                 return pdf.Select(x => x.Cells.Select(c => c.Text).ToList()).ToList();
             }
             string why = NotText(head, n, path);
-            // A photo or a scan has no text of its own: the OCR reader takes it from here.
-            if (why == "invPicture") { r.Scanned = r.OcrReviewNeeded = true; return new List<List<string>>(); }
+            // A photo or a scan has no text of its own: the OCR reader takes it from here, when the
+            // picture opens at all.
+            if (why == "invPicture" && Picture(path)) { r.Scanned = r.OcrReviewNeeded = true; return new List<List<string>>(); }
             if (why != null) throw new ReadProblem(why);
             string[] lines = SplitLines(Decode(ReadShared(path, Budget)));
             bool more;
@@ -586,6 +591,12 @@ namespace ValroLor
             r.Truncated = more;
             raw = lines.Take(MaxLines).ToList();
             return cells;
+        }
+
+        private static bool Picture(string path)
+        {
+            try { using (FileStream s = OpenShared(path)) using (System.Drawing.Image.FromStream(s)) return true; }
+            catch (Exception ex) when (ex is ArgumentException || ex is OutOfMemoryException || ex is System.Runtime.InteropServices.ExternalException) { return false; }
         }
 
         private static readonly Regex TotalLine = new Regex(@"^(?:total|subtotal|grand total|net total|TVA|VAT)\b", RegexOptions.IgnoreCase);

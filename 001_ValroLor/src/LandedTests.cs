@@ -707,8 +707,8 @@ namespace ValroLor
                 "lcRiskShort_DAP_BuyerPremises", "lcRiskShort_DPU_BuyerPremises", "lcRiskShort_DDP_DestTerminal" };
             var missing = new List<string>(fresh);
             missing.AddRange(LandedRules.Incoterms.Select(t => "lcRiskShort_" + t));
-            // not only that the text exists: none of its five values may be empty
-            var bad = missing.Where(k => L.All(k).Length != 5 || L.All(k).Any(string.IsNullOrEmpty)).ToList();
+            // not only that the text exists: none of its values (one per screen language) may be empty
+            var bad = missing.Where(k => L.All(k).Length != L.Codes.Length || L.All(k).Any(string.IsNullOrEmpty)).ToList();
             Ok(bad.Count == 0 && L.All("lcRiskTipBuyer")[1] == "À partir d'ici, perte ou dommage sont pour vous : assurez la marchandise à partir de ce point.",
                 "risk flag: its " + missing.Count + " texts exist in the 5 languages; buyer's tooltip: "
                 + L.All("lcRiskTipBuyer")[0] + " / " + L.All("lcRiskTipBuyer")[1] + (bad.Count > 0 ? "; missing: " + string.Join(", ", bad.ToArray()) : ""));
@@ -795,7 +795,7 @@ namespace ValroLor
                 + string.Join(", ", shownLabels.ToArray()) + (badLabels.Count > 0 ? "; WRONG: " + string.Join(" | ", badLabels.ToArray()) : ""));
             // CIF and CIP: who has an insurance obligation, in the five languages
             var insurance = new[] { "lcRiskTipCIF_Buyer", "lcRiskTipCIP_Buyer", "lcRiskTipCIF_Seller", "lcRiskTipCIP_Seller" };
-            Ok(insurance.All(k => L.All(k).Length == 5 && L.All(k).All(item => !string.IsNullOrEmpty(item))) && L.All("lcRiskTipCIF_Buyer")[0].Contains("Clauses C")
+            Ok(insurance.All(k => L.All(k).Length == L.Codes.Length && L.All(k).All(item => !string.IsNullOrEmpty(item))) && L.All("lcRiskTipCIF_Buyer")[0].Contains("Clauses C")
                 && L.All("lcRiskTipCIP_Buyer")[0].Contains("Clauses A") && L.All("lcRiskShort_DDP_DestTerminal")[0] == "risk passes once cleared, before unloading"
                 && L.All("lcRiskShort_EXW")[2].StartsWith("transmisión del riesgo"),
                 "risk flag: CIF / CIP insurance lines (clauses C / A) for buyer and seller in 5 languages; DDP at the terminal 'once cleared'; Spanish labels use 'transmisión del riesgo'");

@@ -85,7 +85,7 @@ namespace ValroLor
             employees = new EmployeeStore(Folder, () => 0, false, null);
             Sections = new[] {
                 new Section("items.tsv","stock.read","id\tbrand\tnumber\tname\tlocation\tsale_price\tre" +
-                    "order\tcreated\tnotes",P("Stock items","Articles","Artículos","Lagerartikel","库存商品")),
+                    "order\tcreated\tnotes\trecord_state",P("Stock items","Articles","Artículos","Lagerartikel","库存商品")),
                 new Section("moves.tsv","stock.read","id\ttime\titem_id\ttype\tqty\tunit_cost\tunit_" +
                     "price\tdoc\tparty\tuser\tnote\twarehouse_id",P("Stock movements","Mouvements de stock","Movimientos de stock","Lagerbewegungen","库存变动")),
                 new Section("customers.tsv","customers.read","id\tname\taddress\tphone\tnif\tnis\trc" +

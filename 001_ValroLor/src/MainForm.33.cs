@@ -119,8 +119,9 @@ public partial class MainForm : Form {
             string[] words = q.ToLowerInvariant().Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
             List<List<string[]>> alts = q.Length >= 2 ? data.TranslateQuery(q, out altName) : null;
             int oi = Array.IndexOf(data.CatCode, "other");
-            // Sort is best fit first, then category, translated name and number.
-            var rows = fitRows.Where(r => (curCat == -2 || r.Cat == curCat) && Data.Match(data.Name[r.Part], words, alts))
+            // "All" (-1) and no choice (-2) keep every category; "other" also keeps uncategorised
+            // rows. Sort is best fit first, then category, translated name and number.
+            var rows = fitRows.Where(r => (curCat < 0 || r.Cat == curCat || curCat == oi && r.Cat < 0) && Data.Match(data.Name[r.Part], words, alts))
                               .OrderByDescending(r => r.Fit).ThenBy(r => r.Cat).ThenBy(r => data.TrName(data.Name[r.Part])).ThenBy(r => data.Number[r.Part])
                               .ToList();
             fitInfo.Text = (rows.Any(r => r.Fit >= Data.FitCpl) ? L.F("fitCountsPlate",

@@ -143,7 +143,7 @@ namespace ValroLor
             var done = 0;
             var stop = 0;
             Exception fatal = null;
-            var finder = ValroLor.MainForm.RfqContactFinder;
+            var finder = ValroLor.MainForm.RfqContactFinder ?? FairWebsiteEnrichment.FindContacts;
             ThreadStart read = delegate
             {
                 try

@@ -498,7 +498,7 @@ namespace ValroLor {
 
         public string ShotFile, ShotPart, ShotMachine, ShotMachPart;
 
-        private static Dictionary<string,bool> fontOk;
+        private static Dictionary<string,bool> fontOk = new Dictionary<string,bool>();
         private NoticeLabel finderNoticeLabel;
 
         private Button lcAssessmentB;

@@ -22,9 +22,10 @@ namespace ValroLor
         public const int MaxLetters = 2000000;
 
         /// <summary>
-        /// Rows of every page, top to bottom. scanned: the file has pages but no text at all (a
-        /// scan); protectedPdf: it is encrypted and cannot be opened without a password (no rows);
-        /// partial: the work limit stopped the read, or a page could not be read.
+        /// Rows of every page, top to bottom. scanned: the file has no text at all but a page that
+        /// is one picture over most of it (a scan, which OCR can read); protectedPdf: it is
+        /// encrypted and cannot be opened without a password (no rows); partial: the work limit
+        /// stopped the read, or a page could not be read.
         /// </summary>
         public static List<PdfRow> Rows(string path, out bool scanned, out bool protectedPdf, out bool partial)
         {
@@ -45,6 +46,7 @@ namespace ValroLor
             using (doc)
             {
                 int pages, letters = 0;
+                bool pictures = false;
                 try { pages = doc.NumberOfPages; }
                 catch (Exception) { throw new InvoiceImport.ReadProblem("invDamaged"); }
                 for (int i = 1; i <= pages; i++)
@@ -58,8 +60,11 @@ namespace ValroLor
                     letters += page.Letters.Count;
                     if (letters > MaxLetters) { partial = true; break; }
                     rows.AddRange(PageRows(page, i - 1));
+                    // A page without text that is one picture (as CompanyLocalDocument.ReadPages takes it for OCR).
+                    IPdfImage picture = pictures || page.Letters.Count > 0 ? null : page.GetImages().OrderByDescending(x => x.Bounds.Width * x.Bounds.Height).FirstOrDefault();
+                    pictures = pictures || (picture != null && picture.Bounds.Width * picture.Bounds.Height >= 0.5 * page.Width * page.Height);
                 }
-                scanned = rows.Count == 0 && pages > 0;
+                scanned = rows.Count == 0 && pictures;
             }
             return rows;
         }

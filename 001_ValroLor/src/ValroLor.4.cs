@@ -152,7 +152,7 @@ int owner=0;
 foreach(var line in rows.Skip(2))
 {
 if(!line.StartsWith("Method: ValroLor.",StringComparison.Ordinal))continue;
-var method=line.Substring(15);
+var method=line.Substring("Method: ValroLor.".Length);
 if(method.StartsWith("MainForm.",StringComparison.Ordinal))method=method.Substring(9);
 // The first ValroLor method line whose name starts with a group key sets the owner; owner index is
 // group index plus one because 0 means "other".

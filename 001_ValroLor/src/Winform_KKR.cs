@@ -244,15 +244,15 @@ namespace ValroLor {
 	/// its size and SHA-256 checksum have been checked.
 	/// </summary>
 	internal static class ShippingQrEncoder {
-		private const string Sha256 = "c15741d83e78b0287a9034d583ec4e98903c56b1eedecd43b550ac483c87e29e";
+		private const string Sha256 = "52f00a43f9574a411009899a6236f3efb5b597fbae0f3163dfec9cbb0c1f4d38";
 		private static readonly object Sync = new object();
 		private static Assembly library;
 		private static Assembly Library() {
 			lock (Sync) {
 				if (library != null) return library;
 				using (var stream = typeof(ShippingQrEncoder).Assembly.GetManifestResourceStream("ValroLor.ShippingZxing")) {
-					if (stream == null || stream.Length != 536576L) throw new InvalidDataException("The verified offline QR encoder is missing from this application build.");
-					var raw = new byte[536576]; int n = 0; int r;
+					if (stream == null || stream.Length != 531968L) throw new InvalidDataException("The verified offline QR encoder is missing from this application build.");
+					var raw = new byte[531968]; int n = 0; int r;
 					while (n < raw.Length && (r = stream.Read(raw, n, raw.Length - n)) > 0) n += r;
 					using (var algorithm = SHA256.Create()) {
 						if (n != raw.Length || BitConverter.ToString(algorithm.ComputeHash(raw)).Replace("-", "").ToLowerInvariant() != Sha256)

@@ -1,6 +1,10 @@
 using System;
 using System.IO;
 using ValroLor;
+using Xunit;
+
+// Windows Forms under Mono: one test at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace ValroLor.Tests
 {

@@ -6,7 +6,6 @@ using Xunit;
 
 namespace ValroLor.Tests
 {
-    [Collection("ui")]
     public class StartTests
     {
         static int Main(params string[] args)

@@ -1,0 +1,533 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using ValroLor;
+using Xunit;
+
+namespace ValroLor.Tests
+{
+    // The business jobs (stock, sales, printing, company, quotes, approvals, backup, mail), each through
+    // the entry the program's own screens call, on a workspace made in a temp folder.
+    public class BusinessTests
+    {
+        // A loaded workspace with the synthetic company and a lease, as the program has it behind the gate.
+        sealed class Ws : IDisposable
+        {
+            internal readonly string Dir;
+            internal ImsStore Ims;
+            readonly bool quiet = Quiet.Forced;
+
+            internal Ws()
+            {
+                Dir = Lease.TempDir("business");
+                Quiet.Forced = true;
+                Lease.Grant();
+                Ims = new ImsStore(Dir);
+                Ims.Load();
+                TestGuard.SyntheticCompany(Ims);
+                Ims.Settings["capital"] = "100 000 DA";
+                Ims.SaveSettings();
+            }
+
+            internal ImsStore Reload()
+            {
+                var fresh = new ImsStore(Dir);
+                fresh.Load();
+                return fresh;
+            }
+
+            internal ImsItem Item(string number, decimal qty, decimal cost)
+            {
+                return Ims.AddItem("Cummins", number, "BEARING,MAIN", "A-12", 5200, 5, qty, cost, "Supplier X", true, "main", "");
+            }
+
+            internal ImsDoc Doc(string type, ImsItem item, decimal qty, decimal price, string payment = "VIREMENT")
+            {
+                var d = new ImsDoc { Type = type, Date = ImsStore.Today(), CustName = "Client Test", CustAddress = "Alger", TvaRate = 19, Payment = payment };
+                if (payment == "TERME") d.DueDate = DateTime.Today.AddDays(30).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+                d.Lines.Add(new ImsLine { ItemId = item.Id, Number = item.Number, Name = item.Name, Qty = qty, Price = price });
+                return d;
+            }
+
+            public void Dispose()
+            {
+                PlanAccess.Revoke();
+                Quiet.Forced = quiet;
+                try { Directory.Delete(Dir, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
+            }
+        }
+
+        static string Refusal(Action a)
+        {
+            try { a(); return null; }
+            catch (Exception e) { return e.Message; }
+        }
+
+        // Job 1: the main window opens the workspace; a second copy finds ims.lock taken and stays read-only,
+        // the owner takes the daily copy.
+        [Fact]
+        public void WorkspaceIsOpenedReadOnlyWhileAnotherCopyHoldsItsLock()
+        {
+            using (var w = new Ws())
+            {
+                w.Item("3978818", 20, 3000);
+                string old = ImsStore.Override, pack = Path.Combine(w.Dir, "kk-cummins.pack");
+                var field = typeof(MainForm).GetField("ims", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+                string backup = Path.Combine(w.Dir, "backup", DateTime.Now.ToString("yyyy-MM-dd") + "-v110");
+                try
+                {
+                    ImsStore.Override = w.Dir;
+                    using (new FileStream(Path.Combine(w.Dir, "ims.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None))
+                    using (var second = new MainForm(pack))
+                    {
+                        var ims = (ImsStore)field.GetValue(second);
+                        Assert.True(ims.Loaded && ims.ReadOnly && ims.Items.Count == 1);
+                        Assert.Contains(L.T("imsLocked"), Quiet.Boxes);
+                        Assert.Equal(L.T("imsReadOnly"), Refusal(() => ims.Receive(ims.Items.Keys.First(), 1, 1, "", "", "")));
+                        Assert.False(Directory.Exists(backup));
+                    }
+                    using (var owner = new MainForm(pack))
+                    {
+                        Assert.False(((ImsStore)field.GetValue(owner)).ReadOnly);
+                        Assert.True(File.Exists(Path.Combine(backup, "items.tsv")) && File.Exists(Path.Combine(backup, ".complete-v110")));
+                    }
+                }
+                finally { ImsStore.Override = old; }
+            }
+        }
+
+        [Fact]
+        public void StockItemIsAddedReceivedEditedAndCounted()
+        {
+            using (var w = new Ws())
+            {
+                var a = w.Item("3978818", 20, 3000);
+                Assert.True(a.Qty == 20 && a.AvgCost == 3000 && w.Ims.Moves.Last().Type == "INI");
+                Assert.NotNull(Refusal(() => w.Item(" 3978818 ", 1, 1)));
+
+                w.Ims.Receive(a.Id, 10, 3600, "Supplier Y", "SUP-1", "", "IN", "main");
+                // weighted: (20 x 3000 + 10 x 3600) / 30
+                Assert.True(a.Qty == 30 && a.AvgCost == 3200, a.Qty + " @ " + a.AvgCost);
+
+                w.Ims.EditItem(a.Id, a.Name, "B-03", 5500, 5, "");
+                Assert.Equal(L.T("imsErrReason"), Refusal(() => w.Ims.Adjust(a.Id, 28, " ")));
+                Assert.Equal(L.T("imsErrQtyNegative"), Refusal(() => w.Ims.Adjust(a.Id, -1, "shelf")));
+                int moves = w.Ims.Moves.Count;
+                Assert.NotNull(Refusal(() => w.Ims.Adjust(a.Id, 28, "shelf", "main", 31)));
+                Assert.Equal(moves, w.Ims.Moves.Count);
+                w.Ims.Adjust(a.Id, 28, "counted on the shelf", "main", 30);
+                Assert.True(a.Qty == 28 && a.AvgCost == 3200 && w.Ims.Moves.Last().Type == "ADJ");
+
+                var back = w.Reload();
+                var b = back.Items[a.Id];
+                Assert.True(b.Qty == 28 && b.AvgCost == 3200 && b.SalePrice == 5500 && b.Location == "B-03" && back.LoadWarnings.Count == 0,
+                    b.Qty + " " + b.AvgCost + " " + b.SalePrice + " " + b.Location + " " + string.Join("; ", back.LoadWarnings));
+            }
+        }
+
+        [Fact]
+        public void OnlyAnUnusedItemCanBeDeleted()
+        {
+            using (var w = new Ws())
+            {
+                var used = w.Item("LF9325", 3, 1700);
+                var unused = w.Ims.AddItem("Fleetguard", "FF5052", "FILTER", "", 900, 0, 0, 0, "", false, "main", "");
+                Assert.NotNull(Refusal(() => w.Ims.DeleteItem(used.Id)));
+                w.Ims.DeleteItem(unused.Id);
+                var back = w.Reload();
+                Assert.True(back.Items.ContainsKey(used.Id) && !back.Items.ContainsKey(unused.Id) && back.LoadWarnings.Count == 0);
+                // the deleted id is never given to a new item
+                Assert.NotEqual(unused.Id, back.AddItem("Fleetguard", "FF5053", "FILTER", "", 900, 0, 0, 0, "", false, "main", "").Id);
+            }
+        }
+
+        [Fact]
+        public void StockIsTransferredBetweenWarehousesOnce()
+        {
+            using (var w = new Ws())
+            {
+                var a = w.Item("3978818", 20, 3000);
+                var depot = w.Ims.CreateWarehouse("Depot Oran");
+                Assert.NotNull(Refusal(() => w.Ims.CreateWarehouse("depot oran")));
+                string id = "WTR-" + Guid.NewGuid().ToString("N");
+                Assert.Equal(2, w.Ims.TransferWarehouse(id, a.Id, 4, "main", depot.Id, "to depot"));
+                Assert.Equal(0, w.Ims.TransferWarehouse(id, a.Id, 4, "main", depot.Id, "to depot"));
+                Assert.NotNull(Refusal(() => w.Ims.TransferWarehouse(id, a.Id, 5, "main", depot.Id, "to depot")));
+                Assert.NotNull(Refusal(() => w.Ims.TransferWarehouse("WTR-" + Guid.NewGuid().ToString("N"), a.Id, 5, depot.Id, "main", "")));
+                Assert.NotNull(Refusal(() => w.Ims.SetWarehouseActive(depot.Id, false)));
+
+                var back = w.Reload();
+                Assert.True(back.WarehouseQuantity(a.Id, "main") == 16 && back.WarehouseQuantity(a.Id, depot.Id) == 4
+                    && back.Items[a.Id].Qty == 20 && back.Items[a.Id].AvgCost == 3000);
+            }
+        }
+
+        [Fact]
+        public void PhoneStocktakeCountIsAppliedOnce()
+        {
+            using (var w = new Ws())
+            {
+                var a = w.Item("3978818", 20, 3000);
+                var b = w.Item("LF9325", 7, 1700);
+                var session = StocktakeSessions.Capture(w.Ims, new[] { a.Id, b.Id }, "main", "Shelf A");
+                Assert.Single(StocktakeSessions.Local(w.Ims));
+                var payload = SupplierDeskJson.Obj(session, "payload");
+                var lines = SupplierDeskJson.Arr(payload, "lines").Select(SupplierDeskJson.Obj).ToList();
+                // what the companion service sends back once the phone count is completed
+                var record = new Dictionary<string, object> {
+                    { "id", "rec-1" }, { "feature", "stocktake" }, { "payload", payload }, { "state", "completed" },
+                    { "expiresAt", DateTime.UtcNow.AddHours(2).ToString("o", CultureInfo.InvariantCulture) },
+                    { "counts", new List<object> {
+                        new Dictionary<string, object> { { "lineId", StocktakeSessions.Text(lines[0], "id") }, { "quantity", "18" } },
+                        new Dictionary<string, object> { { "lineId", StocktakeSessions.Text(lines[1], "id") }, { "quantity", "7" } } } } };
+                Assert.NotNull(Refusal(() => w.Ims.ApplyStocktake(session, record, "")));
+                Assert.Equal(1, w.Ims.ApplyStocktake(session, record, "phone count"));
+                Assert.Equal(0, w.Ims.ApplyStocktake(session, record, "phone count"));
+                var back = w.Reload();
+                Assert.True(back.Items[a.Id].Qty == 18 && back.Items[b.Id].Qty == 7);
+
+                // a count made before the stock moved is refused
+                var late = StocktakeSessions.Capture(w.Ims, new[] { a.Id }, "main", "Shelf B");
+                w.Ims.Receive(a.Id, 1, 3000, "", "", "");
+                var lateRecord = new Dictionary<string, object>(record);
+                lateRecord["payload"] = SupplierDeskJson.Obj(late, "payload");
+                lateRecord["id"] = "rec-2";
+                lateRecord["counts"] = new List<object> { new Dictionary<string, object> {
+                    { "lineId", a.Id.ToString(CultureInfo.InvariantCulture) }, { "quantity", "10" } } };
+                Assert.NotNull(Refusal(() => w.Ims.ApplyStocktake(late, lateRecord, "phone count")));
+                Assert.Equal(19, w.Reload().Items[a.Id].Qty);
+            }
+        }
+
+        [Fact]
+        public void BatchScanQueueIsBookedOnce()
+        {
+            using (var w = new Ws())
+            {
+                var a = w.Item("3978818", 5, 3000);
+                var queue = new InventoryScanBatch(w.Ims, "main");
+                var row = w.Ims.CaptureScanRow(a.Id, InventoryBarcode.Value(w.Ims, a.Id), "main");
+                row.Quantity = 3;
+                queue.Rows.Add(row);
+                Assert.NotNull(Refusal(() => w.Ims.ApplyScanBatch(queue, InventoryScanAction.Remove, "")));
+                Assert.NotNull(Refusal(() => { row.Quantity = 6; w.Ims.ApplyScanBatch(queue, InventoryScanAction.Remove, "shelf"); }));
+                row.Quantity = 3;
+                Assert.Equal(1, w.Ims.ApplyScanBatch(queue, InventoryScanAction.Add, "delivery"));
+                Assert.Equal(0, w.Ims.ApplyScanBatch(queue, InventoryScanAction.Add, "delivery"));
+                Assert.Equal(8, w.Ims.Items[a.Id].Qty);
+
+                // a queue scanned before the stock moved is refused whole
+                var stale = new InventoryScanBatch(w.Ims, "main");
+                stale.Rows.Add(w.Ims.CaptureScanRow(a.Id, InventoryBarcode.Value(w.Ims, a.Id), "main"));
+                w.Ims.Receive(a.Id, 1, 3000, "", "", "");
+                Assert.NotNull(Refusal(() => w.Ims.ApplyScanBatch(stale, InventoryScanAction.Verify, "count")));
+                Assert.Equal(9, w.Reload().Items[a.Id].Qty);
+            }
+        }
+
+        [Fact]
+        public void BatchScanWindowQueuesRepeatedScansAndBooksThem()
+        {
+            using (var w = new Ws())
+            using (var form = new InventoryScanBatchForm(w.Ims, "main") { StartPosition = System.Windows.Forms.FormStartPosition.Manual, Location = new System.Drawing.Point(-4000, -4000) })
+            {
+                var a = w.Item("3978818", 5, 3000);
+                form.Show();
+                Func<string, System.Windows.Forms.Control> find = name => form.Controls.Find(name, true).Single();
+                var code = (System.Windows.Forms.TextBox)find("scanBatchCode");
+                var grid = (System.Windows.Forms.DataGridView)find("scanBatchRows");
+                Action<string> scan = text =>
+                {
+                    code.Text = text;
+                    typeof(System.Windows.Forms.Control).GetMethod("OnKeyDown", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                        .Invoke(code, new object[] { new System.Windows.Forms.KeyEventArgs(System.Windows.Forms.Keys.Enter) });
+                };
+                string label = InventoryBarcode.Value(w.Ims, a.Id);
+                scan(label); scan(label); scan("9100000000000000000000000001");
+                Assert.Equal(1, grid.Rows.Count);
+                Assert.Equal("2", Convert.ToString(grid.Rows[0].Cells["quantity"].Value));
+                ((System.Windows.Forms.ComboBox)find("scanBatchAction")).SelectedItem = InventoryScanAction.Add;
+                find("scanBatchReason").Text = "delivery without paperwork";
+                ((System.Windows.Forms.Button)find("scanBatchApply")).PerformClick();
+                Assert.Equal(7, w.Reload().Items[a.Id].Qty);
+                // a fresh queue follows a booked one
+                Assert.Equal(0, grid.Rows.Count);
+            }
+        }
+
+        [Fact]
+        public void InvoiceIsIssuedCancelledAndProformaConverted()
+        {
+            using (var w = new Ws())
+            {
+                var a = w.Item("3978818", 20, 3000);
+                string year = ImsStore.Today().Substring(0, 4);
+                var d = w.Doc("FAC", a, 5, 5200);
+                d.CustAddress = "";
+                Assert.Equal(L.T("imsErrAddress"), Refusal(() => w.Ims.Validate(d)));
+                d.CustAddress = "Alger";
+                var big = w.Doc("FAC", a, 21, 5200);
+                Assert.NotNull(Refusal(() => w.Ims.Validate(big)));
+                w.Ims.Validate(d);
+                Assert.True(d.No == "FAC-" + year + "-0001" && d.BlNo == "BL-" + year + "-0001" && a.Qty == 15, d.No + " " + a.Qty);
+                Assert.True(d.Ht == 26000 && d.Tva == 4940 && d.Net == 30940 && d.Timbre == 0 && d.Lines[0].Cost == 3000);
+                var cash = w.Doc("FAC", a, 5, 5200, "CASH");
+                w.Ims.Validate(cash);
+                // cash sales carry the stamp duty: 30 940 -> 310 x 1.5
+                Assert.True(cash.No == "FAC-" + year + "-0002" && cash.Timbre == 465 && cash.Net == 31405 && a.Qty == 10);
+
+                w.Ims.Cancel(d, "returned");
+                w.Ims.Cancel(d, "again");
+                Assert.True(d.Status == "cancelled" && a.Qty == 15 && a.AvgCost == 3000);
+
+                var p = w.Doc("PRO", a, 2, 5000, "TERME");
+                w.Ims.Validate(p);
+                Assert.True(p.No == "PRO-" + year + "-0001" && a.Qty == 15);
+                var fac = w.Ims.Convert(p, ImsStore.Today());
+                Assert.True(fac.No == "FAC-" + year + "-0003" && fac.From == p.No && fac.DueDate == p.DueDate && p.Status == "converted" && a.Qty == 13);
+                Assert.Equal(L.T("imsErrConverted"), Refusal(() => w.Ims.Convert(p, ImsStore.Today())));
+                // Sales > Copy: the cancelled invoice becomes a new draft of its own
+                var copy = SalesDocumentRules.CopyDraft(d, ImsStore.Today());
+                Assert.True(copy.No == "" && copy.Lines.Single().Qty == 5 && copy.Lines.Single() != d.Lines.Single());
+                Assert.Equal("FAC-" + year + "-0004", w.Ims.Validate(copy).No);
+
+                var back = w.Reload();
+                Assert.True(back.Items[a.Id].Qty == 8 && back.Docs.Count == 5 && back.LoadWarnings.Count == 0
+                    && back.Docs.Single(x => x.No == d.No).Status == "cancelled" && back.Docs.Single(x => x.No == d.No).Payment == "VIREMENT"
+                    && back.Docs.Single(x => x.No == cash.No).Timbre == 465);
+            }
+        }
+
+        [Fact]
+        public void InvoiceAndDeliveryNoteArePrinted()
+        {
+            using (var w = new Ws())
+            {
+                var a = w.Item("3978818", 20, 3000);
+                var d = w.Doc("FAC", a, 5, 5200);
+                w.Ims.Validate(d);
+                string invoice = ImsPrint.Write(w.Ims, d, false), note = ImsPrint.Write(w.Ims, d, true);
+                Assert.True(invoice.StartsWith(Path.Combine(w.Dir, "documents")) && invoice != note);
+                string html = File.ReadAllText(invoice);
+                Assert.Contains(d.No, html);
+                Assert.Contains("SYNTHETIC TEST COMPANY", html);
+                Assert.Contains(System.Net.WebUtility.HtmlEncode(FrenchWords.Dinars(d.Net)), html);
+                Assert.Contains(d.BlNo, File.ReadAllText(note));
+            }
+        }
+
+        [Fact]
+        public void CompanyProfileIsSavedWithItsLayoutAndPrintsTheInvoice()
+        {
+            using (var w = new Ws())
+            {
+                var profile = CompanyProfileStore.Load(w.Ims);
+                Assert.True(!profile.Completed && profile.Country == "DZ");
+                profile.Role = "both"; profile.Language = "fr";
+                profile.Identifiers.Single(x => x.Key == "nif").Value = "000000000000009";
+                profile.Country = "Algeria";
+                Assert.Throws<ArgumentException>(() => CompanyProfileStore.Save(w.Ims, profile));
+                profile.Country = "DZ";
+                CompanyProfileStore.Save(w.Ims, profile);
+
+                var back = w.Reload();
+                var saved = CompanyProfileStore.Load(back);
+                Assert.True(saved.Completed && saved.TemplateVersion == 1 && saved.Company == "SYNTHETIC TEST COMPANY"
+                    && back.Settings["nif"] == "000000000000009");
+                var standard = CompanyTemplateStore.Load(back, saved.TemplateId, 1);
+                standard.Columns[0].Label = "Réf.";
+                var edited = CompanyTemplateStore.Save(back, standard, null, "");
+                Assert.True(edited.Id == standard.Id && edited.Version == 2 && CompanyTemplateStore.Load(back, edited.Id, 1).Columns[0].Label != "Réf.");
+
+                // an invoice issued under the completed profile prints through its frozen layout
+                var a = w.Item("3978818", 20, 3000);
+                var d = w.Doc("FAC", a, 5, 5200);
+                w.Ims.Validate(d);
+                string path = ImsPrint.Write(w.Ims, d, false);
+                Assert.StartsWith("company-", Path.GetFileName(path));
+                string html = File.ReadAllText(path);
+                Assert.Contains(System.Net.WebUtility.HtmlEncode("SYNTHETIC TEST COMPANY"), html);
+                Assert.Contains("000000000000009", html);
+            }
+        }
+
+        [Fact]
+        public void CustomerApprovalLinkIsKeptForTheQuoteItWasMadeFor()
+        {
+            using (var w = new Ws())
+            {
+                var a = w.Item("3978818", 20, 3000);
+                var quote = w.Ims.Validate(w.Doc("QUO", a, 2, 5200));
+                var store = new CustomerQuoteStore(w.Ims);
+                var request = store.Prepare(quote, DateTime.UtcNow.AddDays(14));
+                Assert.Equal(SupplierDeskJson.Text(request, "requestId"), SupplierDeskJson.Text(store.Prepare(quote, DateTime.UtcNow.AddDays(14)), "requestId"));
+                string token = new string('a', 32) + new string('0', 32);
+                // the companion service answers the create with its record, the token and the link
+                Func<object, Dictionary<string, object>> answer = payload => new Dictionary<string, object> {
+                    { "record", new Dictionary<string, object> { { "id", "rec_1" }, { "feature", "quote" }, { "state", "open" }, { "payload", payload } } },
+                    { "token", token }, { "url", "" } };
+                var wrong = SupplierDeskJson.Decode(SupplierDeskJson.Encode(SupplierDeskJson.Obj(request, "payload")));
+                wrong["revision"] = 7;
+                Assert.Throws<InvalidDataException>(() => store.Published(quote, answer(wrong)));
+                Assert.Equal("", store.Link(quote.No));
+                store.Published(quote, answer(SupplierDeskJson.Obj(request, "payload")));
+                Assert.Equal("https://partsdesk.example/companion#" + token, store.Link(quote.No));
+                Assert.True(CustomerQuoteSnapshot.Matches(w.Ims, quote, store.WorkspaceId(false), store.Record(quote.No)));
+                quote.Lines[0].Price = 5000;
+                Assert.False(CustomerQuoteSnapshot.Matches(w.Ims, quote, store.WorkspaceId(false), store.Record(quote.No)));
+            }
+        }
+
+        [Fact]
+        public void PurchaseOrderNeedsAnotherEmployeesApprovalWhenThePolicyIsOn()
+        {
+            using (var w = new Ws())
+            {
+                const string pw = "correct horse battery";
+                try
+                {
+                    EmployeeAccess.Configure(new EmployeeStore(w.Dir, () => 10, true));
+                    EmployeeAccess.Bootstrap("admin", "Admin", pw);
+                    EmployeeAccess.Store.Add(EmployeeAccess.ActiveSession, "buyer", "Buyer", "Manager", pw);
+                    var approvals = new BusinessApprovalStore(w.Ims);
+                    Assert.False(approvals.Enabled);
+                    approvals.Configure(true);
+                    Assert.True(approvals.Enabled);
+
+                    var item = w.Item("3978818", 2, 3000);
+                    EmployeeAccess.Authenticate("buyer", pw);
+                    var purchases = new PurchaseStore(w.Ims);
+                    var order = purchases.NewOrder();
+                    order.Supplier = "SYNTHETIC supplier";
+                    order.Lines.Add(new PurchaseLine { ItemId = item.Id, Quantity = 5, UnitPrice = 3100 });
+                    order = purchases.SaveDraft(order);
+                    Assert.Throws<UnauthorizedAccessException>(() => approvals.Configure(false));
+                    Assert.ThrowsAny<Exception>(() => purchases.Order(order.Id, order.Revision));
+                    var request = approvals.Submit(order.Id);
+                    Assert.ThrowsAny<Exception>(() => approvals.Decide(request.Id, true, ""));
+
+                    EmployeeAccess.Authenticate("admin", pw);
+                    approvals.Decide(request.Id, true, "");
+                    Assert.Equal("approved", approvals.List().Single().Status);
+                    EmployeeAccess.Authenticate("buyer", pw);
+                    Assert.Equal("ordered", purchases.Order(order.Id, order.Revision).Status);
+                    Assert.Contains(approvals.History(), r => r[2] == "approval-policy");
+                }
+                finally { EmployeeAccess.Configure(null); }
+            }
+        }
+
+        [Fact]
+        public void PlacedPurchaseOrderIsPrinted()
+        {
+            using (var w = new Ws())
+            {
+                var item = w.Item("3978818", 2, 3000);
+                var purchases = new PurchaseStore(w.Ims);
+                var order = purchases.NewOrder();
+                order.Supplier = "SYNTHETIC <Supplier> & Co";
+                order.Lines.Add(new PurchaseLine { ItemId = item.Id, Quantity = 5, UnitPrice = 3100 });
+                order = purchases.SaveDraft(order);
+                order = purchases.Order(order.Id, order.Revision);
+                string path = PurchasePrint.Write(purchases.Folder, order);
+                Assert.Equal(Path.Combine(purchases.Folder, "prints", order.Id + ".html"), path);
+                string html = File.ReadAllText(path);
+                Assert.Contains("SYNTHETIC &lt;Supplier&gt; &amp; Co", html);
+                Assert.Contains("3978818", html);
+                order.Id = "../PO-2024-0001";
+                Assert.Throws<InvalidOperationException>(() => PurchasePrint.Write(purchases.Folder, order));
+            }
+        }
+
+        [Fact]
+        public void BusinessBackupIsRestoredIntoANewWorkspace()
+        {
+            using (var w = new Ws())
+            {
+                var a = w.Item("3978818", 20, 3000);
+                w.Ims.Validate(w.Doc("FAC", a, 5, 5200));
+                string outside = Lease.TempDir("backup-out");
+                try
+                {
+                    string zip = Path.Combine(outside, "backup.zip");
+                    Assert.ThrowsAny<Exception>(() => BusinessBackup.Save(w.Ims, Path.Combine(w.Dir, "inside.zip")));
+                    BusinessBackup.Save(w.Ims, zip);
+                    var restored = BusinessBackup.Restore(w.Ims, zip, outside);
+                    Assert.True(File.Exists(restored.SafetyBackup));
+                    var copy = new ImsStore(restored.Workspace);
+                    copy.Load();
+                    Assert.True(copy.Items[a.Id].Qty == 15 && copy.Docs.Count == 1 && copy.LoadWarnings.Count == 0);
+
+                    string csv = Path.Combine(outside, "tables.zip");
+                    BusinessBackup.Export(w.Ims, csv);
+                    using (var file = File.OpenRead(csv))
+                    using (var archive = new BusinessZip(file, false))
+                        Assert.Contains(archive.Entries.Cast<object>(), e => BusinessZip.Name(e) == "items.csv");
+                }
+                finally { Directory.Delete(outside, true); }
+            }
+        }
+
+        [Fact]
+        public void LocalRecordsViewerReadsTheWorkspaceTables()
+        {
+            using (var w = new Ws())
+            {
+                var a = w.Item("3978818", 20, 3000);
+                w.Ims.Validate(w.Doc("FAC", a, 5, 5200));
+                var reader = new LocalRecordsReader(w.Dir);
+                var items = reader.Sections.Single(s => s.FileName == "items.tsv");
+                var docs = reader.Sections.Single(s => s.FileName == "docs.tsv");
+                Assert.True(reader.Can(items, true));
+                Assert.Contains(reader.Rows(items, "", false), r => r[2] == "3978818");
+                Assert.Single(reader.Rows(docs, "FAC-", false));
+                Assert.Empty(reader.Rows(items, "no such part", false));
+            }
+        }
+
+        [Fact]
+        public void RequestsForQuotationAreMailedThroughTheSavedAccount()
+        {
+            string folder = Lease.TempDir("mail");
+            string old = MailAccountStore.FolderOverride;
+            int pause = RfqSender.PauseMs;
+            try
+            {
+                using (var smtp = new SmtpStandIn("app-password"))
+                {
+                    MailAccountStore.FolderOverride = Path.Combine(folder, "accounts");
+                    MailAccountStore.Save(folder, new MailAccount { Email = "buyer@example.test", DisplayName = "Buyer", SmtpHost = "127.0.0.1",
+                        SmtpPort = smtp.Port, SmtpSecurity = MailSecurity.None, SaveSentCopy = false }, "app-password");
+                    string password;
+                    var account = MailAccountStore.Load(folder, out password);
+                    Assert.True(account != null && account.SmtpSecurity == MailSecurity.None && account.SmtpPort == smtp.Port && password == "app-password");
+                    Assert.DoesNotContain("app-password", File.ReadAllText(Directory.GetFiles(MailAccountStore.FolderOverride).Single()));
+
+                    RfqSender.PauseMs = 0;
+                    Func<string, RfqOutgoing> rfq = to => new RfqOutgoing { Email = to, Supplier = new RfqSupplier { Name = "Supplier " + to },
+                        Message = new RfqMessageParts { Subject = "RFQ 3978818", Text = "Please quote 5 x 3978818." } };
+                    var sent = RfqSender.Send(account, password, new[] { rfq("sales@one.test"), rfq("unknown@two.test"), rfq("parts@three.test") }, null, null);
+                    Assert.True(sent[0].Sent && !sent[1].Sent && sent[1].Failure == MailFailure.Recipient && sent[2].Sent,
+                        string.Join(" | ", sent.Select(o => o.Failure + " " + o.Detail)));
+                    Assert.Equal(2, smtp.Messages.Count);
+                    Assert.Contains("Subject: RFQ 3978818", smtp.Messages[0]);
+                    Assert.True(smtp.Logins.All(l => l == "buyer@example.test"));
+
+                    var refused = RfqSender.Send(account, "wrong", new[] { rfq("sales@one.test"), rfq("parts@three.test") }, null, null);
+                    Assert.True(refused.All(o => !o.Sent && o.Failure == MailFailure.Login) && smtp.Messages.Count == 2);
+
+                    account.SmtpHost = "192.0.2.1";
+                    Assert.Equal(MailFailure.Setup, RfqSender.Send(account, password, new[] { rfq("sales@one.test") }, null, null)[0].Failure);
+                }
+            }
+            finally
+            {
+                RfqSender.PauseMs = pause;
+                MailAccountStore.FolderOverride = old;
+                Directory.Delete(folder, true);
+            }
+        }
+    }
+}

@@ -1,0 +1,658 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Reflection;
+using System.Security.Cryptography;
+using System.Text;
+using System.Windows.Forms;
+using Xunit;
+
+namespace ValroLor.Tests
+{
+    // Needs the Windows file-identity API (kernel32 GetFileInformationByHandle), which Mono does not have.
+    sealed class WindowsFactAttribute : FactAttribute
+    {
+        public WindowsFactAttribute()
+        {
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+                Skip = "Needs kernel32 GetFileInformationByHandle (catalogue cache and pack file stamps).";
+        }
+    }
+
+    // The parts finder and its catalogues, through the classes the finder and the Catalogues dialog call.
+    public class FinderTests : IDisposable
+    {
+        // A small Cummins pack in the sectioned text format Data.ReadCatalogue reads (PARTS sorted by Norm).
+        const string PackText =
+            "#SRC 2\n" +
+            "0\tCummins parts catalogue\tCummins Inc.\t0.95\thttps://parts.example.test/cat\n" +
+            "1\tDealer list\tSample Dealer\t0.5\n" +
+            "#PARTS 6\n" +
+            "Cummins\t3803361\t3803361\tM11 water pump\t10\t0\n" +
+            "Cummins\t3908120\t3908120\tFuel filter\t11\t1\n" +
+            "Cummins\t3908121\t3908121\tFuel filter head\t12\t1\n" +
+            "Cummins\t4089908\t4089908\tOil filter\t13\t1\n" +
+            "Cummins\t4089909\t4089909\tOil filter\t14\t1\n" +
+            "Fleetguard\tFF5052\tFF5052\tFuel filter\t15\t1\n" +
+            "#CAT 2\npumps\tPumps\tPompes\tBombas\tPumpen\t泵\nfilters\tFilters\tFiltres\tFiltros\tFilter\t滤清器\n" +
+            "#LINKS 2\n1\t5\tS\t0\t12\n3\t4\tR\t0\t\n" +
+            "#ENG 2\n0\tM11 engine\tM11|10.8|E\tCummins\n1\tISB engine\tISB|5.9|E\tCummins\n" +
+            "#APPS 3\n0\t0\tM11\tTier 3\t1234\t0\n1\t0\tM11\t\t\t1\n2\t1\tM11\t\t\t1\n" +
+            "#WORDS 7\nfilter\t1,2,3,4,5\nfuel\t1,2,5\nhead\t2\nm11\t0\noil\t3,4\npump\t0\nwater\t0\n" +
+            "#FAM 1\nM11\t0,1,2\n" +
+            "#MACH 1\nKomatsu\tPC400\tExcavator\t2005\t2010\tverified\t\tCummins M11\tM11\tTier 3\tPC400\tM11|10.8|E\n" +
+            "#I18W 1\nfilter\tfiltre\tfiltro\tFilter\t滤清器\n" +
+            "#CPLP 2\n1234\t0\tpump\t\t0\t7\n9999\t1\n";
+
+        readonly string dir = Lease.TempDir("finder");
+        readonly string oldOverride = ImsStore.Override;
+
+        public FinderTests() { ImsStore.Override = dir; Lease.Grant(); }
+
+        public void Dispose()
+        {
+            PlanAccess.Revoke();
+            ImsStore.Override = oldOverride;
+            try { Directory.Delete(dir, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
+        }
+
+        static Data Pack(string extra = "") { return Data.ReadCatalogue(new StringReader(PackText + extra)); }
+
+        static string Folder(string root, params string[] nameThenText)
+        {
+            Directory.CreateDirectory(root);
+            for (int i = 0; i < nameThenText.Length; i += 2)
+                File.WriteAllText(Path.Combine(root, nameThenText[i] + ".tsv"), nameThenText[i + 1], new UTF8Encoding(false));
+            return root;
+        }
+
+        const string DeutzSources = "id\ttitle\tpublisher\turl\trights\tevidence\tscope\tedition\tdenominator\tdenominator_evidence\n" +
+            "dz1\tDEUTZ parts list\tDEUTZ AG\thttps://parts.example.test/deutz\tdistributable\tPublic list, licence on page 2\tTCD 2012\t2020\t5\tCounted index pages\n";
+
+        // A DEUTZ TSV bundle as the Catalogues dialog imports it.
+        string DeutzBundle(string name)
+        {
+            return Folder(Path.Combine(dir, name),
+                "sources", DeutzSources,
+                "parts", "number\tname\tcategory\tsource\tpage\tstatus\n" +
+                    "04123456\tOil filter\tfilters\tdz1\t3\tsuperseded\n04123457\tOil filter\tfilters\tdz1\t3\tcurrent\n",
+                "relations", "from_brand\tfrom_number\trelation\tto_brand\tto_number\tsource\tpage\tnote\n" +
+                    "DEUTZ\t04123456\treplaced_by\tDEUTZ\t04123457\tdz1\t3\t\n" +
+                    "DEUTZ\t04123457\tsupplier_equivalent\tMANN\tW 712/75\tdz1\t4\t\n" +
+                    "DEUTZ\t04123457\tcandidate\tHENGST\tH14W\tdz1\t4\tunverified\n",
+                "applications", "number\tfamily\tmodel\tserial_from\tserial_to\tsource\tpage\tnote\n" +
+                    "04123457\t2012\tTCD 2012 L04\t10000000\t19999999\tdz1\t5\t\n");
+        }
+
+        DeutzCatalog Deutz()
+        {
+            var deutz = DeutzCatalog.Load(DeutzCatalog.DefaultDirectory);
+            deutz.ImportBundle(DeutzBundle("deutz-bundle"), false);
+            return deutz;
+        }
+
+        VolvoCatalog Volvo()
+        {
+            var volvo = VolvoCatalog.Load(VolvoCatalog.DefaultDirectory);
+            volvo.ImportBundle(Folder(Path.Combine(dir, "volvo-bundle"),
+                "sources", "id\ttitle\tpublisher\turl\trights\tevidence\n" +
+                    "vv1\tVolvo Penta parts list\tVolvo Penta\thttps://parts.example.test/volvo\tlocal-use\tDealer agreement 2024\n",
+                "parts", "brand\tnumber\tname\tcategory\tsource\tpage\tstatus\n" +
+                    "VOLVO PENTA\t21707134\tOil filter\tfilters\tvv1\t7\tcurrent\n",
+                "applications", "brand\tnumber\tfamily\tmodel\tserial_from\tserial_to\tsource\tpage\n" +
+                    "VOLVO PENTA\t21707134\tD13\tD13-MH\t\t\tvv1\t8\n",
+                "aliases", "brand\tnumber\talias\tsource\tpage\tnote\n" +
+                    "VOLVO PENTA\t21707134\tVOE21707134\tvv1\t7\tprinted on the box label\n"), true);
+            return volvo;
+        }
+
+        // J1: number, prefixed number, word, translated word and CPL search of the Cummins pack.
+        [Fact]
+        public void CumminsPackIsSearchedByNumberWordsAndCpl()
+        {
+            var d = Pack();
+            Assert.Equal(1, d.SearchNumber("3908120", 50)[0]);
+            Assert.Contains(1, d.SearchNumber("C3908120", 50));
+            Assert.Equal(new[] { 2, 1 }, d.Rank(d.SearchNumber("390812", 50), "3908121"));
+            string english;
+            Assert.Equal(new[] { 1, 2, 5 }, d.WordSearch("fuel filter", 100, out english).OrderBy(p => p).ToArray());
+            var french = d.WordSearch("filtre", 100, out english);
+            Assert.Contains("filter", english);
+            Assert.Equal(new[] { 1, 2, 3, 4, 5 }, french.OrderBy(p => p).ToArray());
+            Assert.Equal(new List<int> { 0 }, d.PartsForCpl("1234"));
+            Assert.Equal(4, d.Latest(3));
+            string detail = d.Describe(1);
+            Assert.Contains("FF5052", detail);
+            Assert.Contains("Fuel filter", detail);
+        }
+
+        // J2: machine → family parts ranked by engine model and source trust, then refined by the plate CPL.
+        [Fact]
+        public void MachinePartsAreRankedByEngineAndPlate()
+        {
+            var d = Pack();
+            Machine m = d.Machines.Single();
+            var fit = d.MachineParts(m, d.Family[m.Family], null).ToDictionary(r => r.Part, r => r.Fit);
+            Assert.Equal(Data.FitVerified, fit[0]);   // exact model, trusted source
+            Assert.Equal(Data.FitPossible, fit[1]);   // exact model, one untrusted source
+            Assert.Equal(Data.FitVerify, fit[2]);     // another engine model of the family
+            var plate = d.MachineParts(m, d.Family[m.Family], new Data.Plate { Cpl = "1234" }).ToDictionary(r => r.Part);
+            Assert.Equal(Data.FitCpl, plate[0].Fit);
+            Assert.StartsWith("CPL 1234", plate[0].Evidence);
+            Assert.Equal(Data.FitVerify, plate[1].Fit); // listed only for another CPL
+            // The machine tab's part filter, by typed word or by translation.
+            Assert.True(Data.Match(d.Name[1], new[] { "fuel" }, null));
+            Assert.False(Data.Match(d.Name[0], new[] { "fuel" }, null));
+            string english;
+            Assert.True(Data.Match(d.Name[1], new[] { "filtre" }, d.TranslateQuery("filtre", out english)));
+        }
+
+        // J3: a pasted list line finds its part; footers and unknown numbers find none.
+        [Fact]
+        public void PastedListLinesFindTheirParts()
+        {
+            var d = Pack();
+            string q;
+            Assert.Equal(1, PartsListXref.LookupLine(d, "1\t3908120\tFuel filter\t2", true, out q));
+            Assert.Equal("3908120", q);
+            Assert.Equal(1, PartsListXref.LookupLine(d, "C3908120", false, out q));
+            Assert.Equal(-1, PartsListXref.LookupLine(d, "Total\t12345678", true, out q));
+            Assert.Equal("", q);
+            Assert.Equal(-1, PartsListXref.LookupLine(d, "9999999\tUnknown part", false, out q));
+            Assert.Equal("9999999", q);
+        }
+
+        // J21: a stock CSV overlays quantities on the pack; spellings of one number are totalled.
+        [Fact]
+        public void StockFileTotalsQuantitiesPerNumber()
+        {
+            var d = Pack();
+            string file = Path.Combine(dir, "stock.csv");
+            File.WriteAllText(file, "Part number;Qty\n3908120;3\n39-08120;2\nFF5052;1,5\nXY;4\n4089909\n3803361,2\n");
+            Assert.Equal(4, d.LoadStock(file));
+            Assert.Equal(5, d.Stock["3908120"]);
+            Assert.Equal(2, d.Stock["FF5052"]);   // decimal comma 1.5, rounded to even
+            Assert.Equal(1, d.Stock["4089909"]);  // no quantity: one unit
+            Assert.Equal(2, d.Stock["3803361"]);
+            Assert.Contains("5", d.StockText(1, null));
+            Assert.Equal("", d.StockText(2, null));
+        }
+
+        // J9 (DEUTZ): import a bundle into a new generation, re-import adds nothing, coverage, export and re-import.
+        [Fact]
+        public void DeutzBundleImportsCoversAndExports()
+        {
+            var deutz = DeutzCatalog.Load(DeutzCatalog.DefaultDirectory);
+            var report = deutz.ImportBundle(DeutzBundle("deutz-bundle"), false);
+            Assert.Equal(2, report.AddedReferences);
+            Assert.Equal(3, report.AddedRelations);
+            Assert.Equal(1, report.AddedApplications);
+            Assert.NotNull(report.Generation);
+            Assert.Equal(report.Generation, File.ReadAllText(Path.Combine(DeutzCatalog.DefaultDirectory, "current.txt")).Trim());
+            var again = deutz.ImportBundle(DeutzBundle("deutz-bundle"), false);
+            Assert.Equal(0, again.AddedEvidence);
+            Assert.Null(again.Generation);
+            var reloaded = DeutzCatalog.Load(DeutzCatalog.DefaultDirectory, true);
+            Assert.Equal(2, reloaded.PartsCount);
+            Assert.Equal(3, reloaded.ReadSnapshot().Relations.Count);
+            var row = reloaded.GetCoverage().Rows.Single();
+            Assert.Equal(5, row.Denominator);
+            Assert.Equal(2, row.References);
+            string export = Path.Combine(dir, "deutz-export");
+            reloaded.ExportBundle(export, true);
+            Assert.Throws<InvalidDataException>(() => reloaded.ExportBundle(export, true));
+            var copy = DeutzCatalog.Load(Path.Combine(dir, "deutz-copy"));
+            Assert.Equal(2, copy.ImportBundle(export, false).AddedReferences);
+            Assert.Throws<UnauthorizedAccessException>(() => reloaded.ImportBundle(export, false));
+        }
+
+        // J9 (DEUTZ): bundles that break the provenance and number rules are refused whole.
+        [Fact]
+        public void DeutzBundleRulesRefuseBadData()
+        {
+            var deutz = DeutzCatalog.Load(DeutzCatalog.DefaultDirectory);
+            string parts = "number\tname\tcategory\tsource\tpage\tstatus\n";
+            Func<string, string, string, string> bundle = (name, sources, rows) =>
+                Folder(Path.Combine(dir, name), "sources", sources, "parts", parts + rows);
+            string local = DeutzSources.Replace("distributable", "local-use");
+            // Local-use data needs the local-use choice; reference-only sources may not supply rows;
+            // DEUTZ numbers keep all eight digits; a source id cannot come back with other metadata.
+            Assert.Throws<InvalidDataException>(() => deutz.ImportBundle(bundle("b1", local, "04123456\tFilter\t\tdz1\t3\tcurrent\n"), false));
+            Assert.Throws<InvalidDataException>(() => deutz.ImportBundle(bundle("b2", DeutzSources.Replace("distributable", "reference-only"), "04123456\tFilter\t\tdz1\t3\tcurrent\n"), false));
+            Assert.Throws<InvalidDataException>(() => deutz.ImportBundle(bundle("b3", DeutzSources, "4123456\tFilter\t\tdz1\t3\tcurrent\n"), false));
+            Assert.NotNull(deutz.ImportBundle(bundle("b4", local, "04123456\tFilter\t\tdz1\t3\tcurrent\n"), true).Generation);
+            Assert.Throws<InvalidDataException>(() => deutz.ImportBundle(bundle("b5", DeutzSources, "04123457\tFilter\t\tdz1\t3\tcurrent\n"), false));
+            Assert.Throws<InvalidDataException>(() => deutz.ExportBundle(Path.Combine(dir, "no-export"), true));
+            Assert.False(Directory.Exists(Path.Combine(dir, "no-export")));
+            Assert.Equal(1, DeutzCatalog.Load(DeutzCatalog.DefaultDirectory).PartsCount);
+        }
+
+        // J9 (Volvo): import with its alias table, coverage, and the local-use export rule.
+        [Fact]
+        public void VolvoBundleImportsWithAliases()
+        {
+            var volvo = Volvo();
+            var reloaded = VolvoCatalog.Load(VolvoCatalog.DefaultDirectory, true);
+            Assert.Equal(1, reloaded.PartsCount);
+            var snapshot = reloaded.ReadSnapshot();
+            Assert.Equal("VOE21707134", snapshot.Aliases.Single().Alias);
+            Assert.Equal("VOLVO PENTA", snapshot.Applications.Single().Brand);
+            var coverage = reloaded.GetCoverage();
+            Assert.Equal(1, coverage.TotalAliases);
+            Assert.Equal(1, coverage.Rows.Single().References);
+            Assert.Throws<InvalidDataException>(() => reloaded.ExportBundle(Path.Combine(dir, "volvo-export"), true));
+            reloaded.ExportBundle(Path.Combine(dir, "volvo-export"), false);
+            Assert.True(File.Exists(Path.Combine(dir, "volvo-export", "aliases.tsv")));
+            Assert.Throws<InvalidDataException>(() => volvo.ImportBundle(Path.Combine(dir, "volvo-export"), false));
+        }
+
+        // J7/J10: the shared catalogue joins the Cummins pack, DEUTZ and Volvo: search, replacement chain, fitment.
+        [Fact]
+        public void SharedCatalogueSearchesChainsAndAssesses()
+        {
+            var shared = UnifiedPartAdapters.CreateCatalog(Pack(), Deutz(), Volvo());
+            Assert.Equal("3908120", shared.Search("3908120", "Cummins", false, 10).Single().DisplayNumber);
+            Assert.Equal("MANN", shared.Search("W 712/75", "", false, 10).Single().Brand);
+            Assert.Equal("21707134", shared.Search("VOE21707134", "VOLVO PENTA", true, 10).Single().DisplayNumber);
+            string old = BrandCatalogRules.IdFor("DEUTZ", "04123456"), current = BrandCatalogRules.IdFor("DEUTZ", "04123457");
+            var path = shared.ReplacementChains(old, 8, 64).Paths.Single();
+            Assert.Equal("terminal", path.EndReason);
+            Assert.Equal(new[] { "04123456", "04123457" }, path.Parts.Select(p => p.DisplayNumber).ToArray());
+            var engine = new EngineIdentity { Brand = "DEUTZ", Family = "2012", Model = "TCD 2012 L04", Serial = "12345678" };
+            Assert.Equal("documented_match", shared.Assess(current, engine).Status);
+            engine.Serial = "20000000";
+            Assert.Equal("outside_recorded_scope", shared.Assess(current, engine).Status);
+            engine.Serial = "";
+            var missing = shared.Assess(current, engine);
+            Assert.Equal("possible", missing.Status);
+            Assert.Contains("serial", missing.MissingFields);
+        }
+
+        // J7/J8: the DEUTZ brand finder redirects a supplier number to its original and lists engine applications.
+        [Fact]
+        public void BrandFinderRedirectsToOriginalsAndListsApplications()
+        {
+            var session = BrandFinderSession.Create(Deutz(), null, "DEUTZ");
+            Assert.Equal("04123457", session.Search("W 712/75", "DEUTZ", "", false, 10).Single().DisplayNumber);
+            Assert.Contains("2012", session.Families("DEUTZ"));
+            Assert.Equal("04123457", session.ApplicationParts("DEUTZ", "2012", "", false, 100).Single().DisplayNumber);
+            Assert.Empty(session.ApplicationParts("DEUTZ", "912", "", false, 100));
+        }
+
+        // J11: manufacturer references offered for a DEUTZ original; candidate links only on request.
+        [Fact]
+        public void ManufacturerCandidatesHonourCandidateChoice()
+        {
+            var session = ManufacturerCandidateSession.Create(UnifiedPartAdapters.CreateCatalog(null, Deutz(), null));
+            Assert.Equal(new[] { "DEUTZ", "MANN" }, session.Manufacturers("DEUTZ", null, false).ToArray());
+            Assert.Contains("HENGST", session.Manufacturers("DEUTZ", null, true));
+            var original = session.Search("W 712/75", "DEUTZ", null, new[] { "MANN" }, false, 10).Single();
+            Assert.Equal("04123457", original.DisplayNumber);
+            var offer = session.Candidates(original.Id, new[] { "MANN" }, false).Single();
+            Assert.False(offer.IsOriginal);
+            Assert.Equal("supplier_equivalent", offer.Assertions.Single().Kind);
+            Assert.Empty(session.Candidates(original.Id, new[] { "HENGST" }, false));
+            Assert.True(session.Candidates(original.Id, new[] { "HENGST" }, true).Single().Candidate);
+        }
+
+        // J12: related variants of a water pump from the variant bundle, scoped by engine.
+        [Fact]
+        public void VariantsCompareDocumentedAttributesWithinEngineScope()
+        {
+            string bundle = Folder(Path.Combine(dir, "part-variants"),
+                "sources", "id\ttitle\tpublisher\turl\tfile\trights\trights_evidence\tverified\n" +
+                    "s1\tPump sheet\tPump maker\thttps://pumps.example.test/sheet\t\tdistributable\tlicence\t2024-01-01\n",
+                "mentions", "brand\tnumber\tname\tengine_brand\tengine_models\tcomponent\tsource_id\tpage\tsnippet\tstatus\n" +
+                    "CUMMINS\t4972853\tWater pump\tCUMMINS\tM11\twater-pump\ts1\t2\tM11 pump\tdocumented\n",
+                "attributes", "brand\tnumber\tengine_brand\tengine_models\tcomponent\tattribute\tvalue\tunit\tsource_id\tpage\tsnippet\tstatus\n" +
+                    "CUMMINS\t3803361\tCUMMINS\tM11\twater-pump\tshaft_configuration\tshort\t\ts1\t3\tshort shaft\tdocumented\n" +
+                    "CUMMINS\t4972853\tCUMMINS\tM11\twater-pump\tshaft_configuration\tlong\t\ts1\t3\tlong shaft\tdocumented\n",
+                "research", "id\tengine_brand\tengine_models\tcomponent\tbrand\tnumber\tquestion\tstatus\tsource_url\tresult\tverified\n" +
+                    "r1\tCUMMINS\tM11\twater-pump\tCUMMINS\t3803361\tWhich impeller?\topen\t\t\t\n");
+            var variants = PartVariantCatalog.Create(Pack(), bundle);
+            var result = variants.Related("Cummins", "3803361", new EngineIdentity { Brand = "CUMMINS", Model = "M11" });
+            Assert.Equal("searched_part", result.Matches[0].Relationship);
+            var other = result.Matches.Single(x => x.Part.Number == "4972853");
+            Assert.Equal("different_configuration", other.Relationship);
+            Assert.Equal("different", other.Differences.Single(x => x.Key == "shaft_configuration").Status);
+            Assert.Equal("r1", result.Research.Single().Id);
+            var outside = variants.Related("Cummins", "3803361", new EngineIdentity { Brand = "CUMMINS", Model = "ISB" });
+            Assert.Contains("variant_outside_scope", outside.Warnings);
+            Assert.Empty(outside.Matches);
+        }
+
+        static byte[] Gzip(byte[] plain)
+        {
+            var memory = new MemoryStream();
+            using (var gzip = new GZipStream(memory, CompressionMode.Compress)) gzip.Write(plain, 0, plain.Length);
+            return memory.ToArray();
+        }
+
+        static string Sha(byte[] bytes) { using (var sha = SHA256.Create()) return CatalogueDownload.Hex(sha.ComputeHash(bytes)); }
+
+        // kk-verified-replacements.pack in the KKVERIFIED container VerifiedReplacementDelivery reads.
+        static byte[] VerifiedPack(string generation, string toNumber, bool damage = false)
+        {
+            string claims = "[{\"id\":\"c1\",\"from_brand\":\"HYUNDAI\",\"from_number\":\"11N6-90700\",\"to_brand\":\"HYUNDAI\",\"to_number\":\"" + toNumber +
+                "\",\"relation\":\"superseded_by\",\"approval\":\"primary_manufacturer\",\"source_url\":\"https://parts.example.test/hyundai\",\"corroboration_url\":\"\"," +
+                "\"source_text\":\"Superseded in bulletin 12\",\"conditions_json\":{\"unconditional\":true,\"raw\":\"\",\"models\":[],\"serial_from\":\"\",\"serial_to\":\"\",\"effective_from\":\"\",\"effective_to\":\"\"}}]";
+            byte[] claimBytes = Encoding.UTF8.GetBytes(claims);
+            byte[] manifest = Encoding.UTF8.GetBytes("{\"schema_version\":1,\"generation\":\"" + generation + "\",\"claims_file\":\"claims.json\",\"claims_sha256\":\"" +
+                Sha(claimBytes) + "\",\"approved_count\":1}");
+            if (damage) claimBytes[claimBytes.Length - 2] = (byte)' ';
+            string header = "KKVERIFIED 1\ngeneration\t" + generation + "\nfile\tmanifest.json\t" + manifest.Length + "\t" + Sha(manifest) +
+                "\nfile\tclaims.json\t" + claimBytes.Length + "\t" + Sha(claimBytes) + "\nend\n";
+            return Gzip(Encoding.ASCII.GetBytes(header).Concat(manifest).Concat(claimBytes).ToArray());
+        }
+
+        // J13: a verified-replacements pack is checked, installed as the current generation, and its claims load.
+        [Fact]
+        public void VerifiedReplacementPackInstallsOnlyWhenItChecks()
+        {
+            string root = Path.Combine(dir, "data", "verified-replacements");
+            // A downloaded pack as the downloader hands it over (Name holds the file here).
+            Func<string, byte[], CataloguePack> write = (name, bytes) => { string f = Path.Combine(dir, name); File.WriteAllBytes(f, bytes); return new CataloguePack(f, bytes.Length, Sha(bytes)); };
+            var first = write("first.pack", VerifiedPack("g1", "11N6-90710"));
+            Assert.Equal("g1", VerifiedReplacementDelivery.InstallChecked(root, first.Name, first.Bytes, first.Sha256, null));
+            Assert.True(VerifiedReplacementDelivery.Current(root, first, null));
+            string from = BrandCatalogRules.IdFor("HYUNDAI", "11N6-90700");
+            using (var claims = VerifiedReplacementClaims.Load(root))
+            {
+                Assert.Equal("g1", claims.Generation);
+                Assert.Contains("11N6-90710", claims.Describe(from));
+            }
+            // A pack whose claims no longer match its manifest is refused and g1 stays current.
+            var bad = write("bad.pack", VerifiedPack("g2", "11N6-90720", true));
+            Assert.Throws<InvalidDataException>(() => VerifiedReplacementDelivery.InstallChecked(root, bad.Name, bad.Bytes, bad.Sha256, null));
+            Assert.Throws<InvalidDataException>(() => VerifiedReplacementDelivery.InstallChecked(root, first.Name, first.Bytes, bad.Sha256, null));
+            Assert.True(VerifiedReplacementDelivery.Current(root, first, null));
+            var second = write("second.pack", VerifiedPack("g2", "11N6-90720"));
+            Assert.Equal("g2", VerifiedReplacementDelivery.InstallChecked(root, second.Name, second.Bytes, second.Sha256, null));
+            Assert.True(VerifiedReplacementDelivery.Current(root, second, null));
+            Assert.False(VerifiedReplacementDelivery.Current(root, first, null));
+            using (var claims = VerifiedReplacementClaims.Load(root)) Assert.Contains("11N6-90720", claims.Describe(from));
+        }
+
+        // J14: the finder's inventory check shows stock of the selected part and its one-for-one equivalents.
+        [Fact]
+        public void InventoryCheckFindsStockOfThePartAndItsEquivalents()
+        {
+            var ims = new ImsStore(dir);
+            ims.Load();
+            ims.AddItem("Cummins", "3908120", "Fuel filter", "A1", 10m, 0m, 4m, 5m, "Supplier");
+            ims.AddItem("Fleetguard", "FF5052", "Fuel filter", "A2", 9m, 0m, 2m, 4m, "Supplier");
+            var d = Pack();
+            var rows = FinderInventoryLookup.ResolveLegacy(ims, d, 1, false);
+            var own = rows.Single(r => r.Requested);
+            Assert.Equal(4m, own.Quantity);
+            var equivalent = rows.Single(r => !r.Requested);
+            Assert.Equal("FF5052", equivalent.Number);
+            Assert.Equal(2m, equivalent.Quantity);
+            Assert.Equal("supplier_equivalent", equivalent.RelationKind);
+            // A replacement is followed forward only.
+            Assert.Contains(FinderInventoryLookup.ResolveLegacy(ims, d, 3, false), r => r.Number == "4089909");
+            Assert.Single(FinderInventoryLookup.ResolveLegacy(ims, d, 4, false));
+            PlanAccess.Grant(new PlanLease(60, "business", "tiers-v2", "sub_test1", new[] { "parts" }, 15, 10, false, 7, "test-device", 3));
+            Assert.Throws<UnauthorizedAccessException>(() => FinderInventoryLookup.ResolveLegacy(ims, d, 1, false));
+        }
+
+        // J15: recent searches (the newest 20, case-insensitive) and favourites in the per-user store.
+        [Fact]
+        public void SavedFinderKeepsTwentyRecentSearchesAndFavourites()
+        {
+            string file = FinderSavedStore.PathFor(dir, Path.Combine(dir, "ws"), "owner", false);
+            Assert.Equal(file, FinderSavedStore.PathFor(dir, Path.Combine(dir, "ws") + Path.DirectorySeparatorChar, "owner", false));
+            Assert.NotEqual(file, FinderSavedStore.PathFor(dir, Path.Combine(dir, "ws"), "owner", true));
+            var store = new FinderSavedStore(file);
+            Assert.Empty(store.Recent());
+            Assert.False(File.Exists(file));
+            for (int i = 0; i < 25; i++) store.Remember("Cummins", "q" + i);
+            store.Remember("Cummins", "Q10");
+            store.Remember("Cummins", "x");
+            var recent = store.Recent();
+            Assert.Equal(20, recent.Count);
+            Assert.Equal("Q10", recent[0][1]);
+            Assert.Equal("q24", recent[1][1]);
+            Assert.DoesNotContain(recent, r => r[1] == "q4" || r[1] == "q10");
+            var part = new SavedFinderPart { Catalogue = "Cummins", Brand = "Cummins", Number = "3908120", CatalogId = "" };
+            store.SetFavourite(part, true);
+            store.SetFavourite(part, true);
+            Assert.Equal("3908120", store.Favourites().Single().Number);
+            store.SetFavourite(part, false);
+            Assert.Empty(store.Favourites());
+            store.ClearRecent();
+            Assert.Empty(store.Recent());
+        }
+
+        // J16: the download manifest keeps the known packs in order and refuses any malformed entry whole.
+        [Fact]
+        public void DownloadManifestIsParsedStrictly()
+        {
+            string sha = new string('a', 64);
+            Func<string, string, string, string> entry = (name, bytes, hash) => "{\"name\":\"" + name + "\",\"bytes\":" + bytes + ",\"sha256\":\"" + hash + "\"}";
+            Func<string[], List<CataloguePack>> parse = entries => CatalogueDownload.ParseManifest("{\"packs\":[" + string.Join(",", entries) + "]}");
+            var packs = parse(new[] { entry("kk-hs.pack", "10", sha), entry("kk-future.pack", "5", sha), entry("kk-cummins.pack", "20", sha) });
+            Assert.Equal(new[] { "kk-cummins.pack", "kk-hs.pack" }, packs.Select(p => p.Name).ToArray());
+            Assert.Equal(20, packs[0].Bytes);
+            Assert.Null(parse(new[] { entry("kk-hs.pack", "10", sha), entry("kk-hs.pack", "10", sha) }));
+            Assert.Null(parse(new[] { entry("kk-hs.pack", "10", sha.ToUpperInvariant()) }));
+            Assert.Null(parse(new[] { entry("kk-hs.pack", "1e3", sha) }));
+            Assert.Null(parse(new[] { entry("kk-hs.pack", "0", sha) }));
+            Assert.Null(parse(new[] { entry("kk-verified-replacements.pack", "17", sha) }));
+            Assert.Null(CatalogueDownload.ParseManifest("{\"packs\":[" + entry("kk-hs.pack", "10", sha) + "]," + new string(' ', 4096) + "}"));
+            Assert.Null(CatalogueDownload.ParseManifest("<packs/>"));
+        }
+
+        // J17: the derived SQLite catalogue is built once, then reused while its sources are unchanged.
+        [WindowsFact]
+        public void CatalogueCacheIsBuiltOnceAndReused()
+        {
+            Deutz();
+            string pack = Path.Combine(dir, "kk-cummins.pack");
+            Func<Data, UnifiedPartCatalog> build = delegate { return UnifiedPartAdapters.CreateCatalog(null, DeutzCatalog.Load(DeutzCatalog.DefaultDirectory, true), null); };
+            using (var manager = new CatalogueCacheManager())
+            {
+                var cached = manager.Get("deutz", null, pack, build);
+                Assert.Same(cached, manager.Get("deutz", null, pack, build));
+                Assert.Equal(1, manager.BuildCount);
+                Assert.Equal("04123457", new CachedBrandFinderSession(cached, "DEUTZ").Search("W 712/75", "DEUTZ", "", false, 10).Single().DisplayNumber);
+            }
+        }
+
+        // A device identity for the trial lease: Mono keeps no Windows machine id, so the test gives this machine one.
+        static string DeviceId()
+        {
+            try { return LicenseDeviceIdentity.Id; } catch (InvalidOperationException) { }
+            // The identity is kept for the process once read, so the value is removed again at once.
+            using (var key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\Cryptography"))
+                try { key.SetValue("MachineGuid", Guid.NewGuid().ToString()); return LicenseDeviceIdentity.Id; }
+                finally { key.DeleteValue("MachineGuid", false); }
+        }
+
+        static byte[] Mac(byte[] key, params byte[][] parts)
+        {
+            using (var mac = new HMACSHA256(key)) return mac.ComputeHash(parts.SelectMany(p => p).ToArray());
+        }
+
+        static byte[] Counter(long value)
+        {
+            var bytes = new byte[8];
+            for (int i = 7; i >= 0; i--) { bytes[i] = (byte)value; value >>= 8; }
+            return bytes;
+        }
+
+        // A .kkv vault pack as TrialVaultStream reads it: "KKV1" | nonce | chunks of length | AES-CBC | HMAC tag.
+        static byte[] Vault(byte[] plain, byte[] key, string name, string generation, int chunk)
+        {
+            byte[] encryption = Mac(key, Encoding.ASCII.GetBytes("KKV1 encryption"));
+            byte[] mac = Mac(key, Encoding.ASCII.GetBytes("KKV1 authentication"));
+            byte[] context = Encoding.UTF8.GetBytes(name + "\0" + generation + "\0");
+            byte[] nonce = new byte[16];
+            using (var random = RandomNumberGenerator.Create()) random.GetBytes(nonce);
+            var output = new MemoryStream();
+            output.Write(Encoding.ASCII.GetBytes("KKV1"), 0, 4);
+            output.Write(nonce, 0, 16);
+            for (int offset = 0, index = 0; ; index++)
+            {
+                int n = Math.Min(chunk, plain.Length - offset);
+                bool last = offset + n >= plain.Length;
+                byte[] position = Counter(index);
+                byte[] iv = Mac(mac, new byte[] { (byte)'i', (byte)'v' }, nonce, position).Take(16).ToArray();
+                byte[] cipher;
+                using (var aes = Aes.Create())
+                {
+                    aes.Mode = CipherMode.CBC; aes.Padding = PaddingMode.PKCS7;
+                    using (var encrypt = aes.CreateEncryptor(encryption, iv)) cipher = encrypt.TransformFinalBlock(plain, offset, n);
+                }
+                byte[] head = { (byte)((cipher.Length >> 24) | (last ? 0x80 : 0)), (byte)(cipher.Length >> 16), (byte)(cipher.Length >> 8), (byte)cipher.Length };
+                byte[] tag = Mac(mac, context, nonce, position, head, cipher);
+                output.Write(head, 0, 4); output.Write(cipher, 0, cipher.Length); output.Write(tag, 0, tag.Length);
+                offset += n;
+                if (last) break;
+            }
+            return output.ToArray();
+        }
+
+        // J18: a trial vault pack opens only under the trial lease of this device, pages its catalogue
+        // details, and refuses a damaged pack; paid catalogues stay closed to the trial.
+        [Fact]
+        public void TrialVaultPackOpensUnderTheTrialLeaseAndPagesDetails()
+        {
+            string device = DeviceId();
+            PlanAccess.Grant(new PlanLease(60, "business", "tiers-v2", "sub_kktrial" + new string('A', 24), new[] { "parts" }, 15, 10, false, 7, device, 3));
+            string scope = TrialVault.Scope();
+            var extra = new StringBuilder("#PARTSTATE 1\n1\tcurrent\tlatest issue\t0\t4\n#XREFS 1\n1\tFleetguard\tFF5052\tequivalent\t0\t12\n#WHEREUSED 45\n");
+            for (int i = 0; i < 45; i++) extra.Append("1\tPC" + (400 + i) + "\tfuel system\t1\t1\t9\n");
+            byte[] plain = Gzip(Encoding.UTF8.GetBytes(PackText + extra + "#I18S 0\n"));
+            byte[] key = new byte[32];
+            using (var random = RandomNumberGenerator.Create()) random.GetBytes(key);
+            string generation = "v1-" + new string('0', 32);
+            byte[] vault = Vault(plain, key, "cummins", generation, 512);
+            Func<byte[], string, Data> open = (bytes, gen) =>
+            {
+                // Decrypted before unzipping: Mono's GZipStream turns an error of the stream below it into an early end.
+                var gz = new MemoryStream();
+                using (var stream = new TrialVaultStream(new MemoryStream(bytes), "cummins", gen, (byte[])key.Clone(), delegate { TrialVault.RequireScope(scope); }))
+                    stream.CopyTo(gz);
+                gz.Position = 0;
+                using (var gzip = new GZipStream(gz, CompressionMode.Decompress))
+                {
+                    Data read = Data.ReadCatalogue(new StreamReader(gzip, new UTF8Encoding(false, true)));
+                    read.VaultScope = scope;
+                    return read;
+                }
+            };
+            Data d = open(vault, generation);
+            Assert.Equal(6, d.Number.Length);
+            string detail = d.Describe(1);
+            Assert.Contains(TrialVaultDetails.Heading, detail);
+            Assert.Contains("PC437", detail);
+            Assert.DoesNotContain("PC438", detail);
+            Assert.Contains("… +7", detail);
+            var first = new StringBuilder();
+            var next = d.vaultDetails.Page(first, d, 1, null);
+            Assert.True(next.HasMore);
+            var second = new StringBuilder();
+            Assert.False(d.vaultDetails.Page(second, d, 1, next).HasMore);
+            Assert.Contains("PC444", second.ToString());
+            Assert.DoesNotContain("PC437", second.ToString());
+            // A flipped byte, another generation or trailing bytes are damage.
+            byte[] flipped = (byte[])vault.Clone(); flipped[40] ^= 1;
+            Assert.Equal("DAMAGED", Assert.Throws<CatalogueFailure>(() => open(flipped, generation)).Code);
+            Assert.Equal("DAMAGED", Assert.Throws<CatalogueFailure>(() => open(vault, "v1-" + new string('1', 32))).Code);
+            Assert.Equal("DAMAGED", Assert.Throws<CatalogueFailure>(() => open(vault.Concat(new byte[] { 0 }).ToArray(), generation)).Code);
+            // The trial keeps paid catalogues closed; under another trial lease the scope no longer matches.
+            Assert.Throws<UnauthorizedAccessException>(() => DeutzCatalog.Load(DeutzCatalog.DefaultDirectory));
+            PlanAccess.Grant(new PlanLease(60, "business", "tiers-v2", "sub_kktrial" + new string('B', 24), new[] { "parts" }, 15, 10, false, 7, device, 3));
+            Assert.Throws<UnauthorizedAccessException>(() => open(vault, generation));
+        }
+
+        // J18: the trial pace allows 120 distinct references a minute, then pauses five minutes, also after a restart.
+        [Fact]
+        public void TrialLookupPacePausesAfterTooManyReferences()
+        {
+            DateTime now = new DateTime(2024, 1, 1, 0, 0, 0, DateTimeKind.Utc);
+            string file = Path.Combine(dir, "pace", "trial.lock");
+            var pace = new TrialLookupPace(file, () => now);
+            for (int i = 0; i < TrialLookupPace.DistinctPerMinute; i++) Assert.True(pace.Allow("P" + i));
+            Assert.True(pace.Allow("p7"));
+            Assert.True(pace.Allow(" "));
+            Assert.False(pace.Allow("P120"));
+            Assert.False(pace.Allow("P7"));
+            Assert.False(new TrialLookupPace(file, () => now).Allow("Z1"));
+            now = now.AddMinutes(5);
+            Assert.True(pace.Allow("P121"));
+            Assert.True(new TrialLookupPace(file, () => now).Allow("Z1"));
+        }
+
+        static object Member(MainForm form, string name)
+        {
+            return typeof(MainForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+        }
+
+        static void Pump(Func<bool> done, int milliseconds)
+        {
+            for (int waited = 0; waited < milliseconds && !done(); waited += 20) { Application.DoEvents(); System.Threading.Thread.Sleep(20); }
+        }
+
+        // The finder page is not the one in front (Mono cannot switch it: TabHold asks user32), so clicks are raised directly.
+        static void Click(Control button)
+        {
+            typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(button, new object[] { EventArgs.Empty });
+        }
+
+        // J1, J2 and J3 through the finder window: the pack is loaded behind the lease and the finder's own
+        // handlers search it by part number, by machine and by pasted list.
+        [Fact]
+        public void FinderWindowSearchesPartsMachinesAndLists()
+        {
+            string file = Path.Combine(dir, "kk-cummins.pack");
+            File.WriteAllBytes(file, Gzip(Encoding.UTF8.GetBytes(PackText)));
+            using (var main = new MainForm(file))
+            {
+                main.Show();
+                Pump(() => Member(main, "data") != null || (bool)Member(main, "catalogueLoadFailed"), 10000);
+                if (Member(main, "data") == null)
+                {
+                    // Data.Load stamps the pack with kernel32 (not on Mono): hand the loader's completion the same pack.
+                    typeof(MainForm).GetField("pendingFinderData", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(main, Pack());
+                    typeof(MainForm).GetMethod("PublishFinderCatalogue", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(main, null);
+                }
+                var box = (TextBox)Member(main, "partBox");
+                var list = (ListView)Member(main, "partList");
+                var details = (TextBox)Member(main, "details");
+                Assert.True(box.Enabled);
+                // (A part with a resolved cross reference is not shown here: Mono's DataGridView cannot add the
+                // reference row whose number cell was swapped for a link cell.)
+                box.Text = "3908121";
+                Pump(() => list.Items.Count > 0, 3000);
+                Assert.Equal("3908121", list.Items[0].SubItems[1].Text);
+                Assert.Contains("Fuel filter head", details.Text);
+                box.Text = "cpl 1234";
+                Pump(() => list.Items.Count == 1 && list.Items[0].SubItems[1].Text == "3803361", 3000);
+                Assert.Equal("3803361", list.Items[0].SubItems[1].Text);
+                // J2 through the Machine tab: the engine list's choice ranks the family's parts; "All" lists every category.
+                var loaded = (Data)Member(main, "data");
+                typeof(MainForm).GetMethod("EngineSelected", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(main, new object[] { loaded.Machines[0] });
+                var categories = ((Control)Member(main, "catPanel")).Controls.Cast<Control>().ToList();
+                Assert.Equal(-1, categories[0].Tag);
+                Click(categories[0]);
+                var fitting = (ListView)Member(main, "machParts");
+                Assert.Equal(new[] { "3803361", "3908120", "3908121" }, fitting.Items.Cast<ListViewItem>().Select(i => i.SubItems[1].Text).ToArray());
+                Click(categories.Single(c => (int)c.Tag == 0));
+                Assert.Equal("3803361", fitting.Items.Cast<ListViewItem>().Single().SubItems[1].Text);
+                // J3 through the List tab: a pasted list is looked up with the "Look up" button.
+                ((TabControl)Member(main, "tabs")).SelectedIndex = 2;
+                ((TextBox)Member(main, "listBox")).Text = "1\t3908121\tFuel filter head\t2\r\n9999999\tUnknown part";
+                Click((Control)Member(main, "lookupBtn"));
+                var rows = (ListView)Member(main, "listView");
+                Assert.Equal(2, rows.Items.Count);
+                Assert.Contains(rows.Items[0].SubItems.Cast<ListViewItem.ListViewSubItem>(), c => c.Text == "Cummins");
+                Assert.DoesNotContain(rows.Items[1].SubItems.Cast<ListViewItem.ListViewSubItem>(), c => c.Text == "Cummins");
+                main.Close();
+            }
+        }
+    }
+}
