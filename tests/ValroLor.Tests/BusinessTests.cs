@@ -80,7 +80,7 @@ namespace ValroLor.Tests
                 {
                     ImsStore.Override = w.Dir;
                     using (new FileStream(Path.Combine(w.Dir, "ims.lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None))
-                    using (var second = new MainForm(pack))
+                    using (var second = Lease.Track(new MainForm(pack)))
                     {
                         var ims = (ImsStore)field.GetValue(second);
                         Assert.True(ims.Loaded && ims.ReadOnly && ims.Items.Count == 1);
@@ -88,7 +88,7 @@ namespace ValroLor.Tests
                         Assert.Equal(L.T("imsReadOnly"), Refusal(() => ims.Receive(ims.Items.Keys.First(), 1, 1, "", "", "")));
                         Assert.False(Directory.Exists(backup));
                     }
-                    using (var owner = new MainForm(pack))
+                    using (var owner = Lease.Track(new MainForm(pack)))
                     {
                         Assert.False(((ImsStore)field.GetValue(owner)).ReadOnly);
                         Assert.True(File.Exists(Path.Combine(backup, "items.tsv")) && File.Exists(Path.Combine(backup, ".complete-v110")));

@@ -49,7 +49,7 @@ namespace ValroLor.Tests
             Assert.True(text.StartsWith("ALL PASS"), text);
         }
 
-        [Fact(Skip = "The screen suite selects the Trade Fairs tab; TabHold then calls user32 IsWindowVisible, which Mono does not provide (EntryPointNotFoundException).")]
+        [Fact]
         public void TradeFairsUiSuitePasses()
         {
             string file = Path.Combine(dir, "fairuitest.txt");
@@ -366,7 +366,7 @@ namespace ValroLor.Tests
                 Action<MainForm> open = m => typeof(MainForm).GetMethod("OpenTradeFairs", any).Invoke(m, null);
                 PlanAccess.Revoke();
                 Lease.Grant(Lease.All.Where(f => f != "tradefairs").ToArray());
-                using (var main = new MainForm(Path.Combine(dir, "kk-cummins.pack")))
+                using (var main = Lease.Track(new MainForm(Path.Combine(dir, "kk-cummins.pack"))))
                 {
                     open(main);
                     Assert.Same(get(main, "pgFairs"), ((TabControl)get(main, "mainTabs")).SelectedTab);
@@ -374,7 +374,7 @@ namespace ValroLor.Tests
                 }
                 PlanAccess.Revoke();
                 Lease.Grant("parts", "stock");
-                using (var main = new MainForm(Path.Combine(dir, "kk-cummins.pack")))
+                using (var main = Lease.Track(new MainForm(Path.Combine(dir, "kk-cummins.pack"))))
                 {
                     open(main);
                     Assert.NotSame(get(main, "pgFairs"), ((TabControl)get(main, "mainTabs")).SelectedTab);

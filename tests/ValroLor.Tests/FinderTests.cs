@@ -12,14 +12,6 @@ using Xunit;
 namespace ValroLor.Tests
 {
     // Needs the Windows file-identity API (kernel32 GetFileInformationByHandle), which Mono does not have.
-    sealed class WindowsFactAttribute : FactAttribute
-    {
-        public WindowsFactAttribute()
-        {
-            if (Environment.OSVersion.Platform != PlatformID.Win32NT)
-                Skip = "Needs kernel32 GetFileInformationByHandle (catalogue cache and pack file stamps).";
-        }
-    }
 
     // The parts finder and its catalogues, through the classes the finder and the Catalogues dialog call.
     public class FinderTests : IDisposable
@@ -446,7 +438,7 @@ namespace ValroLor.Tests
         }
 
         // J17: the derived SQLite catalogue is built once, then reused while its sources are unchanged.
-        [WindowsFact]
+        [Fact]
         public void CatalogueCacheIsBuiltOnceAndReused()
         {
             Deutz();
@@ -610,7 +602,7 @@ namespace ValroLor.Tests
         {
             string file = Path.Combine(dir, "kk-cummins.pack");
             File.WriteAllBytes(file, Gzip(Encoding.UTF8.GetBytes(PackText)));
-            using (var main = new MainForm(file))
+            using (var main = Lease.Track(new MainForm(file)))
             {
                 main.Show();
                 Pump(() => Member(main, "data") != null || (bool)Member(main, "catalogueLoadFailed"), 10000);

@@ -22,6 +22,18 @@ namespace ValroLor.Tests
                 15, 10, false, 7, "test-device", 3));
         }
 
+        // A window's Windows Forms timers outlive it (they tick on the thread's hidden window): a test's main
+        // window stops them when it is disposed, so they don't run into the next test's window.
+        internal static MainForm Track(MainForm form)
+        {
+            form.Disposed += (sender, e) =>
+            {
+                foreach (var field in typeof(MainForm).GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public))
+                    if (field.FieldType == typeof(System.Windows.Forms.Timer)) ((System.Windows.Forms.Timer)field.GetValue(form))?.Stop();
+            };
+            return form;
+        }
+
         internal static string TempDir(string name)
         {
             string dir = Path.Combine(Path.GetTempPath(), name + "-" + Guid.NewGuid().ToString("N"));

@@ -11,7 +11,7 @@ namespace ValroLor.Tests
     // on a scratch folder that stands for the exe's folder.
     public class LogisticsSuiteTests
     {
-        static void Suite(string name, string report, Func<string, int> run, Action<string> prepare = null, string known = null)
+        static void Suite(string name, string report, Func<string, int> run, Action<string> prepare = null, Func<string, bool> known = null)
         {
             string dir = Lease.TempDir(name);
             try
@@ -24,7 +24,7 @@ namespace ValroLor.Tests
                     rc = run(dir);
                 string text = File.ReadAllText(Path.Combine(dir, report), Encoding.UTF8);
                 var fails = text.Split('\n').Select(x => x.TrimEnd('\r')).Where(x => x.StartsWith("FAIL ")).ToList();
-                Assert.True(rc == 0 && text.StartsWith("ALL PASS") || fails.Count > 0 && fails.All(x => x == "FAIL " + known), text);
+                Assert.True(rc == 0 && text.StartsWith("ALL PASS") || known != null && fails.Count > 0 && fails.All(x => known(x.Substring(5))), text);
             }
             finally
             {
@@ -77,23 +77,16 @@ namespace ValroLor.Tests
                 HsPack(Path.Combine(data, "kk-hs.pack"));
             },
             // The built-in rate key is one of the program's hidden strings: it is not read back here.
-            "the optional rate key is empty or well-formed; an explicit settings key takes precedence");
+            x => x == "the optional rate key is empty or well-formed; an explicit settings key takes precedence");
         }
 
-        // The suite drives the shown window through user32 (its own checks, and TabHold under every tab
-        // change) and measures Windows' layout; Mono has neither, so it runs on Windows only.
-        public sealed class WindowsFactAttribute : FactAttribute
-        {
-            public WindowsFactAttribute()
-            {
-                if (Type.GetType("Mono.Runtime") != null) Skip = "needs user32 and Windows' layout, which Mono does not have";
-            }
-        }
-
-        [WindowsFact]
+        // Under Mono the suite's "screen" checks measure Windows' layout, fonts, keys and drag and drop, which
+        // Mono's Windows Forms does not reproduce; every other check must pass.
+        [Fact]
         public void TrackSuitePasses()
         {
-            Suite("tktest", "tktest.txt", TrackTests.Run);
+            bool mono = Type.GetType("Mono.Runtime") != null;
+            Suite("tktest", "tktest.txt", TrackTests.Run, null, x => mono && x.StartsWith("screen"));
         }
 
         [Fact]

@@ -28,7 +28,7 @@ namespace ValroLor.Tests
                 old = ImsStore.Override;
                 ImsStore.Override = Ws;
                 Lease.Grant();
-                F = new MainForm(Path.Combine(Ws, "kk-cummins.pack"));
+                F = Lease.Track(new MainForm(Path.Combine(Ws, "kk-cummins.pack")));
                 string data = LogisticsSuiteTests.ShippedData();
                 Assert.True(LandedRules.Load(Path.Combine(data, "incoterms2020.tsv")), LandedRules.LoadError);
                 Currencies.Load(Path.Combine(data, "currencies.tsv"));
@@ -289,10 +289,12 @@ namespace ValroLor.Tests
 
                 // The question before a receipt is never answered in quiet mode; a person answers OK.
                 ImsStore.Override = null;
+                bool quiet = Quiet.Forced;
+                Quiet.Forced = false;
                 var person = new Timer { Interval = 100 };
                 person.Tick += (o, e) => { foreach (Form f in Application.OpenForms.Cast<Form>().Where(x => x.Modal).ToList()) f.DialogResult = DialogResult.OK; };
                 try { person.Start(); m.Call("ReceiveShipment"); }
-                finally { person.Dispose(); ImsStore.Override = m.Ws; }
+                finally { person.Dispose(); ImsStore.Override = m.Ws; Quiet.Forced = quiet; }
                 Assert.True(m.Cur.Status == "received", LastBox());
                 Assert.Equal("received", m.Store.Load(id).Status);
                 ImsStore ims = m.Get<ImsStore>("ims");

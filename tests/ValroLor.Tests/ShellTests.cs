@@ -13,21 +13,8 @@ using Xunit;
 namespace ValroLor.Tests
 {
     // A shown main window resizes text, switches language and changes tabs through user32
-    // (IsWindowVisible, WM_SETREDRAW in ReadabilityController and TabHold). Where the program's
-    // user32 calls cannot be bound (Mono on Linux without a stand-in) these tests are skipped.
-    sealed class User32FactAttribute : FactAttribute
-    {
-        public User32FactAttribute()
-        {
-            foreach (Type type in new[] { typeof(TabHold), typeof(ReadabilityController) })
-                try { Marshal.Prelink(type.GetMethod("IsWindowVisible", BindingFlags.NonPublic | BindingFlags.Static)); }
-                catch (Exception e) when (e is EntryPointNotFoundException || e is DllNotFoundException)
-                {
-                    Skip = "user32 IsWindowVisible cannot be bound here (Mono); the shown main window calls it when it resizes text, changes language or tab.";
-                }
-        }
-    }
-
+    // (IsWindowVisible, WM_SETREDRAW in ReadabilityController and TabHold); under Mono the
+    // stand-in in stubs/winapi answers those calls.
     public class ShellTests
     {
         // Runs act on the named modal window once open() shows it, then closes it; a failure inside
@@ -93,7 +80,7 @@ namespace ValroLor.Tests
             for (int waited = 0; !done() && waited < ms; waited += 100) w.Pump();
         }
 
-        [User32Fact]
+        [Fact]
         public void TextSizeStepsAreClampedAppliedAndRemembered()
         {
             using (var w = new Window("shell-size"))
@@ -194,7 +181,7 @@ namespace ValroLor.Tests
             }
         }
 
-        [User32Fact]
+        [Fact]
         public void LanguageSwitchRetranslatesTheWindowAndIsRemembered()
         {
             KeepLanguage(delegate
@@ -234,7 +221,7 @@ namespace ValroLor.Tests
             });
         }
 
-        [User32Fact]
+        [Fact]
         public void GuidedTourWalksTheSupplierDeskAndClosesWhenTheLeaseEnds()
         {
             using (var w = new Window("shell-tour"))

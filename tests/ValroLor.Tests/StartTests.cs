@@ -53,7 +53,7 @@ namespace ValroLor.Tests
             {
                 ImsStore.Override = ws;
                 Lease.Grant();
-                using (var main = new MainForm(Path.Combine(ws, "kk-cummins.pack")))
+                using (var main = Lease.Track(new MainForm(Path.Combine(ws, "kk-cummins.pack"))))
                 {
                     main.Show();
                     for (int i = 0; i < 20; i++) { Application.DoEvents(); System.Threading.Thread.Sleep(50); }

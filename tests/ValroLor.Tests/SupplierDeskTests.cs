@@ -32,7 +32,7 @@ namespace ValroLor.Tests
             ReadabilityPreference.OverrideDirectory = Path.Combine(Ws, "ui");
             Lease.Grant();
             if (before != null) before();
-            Main = new MainForm(Path.Combine(Ws, "kk-cummins.pack"));
+            Main = Lease.Track(new MainForm(Path.Combine(Ws, "kk-cummins.pack")));
             Main.Show();
             Pump();
             if (catalogue)
