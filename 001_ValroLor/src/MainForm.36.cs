@@ -22,6 +22,7 @@ public partial class MainForm : Form {
     static int Main(string[] args) {
         if (args.Length > 0 && Array.IndexOf(TestGuard.Switches, args[0]) >= 0) { return 2; }
         L.LoadSetting();
+        UseServiceStandIns(System.Configuration.ConfigurationManager.AppSettings["ServiceStandIns"]);
         Application.EnableVisualStyles();
         // The workspace check runs before the licence check, so a launch with no usable workspace
         // exits with 3 before any licence prompt. A refused licence exits with 1.
