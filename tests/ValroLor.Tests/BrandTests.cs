@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
@@ -78,6 +79,155 @@ namespace ValroLor.Tests
             string detail = FindInBrand("Perkins", "2654403", "2654403");
             Assert.Contains("Oil filter", detail);
             Assert.Contains("Perkins part numbers (sample)", detail);
+        }
+        // The landed screen of a main window on this workspace (not shown: Mono hands a shown window's tab
+        // changes to user32), with a new shipment.
+        static object Call(MainForm f, string name, params object[] a)
+        {
+            var mi = typeof(MainForm).GetMethods(BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static).First(x => x.Name == name && x.GetParameters().Length == a.Length);
+            try { return mi.Invoke(f, a); } catch (TargetInvocationException e) { throw e.InnerException; }
+        }
+
+        static T Field<T>(object o, string name)
+        {
+            return (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
+        }
+
+        MainForm Landed(TransportMode mode, string origin, string destination)
+        {
+            var f = Lease.Track(new MainForm(Path.Combine(dir, "kk-cummins.pack")));
+            Call(f, "NewShipment");
+            ((ComboBox)Member(f, "lcMode")).SelectedIndex = (int)mode;
+            Call(f, "SelectCountry", Member(f, "lcOriginC"), origin);
+            Call(f, "SelectCountry", Member(f, "lcDestC"), destination);
+            Call(f, "HeaderChanged");
+            return f;
+        }
+
+        // Answers the next modal dialog that matches: fill reads and works it while it is open.
+        static Timer Answer(Func<Form, bool> match, Action<Form> fill)
+        {
+            var t = new Timer { Interval = 100 };
+            t.Tick += (o, e) =>
+            {
+                Form f = Application.OpenForms.Cast<Form>().FirstOrDefault(x => x.Modal && match(x));
+                if (f == null) return;
+                t.Stop();
+                try { fill(f); } finally { if (f.Visible) f.Close(); }
+            };
+            t.Start();
+            return t;
+        }
+
+        // The location picker lists the country's entries; typing a name leaves one, which Choose takes.
+        static string[] PickLocation(Form picker, string name)
+        {
+            var rows = Field<ListView>(picker, "results").Items.Cast<ListViewItem>().Select(i => i.SubItems[1].Text).ToArray();
+            Field<TextBox>(picker, "query").Text = name;
+            Field<Button>(picker, "choose").PerformClick();
+            return rows;
+        }
+
+        [Fact]
+        public void LandedHeaderPickerListsCities()
+        {
+            using (var f = Landed(TransportMode.Sea, "CN", "DZ"))
+            {
+                string[] listed = null;
+                Answer(x => x is ReferencePickerForm, x => listed = PickLocation(x, "Oran"));
+                Click((Control)Member(f, "lcDestPick"));
+                Assert.Equal(new[] { "Algiers", "Oran" }, listed);
+                Assert.Equal("Oran", ((TextBox)Member(f, "lcDest")).Text);
+            }
+        }
+
+        [Fact]
+        public void LandedNamedPlacePickerListsPortsOfTheTerm()
+        {
+            using (var f = Landed(TransportMode.Sea, "CN", "DZ"))
+            {
+                ((ComboBox)Member(f, "lcTerm")).SelectedItem = "FOB";
+                string[] listed = null;
+                Answer(x => x is ReferencePickerForm, x => listed = PickLocation(x, "Shanghai"));
+                Click((Control)Member(f, "lcNamedPick"));
+                Assert.Equal(new[] { "Ningbo", "Qingdao", "Shanghai" }, listed);
+                Assert.Equal("Shanghai", ((TextBox)Member(f, "lcPlace")).Text);
+            }
+        }
+
+        [Fact]
+        public void RouteDialogPicksTheLoadingAirport()
+        {
+            using (var f = Landed(TransportMode.Air, "GB", "DZ"))
+            {
+                string[] listed = null;
+                Answer(x => x.Text == RouteText.T("route"), route =>
+                {
+                    var chooses = Descendants(route).OfType<Button>().Where(b => b.Text == RouteText.T("choose")).ToList();
+                    Answer(x => x is ReferencePickerForm, x => listed = PickLocation(x, "LHR"));
+                    chooses[1].PerformClick();
+                    Descendants(route).OfType<Button>().Single(b => b.Text == RouteText.T("save")).PerformClick();
+                });
+                Click((Control)Member(f, "lcRouteB"));
+                Assert.Equal(new[] { "London Heathrow Airport" }, listed);
+                var cur = (Shipment)Member(f, "lcCur");
+                Assert.Equal("London Heathrow Airport", cur.Route.Loading.Name);
+            }
+        }
+
+        [Fact]
+        public void TrackingListsAndPicksDischargePorts()
+        {
+            using (var f = Landed(TransportMode.Sea, "CN", "DZ"))
+            {
+                Call(f, "FillPodList");
+                var pod = (ComboBox)Member(f, "tkPod");
+                Assert.Equal(new[] { "DZALG  Algiers", "DZAAE  Annaba", "DZBJA  Bejaia", "DZMOS  Mostaganem", "DZORN  Oran", "DZSKI  Skikda" }, pod.Items.Cast<string>());
+                pod.Text = "";
+                Answer(x => x is PortPickerForm, x =>
+                {
+                    Field<TextBox>(x, "query").Text = "Wahran";
+                    Field<ListView>(x, "results").Items[0].Selected = true;
+                    Field<Button>(x, "choose").PerformClick();
+                });
+                Click((Control)Member(f, "tkPodPickB"));
+                Assert.Equal("DZORN  Oran", pod.Text);
+            }
+        }
+
+        [Fact]
+        public void AssessmentPickersListChargesUnitsAndPackages()
+        {
+            using (var f = Landed(TransportMode.Sea, "CN", "DZ"))
+            {
+                foreach (var pick in new[] { new[] { "freight", "Terminal handling", "201000:0:0" }, new[] { "unit", "kilogram", "KGM" }, new[] { "package", "Pallet", "PX" } })
+                {
+                    Answer(x => x.Text == Call(f, "AT", "search") as string, x =>
+                    {
+                        var list = Descendants(x).OfType<ListView>().Single();
+                        Descendants(x).OfType<TextBox>().Single().Text = pick[1];
+                        list.Items[0].Selected = true;
+                        list.GetType().GetMethod("OnDoubleClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(list, new object[] { EventArgs.Empty });
+                    });
+                    object chosen = Call(f, "PickAssessmentReference", pick[0], "");
+                    Assert.NotNull(chosen);
+                    Assert.Equal(pick[2], chosen is FreightChargeReference ? ((FreightChargeReference)chosen).Key : chosen is UnitReference ? ((UnitReference)chosen).Code : ((PackageReference)chosen).Code);
+                }
+            }
+        }
+
+        static System.Collections.Generic.IEnumerable<Control> Descendants(Control c)
+        {
+            foreach (Control child in c.Controls)
+            {
+                yield return child;
+                foreach (Control d in Descendants(child)) yield return d;
+            }
+        }
+
+        static void Click(Control c)
+        {
+            typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(c, new object[] { EventArgs.Empty });
         }
     }
 }
