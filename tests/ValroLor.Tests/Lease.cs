@@ -16,10 +16,13 @@ namespace ValroLor.Tests
             "multicurrency", "shipments", "tradefairs", "hotels", "purchasing", "warehouses", "permissions",
             "approvals", "audit", "opportunities" };
 
+        // A verified lease's device id: 64 lowercase hex characters (PlanAccess.ValidDeviceId).
+        internal const string Device = "5e1f0c3a9b7d2e4f6a8c0b1d3e5f7a9c2b4d6e8f0a1c3e5b7d9f1a3c5e7b9d0f";
+
         internal static void Grant(params string[] features)
         {
             PlanAccess.Grant(new PlanLease(60, "business", "tiers-v2", "sub_test1", features.Length == 0 ? All : features,
-                15, 10, false, 7, "test-device", 3));
+                15, 10, false, 7, Device, 3));
         }
 
         // A window's Windows Forms timers outlive it (they tick on the thread's hidden window): a test's main

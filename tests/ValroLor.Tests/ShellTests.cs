@@ -339,7 +339,7 @@ namespace ValroLor.Tests
                     Assert.Contains("KK1004", text);
 
                     // Without the stock feature the menu is closed.
-                    PlanAccess.Grant(new PlanLease(60, "business", "tiers-v2", "sub_test1", new[] { "parts", "purchasing" }, 15, 10, false, 7, "test-device", 3));
+                    PlanAccess.Grant(new PlanLease(60, "business", "tiers-v2", "sub_test1", new[] { "parts", "purchasing" }, 15, 10, false, 7, Lease.Device, 3));
                     Opening(menu);
                     Assert.False(w.Get<ToolStripMenuItem>("businessSave").Enabled);
                 }
