@@ -65,6 +65,223 @@ namespace ValroLor.Tests
             catch (Exception e) { return e.Message; }
         }
 
+        // The jobs started from the main window's own buttons and menus, read from what the window shows.
+        static string Rows(System.Windows.Forms.ListView list, int column = 0)
+        {
+            return string.Join("|", list.Items.Cast<System.Windows.Forms.ListViewItem>().Select(i => i.SubItems[column].Text));
+        }
+
+        static ImsDoc Invoice(ImsStore ims, ImsItem item, int customer = 0)
+        {
+            var d = new ImsDoc { Type = "FAC", Date = ImsStore.Today(), CustomerId = customer, CustName = "Client Test", CustAddress = "Alger", TvaRate = 19, Payment = "TERME",
+                DueDate = DateTime.Today.AddDays(30).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) };
+            d.Lines.Add(new ImsLine { ItemId = item.Id, Number = item.Number, Name = item.Name, Qty = 1, Price = 1000 });
+            return ims.Validate(d);
+        }
+
+        [Fact]
+        public void HomeSummaryCountsTheDayAndOpensTheRecentDocument()
+        {
+            using (var w = new Window("home"))
+            {
+                var ims = w.Get<ImsStore>("ims");
+                TestGuard.SyntheticCompany(ims);
+                var item = ims.AddItem("Cummins", "3978818", "BEARING", "", 5200, 5, 2, 3000, "", true, "main", "");
+                var doc = Invoice(ims, item);
+                w.Press("refreshHome");
+                var rows = w.Find<System.Windows.Forms.ListView>("homeSummary");
+                Assert.Contains("1", Rows(rows, 1).Split('|'));
+                var recent = rows.Items.Cast<System.Windows.Forms.ListViewItem>().Single(i => i.Tag == doc);
+                Assert.EndsWith(doc.No, recent.SubItems[1].Text);
+                w.Call("OpenHomeRow", doc);
+                Assert.Same(w.Get<System.Windows.Forms.TabPage>("pgSales"), w.Get<System.Windows.Forms.TabControl>("mainTabs").SelectedTab);
+            }
+        }
+
+        [Fact]
+        public void InventoryListSearchesShowsHistoryAndRestoresAnArchivedItem()
+        {
+            using (var w = new Window("inventory"))
+            {
+                var ims = w.Get<ImsStore>("ims");
+                var a = ims.AddItem("Cummins", "3978818", "BEARING,MAIN", "A-12", 5200, 5, 20, 3000, "", true, "main", "");
+                ims.AddItem("Fleetguard", "LF9325", "FILTER", "B-01", 900, 0, 3, 500, "", true, "main", "");
+                ims.Receive(a.Id, 10, 3600, "Supplier Y", "SUP-1", "", "IN", "main");
+                w.Get<System.Windows.Forms.TabControl>("mainTabs").SelectedTab = w.Get<System.Windows.Forms.TabPage>("pgInv");
+                w.Call("RefreshInventory");
+                var list = w.Get<System.Windows.Forms.ListView>("invList");
+                Assert.Equal("3978818|LF9325", Rows(list));
+                w.Get<System.Windows.Forms.TextBox>("invSearch").Text = "filter";
+                Assert.Equal("LF9325", Rows(list));
+                w.Get<System.Windows.Forms.TextBox>("invSearch").Text = "3978-818";
+                Assert.Equal("3978818", Rows(list));
+                Assert.Equal("30", list.Items[0].SubItems[4].Text);
+                list.Items[0].Selected = true;
+                Window.Press(w.Get<System.Windows.Forms.Button>("invHistoryB"));
+                Assert.Equal(2, w.Get<System.Windows.Forms.ListView>("fHist").Items.Count);
+                // Archiving asks first (a quiet run answers no); an archived item leaves the list and
+                // the lifecycle button brings it back.
+                var spare = ims.AddItem("Fleetguard", "FF5052", "FILTER", "", 900, 0, 0, 0, "", false, "main", "");
+                w.Get<System.Windows.Forms.TextBox>("invSearch").Text = "FF5052";
+                list.Items[0].Selected = true;
+                var archive = w.Get<System.Windows.Forms.Button>("lifeArchiveItem");
+                int boxes = w.Boxes;
+                Window.Press(archive);
+                Assert.NotEqual("", w.BoxesSince(boxes));
+                Assert.False(ims.IsItemArchived(spare.Id));
+                ims.SetItemArchived(spare.Id, true);
+                w.Call("RefreshInventory");
+                Assert.Equal("", Rows(list));
+                w.Get<System.Windows.Forms.CheckBox>("lifeShowArchivedItems").Checked = true;
+                list.Items[0].Selected = true;
+                Window.Press(archive);
+                Assert.False(ims.IsItemArchived(spare.Id));
+            }
+        }
+
+        [Fact]
+        public void GlobalSearchFindsStockCustomersAndDocuments()
+        {
+            using (var w = new Window("global"))
+            {
+                var ims = w.Get<ImsStore>("ims");
+                TestGuard.SyntheticCompany(ims);
+                var item = ims.AddItem("Cummins", "3978818", "BEARING", "", 5200, 5, 2, 3000, "", true, "main", "");
+                var doc = Invoice(ims, item);
+                ShellTests.Modal("GlobalSearchDialog", dialog =>
+                {
+                    Window.Find<System.Windows.Forms.TextBox>(dialog, "globalQuery").Text = "3978";
+                    var results = Window.Find<System.Windows.Forms.ListView>(dialog, "globalResults");
+                    for (int i = 0; i < 40 && results.Items.Count == 0; i++) { System.Windows.Forms.Application.DoEvents(); System.Threading.Thread.Sleep(50); }
+                    Assert.Contains("3978818", Rows(results, 1));
+                    Window.Find<System.Windows.Forms.TextBox>(dialog, "globalQuery").Text = doc.No;
+                    for (int i = 0; i < 40 && !Rows(results, 1).Contains(doc.No); i++) { System.Windows.Forms.Application.DoEvents(); System.Threading.Thread.Sleep(50); }
+                    Assert.Contains(doc.No, Rows(results, 1));
+                }, () => Window.Press(w.Get<System.Windows.Forms.ToolStripMenuItem>("globalSearchMenu")));
+            }
+        }
+
+        [Fact]
+        public void GettingStartedChecklistOpensTheChosenStep()
+        {
+            using (var w = new Window("checklist"))
+            {
+                ShellTests.Modal("gettingStarted", dialog => Window.Press(Window.Find<System.Windows.Forms.Button>(dialog, "gettingStarted_quote")),
+                    () => w.Call("ShowGettingStarted"));
+                Assert.Same(w.Get<System.Windows.Forms.TabPage>("pgSales"), w.Get<System.Windows.Forms.TabControl>("mainTabs").SelectedTab);
+                Assert.Equal("QUO", w.Call("SalesDocumentsSelectedType"));
+                Assert.Contains("started", File.ReadAllText(Path.Combine(w.Ws, "getting-started.txt")));
+            }
+        }
+
+        [Fact]
+        public void CustomerCardAndPaymentAreEnteredFromTheCustomersTab()
+        {
+            using (var w = new Window("customers"))
+            {
+                var ims = w.Get<ImsStore>("ims");
+                TestGuard.SyntheticCompany(ims);
+                ShellTests.Modal("CustomerForm", dialog =>
+                {
+                    var boxes = (System.Windows.Forms.TextBox[])ShellTests.Private(dialog, "boxes");
+                    boxes[0].Text = "Sarl Atlas"; boxes[1].Text = "Oran";
+                    Window.Press(dialog.AcceptButton);
+                }, () => Window.Press(w.Get<System.Windows.Forms.Button>("cNewB")));
+                var customer = ims.Customers.Values.Single(c => c.Name == "Sarl Atlas");
+                var item = ims.AddItem("Cummins", "3978818", "BEARING", "", 5200, 5, 2, 3000, "", true, "main", "");
+                Invoice(ims, item, customer.Id);
+                w.Call("RefreshClients");
+                var list = w.Get<System.Windows.Forms.ListView>("cList");
+                ShellTests.Modal("PayForm", dialog =>
+                {
+                    var pick = (System.Windows.Forms.ComboBox)ShellTests.Private(dialog, "cust");
+                    pick.SelectedIndex = ((List<ImsCustomer>)ShellTests.Private(dialog, "custs")).FindIndex(c => c.Id == customer.Id);
+                    ((System.Windows.Forms.TextBox)ShellTests.Private(dialog, "amount")).Text = "500";
+                    Window.Press(ShellTests.Private(dialog, "ok"));
+                    Assert.Equal("", ((System.Windows.Forms.Label)ShellTests.Private(dialog, "lErr")).Text);
+                }, () => Window.Press(w.Get<System.Windows.Forms.Button>("cPayB")));
+                Assert.Contains("Sarl Atlas", w.Get<System.Windows.Forms.Control>("cStatus").Text);
+                Assert.Contains("690", Enumerable.Range(0, list.Items.Count).Select(i => list.Items[i]).Single(i => i.Text == "Sarl Atlas").SubItems[2].Text);
+            }
+        }
+
+        static System.Windows.Forms.Button Labelled(System.Windows.Forms.Control root, string text)
+        {
+            return All(root).OfType<System.Windows.Forms.Button>().First(b => b.Text == text);
+        }
+
+        static IEnumerable<System.Windows.Forms.Control> All(System.Windows.Forms.Control root)
+        {
+            foreach (System.Windows.Forms.Control c in root.Controls) { yield return c; foreach (var d in All(c)) yield return d; }
+        }
+
+        [Fact]
+        public void SalesDocumentDetailsAreSavedOnTheDraftAndAnInvoiceIsCopied()
+        {
+            using (var w = new Window("sales-docs"))
+            {
+                var ims = w.Get<ImsStore>("ims");
+                TestGuard.SyntheticCompany(ims);
+                var item = ims.AddItem("Cummins", "3978818", "BEARING", "", 5200, 5, 5, 3000, "", true, "main", "");
+                var invoice = Invoice(ims, item);
+                w.Get<System.Windows.Forms.TabControl>("mainTabs").SelectedTab = w.Get<System.Windows.Forms.TabPage>("pgSales");
+                w.Call("NewDoc");
+                ShellTests.Modal("salesDocumentDetailsDialog", dialog =>
+                {
+                    var grid = Window.Find<System.Windows.Forms.DataGridView>(dialog, "salesDocumentDetailsFields");
+                    grid.Rows.Cast<System.Windows.Forms.DataGridViewRow>().Single(r => (string)r.Cells["key"].Value == "paymentTerms").Cells["value"].Value = "30 days net";
+                    Window.Press(Labelled(dialog, L.T("btnSave")));
+                }, () => Window.Press(w.Get<System.Windows.Forms.Button>("sDocumentDetails")));
+                Assert.Equal("30 days net", SalesDocumentDetails.Decode(w.Get<string>("sDocumentMetadata")).PaymentTerms);
+                // Copy: the issued invoice picked in the list becomes a new draft with its lines.
+                w.Call("RefreshDocs");
+                var docs = w.Get<System.Windows.Forms.ListView>("sDocs");
+                docs.Items[w.Get<List<ImsDoc>>("sDocsShown").IndexOf(invoice)].Selected = true;
+                int boxes = w.Boxes;
+                Window.Press(w.Get<System.Windows.Forms.Button>("sCopyDocument"));
+                var draft = w.Get<ImsDoc>("sCur");
+                Assert.True(draft != invoice && draft.No == "" && draft.Lines.Single().Number == "3978818" && !w.Get<bool>("sReadOnly"));
+                Assert.Equal(SalesDocumentText.Get("draftReview"), w.BoxesSince(boxes));
+            }
+        }
+
+        [Fact]
+        public void PurchaseOrderIsWrittenPlacedAndReceivedFromThePurchasingTab()
+        {
+            using (var w = new Window("purchasing"))
+            {
+                var ims = w.Get<ImsStore>("ims");
+                var item = ims.AddItem("Cummins", "3978818", "BEARING", "", 5200, 5, 2, 3000, "", true, "main", "");
+                w.Get<System.Windows.Forms.TabControl>("mainTabs").SelectedTab = w.Get<System.Windows.Forms.TabPage>("pgPurchasing");
+                Window.Press(w.Get<System.Windows.Forms.Button>("poNew"));
+                w.Get<System.Windows.Forms.TextBox>("poSupplier").Text = "Shanghai Bearings";
+                ShellTests.Modal(PurchaseText.T("poAdd"), dialog =>
+                {
+                    All(dialog).OfType<System.Windows.Forms.ListView>().Single().Items[0].Selected = true;
+                    Window.Press(Labelled(dialog, PurchaseText.T("poAdd")));
+                }, () => Window.Press(w.Get<System.Windows.Forms.Button>("poAdd")));
+                var lines = w.Get<System.Windows.Forms.DataGridView>("poLines");
+                Assert.Equal("3978818", lines.Rows[0].Cells["number"].Value);
+                lines.Rows[0].Cells["quantity"].Value = "5";
+                lines.Rows[0].Cells["price"].Value = "3100";
+                int boxes = w.Boxes;
+                Window.Press(w.Get<System.Windows.Forms.Button>("poSave"));
+                Window.Press(w.Get<System.Windows.Forms.Button>("poPlace"));
+                Assert.Equal("", w.BoxesSince(boxes));
+                var order = w.Get<PurchaseOrder>("poCurrent");
+                Assert.Equal("ordered", order.Status);
+                Assert.Contains(order.Id, Rows(w.Get<System.Windows.Forms.ListView>("poOrders")));
+                ShellTests.Modal("PurchaseReceiveForm", dialog =>
+                {
+                    Window.Press(Labelled(dialog, PurchaseText.T("poAll")));
+                    Window.Press(Labelled(dialog, PurchaseText.T("poPost")));
+                }, () => Window.Press(w.Get<System.Windows.Forms.Button>("poReceive")));
+                Assert.Equal("", w.BoxesSince(boxes));
+                Assert.Equal(7, ims.Items[item.Id].Qty);
+                Assert.Equal("5", Convert.ToString(lines.Rows[0].Cells["received"].Value));
+            }
+        }
+
         // Job 1: the main window opens the workspace; a second copy finds ims.lock taken and stays read-only,
         // the owner takes the daily copy.
         [Fact]

@@ -19,14 +19,14 @@ namespace ValroLor.Tests
     {
         // Runs act on the named modal window once open() shows it, then closes it; a failure inside
         // act is thrown after the window is gone.
-        static void Modal(string name, Action<Form> act, Action open)
+        internal static void Modal(string name, Action<Form> act, Action open)
         {
             Exception failure = null;
             bool done = false;
             var timer = new Timer { Interval = 50 };
             timer.Tick += delegate
             {
-                var form = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Name == name && f.Visible);
+                var form = Application.OpenForms.Cast<Form>().FirstOrDefault(f => (f.Name == name || f.GetType().Name == name || f.Text == name) && f.Visible && f.Modal);
                 if (form == null || done) return;
                 done = true;
                 timer.Stop();
@@ -41,7 +41,7 @@ namespace ValroLor.Tests
             if (failure != null) ExceptionDispatchInfo.Capture(failure).Throw();
         }
 
-        static object Private(object target, string name)
+        internal static object Private(object target, string name)
         {
             return target.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(target);
         }
