@@ -282,6 +282,94 @@ namespace ValroLor.Tests
             }
         }
 
+        [Fact]
+        public void ReportsListTheSoldProductsAndExportTheTable()
+        {
+            using (var w = new Window("reports"))
+            {
+                var ims = w.Get<ImsStore>("ims");
+                TestGuard.SyntheticCompany(ims);
+                Invoice(ims, ims.AddItem("Cummins", "3978818", "BEARING", "", 5200, 5, 5, 3000, "", true, "main", ""));
+                w.Get<System.Windows.Forms.TabControl>("mainTabs").SelectedTab = w.Get<System.Windows.Forms.TabPage>("pgRep");
+                var view = w.Get<BusinessAnalyticsDashboard>("businessAnalytics");
+                Window.Press(view.RefreshButton);
+                view.Tabs.SelectedTab = view.Tabs.TabPages["products"];
+                Assert.Contains("3978818", string.Join("|", view.Products.Items.Cast<System.Windows.Forms.ListViewItem>().SelectMany(i => i.SubItems.Cast<System.Windows.Forms.ListViewItem.ListViewSubItem>()).Select(x => x.Text)));
+                string csv = Path.Combine(w.Ws, "..", Path.GetFileName(w.Ws) + "-report.csv");
+                try
+                {
+                    ShellTests.FileAnswer(csv, () => Window.Press(view.ExportButton));
+                    Assert.True(File.Exists(csv), view.Status.Text);
+                    Assert.Contains("3978818", File.ReadAllText(csv));
+                }
+                finally { File.Delete(csv); }
+            }
+        }
+
+        [Fact]
+        public void PlanAndFeaturesOpensAModuleAndTheLeaseGatesItsPage()
+        {
+            using (var w = new Window("plan"))
+            {
+                ShellTests.Modal("Plan & features", dialog =>
+                {
+                    var list = Window.Find<System.Windows.Forms.ListView>(dialog, "planFeatureList");
+                    list.Items["purchasing"].Selected = true;
+                    Window.Press(Window.Find<System.Windows.Forms.Button>(dialog, "planFeatureOpen"));
+                }, () => w.Press("planFeatures"));
+                Assert.Same(w.Get<System.Windows.Forms.TabPage>("pgPurchasing"), w.Get<System.Windows.Forms.TabControl>("mainTabs").SelectedTab);
+                var body = w.Find<System.Windows.Forms.Panel>("planBody-purchasing");
+                Assert.True(body.Enabled);
+                Lease.Grant("parts", "stock", "sales");
+                w.Pump();
+                Assert.False(body.Enabled);
+                Assert.True(w.Find<System.Windows.Forms.Panel>("planBody-stock").Enabled);
+                ShellTests.Modal("Plan & features", dialog =>
+                    Assert.NotEqual(Window.Find<System.Windows.Forms.ListView>(dialog, "planFeatureList").Items["stock"].SubItems[2].Text,
+                        Window.Find<System.Windows.Forms.ListView>(dialog, "planFeatureList").Items["purchasing"].SubItems[2].Text), () => w.Press("planFeatures"));
+            }
+        }
+
+        [Fact]
+        public void SharedRecordsArePublishedAndOpenedWithTheirCode()
+        {
+            using (var w = new Window("shared"))
+            {
+                var ims = w.Get<ImsStore>("ims");
+                TestGuard.SyntheticCompany(ims);
+                ims.AddItem("Cummins", "3978818", "BEARING", "", 5200, 5, 5, 3000, "", true, "main", "");
+                string file = Path.Combine(Lease.TempDir("shared-out"), "stock.kkshare"), code = null;
+                try
+                {
+                    var menu = w.Get<System.Windows.Forms.ToolStripMenuItem>("businessBackupMenu");
+                    ShellTests.Opening(menu);
+                    Assert.True(w.Get<System.Windows.Forms.ToolStripMenuItem>("sharedRecordPublish").Enabled);
+                    ShellTests.Modal("SharedRecordForm", dialog =>
+                    {
+                        Window.Find<System.Windows.Forms.TextBox>(dialog, "sharedFile").Text = file;
+                        var scope = Window.Find<System.Windows.Forms.ComboBox>(dialog, "sharedRegister");
+                        scope.SelectedIndex = Enumerable.Range(0, scope.Items.Count).First(i => scope.Items[i].ToString() == SharedRecordText.Scope(SharedRecordScope.Stock));
+                        Window.Press(Window.Find<System.Windows.Forms.Button>(dialog, "sharedAction"));
+                        Assert.Equal(SharedRecordText.NewCode, Window.Find<System.Windows.Forms.Label>(dialog, "sharedStatus").Text);
+                        code = Window.Find<System.Windows.Forms.TextBox>(dialog, "sharedCode").Text;
+                    }, () => Window.Press(w.Get<System.Windows.Forms.ToolStripMenuItem>("sharedRecordPublish")));
+                    ShellTests.Modal("SharedRecordForm", dialog =>
+                    {
+                        Window.Find<System.Windows.Forms.TextBox>(dialog, "sharedFile").Text = file;
+                        Window.Find<System.Windows.Forms.TextBox>(dialog, "sharedCode").Text = code.Substring(1) + "x";
+                        Window.Press(Window.Find<System.Windows.Forms.Button>(dialog, "sharedAction"));
+                        Assert.Equal(0, Window.Find<System.Windows.Forms.DataGridView>(dialog, "sharedRows").RowCount);
+                        Window.Find<System.Windows.Forms.TextBox>(dialog, "sharedCode").Text = code;
+                        Window.Press(Window.Find<System.Windows.Forms.Button>(dialog, "sharedAction"));
+                        var rows = Window.Find<System.Windows.Forms.DataGridView>(dialog, "sharedRows");
+                        Assert.Equal(1, rows.RowCount);
+                        Assert.Contains("SYNTHETIC TEST COMPANY", Window.Find<System.Windows.Forms.Label>(dialog, "sharedIdentity").Text);
+                    }, () => Window.Press(w.Get<System.Windows.Forms.ToolStripMenuItem>("sharedRecordOpen")));
+                }
+                finally { Directory.Delete(Path.GetDirectoryName(file), true); }
+            }
+        }
+
         // Job 1: the main window opens the workspace; a second copy finds ims.lock taken and stays read-only,
         // the owner takes the daily copy.
         [Fact]

@@ -41,6 +41,18 @@ namespace ValroLor.Tests
             if (failure != null) ExceptionDispatchInfo.Capture(failure).Throw();
         }
 
+        // Answers the next file dialog the program opens with the path (under Mono a common dialog is a
+        // modal DialogForm that holds its dialog in "owner").
+        internal static void FileAnswer(string path, Action open)
+        {
+            Modal("DialogForm", form =>
+            {
+                var dialog = form.GetType().GetField("owner", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+                ((ComboBox)typeof(FileDialog).GetField("fileNameComboBox", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(dialog)).Text = path;
+                ((Button)typeof(FileDialog).GetField("openSaveButton", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(dialog)).PerformClick();
+            }, open);
+        }
+
         internal static object Private(object target, string name)
         {
             return target.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(target);
@@ -53,7 +65,7 @@ namespace ValroLor.Tests
         }
 
         // Raises the menu's DropDownOpening the way opening it does (Mono names the raiser OnDropDownShow).
-        static void Opening(ToolStripDropDownItem menu)
+        internal static void Opening(ToolStripDropDownItem menu)
         {
             var raise = typeof(ToolStripDropDownItem).GetMethod("OnDropDownOpening", BindingFlags.NonPublic | BindingFlags.Instance)
                 ?? typeof(ToolStripDropDownItem).GetMethod("OnDropDownShow", BindingFlags.NonPublic | BindingFlags.Instance);
