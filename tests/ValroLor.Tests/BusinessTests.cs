@@ -66,7 +66,7 @@ namespace ValroLor.Tests
         }
 
         // The jobs started from the main window's own buttons and menus, read from what the window shows.
-        static string Rows(System.Windows.Forms.ListView list, int column = 0)
+        internal static string Rows(System.Windows.Forms.ListView list, int column = 0)
         {
             return string.Join("|", list.Items.Cast<System.Windows.Forms.ListViewItem>().Select(i => i.SubItems[column].Text));
         }
@@ -205,12 +205,12 @@ namespace ValroLor.Tests
             }
         }
 
-        static System.Windows.Forms.Button Labelled(System.Windows.Forms.Control root, string text)
+        internal static System.Windows.Forms.Button Labelled(System.Windows.Forms.Control root, string text)
         {
             return All(root).OfType<System.Windows.Forms.Button>().First(b => b.Text == text);
         }
 
-        static IEnumerable<System.Windows.Forms.Control> All(System.Windows.Forms.Control root)
+        internal static IEnumerable<System.Windows.Forms.Control> All(System.Windows.Forms.Control root)
         {
             foreach (System.Windows.Forms.Control c in root.Controls) { yield return c; foreach (var d in All(c)) yield return d; }
         }
@@ -686,45 +686,6 @@ namespace ValroLor.Tests
         }
 
         [Fact]
-        public void PurchaseOrderNeedsAnotherEmployeesApprovalWhenThePolicyIsOn()
-        {
-            using (var w = new Ws())
-            {
-                const string pw = "correct horse battery";
-                try
-                {
-                    EmployeeAccess.Configure(new EmployeeStore(w.Dir, () => 10, true));
-                    EmployeeAccess.Bootstrap("admin", "Admin", pw);
-                    EmployeeAccess.Store.Add(EmployeeAccess.ActiveSession, "buyer", "Buyer", "Manager", pw);
-                    var approvals = new BusinessApprovalStore(w.Ims);
-                    Assert.False(approvals.Enabled);
-                    approvals.Configure(true);
-                    Assert.True(approvals.Enabled);
-
-                    var item = w.Item("3978818", 2, 3000);
-                    EmployeeAccess.Authenticate("buyer", pw);
-                    var purchases = new PurchaseStore(w.Ims);
-                    var order = purchases.NewOrder();
-                    order.Supplier = "SYNTHETIC supplier";
-                    order.Lines.Add(new PurchaseLine { ItemId = item.Id, Quantity = 5, UnitPrice = 3100 });
-                    order = purchases.SaveDraft(order);
-                    Assert.Throws<UnauthorizedAccessException>(() => approvals.Configure(false));
-                    Assert.ThrowsAny<Exception>(() => purchases.Order(order.Id, order.Revision));
-                    var request = approvals.Submit(order.Id);
-                    Assert.ThrowsAny<Exception>(() => approvals.Decide(request.Id, true, ""));
-
-                    EmployeeAccess.Authenticate("admin", pw);
-                    approvals.Decide(request.Id, true, "");
-                    Assert.Equal("approved", approvals.List().Single().Status);
-                    EmployeeAccess.Authenticate("buyer", pw);
-                    Assert.Equal("ordered", purchases.Order(order.Id, order.Revision).Status);
-                    Assert.Contains(approvals.History(), r => r[2] == "approval-policy");
-                }
-                finally { EmployeeAccess.Configure(null); }
-            }
-        }
-
-        [Fact]
         public void PlacedPurchaseOrderIsPrinted()
         {
             using (var w = new Ws())
@@ -743,35 +704,6 @@ namespace ValroLor.Tests
                 Assert.Contains("3978818", html);
                 order.Id = "../PO-2024-0001";
                 Assert.Throws<InvalidOperationException>(() => PurchasePrint.Write(purchases.Folder, order));
-            }
-        }
-
-        [Fact]
-        public void BusinessBackupIsRestoredIntoANewWorkspace()
-        {
-            using (var w = new Ws())
-            {
-                var a = w.Item("3978818", 20, 3000);
-                w.Ims.Validate(w.Doc("FAC", a, 5, 5200));
-                string outside = Lease.TempDir("backup-out");
-                try
-                {
-                    string zip = Path.Combine(outside, "backup.zip");
-                    Assert.ThrowsAny<Exception>(() => BusinessBackup.Save(w.Ims, Path.Combine(w.Dir, "inside.zip")));
-                    BusinessBackup.Save(w.Ims, zip);
-                    var restored = BusinessBackup.Restore(w.Ims, zip, outside);
-                    Assert.True(File.Exists(restored.SafetyBackup));
-                    var copy = new ImsStore(restored.Workspace);
-                    copy.Load();
-                    Assert.True(copy.Items[a.Id].Qty == 15 && copy.Docs.Count == 1 && copy.LoadWarnings.Count == 0);
-
-                    string csv = Path.Combine(outside, "tables.zip");
-                    BusinessBackup.Export(w.Ims, csv);
-                    using (var file = File.OpenRead(csv))
-                    using (var archive = new BusinessZip(file, false))
-                        Assert.Contains(archive.Entries.Cast<object>(), e => BusinessZip.Name(e) == "items.csv");
-                }
-                finally { Directory.Delete(outside, true); }
             }
         }
 

@@ -98,6 +98,87 @@ namespace ValroLor.Tests
         static int Boxes() { lock (Quiet.Boxes) return Quiet.Boxes.Count; }
         static string LastBox() { lock (Quiet.Boxes) return Quiet.Boxes.Count == 0 ? "" : Quiet.Boxes[Quiet.Boxes.Count - 1]; }
 
+        // The supplier's Documents window, opened from the finder's Documents button.
+        static void Documents(Window w, Action<Form> act)
+        {
+            ShellTests.Modal(L.T("docTitle"), act, () => Window.Press(w.Get<Button>("docsBtn")));
+        }
+
+        static Label Status(Form dialog, string containing)
+        {
+            return BusinessTests.All(dialog).OfType<Label>().FirstOrDefault(l => l.Text.Contains(containing));
+        }
+
+        [Fact]
+        public void DocumentsWindowAddsASuppliersFileAndTracksItsBillOfLading()
+        {
+            using (var w = new Window("dossier-window"))
+            {
+                Assert.True(Carriers.Load(Path.Combine(LogisticsSuiteTests.ShippedData(), "carriers.tsv")), Carriers.LoadError);
+                string folder = Path.Combine(Dossiers.Root(w.Ws), "Shanghai Bearings");
+                Directory.CreateDirectory(folder);
+                string bl = Path.Combine(w.Ws, "BL MEDU.txt");
+                File.WriteAllText(bl, "BILL OF LADING\nB/L No.: MEDUQ1234567\n");
+                Documents(w, dialog =>
+                {
+                    ShellTests.FileAnswer(bl, () => Window.Press(BusinessTests.Labelled(dialog, L.T("docAdd"))));
+                    var files = BusinessTests.All(dialog).OfType<ListView>().Single();
+                    Assert.Equal("BL MEDU.txt", BusinessTests.Rows(files, 1));
+                    Window.Press(BusinessTests.Labelled(dialog, L.T("docTrack")));
+                    Assert.NotNull(Status(dialog, L.F("docTracked", "MEDUQ1234567", Carriers.Find("MSCU").Name)));
+                });
+                Assert.Equal("bl", Dossiers.List(folder).Single().Type);
+            }
+        }
+
+        [Fact]
+        public void PackingListInTheDocumentsIsPlannedAndItsPdfWritten()
+        {
+            using (var w = new Window("pallet-window"))
+            {
+                string folder = Path.Combine(Dossiers.Root(w.Ws), "Shanghai Bearings");
+                Directory.CreateDirectory(folder);
+                Dossiers.Add(folder, PalTests.DemoList(Path.Combine(w.Ws, "PL_DEMO.xlsx")), "packing", "");
+                Documents(w, dialog => ShellTests.Modal("PalWindow", pal =>
+                {
+                    ((ComboBox)ShellTests.Private(pal, "typeCombo")).SelectedItem = "40HC";
+                    Window.Press(ShellTests.Private(pal, "calcB"));
+                    for (int i = 0; i < 600 && (bool)ShellTests.Private(pal, "running"); i++) { Application.DoEvents(); System.Threading.Thread.Sleep(50); }
+                    Window.Press(ShellTests.Private(pal, "pdfB"));
+                    Window.Press(ShellTests.Private(pal, "bookB"));
+                }, () => Window.Press(BusinessTests.Labelled(dialog, L.T("palBtn2")))));
+                string[] written = Directory.GetFiles(folder, "*", SearchOption.AllDirectories).Select(Path.GetExtension).ToArray();
+                Assert.Contains(".pdf", written);
+                Assert.Equal(2, written.Count(x => x == ".xlsx"));
+            }
+        }
+
+        [Fact]
+        public void CarrierEventFileIsImportedFromTheTrackingButton()
+        {
+            using (var m = new Main())
+            {
+                string id = m.SaveOld("SHP-2026-0001");
+                Shipment s = m.Store.Load(id);
+                s.Tracking.Booking = "TESTBKG0001";
+                s.Tracking.Boxes.Add(new TrackedBox { Number = "CSQU3054383" });
+                m.Store.Save(s, "tracking");
+                m.Call("OpenShipment", id);
+                string file = Path.Combine(m.Ws, "events.json");
+                File.WriteAllText(file, (string)typeof(TrackTests).GetField("DcsaSample", BindingFlags.NonPublic | BindingFlags.Static).GetRawConstantValue(), new UTF8Encoding(false));
+                int shown = 0;
+                ShellTests.Modal("carrierFileReview", review =>
+                {
+                    shown = Window.Find<ListView>(review, "carrierFileEvents").Items.Count;
+                    Window.Press(Window.Find<Button>(review, "carrierFileApply"));
+                }, () => ShellTests.FileAnswer(file, () => Window.Press(m.Get<Button>("tkFileButton"))));
+                // The events are staged on the open shipment and kept when it is saved.
+                Assert.True(shown > 0 && m.Cur.Tracking.Events.Count > 0 && (bool)m.Call("Dirty"));
+                Assert.True((bool)m.Call("SaveShipment", ""), LastBox());
+                Assert.Equal(m.Cur.Tracking.Events.Count, m.Store.LoadTracking(id).Tracking.Events.Count);
+            }
+        }
+
         [Fact]
         public void ShipmentFileIsCreatedSavedLeftAndOpened()
         {

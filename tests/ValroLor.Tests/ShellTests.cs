@@ -333,7 +333,11 @@ namespace ValroLor.Tests
                     Assert.True(w.Get<ToolStripMenuItem>("businessSave").Enabled && w.Get<ToolStripMenuItem>("businessRestore").Enabled && w.Get<ToolStripMenuItem>("businessExport").Enabled);
 
                     string zip = Path.Combine(outside, "backup.zip");
-                    BusinessBackup.Save(ims, zip);
+                    string shown = null;
+                    Modal("MessageBoxForm", box => shown = (string)Private(box, "msgbox_text"),
+                        () => FileAnswer(zip, () => Window.Press(w.Get<ToolStripMenuItem>("businessSave"))));
+                    Assert.Equal(zip, shown);
+                    Assert.ThrowsAny<Exception>(() => BusinessBackup.Save(ims, Path.Combine(ims.Folder, "inside.zip")));
                     var restored = BusinessBackup.Restore(ims, zip, outside);
                     Assert.Contains("KK1004", File.ReadAllText(Path.Combine(restored.Workspace, "Requests", "requests.json")));
                     Assert.True(File.Exists(restored.SafetyBackup));
