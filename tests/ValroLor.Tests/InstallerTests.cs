@@ -32,6 +32,47 @@ namespace ValroLor.Tests
         }
 
         [Fact]
+        public void InstallRefusesAPayloadThatDoesNotMatchAndWritesNothing()
+        {
+            string root = IsolatedRoot();
+            try
+            {
+                string payload = Path.Combine(root, "payload"), target = Path.Combine(root, "app");
+                Directory.CreateDirectory(payload);
+                File.WriteAllText(Path.Combine(payload, "ValroLor.exe"), "MZ not the program");
+                var r = Run("install", target, payload);
+                Assert.True(r.code == 20, r.output);
+                Assert.Contains("Embedded customer program verification failed", r.output);
+                Assert.False(Directory.Exists(target));
+            }
+            finally { Directory.Delete(root, true); }
+        }
+
+        [Fact]
+        public void UninstallRemovesTheRegisteredUninstallerAndKeepsChangedFiles()
+        {
+            string root = IsolatedRoot();
+            try
+            {
+                string app = Path.Combine(root, "app");
+                Directory.CreateDirectory(app);
+                File.WriteAllText(Path.Combine(app, ".kk-customer-install-v1.tsv"),
+                    "TellelioNordaraCustomerInstaller-v1\r\n" + new string('A', 64) + "\tValroLor.exe\r\n" + new string('B', 64) + "\tREADME.txt\r\n");
+                File.WriteAllText(Path.Combine(app, "README.txt"), "changed by the customer");
+                File.WriteAllText(Path.Combine(app, "Uninstall.exe"), "MZ uninstaller");
+                var r = Run("register-uninstaller", app);
+                Assert.True(r.code == 0, r.output);
+                Assert.True(File.Exists(Path.Combine(app, ".kk-customer-uninstaller.sha256")));
+                r = Run("uninstall", app);
+                Assert.True(r.code == 0, r.output);
+                Assert.Contains("Preserved modified program/help file: README.txt", r.output);
+                Assert.True(File.Exists(Path.Combine(app, "README.txt")));
+                Assert.False(File.Exists(Path.Combine(app, "Uninstall.exe")) || File.Exists(Path.Combine(app, ".kk-customer-uninstaller.sha256")));
+            }
+            finally { Directory.Delete(root, true); }
+        }
+
+        [Fact]
         public void CheckVerifiesAMarkedInstallation()
         {
             string root = IsolatedRoot();
