@@ -708,23 +708,6 @@ namespace ValroLor.Tests
         }
 
         [Fact]
-        public void LocalRecordsViewerReadsTheWorkspaceTables()
-        {
-            using (var w = new Ws())
-            {
-                var a = w.Item("3978818", 20, 3000);
-                w.Ims.Validate(w.Doc("FAC", a, 5, 5200));
-                var reader = new LocalRecordsReader(w.Dir);
-                var items = reader.Sections.Single(s => s.FileName == "items.tsv");
-                var docs = reader.Sections.Single(s => s.FileName == "docs.tsv");
-                Assert.True(reader.Can(items, true));
-                Assert.Contains(reader.Rows(items, "", false), r => r[2] == "3978818");
-                Assert.Single(reader.Rows(docs, "FAC-", false));
-                Assert.Empty(reader.Rows(items, "no such part", false));
-            }
-        }
-
-        [Fact]
         public void RequestsForQuotationAreMailedThroughTheSavedAccount()
         {
             string folder = Lease.TempDir("mail");

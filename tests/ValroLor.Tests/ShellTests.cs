@@ -429,6 +429,94 @@ namespace ValroLor.Tests
         }
 
         [Fact]
+        public void WindowErrorIsLoggedAndAPendingCrashIsReviewed()
+        {
+            using (var w = new Window("shell-errors"))
+            {
+                string old = ErrorLog.FolderOverride;
+                ErrorLog.FolderOverride = Path.Combine(w.Ws, "logs");
+                try
+                {
+                    // A fault in a window handler reaches the message loop's error event, which Main
+                    // hands to the error log.
+                    ErrorLog.Install();
+                    Application.OnThreadException(new InvalidOperationException("boom in a handler"));
+                    string log = File.ReadAllText(ErrorLog.FilePath);
+                    Assert.Contains("boom in a handler", log);
+                    Assert.Contains("window error", log);
+                    // A crash recorded at an earlier fault is offered for review at the next start.
+                    try { ImsStore.ParseNumber("not a number"); }
+                    catch (Exception e) { CrashReports.Record(CrashReports.PendingPath, e); }
+                    Assert.True(File.Exists(CrashReports.PendingPath));
+                    string summary = null;
+                    Modal("bugReportDialog", dialog => summary = Window.Find<TextBox>(dialog, "crashReportPreview").Text, () => w.Main.ReviewPendingCrash());
+                    Assert.Contains(typeof(MainForm).Assembly.GetName().Version.ToString(), summary);
+                    Assert.False(File.Exists(CrashReports.PendingPath));
+                }
+                finally { ErrorLog.FolderOverride = old; }
+            }
+        }
+
+        [Fact]
+        public void AppearanceMenuSwitchesTheStyleAndRemembersIt()
+        {
+            using (var w = new Window("shell-appearance"))
+            {
+                var controller = w.Get<DesktopAppearanceController>("desktopAppearance");
+                Window.Press(w.Get<ToolStripMenuItem>("appearanceClassic"));
+                Assert.True(!controller.Enabled && w.Get<ToolStripMenuItem>("appearanceClassic").Checked);
+                Assert.False(DesktopAppearancePreference.Read());
+                Window.Press(w.Get<ToolStripMenuItem>("appearanceWebsite"));
+                Assert.True(controller.Enabled && w.Get<ToolStripMenuItem>("appearanceWebsite").Checked && DesktopAppearancePreference.Read());
+            }
+        }
+
+        [Fact]
+        public void ListTextIsViewedInFullFromItsMenu()
+        {
+            using (var w = new Window("shell-text"))
+            {
+                w.Get<ImsStore>("ims").AddItem("Cummins", "3978818", "BEARING,MAIN CRANKSHAFT STANDARD SIZE", "A-12", 5200, 5, 2, 3000, "", true, "main", "");
+                w.Get<TabControl>("mainTabs").SelectedTab = w.Get<TabPage>("pgInv");
+                w.Call("RefreshInventory");
+                var list = w.Get<ListView>("invList");
+                list.Items[0].Selected = true;
+                var menu = list.ContextMenuStrip;
+                typeof(ToolStripDropDown).GetMethod("OnOpening", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(menu, new object[] { new System.ComponentModel.CancelEventArgs() });
+                ((ToolStripMenuItem)menu.Items[2]).PerformClick();
+                var viewer = Application.OpenForms.Cast<Form>().Single(f => f.Name == "textAccessFullText");
+                using (viewer) Assert.Contains("BEARING,MAIN CRANKSHAFT STANDARD SIZE", Window.Find<TextBox>(viewer, "textAccessFullTextBody").Text);
+            }
+        }
+
+        [Fact]
+        public void LocalRecordsOpenFromTheActivationWindowWithoutALease()
+        {
+            using (var w = new Window("shell-records"))
+            {
+                w.Get<ImsStore>("ims").AddItem("Cummins", "3978818", "BEARING", "", 5200, 5, 2, 3000, "", true, "main", "");
+                PlanAccess.Revoke();
+                string csv = Path.Combine(w.Ws, "..", Path.GetFileName(w.Ws) + "-items.csv");
+                try
+                {
+                    using (var gate = new LicenseGate.ActivationForm(LicenseGate.Opening.NotChecked, ""))
+                        Modal("ActivationForm", form => Modal("LocalRecordsForm", records =>
+                        {
+                            var sections = Window.Find<ComboBox>(records, "recordSection");
+                            sections.SelectedItem = sections.Items.Cast<LocalRecordsReader.Section>().Single(x => x.FileName == "items.tsv");
+                            Window.Find<TextBox>(records, "recordSearch").Text = "3978";
+                            Window.Press(Window.Find<Button>(records, "recordFind"));
+                            Assert.Equal(1, Window.Find<DataGridView>(records, "recordRows").Rows.Count);
+                            FileAnswer(csv, () => Window.Press(Window.Find<Button>(records, "recordCsv")));
+                        }, () => typeof(LinkLabel).GetMethod("OnLinkClicked", BindingFlags.NonPublic | BindingFlags.Instance)
+                            .Invoke(Window.Find<LinkLabel>(form, "licenseLocalRecords"), new object[] { new LinkLabelLinkClickedEventArgs(null) })), () => gate.ShowDialog());
+                    Assert.Contains("3978818", File.ReadAllText(csv));
+                }
+                finally { File.Delete(csv); }
+            }
+        }
+
+        [Fact]
         public void CrashSummariesAreSentOnlyWithConsent()
         {
             using (var w = new Window("shell-diag"))
