@@ -205,6 +205,46 @@ namespace ValroLor.Tests
             }
         }
 
+        [Fact]
+        public void OpeningBalanceIsImportedVoidedAndTheCustomerRestored()
+        {
+            using (var w = new Window("reprise"))
+            {
+                var ims = w.Get<ImsStore>("ims");
+                TestGuard.SyntheticCompany(ims);
+                w.Get<System.Windows.Forms.TabControl>("mainTabs").SelectedTab = w.Get<System.Windows.Forms.TabPage>("pgClients");
+                string file = Path.Combine(w.Ws, "soldes.tsv");
+                File.WriteAllText(file, "Client\tRef\tDate\tDue\tAmount\nSarl Atlas\tOB-1\t2024-01-15\t2024-02-15\t1500\n");
+                ShellTests.Modal("RepriseForm", dialog =>
+                {
+                    ShellTests.FileAnswer(file, () => Window.Press(Labelled(dialog, L.T("erpRepOpen"))));
+                    Window.Press(ShellTests.Private(dialog, "import"));
+                    Assert.Equal("", ((System.Windows.Forms.Label)ShellTests.Private(dialog, "lErr")).Text);
+                }, () => Window.Press(w.Get<System.Windows.Forms.Button>("cRepriseB")));
+                var customer = ims.Customers.Values.Single(c => c.Name == "Sarl Atlas");
+                var list = w.Get<System.Windows.Forms.ListView>("cList");
+                Func<string> balance = () => list.Items[0].SubItems[2].Text;
+                list.SelectedIndices.Add(0);
+                Assert.Contains("1", balance());
+                // The opening balance is voided with a reason from the account's open items.
+                var items = w.Get<System.Windows.Forms.ListView>("cItems");
+                items.Items[w.Get<List<object>>("cItemTags").FindIndex(t => t is OpenItem)].Selected = true;
+                ShellTests.Modal("ReasonForm", dialog =>
+                {
+                    ((System.Windows.Forms.TextBox)ShellTests.Private(dialog, "box")).Text = "entered twice";
+                    Window.Press(dialog.AcceptButton);
+                }, () => Window.Press(w.Get<System.Windows.Forms.Button>("lifeVoidPayment")));
+                Assert.DoesNotContain("1", balance());
+                // Archiving asks first; an archived customer is restored without a question.
+                int boxes = w.Boxes;
+                Window.Press(w.Get<System.Windows.Forms.Button>("lifeArchiveCustomer"));
+                Assert.True(w.BoxesSince(boxes).Contains("Sarl Atlas") && !ims.IsCustomerArchived(customer.Id));
+                ims.SetCustomerArchived(customer.Id, true);
+                Window.Press(w.Get<System.Windows.Forms.Button>("lifeArchiveCustomer"));
+                Assert.False(ims.IsCustomerArchived(customer.Id));
+            }
+        }
+
         internal static System.Windows.Forms.Button Labelled(System.Windows.Forms.Control root, string text)
         {
             return All(root).OfType<System.Windows.Forms.Button>().First(b => b.Text == text);
