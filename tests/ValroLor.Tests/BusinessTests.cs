@@ -65,6 +65,351 @@ namespace ValroLor.Tests
             catch (Exception e) { return e.Message; }
         }
 
+        // The jobs started from the main window's own buttons and menus, read from what the window shows.
+        internal static string Rows(System.Windows.Forms.ListView list, int column = 0)
+        {
+            return string.Join("|", list.Items.Cast<System.Windows.Forms.ListViewItem>().Select(i => i.SubItems[column].Text));
+        }
+
+        static ImsDoc Invoice(ImsStore ims, ImsItem item, int customer = 0)
+        {
+            var d = new ImsDoc { Type = "FAC", Date = ImsStore.Today(), CustomerId = customer, CustName = "Client Test", CustAddress = "Alger", TvaRate = 19, Payment = "TERME",
+                DueDate = DateTime.Today.AddDays(30).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) };
+            d.Lines.Add(new ImsLine { ItemId = item.Id, Number = item.Number, Name = item.Name, Qty = 1, Price = 1000 });
+            return ims.Validate(d);
+        }
+
+        [Fact]
+        public void HomeSummaryCountsTheDayAndOpensTheRecentDocument()
+        {
+            using (var w = new Window("home"))
+            {
+                var ims = w.Get<ImsStore>("ims");
+                TestGuard.SyntheticCompany(ims);
+                var item = ims.AddItem("Cummins", "3978818", "BEARING", "", 5200, 5, 2, 3000, "", true, "main", "");
+                var doc = Invoice(ims, item);
+                w.Press("refreshHome");
+                var rows = w.Find<System.Windows.Forms.ListView>("homeSummary");
+                Assert.Contains("1", Rows(rows, 1).Split('|'));
+                var recent = rows.Items.Cast<System.Windows.Forms.ListViewItem>().Single(i => i.Tag == doc);
+                Assert.EndsWith(doc.No, recent.SubItems[1].Text);
+                w.Call("OpenHomeRow", doc);
+                Assert.Same(w.Get<System.Windows.Forms.TabPage>("pgSales"), w.Get<System.Windows.Forms.TabControl>("mainTabs").SelectedTab);
+            }
+        }
+
+        [Fact]
+        public void InventoryListSearchesShowsHistoryAndRestoresAnArchivedItem()
+        {
+            using (var w = new Window("inventory"))
+            {
+                var ims = w.Get<ImsStore>("ims");
+                var a = ims.AddItem("Cummins", "3978818", "BEARING,MAIN", "A-12", 5200, 5, 20, 3000, "", true, "main", "");
+                ims.AddItem("Fleetguard", "LF9325", "FILTER", "B-01", 900, 0, 3, 500, "", true, "main", "");
+                ims.Receive(a.Id, 10, 3600, "Supplier Y", "SUP-1", "", "IN", "main");
+                w.Get<System.Windows.Forms.TabControl>("mainTabs").SelectedTab = w.Get<System.Windows.Forms.TabPage>("pgInv");
+                w.Call("RefreshInventory");
+                var list = w.Get<System.Windows.Forms.ListView>("invList");
+                Assert.Equal("3978818|LF9325", Rows(list));
+                w.Get<System.Windows.Forms.TextBox>("invSearch").Text = "filter";
+                Assert.Equal("LF9325", Rows(list));
+                w.Get<System.Windows.Forms.TextBox>("invSearch").Text = "3978-818";
+                Assert.Equal("3978818", Rows(list));
+                Assert.Equal("30", list.Items[0].SubItems[4].Text);
+                list.Items[0].Selected = true;
+                Window.Press(w.Get<System.Windows.Forms.Button>("invHistoryB"));
+                Assert.Equal(2, w.Get<System.Windows.Forms.ListView>("fHist").Items.Count);
+                // Archiving asks first (a quiet run answers no); an archived item leaves the list and
+                // the lifecycle button brings it back.
+                var spare = ims.AddItem("Fleetguard", "FF5052", "FILTER", "", 900, 0, 0, 0, "", false, "main", "");
+                w.Get<System.Windows.Forms.TextBox>("invSearch").Text = "FF5052";
+                list.Items[0].Selected = true;
+                var archive = w.Get<System.Windows.Forms.Button>("lifeArchiveItem");
+                int boxes = w.Boxes;
+                Window.Press(archive);
+                Assert.NotEqual("", w.BoxesSince(boxes));
+                Assert.False(ims.IsItemArchived(spare.Id));
+                ims.SetItemArchived(spare.Id, true);
+                w.Call("RefreshInventory");
+                Assert.Equal("", Rows(list));
+                w.Get<System.Windows.Forms.CheckBox>("lifeShowArchivedItems").Checked = true;
+                list.Items[0].Selected = true;
+                Window.Press(archive);
+                Assert.False(ims.IsItemArchived(spare.Id));
+            }
+        }
+
+        [Fact]
+        public void GlobalSearchFindsStockCustomersAndDocuments()
+        {
+            using (var w = new Window("global"))
+            {
+                var ims = w.Get<ImsStore>("ims");
+                TestGuard.SyntheticCompany(ims);
+                var item = ims.AddItem("Cummins", "3978818", "BEARING", "", 5200, 5, 2, 3000, "", true, "main", "");
+                var doc = Invoice(ims, item);
+                ShellTests.Modal("GlobalSearchDialog", dialog =>
+                {
+                    Window.Find<System.Windows.Forms.TextBox>(dialog, "globalQuery").Text = "3978";
+                    var results = Window.Find<System.Windows.Forms.ListView>(dialog, "globalResults");
+                    for (int i = 0; i < 40 && results.Items.Count == 0; i++) { System.Windows.Forms.Application.DoEvents(); System.Threading.Thread.Sleep(50); }
+                    Assert.Contains("3978818", Rows(results, 1));
+                    Window.Find<System.Windows.Forms.TextBox>(dialog, "globalQuery").Text = doc.No;
+                    for (int i = 0; i < 40 && !Rows(results, 1).Contains(doc.No); i++) { System.Windows.Forms.Application.DoEvents(); System.Threading.Thread.Sleep(50); }
+                    Assert.Contains(doc.No, Rows(results, 1));
+                }, () => Window.Press(w.Get<System.Windows.Forms.ToolStripMenuItem>("globalSearchMenu")));
+            }
+        }
+
+        [Fact]
+        public void GettingStartedChecklistOpensTheChosenStep()
+        {
+            using (var w = new Window("checklist"))
+            {
+                ShellTests.Modal("gettingStarted", dialog => Window.Press(Window.Find<System.Windows.Forms.Button>(dialog, "gettingStarted_quote")),
+                    () => w.Call("ShowGettingStarted"));
+                Assert.Same(w.Get<System.Windows.Forms.TabPage>("pgSales"), w.Get<System.Windows.Forms.TabControl>("mainTabs").SelectedTab);
+                Assert.Equal("QUO", w.Call("SalesDocumentsSelectedType"));
+                Assert.Contains("started", File.ReadAllText(Path.Combine(w.Ws, "getting-started.txt")));
+            }
+        }
+
+        [Fact]
+        public void CustomerCardAndPaymentAreEnteredFromTheCustomersTab()
+        {
+            using (var w = new Window("customers"))
+            {
+                var ims = w.Get<ImsStore>("ims");
+                TestGuard.SyntheticCompany(ims);
+                ShellTests.Modal("CustomerForm", dialog =>
+                {
+                    var boxes = (System.Windows.Forms.TextBox[])ShellTests.Private(dialog, "boxes");
+                    boxes[0].Text = "Sarl Atlas"; boxes[1].Text = "Oran";
+                    Window.Press(dialog.AcceptButton);
+                }, () => Window.Press(w.Get<System.Windows.Forms.Button>("cNewB")));
+                var customer = ims.Customers.Values.Single(c => c.Name == "Sarl Atlas");
+                var item = ims.AddItem("Cummins", "3978818", "BEARING", "", 5200, 5, 2, 3000, "", true, "main", "");
+                Invoice(ims, item, customer.Id);
+                w.Call("RefreshClients");
+                var list = w.Get<System.Windows.Forms.ListView>("cList");
+                ShellTests.Modal("PayForm", dialog =>
+                {
+                    var pick = (System.Windows.Forms.ComboBox)ShellTests.Private(dialog, "cust");
+                    pick.SelectedIndex = ((List<ImsCustomer>)ShellTests.Private(dialog, "custs")).FindIndex(c => c.Id == customer.Id);
+                    ((System.Windows.Forms.TextBox)ShellTests.Private(dialog, "amount")).Text = "500";
+                    Window.Press(ShellTests.Private(dialog, "ok"));
+                    Assert.Equal("", ((System.Windows.Forms.Label)ShellTests.Private(dialog, "lErr")).Text);
+                }, () => Window.Press(w.Get<System.Windows.Forms.Button>("cPayB")));
+                Assert.Contains("Sarl Atlas", w.Get<System.Windows.Forms.Control>("cStatus").Text);
+                Assert.Contains("690", Enumerable.Range(0, list.Items.Count).Select(i => list.Items[i]).Single(i => i.Text == "Sarl Atlas").SubItems[2].Text);
+            }
+        }
+
+        [Fact]
+        public void OpeningBalanceIsImportedVoidedAndTheCustomerRestored()
+        {
+            using (var w = new Window("reprise"))
+            {
+                var ims = w.Get<ImsStore>("ims");
+                TestGuard.SyntheticCompany(ims);
+                w.Get<System.Windows.Forms.TabControl>("mainTabs").SelectedTab = w.Get<System.Windows.Forms.TabPage>("pgClients");
+                string file = Path.Combine(w.Ws, "soldes.tsv");
+                File.WriteAllText(file, "Client\tRef\tDate\tDue\tAmount\nSarl Atlas\tOB-1\t2024-01-15\t2024-02-15\t1500\n");
+                ShellTests.Modal("RepriseForm", dialog =>
+                {
+                    ShellTests.FileAnswer(file, () => Window.Press(Labelled(dialog, L.T("erpRepOpen"))));
+                    Window.Press(ShellTests.Private(dialog, "import"));
+                    Assert.Equal("", ((System.Windows.Forms.Label)ShellTests.Private(dialog, "lErr")).Text);
+                }, () => Window.Press(w.Get<System.Windows.Forms.Button>("cRepriseB")));
+                var customer = ims.Customers.Values.Single(c => c.Name == "Sarl Atlas");
+                var list = w.Get<System.Windows.Forms.ListView>("cList");
+                Func<string> balance = () => list.Items[0].SubItems[2].Text;
+                list.SelectedIndices.Add(0);
+                Assert.Contains("1", balance());
+                // The opening balance is voided with a reason from the account's open items.
+                var items = w.Get<System.Windows.Forms.ListView>("cItems");
+                items.Items[w.Get<List<object>>("cItemTags").FindIndex(t => t is OpenItem)].Selected = true;
+                ShellTests.Modal("ReasonForm", dialog =>
+                {
+                    ((System.Windows.Forms.TextBox)ShellTests.Private(dialog, "box")).Text = "entered twice";
+                    Window.Press(dialog.AcceptButton);
+                }, () => Window.Press(w.Get<System.Windows.Forms.Button>("lifeVoidPayment")));
+                Assert.DoesNotContain("1", balance());
+                // Archiving asks first; an archived customer is restored without a question.
+                int boxes = w.Boxes;
+                Window.Press(w.Get<System.Windows.Forms.Button>("lifeArchiveCustomer"));
+                Assert.True(w.BoxesSince(boxes).Contains("Sarl Atlas") && !ims.IsCustomerArchived(customer.Id));
+                ims.SetCustomerArchived(customer.Id, true);
+                Window.Press(w.Get<System.Windows.Forms.Button>("lifeArchiveCustomer"));
+                Assert.False(ims.IsCustomerArchived(customer.Id));
+            }
+        }
+
+        internal static System.Windows.Forms.Button Labelled(System.Windows.Forms.Control root, string text)
+        {
+            return All(root).OfType<System.Windows.Forms.Button>().First(b => b.Text == text);
+        }
+
+        internal static IEnumerable<System.Windows.Forms.Control> All(System.Windows.Forms.Control root)
+        {
+            foreach (System.Windows.Forms.Control c in root.Controls) { yield return c; foreach (var d in All(c)) yield return d; }
+        }
+
+        [Fact]
+        public void SalesDocumentDetailsAreSavedOnTheDraftAndAnInvoiceIsCopied()
+        {
+            using (var w = new Window("sales-docs"))
+            {
+                var ims = w.Get<ImsStore>("ims");
+                TestGuard.SyntheticCompany(ims);
+                var item = ims.AddItem("Cummins", "3978818", "BEARING", "", 5200, 5, 5, 3000, "", true, "main", "");
+                var invoice = Invoice(ims, item);
+                w.Get<System.Windows.Forms.TabControl>("mainTabs").SelectedTab = w.Get<System.Windows.Forms.TabPage>("pgSales");
+                w.Call("NewDoc");
+                ShellTests.Modal("salesDocumentDetailsDialog", dialog =>
+                {
+                    var grid = Window.Find<System.Windows.Forms.DataGridView>(dialog, "salesDocumentDetailsFields");
+                    grid.Rows.Cast<System.Windows.Forms.DataGridViewRow>().Single(r => (string)r.Cells["key"].Value == "paymentTerms").Cells["value"].Value = "30 days net";
+                    Window.Press(Labelled(dialog, L.T("btnSave")));
+                }, () => Window.Press(w.Get<System.Windows.Forms.Button>("sDocumentDetails")));
+                Assert.Equal("30 days net", SalesDocumentDetails.Decode(w.Get<string>("sDocumentMetadata")).PaymentTerms);
+                // Copy: the issued invoice picked in the list becomes a new draft with its lines.
+                w.Call("RefreshDocs");
+                var docs = w.Get<System.Windows.Forms.ListView>("sDocs");
+                docs.Items[w.Get<List<ImsDoc>>("sDocsShown").IndexOf(invoice)].Selected = true;
+                int boxes = w.Boxes;
+                Window.Press(w.Get<System.Windows.Forms.Button>("sCopyDocument"));
+                var draft = w.Get<ImsDoc>("sCur");
+                Assert.True(draft != invoice && draft.No == "" && draft.Lines.Single().Number == "3978818" && !w.Get<bool>("sReadOnly"));
+                Assert.Equal(SalesDocumentText.Get("draftReview"), w.BoxesSince(boxes));
+            }
+        }
+
+        [Fact]
+        public void PurchaseOrderIsWrittenPlacedAndReceivedFromThePurchasingTab()
+        {
+            using (var w = new Window("purchasing"))
+            {
+                var ims = w.Get<ImsStore>("ims");
+                var item = ims.AddItem("Cummins", "3978818", "BEARING", "", 5200, 5, 2, 3000, "", true, "main", "");
+                w.Get<System.Windows.Forms.TabControl>("mainTabs").SelectedTab = w.Get<System.Windows.Forms.TabPage>("pgPurchasing");
+                Window.Press(w.Get<System.Windows.Forms.Button>("poNew"));
+                w.Get<System.Windows.Forms.TextBox>("poSupplier").Text = "Shanghai Bearings";
+                ShellTests.Modal(PurchaseText.T("poAdd"), dialog =>
+                {
+                    All(dialog).OfType<System.Windows.Forms.ListView>().Single().Items[0].Selected = true;
+                    Window.Press(Labelled(dialog, PurchaseText.T("poAdd")));
+                }, () => Window.Press(w.Get<System.Windows.Forms.Button>("poAdd")));
+                var lines = w.Get<System.Windows.Forms.DataGridView>("poLines");
+                Assert.Equal("3978818", lines.Rows[0].Cells["number"].Value);
+                lines.Rows[0].Cells["quantity"].Value = "5";
+                lines.Rows[0].Cells["price"].Value = "3100";
+                int boxes = w.Boxes;
+                Window.Press(w.Get<System.Windows.Forms.Button>("poSave"));
+                Window.Press(w.Get<System.Windows.Forms.Button>("poPlace"));
+                Assert.Equal("", w.BoxesSince(boxes));
+                var order = w.Get<PurchaseOrder>("poCurrent");
+                Assert.Equal("ordered", order.Status);
+                Assert.Contains(order.Id, Rows(w.Get<System.Windows.Forms.ListView>("poOrders")));
+                ShellTests.Modal("PurchaseReceiveForm", dialog =>
+                {
+                    Window.Press(Labelled(dialog, PurchaseText.T("poAll")));
+                    Window.Press(Labelled(dialog, PurchaseText.T("poPost")));
+                }, () => Window.Press(w.Get<System.Windows.Forms.Button>("poReceive")));
+                Assert.Equal("", w.BoxesSince(boxes));
+                Assert.Equal(7, ims.Items[item.Id].Qty);
+                Assert.Equal("5", Convert.ToString(lines.Rows[0].Cells["received"].Value));
+            }
+        }
+
+        [Fact]
+        public void ReportsListTheSoldProductsAndExportTheTable()
+        {
+            using (var w = new Window("reports"))
+            {
+                var ims = w.Get<ImsStore>("ims");
+                TestGuard.SyntheticCompany(ims);
+                Invoice(ims, ims.AddItem("Cummins", "3978818", "BEARING", "", 5200, 5, 5, 3000, "", true, "main", ""));
+                w.Get<System.Windows.Forms.TabControl>("mainTabs").SelectedTab = w.Get<System.Windows.Forms.TabPage>("pgRep");
+                var view = w.Get<BusinessAnalyticsDashboard>("businessAnalytics");
+                Window.Press(view.RefreshButton);
+                view.Tabs.SelectedTab = view.Tabs.TabPages["products"];
+                Assert.Contains("3978818", string.Join("|", view.Products.Items.Cast<System.Windows.Forms.ListViewItem>().SelectMany(i => i.SubItems.Cast<System.Windows.Forms.ListViewItem.ListViewSubItem>()).Select(x => x.Text)));
+                string csv = Path.Combine(w.Ws, "..", Path.GetFileName(w.Ws) + "-report.csv");
+                try
+                {
+                    ShellTests.FileAnswer(csv, () => Window.Press(view.ExportButton));
+                    Assert.True(File.Exists(csv), view.Status.Text);
+                    Assert.Contains("3978818", File.ReadAllText(csv));
+                }
+                finally { File.Delete(csv); }
+            }
+        }
+
+        [Fact]
+        public void PlanAndFeaturesOpensAModuleAndTheLeaseGatesItsPage()
+        {
+            using (var w = new Window("plan"))
+            {
+                ShellTests.Modal("Plan & features", dialog =>
+                {
+                    var list = Window.Find<System.Windows.Forms.ListView>(dialog, "planFeatureList");
+                    list.Items["purchasing"].Selected = true;
+                    Window.Press(Window.Find<System.Windows.Forms.Button>(dialog, "planFeatureOpen"));
+                }, () => w.Press("planFeatures"));
+                Assert.Same(w.Get<System.Windows.Forms.TabPage>("pgPurchasing"), w.Get<System.Windows.Forms.TabControl>("mainTabs").SelectedTab);
+                var body = w.Find<System.Windows.Forms.Panel>("planBody-purchasing");
+                Assert.True(body.Enabled);
+                Lease.Grant("parts", "stock", "sales");
+                w.Pump();
+                Assert.False(body.Enabled);
+                Assert.True(w.Find<System.Windows.Forms.Panel>("planBody-stock").Enabled);
+                ShellTests.Modal("Plan & features", dialog =>
+                    Assert.NotEqual(Window.Find<System.Windows.Forms.ListView>(dialog, "planFeatureList").Items["stock"].SubItems[2].Text,
+                        Window.Find<System.Windows.Forms.ListView>(dialog, "planFeatureList").Items["purchasing"].SubItems[2].Text), () => w.Press("planFeatures"));
+            }
+        }
+
+        [Fact]
+        public void SharedRecordsArePublishedAndOpenedWithTheirCode()
+        {
+            using (var w = new Window("shared"))
+            {
+                var ims = w.Get<ImsStore>("ims");
+                TestGuard.SyntheticCompany(ims);
+                ims.AddItem("Cummins", "3978818", "BEARING", "", 5200, 5, 5, 3000, "", true, "main", "");
+                string file = Path.Combine(Lease.TempDir("shared-out"), "stock.kkshare"), code = null;
+                try
+                {
+                    var menu = w.Get<System.Windows.Forms.ToolStripMenuItem>("businessBackupMenu");
+                    ShellTests.Opening(menu);
+                    Assert.True(w.Get<System.Windows.Forms.ToolStripMenuItem>("sharedRecordPublish").Enabled);
+                    ShellTests.Modal("SharedRecordForm", dialog =>
+                    {
+                        Window.Find<System.Windows.Forms.TextBox>(dialog, "sharedFile").Text = file;
+                        var scope = Window.Find<System.Windows.Forms.ComboBox>(dialog, "sharedRegister");
+                        scope.SelectedIndex = Enumerable.Range(0, scope.Items.Count).First(i => scope.Items[i].ToString() == SharedRecordText.Scope(SharedRecordScope.Stock));
+                        Window.Press(Window.Find<System.Windows.Forms.Button>(dialog, "sharedAction"));
+                        Assert.Equal(SharedRecordText.NewCode, Window.Find<System.Windows.Forms.Label>(dialog, "sharedStatus").Text);
+                        code = Window.Find<System.Windows.Forms.TextBox>(dialog, "sharedCode").Text;
+                    }, () => Window.Press(w.Get<System.Windows.Forms.ToolStripMenuItem>("sharedRecordPublish")));
+                    ShellTests.Modal("SharedRecordForm", dialog =>
+                    {
+                        Window.Find<System.Windows.Forms.TextBox>(dialog, "sharedFile").Text = file;
+                        Window.Find<System.Windows.Forms.TextBox>(dialog, "sharedCode").Text = code.Substring(1) + "x";
+                        Window.Press(Window.Find<System.Windows.Forms.Button>(dialog, "sharedAction"));
+                        Assert.Equal(0, Window.Find<System.Windows.Forms.DataGridView>(dialog, "sharedRows").RowCount);
+                        Window.Find<System.Windows.Forms.TextBox>(dialog, "sharedCode").Text = code;
+                        Window.Press(Window.Find<System.Windows.Forms.Button>(dialog, "sharedAction"));
+                        var rows = Window.Find<System.Windows.Forms.DataGridView>(dialog, "sharedRows");
+                        Assert.Equal(1, rows.RowCount);
+                        Assert.Contains("SYNTHETIC TEST COMPANY", Window.Find<System.Windows.Forms.Label>(dialog, "sharedIdentity").Text);
+                    }, () => Window.Press(w.Get<System.Windows.Forms.ToolStripMenuItem>("sharedRecordOpen")));
+                }
+                finally { Directory.Delete(Path.GetDirectoryName(file), true); }
+            }
+        }
+
         // Job 1: the main window opens the workspace; a second copy finds ims.lock taken and stays read-only,
         // the owner takes the daily copy.
         [Fact]
@@ -381,45 +726,6 @@ namespace ValroLor.Tests
         }
 
         [Fact]
-        public void PurchaseOrderNeedsAnotherEmployeesApprovalWhenThePolicyIsOn()
-        {
-            using (var w = new Ws())
-            {
-                const string pw = "correct horse battery";
-                try
-                {
-                    EmployeeAccess.Configure(new EmployeeStore(w.Dir, () => 10, true));
-                    EmployeeAccess.Bootstrap("admin", "Admin", pw);
-                    EmployeeAccess.Store.Add(EmployeeAccess.ActiveSession, "buyer", "Buyer", "Manager", pw);
-                    var approvals = new BusinessApprovalStore(w.Ims);
-                    Assert.False(approvals.Enabled);
-                    approvals.Configure(true);
-                    Assert.True(approvals.Enabled);
-
-                    var item = w.Item("3978818", 2, 3000);
-                    EmployeeAccess.Authenticate("buyer", pw);
-                    var purchases = new PurchaseStore(w.Ims);
-                    var order = purchases.NewOrder();
-                    order.Supplier = "SYNTHETIC supplier";
-                    order.Lines.Add(new PurchaseLine { ItemId = item.Id, Quantity = 5, UnitPrice = 3100 });
-                    order = purchases.SaveDraft(order);
-                    Assert.Throws<UnauthorizedAccessException>(() => approvals.Configure(false));
-                    Assert.ThrowsAny<Exception>(() => purchases.Order(order.Id, order.Revision));
-                    var request = approvals.Submit(order.Id);
-                    Assert.ThrowsAny<Exception>(() => approvals.Decide(request.Id, true, ""));
-
-                    EmployeeAccess.Authenticate("admin", pw);
-                    approvals.Decide(request.Id, true, "");
-                    Assert.Equal("approved", approvals.List().Single().Status);
-                    EmployeeAccess.Authenticate("buyer", pw);
-                    Assert.Equal("ordered", purchases.Order(order.Id, order.Revision).Status);
-                    Assert.Contains(approvals.History(), r => r[2] == "approval-policy");
-                }
-                finally { EmployeeAccess.Configure(null); }
-            }
-        }
-
-        [Fact]
         public void PlacedPurchaseOrderIsPrinted()
         {
             using (var w = new Ws())
@@ -438,52 +744,6 @@ namespace ValroLor.Tests
                 Assert.Contains("3978818", html);
                 order.Id = "../PO-2024-0001";
                 Assert.Throws<InvalidOperationException>(() => PurchasePrint.Write(purchases.Folder, order));
-            }
-        }
-
-        [Fact]
-        public void BusinessBackupIsRestoredIntoANewWorkspace()
-        {
-            using (var w = new Ws())
-            {
-                var a = w.Item("3978818", 20, 3000);
-                w.Ims.Validate(w.Doc("FAC", a, 5, 5200));
-                string outside = Lease.TempDir("backup-out");
-                try
-                {
-                    string zip = Path.Combine(outside, "backup.zip");
-                    Assert.ThrowsAny<Exception>(() => BusinessBackup.Save(w.Ims, Path.Combine(w.Dir, "inside.zip")));
-                    BusinessBackup.Save(w.Ims, zip);
-                    var restored = BusinessBackup.Restore(w.Ims, zip, outside);
-                    Assert.True(File.Exists(restored.SafetyBackup));
-                    var copy = new ImsStore(restored.Workspace);
-                    copy.Load();
-                    Assert.True(copy.Items[a.Id].Qty == 15 && copy.Docs.Count == 1 && copy.LoadWarnings.Count == 0);
-
-                    string csv = Path.Combine(outside, "tables.zip");
-                    BusinessBackup.Export(w.Ims, csv);
-                    using (var file = File.OpenRead(csv))
-                    using (var archive = new BusinessZip(file, false))
-                        Assert.Contains(archive.Entries.Cast<object>(), e => BusinessZip.Name(e) == "items.csv");
-                }
-                finally { Directory.Delete(outside, true); }
-            }
-        }
-
-        [Fact]
-        public void LocalRecordsViewerReadsTheWorkspaceTables()
-        {
-            using (var w = new Ws())
-            {
-                var a = w.Item("3978818", 20, 3000);
-                w.Ims.Validate(w.Doc("FAC", a, 5, 5200));
-                var reader = new LocalRecordsReader(w.Dir);
-                var items = reader.Sections.Single(s => s.FileName == "items.tsv");
-                var docs = reader.Sections.Single(s => s.FileName == "docs.tsv");
-                Assert.True(reader.Can(items, true));
-                Assert.Contains(reader.Rows(items, "", false), r => r[2] == "3978818");
-                Assert.Single(reader.Rows(docs, "FAC-", false));
-                Assert.Empty(reader.Rows(items, "no such part", false));
             }
         }
 

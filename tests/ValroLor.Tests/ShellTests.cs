@@ -19,14 +19,14 @@ namespace ValroLor.Tests
     {
         // Runs act on the named modal window once open() shows it, then closes it; a failure inside
         // act is thrown after the window is gone.
-        static void Modal(string name, Action<Form> act, Action open)
+        internal static void Modal(string name, Action<Form> act, Action open)
         {
             Exception failure = null;
             bool done = false;
             var timer = new Timer { Interval = 50 };
             timer.Tick += delegate
             {
-                var form = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Name == name && f.Visible);
+                var form = Application.OpenForms.Cast<Form>().FirstOrDefault(f => (f.Name == name || f.GetType().Name == name || f.Text == name) && f.Visible && f.Modal);
                 if (form == null || done) return;
                 done = true;
                 timer.Stop();
@@ -41,7 +41,19 @@ namespace ValroLor.Tests
             if (failure != null) ExceptionDispatchInfo.Capture(failure).Throw();
         }
 
-        static object Private(object target, string name)
+        // Answers the next file dialog the program opens with the path (under Mono a common dialog is a
+        // modal DialogForm that holds its dialog in "owner").
+        internal static void FileAnswer(string path, Action open)
+        {
+            Modal("DialogForm", form =>
+            {
+                var dialog = form.GetType().GetField("owner", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+                ((ComboBox)typeof(FileDialog).GetField("fileNameComboBox", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(dialog)).Text = path;
+                ((Button)typeof(FileDialog).GetField("openSaveButton", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(dialog)).PerformClick();
+            }, open);
+        }
+
+        internal static object Private(object target, string name)
         {
             return target.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(target);
         }
@@ -53,7 +65,7 @@ namespace ValroLor.Tests
         }
 
         // Raises the menu's DropDownOpening the way opening it does (Mono names the raiser OnDropDownShow).
-        static void Opening(ToolStripDropDownItem menu)
+        internal static void Opening(ToolStripDropDownItem menu)
         {
             var raise = typeof(ToolStripDropDownItem).GetMethod("OnDropDownOpening", BindingFlags.NonPublic | BindingFlags.Instance)
                 ?? typeof(ToolStripDropDownItem).GetMethod("OnDropDownShow", BindingFlags.NonPublic | BindingFlags.Instance);
@@ -321,7 +333,11 @@ namespace ValroLor.Tests
                     Assert.True(w.Get<ToolStripMenuItem>("businessSave").Enabled && w.Get<ToolStripMenuItem>("businessRestore").Enabled && w.Get<ToolStripMenuItem>("businessExport").Enabled);
 
                     string zip = Path.Combine(outside, "backup.zip");
-                    BusinessBackup.Save(ims, zip);
+                    string shown = null;
+                    Modal("MessageBoxForm", box => shown = (string)Private(box, "msgbox_text"),
+                        () => FileAnswer(zip, () => Window.Press(w.Get<ToolStripMenuItem>("businessSave"))));
+                    Assert.Equal(zip, shown);
+                    Assert.ThrowsAny<Exception>(() => BusinessBackup.Save(ims, Path.Combine(ims.Folder, "inside.zip")));
                     var restored = BusinessBackup.Restore(ims, zip, outside);
                     Assert.Contains("KK1004", File.ReadAllText(Path.Combine(restored.Workspace, "Requests", "requests.json")));
                     Assert.True(File.Exists(restored.SafetyBackup));
@@ -339,7 +355,7 @@ namespace ValroLor.Tests
                     Assert.Contains("KK1004", text);
 
                     // Without the stock feature the menu is closed.
-                    PlanAccess.Grant(new PlanLease(60, "business", "tiers-v2", "sub_test1", new[] { "parts", "purchasing" }, 15, 10, false, 7, "test-device", 3));
+                    PlanAccess.Grant(new PlanLease(60, "business", "tiers-v2", "sub_test1", new[] { "parts", "purchasing" }, 15, 10, false, 7, Lease.Device, 3));
                     Opening(menu);
                     Assert.False(w.Get<ToolStripMenuItem>("businessSave").Enabled);
                 }
@@ -409,6 +425,94 @@ namespace ValroLor.Tests
                     try { EmployeeAccess.Logout(); } catch (Exception) { }
                     EmployeeAccess.Configure(store);
                 }
+            }
+        }
+
+        [Fact]
+        public void WindowErrorIsLoggedAndAPendingCrashIsReviewed()
+        {
+            using (var w = new Window("shell-errors"))
+            {
+                string old = ErrorLog.FolderOverride;
+                ErrorLog.FolderOverride = Path.Combine(w.Ws, "logs");
+                try
+                {
+                    // A fault in a window handler reaches the message loop's error event, which Main
+                    // hands to the error log.
+                    ErrorLog.Install();
+                    Application.OnThreadException(new InvalidOperationException("boom in a handler"));
+                    string log = File.ReadAllText(ErrorLog.FilePath);
+                    Assert.Contains("boom in a handler", log);
+                    Assert.Contains("window error", log);
+                    // A crash recorded at an earlier fault is offered for review at the next start.
+                    try { ImsStore.ParseNumber("not a number"); }
+                    catch (Exception e) { CrashReports.Record(CrashReports.PendingPath, e); }
+                    Assert.True(File.Exists(CrashReports.PendingPath));
+                    string summary = null;
+                    Modal("bugReportDialog", dialog => summary = Window.Find<TextBox>(dialog, "crashReportPreview").Text, () => w.Main.ReviewPendingCrash());
+                    Assert.Contains(typeof(MainForm).Assembly.GetName().Version.ToString(), summary);
+                    Assert.False(File.Exists(CrashReports.PendingPath));
+                }
+                finally { ErrorLog.FolderOverride = old; }
+            }
+        }
+
+        [Fact]
+        public void AppearanceMenuSwitchesTheStyleAndRemembersIt()
+        {
+            using (var w = new Window("shell-appearance"))
+            {
+                var controller = w.Get<DesktopAppearanceController>("desktopAppearance");
+                Window.Press(w.Get<ToolStripMenuItem>("appearanceClassic"));
+                Assert.True(!controller.Enabled && w.Get<ToolStripMenuItem>("appearanceClassic").Checked);
+                Assert.False(DesktopAppearancePreference.Read());
+                Window.Press(w.Get<ToolStripMenuItem>("appearanceWebsite"));
+                Assert.True(controller.Enabled && w.Get<ToolStripMenuItem>("appearanceWebsite").Checked && DesktopAppearancePreference.Read());
+            }
+        }
+
+        [Fact]
+        public void ListTextIsViewedInFullFromItsMenu()
+        {
+            using (var w = new Window("shell-text"))
+            {
+                w.Get<ImsStore>("ims").AddItem("Cummins", "3978818", "BEARING,MAIN CRANKSHAFT STANDARD SIZE", "A-12", 5200, 5, 2, 3000, "", true, "main", "");
+                w.Get<TabControl>("mainTabs").SelectedTab = w.Get<TabPage>("pgInv");
+                w.Call("RefreshInventory");
+                var list = w.Get<ListView>("invList");
+                list.Items[0].Selected = true;
+                var menu = list.ContextMenuStrip;
+                typeof(ToolStripDropDown).GetMethod("OnOpening", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(menu, new object[] { new System.ComponentModel.CancelEventArgs() });
+                ((ToolStripMenuItem)menu.Items[2]).PerformClick();
+                var viewer = Application.OpenForms.Cast<Form>().Single(f => f.Name == "textAccessFullText");
+                using (viewer) Assert.Contains("BEARING,MAIN CRANKSHAFT STANDARD SIZE", Window.Find<TextBox>(viewer, "textAccessFullTextBody").Text);
+            }
+        }
+
+        [Fact]
+        public void LocalRecordsOpenFromTheActivationWindowWithoutALease()
+        {
+            using (var w = new Window("shell-records"))
+            {
+                w.Get<ImsStore>("ims").AddItem("Cummins", "3978818", "BEARING", "", 5200, 5, 2, 3000, "", true, "main", "");
+                PlanAccess.Revoke();
+                string csv = Path.Combine(w.Ws, "..", Path.GetFileName(w.Ws) + "-items.csv");
+                try
+                {
+                    using (var gate = new LicenseGate.ActivationForm(LicenseGate.Opening.NotChecked, ""))
+                        Modal("ActivationForm", form => Modal("LocalRecordsForm", records =>
+                        {
+                            var sections = Window.Find<ComboBox>(records, "recordSection");
+                            sections.SelectedItem = sections.Items.Cast<LocalRecordsReader.Section>().Single(x => x.FileName == "items.tsv");
+                            Window.Find<TextBox>(records, "recordSearch").Text = "3978";
+                            Window.Press(Window.Find<Button>(records, "recordFind"));
+                            Assert.Equal(1, Window.Find<DataGridView>(records, "recordRows").Rows.Count);
+                            FileAnswer(csv, () => Window.Press(Window.Find<Button>(records, "recordCsv")));
+                        }, () => typeof(LinkLabel).GetMethod("OnLinkClicked", BindingFlags.NonPublic | BindingFlags.Instance)
+                            .Invoke(Window.Find<LinkLabel>(form, "licenseLocalRecords"), new object[] { new LinkLabelLinkClickedEventArgs(null) })), () => gate.ShowDialog());
+                    Assert.Contains("3978818", File.ReadAllText(csv));
+                }
+                finally { File.Delete(csv); }
             }
         }
 
