@@ -34,6 +34,23 @@ namespace ValroLor
             return String.IsNullOrWhiteSpace(settingsKey) ? BuiltInKey() : settingsKey.Trim();
         }
 
+        static string endpointBase;
+        /// Redirects the three services at one base address (null: their own hosts); only https, or
+        /// http on this computer, is accepted.
+        internal static string EndpointBase
+        {
+            get { return endpointBase; }
+            set
+            {
+                if (value == null) { endpointBase = null; return; }
+                Uri target;
+                if (!Uri.TryCreate(value, UriKind.Absolute, out target) || !CatalogueDownload.Allowed(target)
+                    || target.Query.Length > 0 || target.Fragment.Length > 0)
+                    throw new ArgumentException("The exchange-rate endpoint must be https, or http on this computer (127.0.0.1 / localhost).");
+                endpointBase = value.TrimEnd('/');
+            }
+        }
+
         public static FxQuote Latest(string settingsKey, string baseCur)
         {
             // Without any network interface the lookup reports offline at once, without trying the
@@ -48,9 +65,9 @@ namespace ValroLor
             // HTTP. Column 1 holds the source name shown with the quote.
             var urls = new[]
             {
-                new[] { "https://v6.exchangerate-api.com/v6/" + Uri.EscapeDataString(Key(settingsKey)) + "/latest/" + b, "exchangerate-api.com" },
-                new[] { "https://open.er-api.com/v6/latest/" + b,                                                     "open.er-api.com" },
-                new[] { "http://open.er-api.com/v6/latest/" + b,                                                      "open.er-api.com (http)" },
+                new[] { (endpointBase ?? "https://v6.exchangerate-api.com") + "/v6/" + Uri.EscapeDataString(Key(settingsKey)) + "/latest/" + b, "exchangerate-api.com" },
+                new[] { (endpointBase ?? "https://open.er-api.com") + "/v6/latest/" + b,                                "open.er-api.com" },
+                new[] { (endpointBase ?? "http://open.er-api.com") + "/v6/latest/" + b,                                 "open.er-api.com (http)" },
             };
             FxException last = null;
             bool service = false;

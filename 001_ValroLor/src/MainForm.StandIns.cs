@@ -14,6 +14,7 @@ public partial class MainForm {
         CatalogueDownload.EndpointBase = origin + "/catalogue";
 
         // (2) fx, supplier desk, companion
+        LandedFx.EndpointBase = origin + "/fx";
 
         // (3) opportunity and market-data sources
 

@@ -1,0 +1,123 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Reflection;
+using System.Windows.Forms;
+using Xunit;
+
+namespace ValroLor.Tests
+{
+    // Exchange rates, Supplier Desk, companion links and RFQ mail, each from its window's buttons with the
+    // program pointed at the stand-ins (stubs/services/serve.py) through its one setting.
+    public class ServiceJobTests
+    {
+        // The licence key the user saved (LicenseGate.Activate reads it from the key file); the lease
+        // itself is granted by Lease.Grant, as for every test.
+        static void SavedKey(string key)
+        {
+            typeof(LicenseGate).GetField("currentKey", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, key);
+        }
+
+        // What the mail stand-in tells over http: its ports (""), the messages it kept ("messages?login=…").
+        internal static Dictionary<string, object> Mail(string path)
+        {
+            using (var web = new WebClient()) return SupplierDeskJson.Decode(web.DownloadString(StandIns.Use() + "/mail/" + path));
+        }
+
+        static void Reset()
+        {
+            LandedFx.EndpointBase = null; SupplierDeskApi.EndpointBase = null; CompanionApi.EndpointBase = null;
+            SavedKey("");
+        }
+
+        // Runs the window's message loop until the condition holds (the background work has answered).
+        static void Until(Func<bool> done, string what)
+        {
+            DateTime limit = DateTime.UtcNow.AddSeconds(30);
+            while (!done())
+            {
+                Assert.True(DateTime.UtcNow < limit, "timed out: " + what);
+                Application.DoEvents(); System.Threading.Thread.Sleep(20);
+            }
+        }
+
+        // Works the next modal window the program opens (found by name, title or type) with the given steps.
+        static Timer OnModal(Func<Form, bool> which, Action<Form> steps)
+        {
+            var t = new Timer { Interval = 100 };
+            t.Tick += (s, e) =>
+            {
+                Form f = Application.OpenForms.Cast<Form>().FirstOrDefault(x => x.Visible && which(x));
+                if (f == null) return;
+                t.Stop();
+                steps(f);
+            };
+            t.Start();
+            return t;
+        }
+
+        static void LoadLandedTables()
+        {
+            string data = LogisticsSuiteTests.ShippedData();
+            Assert.True(LandedRules.Load(Path.Combine(data, "incoterms2020.tsv")), LandedRules.LoadError);
+            Currencies.Load(Path.Combine(data, "currencies.tsv"));
+        }
+
+        [Fact]
+        public void ExchangeRateLandsOnTheShipment()
+        {
+            try
+            {
+                using (var w = new Window("fx-landed"))
+                {
+                    StandIns.Use();
+                    LoadLandedTables();
+                    w.Call("NewShipment");
+                    w.Get<ComboBox>("lcInvCur").Text = "EUR";
+                    w.Get<ComboBox>("lcRepCur").Text = "DZD";
+                    w.Call("HeaderChanged");
+                    int boxes = w.Boxes;
+                    Window.Press(w.Get<Button>("lcRates"));
+                    var fx = w.Get<Shipment>("lcCur").InvoiceFx;
+                    // The stand-in's table holds 0.9234 EUR and 134.27 DZD per US dollar, dated 2026-12-01.
+                    Assert.True(fx != null && fx.Rate == 145.408274m && fx.Source.StartsWith("exchangerate-api.com 2026-12-01"),
+                        fx == null ? "no rate" : fx.From + fx.To + fx.Rate + fx.Source);
+                    Assert.Contains("2026-12-01", w.BoxesSince(boxes));
+                }
+            }
+            finally { Reset(); }
+        }
+
+        [Fact]
+        public void OnlineRateLandsOnThePurchaseOrder()
+        {
+            try
+            {
+                using (var w = new Window("fx-purchase"))
+                {
+                    StandIns.Use();
+                    Window.Press(w.Get<Button>("poNew"));
+                    string stock = w.Get<PurchaseOrder>("poCurrent").StockCurrency;
+                    string currency = stock == "USD" ? "EUR" : "USD";
+                    w.Get<TextBox>("poCurrency").Text = currency;
+                    Label shown = null;
+                    using (OnModal(f => f is PurchaseOnlineRateForm, f =>
+                    {
+                        Button use = f.Controls.OfType<FlowLayoutPanel>().SelectMany(p => p.Controls.OfType<Button>()).First(b => b.Text == PurchaseText.T("poOnlineUse"));
+                        Until(() => use.Enabled, "online rate");
+                        shown = f.Controls.OfType<Label>().First();
+                        use.PerformClick();
+                    }))
+                        Window.Press(w.Get<Button>("poOnlineRate"));
+                    // The stand-in's table: 134.27 DZD, 0.9234 EUR per US dollar.
+                    Assert.StartsWith("1 " + currency + " = ", shown.Text);
+                    Assert.Equal("exchangerate-api.com", w.Get<TextBox>("poFxSource").Text);
+                    Assert.Equal(stock == "DZD" ? "134.27" : "1.082950", w.Get<TextBox>("poFx").Text);
+                }
+            }
+            finally { Reset(); }
+        }
+    }
+}
