@@ -43,7 +43,22 @@ namespace ValroLor
             foreach(char c in token)if(!Uri.IsHexDigit(c)||char.IsUpper(c))throw new InvalidDataException("The service returned an invalid link.");
             return Origin()+"/companion#"+token;
         }
-        private static string Origin(){return "https://partsdesk.example";}
+        internal static string Origin(){return endpointBase??"https://partsdesk.example";}
+        static string endpointBase;
+        /// Redirects the companion service and its links at another base address (null: the real
+        /// origin); only https, or http on this computer, is accepted.
+        internal static string EndpointBase
+        {
+            get{return endpointBase;}
+            set
+            {
+                if(value==null){endpointBase=null;return;}
+                Uri target;
+                if(!Uri.TryCreate(value,UriKind.Absolute,out target)||!CatalogueDownload.Allowed(target)||target.Query.Length>0||target.Fragment.Length>0)
+                    throw new ArgumentException("The companion endpoint must be https, or http on this computer (127.0.0.1 / localhost).");
+                endpointBase=value.TrimEnd('/');
+            }
+        }
         internal static Dictionary<string,object> Owner(ImsStore ims,string feature,Dictionary<string,object> request)
         {
             if(request==null)throw new ArgumentNullException("request");

@@ -132,10 +132,10 @@ namespace ValroLor
                     {
                         record = SupplierDeskJson.Obj(response, "record");
                         string value = StocktakeSessions.Text(response, "url");
-                        // The returned link is accepted only with this exact prefix; anything else
+                        // The returned link is accepted only under the companion's origin; anything else
                         // raises an error, which RunLocal turns into the status text, and the URL
                         // box is left unchanged.
-                        if (!value.StartsWith("https://stocktake.example/companion#", StringComparison.Ordinal)) throw new InvalidOperationException(L.T("stkBadLink"));
+                        if (!value.StartsWith(CompanionApi.Origin() + "/companion#", StringComparison.Ordinal)) throw new InvalidOperationException(L.T("stkBadLink"));
                         url.Text = value;
                         status.Text = L.T("stkLinkReady");
                         Render();

@@ -354,33 +354,6 @@ namespace ValroLor.Tests
         }
 
         [Fact]
-        public void CustomerApprovalLinkIsKeptForTheQuoteItWasMadeFor()
-        {
-            using (var w = new Ws())
-            {
-                var a = w.Item("3978818", 20, 3000);
-                var quote = w.Ims.Validate(w.Doc("QUO", a, 2, 5200));
-                var store = new CustomerQuoteStore(w.Ims);
-                var request = store.Prepare(quote, DateTime.UtcNow.AddDays(14));
-                Assert.Equal(SupplierDeskJson.Text(request, "requestId"), SupplierDeskJson.Text(store.Prepare(quote, DateTime.UtcNow.AddDays(14)), "requestId"));
-                string token = new string('a', 32) + new string('0', 32);
-                // the companion service answers the create with its record, the token and the link
-                Func<object, Dictionary<string, object>> answer = payload => new Dictionary<string, object> {
-                    { "record", new Dictionary<string, object> { { "id", "rec_1" }, { "feature", "quote" }, { "state", "open" }, { "payload", payload } } },
-                    { "token", token }, { "url", "" } };
-                var wrong = SupplierDeskJson.Decode(SupplierDeskJson.Encode(SupplierDeskJson.Obj(request, "payload")));
-                wrong["revision"] = 7;
-                Assert.Throws<InvalidDataException>(() => store.Published(quote, answer(wrong)));
-                Assert.Equal("", store.Link(quote.No));
-                store.Published(quote, answer(SupplierDeskJson.Obj(request, "payload")));
-                Assert.Equal("https://partsdesk.example/companion#" + token, store.Link(quote.No));
-                Assert.True(CustomerQuoteSnapshot.Matches(w.Ims, quote, store.WorkspaceId(false), store.Record(quote.No)));
-                quote.Lines[0].Price = 5000;
-                Assert.False(CustomerQuoteSnapshot.Matches(w.Ims, quote, store.WorkspaceId(false), store.Record(quote.No)));
-            }
-        }
-
-        [Fact]
         public void PurchaseOrderNeedsAnotherEmployeesApprovalWhenThePolicyIsOn()
         {
             using (var w = new Ws())

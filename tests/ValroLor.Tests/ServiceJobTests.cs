@@ -119,5 +119,81 @@ namespace ValroLor.Tests
             }
             finally { Reset(); }
         }
+
+        // An open quotation of one workspace item, saved as the Sales tab saves it.
+        static ImsDoc Quotation(ImsStore ims)
+        {
+            TestGuard.SyntheticCompany(ims);
+            var item = ims.AddItem("Cummins", "3978818", "BEARING,MAIN", "A-12", 5200, 5, 20, 3000, "Supplier X", true, "main", "");
+            var doc = new ImsDoc { Type = "QUO", Date = ImsStore.Today(), CustName = "Client Test", CustAddress = "Alger", TvaRate = 19, Payment = "VIREMENT" };
+            doc.Lines.Add(new ImsLine { ItemId = item.Id, Number = item.Number, Name = item.Name, Qty = 2, Price = 5200 });
+            return ims.Validate(doc);
+        }
+
+        [Fact]
+        public void StocktakeSessionIsPublishedAndRevoked()
+        {
+            try
+            {
+                using (var w = new Window("companion-stocktake"))
+                {
+                    StandIns.Use();
+                    SavedKey("TEST-KEY-0001");
+                    var ims = w.Get<ImsStore>("ims");
+                    w.Call("WarehouseEnsureInventoryTarget");
+                    string warehouse = (string)w.Call("WarehouseInventoryWriteId");
+                    var item = ims.AddItem("Cummins", "3978818", "BEARING,MAIN", "A-12", 5200, 5, 20, 3000, "Supplier X", true, warehouse, "");
+                    // As Inventory → Phone stocktake opens it for the selected items.
+                    using (var take = new StocktakeForm(ims, new[] { item.Id }, warehouse))
+                    {
+                        take.Show();
+                        var link = Window.Find<TextBox>(take, "stocktakeLink");
+                        var status = Window.Find<Label>(take, "stocktakeStatus");
+                        Window.Press(Window.Find<Button>(take, "stocktakeCreate"));
+                        Window.Press(Window.Find<Button>(take, "stocktakePublish"));
+                        Until(() => status.Text != L.T("stkContacting"), "publish");
+                        Assert.Equal(L.T("stkLinkReady"), status.Text);
+                        // The link is on the companion's own origin, the one quote links use.
+                        Assert.StartsWith(CompanionApi.Origin() + "/companion#", link.Text);
+                        Window.Press(Window.Find<Button>(take, "stocktakeRevoke"));
+                        Until(() => status.Text != L.T("stkContacting"), "revoke");
+                        Assert.Equal(L.T("stkRevoked"), status.Text);
+                        Assert.Equal("", link.Text);
+                    }
+                }
+            }
+            finally { Reset(); }
+        }
+
+        [Fact]
+        public void CustomerQuoteLinkIsPublishedAndRevoked()
+        {
+            try
+            {
+                using (var w = new Window("companion-quote"))
+                {
+                    StandIns.Use();
+                    SavedKey("TEST-KEY-0001");
+                    var ims = w.Get<ImsStore>("ims");
+                    // As Sales → Customer approval link opens it for the picked quotation.
+                    using (var screen = new CustomerQuoteForm(ims, Quotation(ims)))
+                    {
+                        screen.Show();
+                        var link = Window.Find<TextBox>(screen, "customerQuoteLink");
+                        var status = Window.Find<Label>(screen, "customerQuoteStatus");
+                        Window.Press(Window.Find<Button>(screen, "customerQuotePublish"));
+                        Until(() => !status.Text.StartsWith("Contacting"), "publish");
+                        Assert.StartsWith("The approval link is ready", status.Text);
+                        Assert.Matches("^" + CompanionApi.Origin() + "/companion#[0-9a-f]{64}$", link.Text);
+                        Window.Press(Window.Find<Button>(screen, "customerQuoteRevoke"));
+                        Until(() => !status.Text.StartsWith("Contacting"), "revoke");
+                        Assert.Equal("The link was revoked.", status.Text);
+                        Assert.StartsWith("State: revoked", Window.Find<Label>(screen, "customerQuoteState").Text);
+                        Assert.Equal("", link.Text);
+                    }
+                }
+            }
+            finally { Reset(); }
+        }
     }
 }
