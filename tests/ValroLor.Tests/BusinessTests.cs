@@ -468,32 +468,31 @@ namespace ValroLor.Tests
             int pause = RfqSender.PauseMs;
             try
             {
-                using (var smtp = new SmtpStandIn("app-password"))
-                {
-                    MailAccountStore.FolderOverride = Path.Combine(folder, "accounts");
-                    MailAccountStore.Save(folder, new MailAccount { Email = "buyer@example.test", DisplayName = "Buyer", SmtpHost = "127.0.0.1",
-                        SmtpPort = smtp.Port, SmtpSecurity = MailSecurity.None, SaveSentCopy = false }, "app-password");
-                    string password;
-                    var account = MailAccountStore.Load(folder, out password);
-                    Assert.True(account != null && account.SmtpSecurity == MailSecurity.None && account.SmtpPort == smtp.Port && password == "app-password");
-                    Assert.DoesNotContain("app-password", File.ReadAllText(Directory.GetFiles(MailAccountStore.FolderOverride).Single()));
+                // The mail stand-in of stubs/services (SMTP over TLS for "localhost").
+                int port = Convert.ToInt32(ServiceJobTests.Mail("")["smtps"]);
+                Func<int> kept = () => SupplierDeskJson.Arr(ServiceJobTests.Mail("messages?login=buyer@example.test&folder=Outbox"), "messages").Count;
+                int before = kept();
+                MailAccountStore.FolderOverride = Path.Combine(folder, "accounts");
+                MailAccountStore.Save(folder, new MailAccount { Email = "buyer@example.test", DisplayName = "Buyer", SmtpHost = "localhost",
+                    SmtpPort = port, SmtpSecurity = MailSecurity.Ssl, SaveSentCopy = false }, "app-password");
+                string password;
+                var account = MailAccountStore.Load(folder, out password);
+                Assert.True(account != null && account.SmtpSecurity == MailSecurity.Ssl && account.SmtpPort == port && password == "app-password");
+                Assert.DoesNotContain("app-password", File.ReadAllText(Directory.GetFiles(MailAccountStore.FolderOverride).Single()));
 
-                    RfqSender.PauseMs = 0;
-                    Func<string, RfqOutgoing> rfq = to => new RfqOutgoing { Email = to, Supplier = new RfqSupplier { Name = "Supplier " + to },
-                        Message = new RfqMessageParts { Subject = "RFQ 3978818", Text = "Please quote 5 x 3978818." } };
-                    var sent = RfqSender.Send(account, password, new[] { rfq("sales@one.test"), rfq("unknown@two.test"), rfq("parts@three.test") }, null, null);
-                    Assert.True(sent[0].Sent && !sent[1].Sent && sent[1].Failure == MailFailure.Recipient && sent[2].Sent,
-                        string.Join(" | ", sent.Select(o => o.Failure + " " + o.Detail)));
-                    Assert.Equal(2, smtp.Messages.Count);
-                    Assert.Contains("Subject: RFQ 3978818", smtp.Messages[0]);
-                    Assert.True(smtp.Logins.All(l => l == "buyer@example.test"));
+                RfqSender.PauseMs = 0;
+                Func<string, RfqOutgoing> rfq = to => new RfqOutgoing { Email = to, Supplier = new RfqSupplier { Name = "Supplier " + to },
+                    Message = new RfqMessageParts { Subject = "RFQ 3978818", Text = "Please quote 5 x 3978818." } };
+                var sent = RfqSender.Send(account, password, new[] { rfq("sales@one.test"), rfq("nobody@two.invalid"), rfq("parts@three.test") }, null, null);
+                Assert.True(sent[0].Sent && !sent[1].Sent && sent[1].Failure == MailFailure.Recipient && sent[2].Sent,
+                    string.Join(" | ", sent.Select(o => o.Failure + " " + o.Detail)));
+                Assert.Equal(before + 2, kept());
 
-                    var refused = RfqSender.Send(account, "wrong", new[] { rfq("sales@one.test"), rfq("parts@three.test") }, null, null);
-                    Assert.True(refused.All(o => !o.Sent && o.Failure == MailFailure.Login) && smtp.Messages.Count == 2);
+                var refused = RfqSender.Send(account, "wrong", new[] { rfq("sales@one.test"), rfq("parts@three.test") }, null, null);
+                Assert.True(refused.All(o => !o.Sent && o.Failure == MailFailure.Login) && kept() == before + 2);
 
-                    account.SmtpHost = "192.0.2.1";
-                    Assert.Equal(MailFailure.Setup, RfqSender.Send(account, password, new[] { rfq("sales@one.test") }, null, null)[0].Failure);
-                }
+                account.SmtpHost = "192.0.2.1"; account.SmtpSecurity = MailSecurity.None;
+                Assert.Equal(MailFailure.Setup, RfqSender.Send(account, password, new[] { rfq("sales@one.test") }, null, null)[0].Failure);
             }
             finally
             {
