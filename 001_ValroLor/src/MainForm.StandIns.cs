@@ -15,6 +15,7 @@ public partial class MainForm {
 
         // (2) fx, supplier desk, companion
         LandedFx.EndpointBase = origin + "/fx";
+        SupplierDeskApi.EndpointBase = origin + "/supplier-desk";
         CompanionApi.EndpointBase = origin + "/companion";
 
         // (3) opportunity and market-data sources

@@ -100,6 +100,9 @@ namespace ValroLor {
  internal sealed class SupplierDeskException : InvalidOperationException { internal string Code{get;private set;} internal int StatusCode{get;private set;} internal SupplierDeskException(string message,string code,int status):base(message){Code=code;StatusCode=status;} }
  internal static class SupplierDeskApi {
   internal const string Origin = "https://supplier-desk.example";
+  static string endpointBase;
+  /// Redirects the desk at another base address (null: Origin); only https, or http on this computer, is accepted.
+  internal static string EndpointBase { get { return endpointBase; } set { if(value==null){endpointBase=null;return;} Uri target; if(!Uri.TryCreate(value,UriKind.Absolute,out target)||!CatalogueDownload.Allowed(target)||target.Query.Length>0||target.Fragment.Length>0)throw new ArgumentException("The Supplier Desk endpoint must be https, or http on this computer (127.0.0.1 / localhost)."); endpointBase=value.TrimEnd('/'); } }
   static ImsStore current;
   internal static void Configure(ImsStore ims){ current = ims; }
   internal static void Require(bool buyer,bool write){ PlanAccess.Require(buyer?"purchasing":"sales");EmployeeAccess.Require((buyer?"purchasing":"sales")+".read");if(write)EmployeeAccess.Require((buyer?"purchasing":"sales")+".write"); var ims=current; if(ims==null||!ims.Loaded)throw new InvalidOperationException("Load the inventory folder before using Supplier Desk."); if(write&&ims.ReadOnly)throw new InvalidOperationException("The inventory folder is read-only. Supplier Desk changes are unavailable."); }
@@ -136,7 +139,7 @@ namespace ValroLor {
    byte[] body=Encoding.UTF8.GetBytes(SupplierDeskJson.Encode(data)); guard();
    try{
     // Redirects are disabled so the Authorization header is sent only to this origin.
-    try{ServicePointManager.SecurityProtocol|=SecurityProtocolType.Tls12; HttpWebRequest req=(HttpWebRequest)WebRequest.Create(Origin+"/api/supplier-desk/"+side); req.Method="POST"; req.ContentType="application/json; charset=utf-8"; req.Accept="application/json"; req.AllowAutoRedirect=false; req.Timeout=20000;req.ReadWriteTimeout=20000;req.ContentLength=body.Length;req.KeepAlive=false;req.Headers[HttpRequestHeader.CacheControl]="no-store";if(credential!=null)req.Headers[HttpRequestHeader.Authorization]="Bearer "+credential;guard();
+    try{ServicePointManager.SecurityProtocol|=SecurityProtocolType.Tls12; HttpWebRequest req=(HttpWebRequest)WebRequest.Create((endpointBase??Origin)+"/api/supplier-desk/"+side); req.Method="POST"; req.ContentType="application/json; charset=utf-8"; req.Accept="application/json"; req.AllowAutoRedirect=false; req.Timeout=20000;req.ReadWriteTimeout=20000;req.ContentLength=body.Length;req.KeepAlive=false;req.Headers[HttpRequestHeader.CacheControl]="no-store";if(credential!=null)req.Headers[HttpRequestHeader.Authorization]="Bearer "+credential;guard();
      // The read is capped at one byte past 2 MiB so an oversized body without a Content-Length is
      // still detected; the length check after each write rejects anything over 2,097,152 bytes
      // even when the header under-reports it.

@@ -195,5 +195,54 @@ namespace ValroLor.Tests
             }
             finally { Reset(); }
         }
+
+        static IEnumerable<Control> All(Control root)
+        {
+            foreach (Control c in root.Controls) { yield return c; foreach (Control d in All(c)) yield return d; }
+        }
+
+        [Fact]
+        public void EnquiryGoesToTheSupplierAndTheQuoteComesBack()
+        {
+            try
+            {
+                using (var w = new Window("sd-round-trip"))
+                {
+                    StandIns.Use();
+                    SavedKey("TEST-KEY-0001");
+                    Control buying = w.Find<TabPage>("supplierDeskBuying"), supplying = w.Find<TabPage>("supplierDeskSupplying");
+                    Label status = w.Get<Label>("sdStatus");
+                    // Buyer: a new enquiry of one line, published (its revision warning answered OK), one supplier invited.
+                    Window.Press(Window.Find<Button>(buying, "sd-new"));
+                    Window.Find<TextBox>(buying, "sd-field-title").Text = "Pumps";
+                    Window.Find<DataGridView>(buying, "sd-enquiry-lines").Rows.Add("Cummins", "KK1004", "Water pump", "pcs", "2");
+                    using (OnModal(f => f.GetType().Name.Contains("MessageBox"), f => All(f).OfType<Button>().First(b => b.Text.Replace("&", "") == "OK").PerformClick()))
+                        Window.Press(Window.Find<Button>(buying, "sd-publish"));
+                    Assert.Equal(SupplierDeskText.T("ready"), status.Text);
+                    w.Get<TextBox>("sdInviteLabel").Text = "Alpha Parts";
+                    Window.Press(Window.Find<Button>(buying, "sd-invite"));
+                    var invitation = (Dictionary<string, object>)Window.Find<DataGridView>(buying, "sd-private-invitations").Rows[0].Tag;
+                    string code = new SupplierDeskStore(w.Get<ImsStore>("ims")).LoadSecret("invite-code-" + SupplierDeskJson.Text(invitation, "id"));
+                    // Supplier: joins with the code, offers the requested pump at 61.75 EUR and submits.
+                    w.Get<TextBox>("sdJoinCode").Text = code;
+                    Window.Press(Window.Find<Button>(supplying, "sd-join"));
+                    Assert.Contains("KK1004", Window.Find<TextBox>(supplying, "sd-requested-immutable").Text);
+                    Window.Find<TextBox>(supplying, "sd-field-currency").Text = "EUR";
+                    var requested = Window.Find<DataGridView>(supplying, "sd-requested-items");
+                    requested.CurrentCell = requested.Rows[0].Cells[0];
+                    Window.Press(Window.Find<Button>(supplying, "sd-add-manufacturer-offer"));
+                    Window.Find<DataGridView>(supplying, "sd-quote-response-lines").Rows[0].Cells["unitPrice"].Value = "61.75";
+                    Window.Find<CheckBox>(supplying, "sd-acknowledge-revision").Checked = true;
+                    Window.Press(Window.Find<Button>(supplying, "sd-submit"));
+                    Assert.Equal(SupplierDeskText.T("saved"), status.Text);
+                    // Buyer: the enquiry read again shows the quote beside the supplier.
+                    Window.Press(Window.Find<Button>(buying, "sd-refresh"));
+                    Window.Find<ListBox>(buying, "sd-enquiries").SelectedIndex = 0;
+                    var quote = w.Get<DataGridView>("sdComparison").Rows.Cast<DataGridViewRow>().Single();
+                    Assert.Equal("Alpha Parts|EUR|123.50", string.Join("|", new[] { "supplierLabel", "currency", "total" }.Select(c => Convert.ToString(quote.Cells[c].Value))));
+                }
+            }
+            finally { Reset(); }
+        }
     }
 }
