@@ -496,7 +496,7 @@ namespace ValroLor
         // draft that fails to capture.
         if (sdBuyerLines.Rows.Count >= 500) break; var part = SdObj(item);
         int index = sdBuyerLines.Rows.Add(SdText(part,"brand"), SdText(part,"reference"),
-          SdText(part,"description"), SdText(part,"unit"), "");
+          SdText(part,"description"), SdText(part,"unit"), SdText(part,"quantity"));
         // Every imported line gets a line id at once, and SdCaptureBuyer keeps that id.
         sdBuyerLines.Rows[index].Tag = SdMap("id", Guid.NewGuid().ToString("N"));
       }

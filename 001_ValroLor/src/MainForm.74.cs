@@ -368,9 +368,13 @@ namespace ValroLor
                 if (other != null) { brand = other.Brand; reference = other.Number; }
                 else if (reference_row != null && reference_row.Part != null) { brand = reference_row.Part.Brand ?? ""; reference = reference_row.Part.DisplayNumber ?? reference; }
                 string description = i < listDescs.Count ? listDescs[i] : (i < listLines.Count ? listLines[i] : "");
-                // Every line gets a fresh id, a unit of "pcs" and an empty quantity for the buyer
-                // to fill.
-                lines.Add(new Dictionary<string, object> { { "id", Guid.NewGuid().ToString("N") }, { "brand", brand }, { "reference", reference }, { "description", description }, { "unit", "pcs" }, { "quantity", "" } });
+                // A quantity typed on the list line goes to the quantity, out of the description.
+                string quantity = ListQuantityText(i < listLines.Count ? listLines[i] : "", i < listAsked.Count ? listAsked[i] : "");
+                Regex typed = new Regex(@"(^|[\s;|]+)0*" + Regex.Escape(quantity) + @"(?=$|[\s;|])");
+                if (quantity == "" || !typed.IsMatch(description)) quantity = ""; else description = typed.Replace(description, "", 1).Trim();
+                // Every line gets a fresh id and a unit of "pcs"; without a typed quantity the
+                // buyer fills it.
+                lines.Add(new Dictionary<string, object> { { "id", Guid.NewGuid().ToString("N") }, { "brand", brand }, { "reference", reference }, { "description", description }, { "unit", "pcs" }, { "quantity", quantity } });
             }
             return lines;
         }

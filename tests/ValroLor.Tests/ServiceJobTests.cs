@@ -244,5 +244,21 @@ namespace ValroLor.Tests
             }
             finally { Reset(); }
         }
+
+        [Fact]
+        public void AddCurrentPartsListPutsTheTypedQuantityInTheQuantityColumn()
+        {
+            using (var w = new Window("sd-import", true))
+            {
+                Control buying = w.Find<TabPage>("supplierDeskBuying");
+                w.Get<TextBox>("listBox").Lines = new[] { "KK1004\t3", "KK1005\tGasket set" };
+                Window.Press(w.Get<Button>("lookupBtn"));
+                Window.Press(Window.Find<Button>(buying, "sd-new"));
+                Window.Press(Window.Find<Button>(buying, "sd-import"));
+                var rows = Window.Find<DataGridView>(buying, "sd-enquiry-lines").Rows.Cast<DataGridViewRow>().Where(r => !r.IsNewRow);
+                Assert.Equal(new[] { "KK1004||3", "KK1005|Gasket set|" },
+                    rows.Select(r => r.Cells["reference"].Value + "|" + r.Cells["description"].Value + "|" + r.Cells["quantity"].Value).ToArray());
+            }
+        }
     }
 }
