@@ -246,6 +246,59 @@ namespace ValroLor.Tests
         }
 
         [Fact]
+        public void RfqMailReachesTheMailStandInFromTheSendWindow()
+        {
+            string accounts = MailAccountStore.FolderOverride;
+            try
+            {
+                using (var w = new Window("rfq-mail"))
+                {
+                    MailAccountStore.FolderOverride = Path.Combine(w.Ws, "mail-accounts");
+                    var ports = Mail("");
+                    var store = (RfqStore)w.Call("Rfq");
+                    store.AddLine("Cummins", "KK1004", "Water pump", 2m);
+                    string to = "sales-" + Guid.NewGuid().ToString("N").Substring(0, 8) + "@alpha-parts.test";
+                    store.Suppliers.Add(new RfqSupplier { Key = "alpha", Name = "Alpha Parts", Brands = "Cummins", Contacts = new List<RfqContact> { new RfqContact { Kind = "email", Value = to } } });
+                    w.Call("RfqSave");
+                    using (var send = (Form)w.Call("RfqBuildSendForm"))
+                    {
+                        send.Show();
+                        Window.Find<ListView>(send, "rfqSuppliers").Items.Cast<ListViewItem>().Single().Checked = true;
+                        // The account form: Detect knows no provider for this domain, so the servers are typed; Test, then Save.
+                        string detected = null, tested = null;
+                        using (OnModal(f => f.Name == "rfqAccount", f =>
+                        {
+                            Func<string, Control> c = name => Window.Find<Control>(f, name);
+                            c("rfqEmail").Text = "buyer@example.test";
+                            Window.Press(c("rfqDetect"));
+                            Until(() => c("rfqDetected").Text != RfqText.T("detecting"), "detect");
+                            detected = c("rfqDetected").Text;
+                            c("rfqName").Text = "Buyer Co"; c("rfqPassword").Text = "app-password";
+                            c("rfqSmtpHost").Text = "localhost"; ((NumericUpDown)c("rfqSmtpPort")).Value = Convert.ToInt32(ports["smtps"]);
+                            c("rfqImapHost").Text = "localhost"; ((NumericUpDown)c("rfqImapPort")).Value = Convert.ToInt32(ports["imaps"]);
+                            ((CheckBox)c("rfqSaveSent")).Checked = true;
+                            Window.Press(c("rfq-testSend"));
+                            Until(() => c("rfqTestResult").Text != RfqText.T("testing"), "test send");
+                            tested = c("rfqTestResult").Text;
+                            Window.Press(c("rfq-save"));
+                        }))
+                            Window.Press(Window.Find<Button>(send, "rfq-account"));
+                        Assert.Equal(RfqText.T("detectUnknown"), detected);
+                        Assert.StartsWith(RfqText.F("testOk", "buyer@example.test"), tested);
+                        Window.Press(Window.Find<Button>(send, "rfq-sendEmails"));
+                        Until(() => (send.Tag as string) == "sent" || !Window.Find<Button>(send, "rfq-cancel").Visible && w.Boxes > 0, "send");
+                        Assert.Equal("sent", send.Tag);
+                    }
+                    // The stand-in kept the request and filed its copy in the mailbox's Sent folder.
+                    var kept = SupplierDeskJson.Arr(Mail("messages?login=buyer@example.test"), "messages").Select(SupplierDeskJson.Obj).ToList();
+                    var mail = kept.Single(m => SupplierDeskJson.Text(m, "envelopeTo") == to);
+                    Assert.Contains(kept, m => SupplierDeskJson.Text(m, "folder") == "Sent" && SupplierDeskJson.Text(m, "subject") == SupplierDeskJson.Text(mail, "subject") && SupplierDeskJson.Text(m, "to").Contains(to));
+                }
+            }
+            finally { MailAccountStore.FolderOverride = accounts; }
+        }
+
+        [Fact]
         public void AddCurrentPartsListPutsTheTypedQuantityInTheQuantityColumn()
         {
             using (var w = new Window("sd-import", true))
