@@ -14,6 +14,9 @@ public partial class MainForm {
         CatalogueDownload.EndpointBase = origin + "/catalogue";
 
         // (2) fx, supplier desk, companion
+        LandedFx.EndpointBase = origin + "/fx";
+        SupplierDeskApi.EndpointBase = origin + "/supplier-desk";
+        CompanionApi.EndpointBase = origin + "/companion";
 
         // (3) opportunity and market-data sources
 
