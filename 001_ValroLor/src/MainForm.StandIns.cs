@@ -16,6 +16,12 @@ public partial class MainForm {
         // (2) fx, supplier desk, companion
 
         // (3) opportunity and market-data sources
+        foreach (string pair in new[] { "pncp.gov.br pncp", "balanca.mdic.gov.br comex", "api.ted.europa.eu ted", "ec.europa.eu eurostat", "api.sam.gov sam",
+            "api.census.gov census", "www.find-tender.service.gov.uk find-tender", "find-tender.service.gov.uk find-tender", "www.boamp.fr boamp",
+            "ocds-api.etenders.gov.za etenders", "www.datos.gov.co secop", "www.comprasestatales.gub.uy arce", "public.api.openprocurement.org prozorro",
+            "public-api.prozorro.gov.ua prozorro", "canadabuys.canada.ca canadabuys", "search.worldbank.org worldbank",
+            "datosabiertos.compraspublicas.gob.ec sercop", "contrataciondelestado.es pcsp", "contrataciondelsectorpublico.gob.es pcsp" })
+            OpportunityHttp.SetEndpointBase(pair.Split(' ')[0], origin + "/" + pair.Split(' ')[1]);
 
         // (4) fairs feed, directories, websites, hotels
     }

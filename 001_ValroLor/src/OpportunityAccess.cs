@@ -112,7 +112,7 @@ namespace ValroLor
     {
      Check(cancelled,deadline);
      ServicePointManager.SecurityProtocol|=SecurityProtocolType.Tls12;
-     HttpWebRequest request=(HttpWebRequest)WebRequest.Create(next);
+     HttpWebRequest request=(HttpWebRequest)WebRequest.Create(OpportunityHttp.Target(new Uri(next)));
      request.Method="GET";request.AllowAutoRedirect=false;request.Timeout=35000;request.ReadWriteTimeout=35000;
      request.UserAgent="BrivaDor-Opportunities/1.0 (bounded official-source research)";
      request.Accept="application/json, application/atom+xml, application/rss+xml, text/csv, application/xml, text/xml";

@@ -120,7 +120,7 @@ namespace ValroLor
                     Thread.Sleep(100);
                 }
                 ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
-                var request = (HttpWebRequest)WebRequest.Create(uri);
+                var request = (HttpWebRequest)WebRequest.Create(OpportunityHttp.Target(uri));
                 request.Method = body == null ? "GET" : "POST"; request.AllowAutoRedirect = false;
                 request.Timeout = 30000; request.ReadWriteTimeout = 30000;
                 request.Accept = "application/json";

@@ -20,6 +20,14 @@ namespace ValroLor
         /// URLs must have no query and must name exactly one IMP_ file with a four-digit number.
         /// </summary>
         private static bool Trusted(Uri uri) { if (PncpHost(uri)) return uri.Fragment == "" && (uri.AbsolutePath.StartsWith("/api/consulta/v1/", StringComparison.Ordinal) || uri.AbsolutePath.StartsWith("/api/pncp/v1/", StringComparison.Ordinal) || uri.AbsolutePath.StartsWith("/pncp-api/v1/", StringComparison.Ordinal)); return uri.Scheme == Uri.UriSchemeHttps && uri.DnsSafeHost == "balanca.mdic.gov.br" && uri.Port == 443 && uri.UserInfo == "" && uri.Query == "" && uri.Fragment == "" && System.Text.RegularExpressions.Regex.IsMatch(uri.AbsolutePath, "^/balanca/bd/comexstat-bd/ncm/IMP_[0-9]{4}\\.csv$"); }
+        private static readonly System.Collections.Generic.Dictionary<string, string> Bases = new System.Collections.Generic.Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        /// <summary>
+        /// Points the requests for one real host of the opportunity and market sources at another base (null
+        /// restores the real host); like LicenseGate.EndpointBase only https, or http on this computer, is accepted.
+        /// The checks above still run on the real address; only the request goes to base + path and query.
+        /// </summary>
+        internal static void SetEndpointBase(string host, string value) { Uri target; if (value != null && (!Uri.TryCreate(value, UriKind.Absolute, out target) || !CatalogueDownload.Allowed(target) || target.Query.Length > 0 || target.Fragment.Length > 0)) throw new ArgumentException("A source endpoint must be https, or http on this computer (127.0.0.1 / localhost)."); lock (Bases) { if (value == null) Bases.Remove(host); else Bases[host] = value.TrimEnd('/'); } }
+        internal static Uri Target(Uri real) { string value; lock (Bases) if (!Bases.TryGetValue(real.DnsSafeHost, out value)) return real; return new Uri(value + real.PathAndQuery); }
         private static void Cancel(Func<bool> cancelled) { if (cancelled != null && cancelled()) throw new OperationCanceledException("Source request cancelled."); }
         /// <summary>
         /// A numeric Retry-After is clamped to at least 1 second and kept below DateTime.MaxValue
@@ -46,7 +54,7 @@ namespace ValroLor
             // This setting is process-wide; OR-ing it adds TLS 1.2 without removing protocols
             // already enabled.
             System.Net.ServicePointManager.SecurityProtocol |= System.Net.SecurityProtocolType.Tls12;
-            var request = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(uri); request.Method = "GET"; request.AllowAutoRedirect = false; request.Timeout = 30000; request.ReadWriteTimeout = 30000; request.UserAgent = "SampleTrader-Opportunities/1.0 (bounded public source research)"; request.Accept = "application/json, text/csv, application/pdf, application/octet-stream;q=0.8"; request.AutomaticDecompression = System.Net.DecompressionMethods.GZip | System.Net.DecompressionMethods.Deflate; request.Credentials = null; request.PreAuthenticate = false; request.CookieContainer = null;
+            var request = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(Target(uri)); request.Method = "GET"; request.AllowAutoRedirect = false; request.Timeout = 30000; request.ReadWriteTimeout = 30000; request.UserAgent = "SampleTrader-Opportunities/1.0 (bounded public source research)"; request.Accept = "application/json, text/csv, application/pdf, application/octet-stream;q=0.8"; request.AutomaticDecompression = System.Net.DecompressionMethods.GZip | System.Net.DecompressionMethods.Deflate; request.Credentials = null; request.PreAuthenticate = false; request.CookieContainer = null;
             // The timer polls every 100 ms. Abort makes a blocked GetResponse or read throw a
             // WebException, and the flags record whether cancellation or the time budget caused
             // it.

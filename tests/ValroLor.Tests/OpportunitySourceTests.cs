@@ -1,0 +1,79 @@
+using System;
+using System.Linq;
+using System.Windows.Forms;
+using Xunit;
+
+namespace ValroLor.Tests
+{
+    // Smart Opportunities against the source stand-ins (stubs/services/svc_pncp.py, svc_ted.py, ...): each job
+    // started from the screen's own handler, in a main window built as Main builds it, reading what the page shows.
+    public class OpportunitySourceTests
+    {
+        static Window Open(string name)
+        {
+            StandIns.Use();
+            var w = new Window(name);
+            w.Get<TabControl>("mainTabs").SelectedTab = w.Get<TabPage>("pgOpportunities");
+            w.Pump();
+            return w;
+        }
+
+        // Runs a handler and waits for its background work to be shown.
+        static void Run(Window w, string handler, params object[] args)
+        {
+            w.Call(handler, args);
+            for (int i = 0; i < 600 && w.Get<bool>("oppBusy"); i++) w.Pump();
+            Assert.False(w.Get<bool>("oppBusy"), handler + " did not finish");
+        }
+
+        static string[] Column(Window w, string list, int column)
+        {
+            return w.Get<ListView>(list).Items.Cast<ListViewItem>().Select(i => i.SubItems[column].Text).ToArray();
+        }
+
+        static string Status(Window w) { return w.Get<Label>("oppStatus").Text; }
+
+        // O2, O6, O7: Brazil PNCP open proposals for one state, then the exact record with its items and
+        // documents, then the text of its PDF edital.
+        [Fact]
+        public void PncpSearchDetailsAndDocument()
+        {
+            using (var w = Open("opp-pncp"))
+            {
+                w.Get<DateTimePicker>("oppTo").Value = DateTime.Today.AddDays(30);
+                w.Get<TextBox>("oppState").Text = "sp";
+                Run(w, "OpportunitySearch");
+                // SP only, closing within the 30 days asked: the notice closing later and the MG one are left out.
+                Assert.Equal(new[] { "Prefeitura Municipal de Campinas" }, Column(w, "oppResults", 0));
+                Assert.Contains("filtros de oleo", Column(w, "oppResults", 1)[0]);
+                w.Get<ListView>("oppResults").Items[0].Selected = true;
+                Run(w, "OpportunityVerify");
+                string details = w.Get<TextBox>("oppDetails").Text;
+                Assert.Contains("Filtro de oleo lubrificante original Cummins LF3000", details);
+                Assert.Contains("Quantity: 80 UN", details);
+                var documents = w.Get<ComboBox>("oppDocuments");
+                documents.SelectedIndex = documents.Items.Cast<object>().ToList().FindIndex(d => d.ToString().Contains("Edital do pregao"));
+                Run(w, "OpportunityReadDocument");
+                Assert.Contains("] Item 1 filtro de oleo LF3000 - 120 unidades", w.Get<TextBox>("oppDetails").Text);
+            }
+        }
+
+        // O13: Brazil Comex Stat: the annual file of the year asked, summed for the NCM and months asked.
+        [Fact]
+        public void ComexDownloadShowsTheScopeAsked()
+        {
+            using (var w = Open("opp-comex"))
+            {
+                w.Get<TabControl>("oppViews").SelectedIndex = 2;
+                w.Get<NumericUpDown>("oppYear").Value = 2025;
+                w.Get<NumericUpDown>("oppMonthFrom").Value = 1;
+                w.Get<NumericUpDown>("oppMonthTo").Value = 2;
+                w.Get<TextBox>("oppNcm").Text = "842123";
+                w.Get<TextBox>("oppPartner").Text = "249";
+                Run(w, "OpportunityLoadMarket", false);
+                var rows = w.Get<ListView>("oppMarketResults").Items.Cast<ListViewItem>().Select(i => i.SubItems[0].Text + " " + i.SubItems[1].Text + " " + i.SubItems[6].Text).ToArray();
+                Assert.Equal(new[] { "2025-01 84212300 22,850.00", "2025-02 84212300 12,300.00" }, rows);
+            }
+        }
+    }
+}
