@@ -75,5 +75,44 @@ namespace ValroLor.Tests
                 Assert.Equal(new[] { "2025-01 84212300 22,850.00", "2025-02 84212300 12,300.00" }, rows);
             }
         }
+
+        // O3: Europe TED competition notices for one buyer country and the keywords asked.
+        [Fact]
+        public void TedSearchShowsTheFilteredNotices()
+        {
+            using (var w = Open("opp-ted"))
+            {
+                w.Get<ComboBox>("oppRegion").SelectedIndex = 1;
+                w.Get<DateTimePicker>("oppFrom").Value = DateTime.Today.AddDays(-30);
+                w.Get<DateTimePicker>("oppTo").Value = DateTime.Today;
+                w.Get<TextBox>("oppTedCountry").Text = "DEU";
+                w.Get<TextBox>("oppTedKeywords").Text = "diesel filters";
+                Run(w, "OpportunitySearch");
+                var sources = Column(w, "oppResults", 6);
+                Assert.True(sources.Length == 1 && sources[0].StartsWith("TED · 712345-2026 · "), Status(w));
+                Assert.Equal("Supply of engine spare parts and filters for municipal vehicles", Column(w, "oppResults", 1)[0]);
+            }
+        }
+
+        // O14: Europe Eurostat Comext: the cells of the reporter, partner, product and months asked; an
+        // unpublished month stays missing.
+        [Fact]
+        public void EurostatDownloadShowsTheScopeAsked()
+        {
+            using (var w = Open("opp-eurostat"))
+            {
+                w.Get<ComboBox>("oppRegion").SelectedIndex = 1;
+                w.Get<NumericUpDown>("oppEuroYear").Value = 2025;
+                w.Get<NumericUpDown>("oppEuroFrom").Value = 1;
+                w.Get<NumericUpDown>("oppEuroTo").Value = 2;
+                w.Get<ComboBox>("oppEuroReporter").Text = "DE";
+                w.Get<TextBox>("oppEuroPartner").Text = "CN";
+                w.Get<TextBox>("oppEuroProduct").Text = "842123";
+                Run(w, "OpportunityLoadEurostat");
+                var rows = w.Get<ListView>("oppEuroResults").Items.Cast<ListViewItem>().Select(i => i.SubItems[1].Text + " " + i.SubItems[4].Text + " " + i.SubItems[5].Text).ToArray();
+                Assert.Equal(new[] { "2025-01 QUANTITY_IN_100KG 260", "2025-01 SUPPLEMENTARY_QUANTITY 22000", "2025-01 VALUE_IN_EUROS 310000",
+                    "2025-02 QUANTITY_IN_100KG missing / unavailable", "2025-02 SUPPLEMENTARY_QUANTITY missing / unavailable", "2025-02 VALUE_IN_EUROS missing / unavailable" }, rows);
+            }
+        }
     }
 }
