@@ -114,5 +114,63 @@ namespace ValroLor.Tests
                     "2025-02 QUANTITY_IN_100KG missing / unavailable", "2025-02 SUPPLEMENTARY_QUANTITY missing / unavailable", "2025-02 VALUE_IN_EUROS missing / unavailable" }, rows);
             }
         }
+
+        // The US source keys where the US source keys dialog keeps them (the user's local data folder,
+        // here a folder of the test's own), then the body run with them.
+        static void WithUsKeys(Action body)
+        {
+            string dir = Lease.TempDir("us-keys"), old = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+            try
+            {
+                Environment.SetEnvironmentVariable("XDG_DATA_HOME", dir);
+                Lease.Grant();
+                new OpportunityUsCredentialStore().Save("SAM-KEY-1", "CENSUS-KEY-1", false, false);
+                body();
+            }
+            finally { Environment.SetEnvironmentVariable("XDG_DATA_HOME", old); System.IO.Directory.Delete(dir, true); }
+        }
+
+        // O4: US SAM.gov competition notices for the types, state and title words asked.
+        [Fact]
+        public void SamSearchShowsTheFilteredNotices()
+        {
+            WithUsKeys(delegate
+            {
+                using (var w = Open("opp-sam"))
+                {
+                    w.Get<ComboBox>("oppRegion").SelectedIndex = 2;
+                    w.Get<DateTimePicker>("oppFrom").Value = DateTime.Today.AddDays(-30);
+                    w.Get<DateTimePicker>("oppTo").Value = DateTime.Today;
+                    w.Get<TextBox>("oppSamState").Text = "VA";
+                    w.Get<TextBox>("oppSamTitle").Text = "filters";
+                    Run(w, "OpportunitySearch");
+                    Assert.Equal(new[] { "Diesel engine oil filters for fleet maintenance" }, Column(w, "oppResults", 1));
+                    Assert.StartsWith("SAM · 8b2c4d6e8f0a4b1c9d2e3f4a5b6c7d81 · ", Column(w, "oppResults", 6)[0]);
+                }
+            });
+        }
+
+        // O15: US Census monthly imports for the commodity, partner and months asked; a month without a
+        // record stays unavailable.
+        [Fact]
+        public void CensusDownloadShowsTheScopeAsked()
+        {
+            WithUsKeys(delegate
+            {
+                using (var w = Open("opp-census"))
+                {
+                    w.Get<ComboBox>("oppRegion").SelectedIndex = 2;
+                    w.Get<TabControl>("oppViews").SelectedIndex = 2;
+                    w.Get<NumericUpDown>("oppCensusYear").Value = 2025;
+                    w.Get<NumericUpDown>("oppCensusFrom").Value = 1;
+                    w.Get<NumericUpDown>("oppCensusTo").Value = 3;
+                    w.Get<TextBox>("oppCensusProduct").Text = "842123";
+                    w.Get<ComboBox>("oppCensusPartner").Text = "5700";
+                    Run(w, "OpportunityLoadCensus");
+                    var rows = w.Get<ListView>("oppCensusResults").Items.Cast<ListViewItem>().Where(i => i.SubItems[3].Text == "GEN / GEN_VAL_MO").Select(i => i.SubItems[0].Text + " " + i.SubItems[4].Text).ToArray();
+                    Assert.True(rows.SequenceEqual(new[] { "2025-01 14820300", "2025-02 missing / unavailable", "2025-03 13877000" }), Status(w) + string.Join(",", rows));
+                }
+            });
+        }
     }
 }
