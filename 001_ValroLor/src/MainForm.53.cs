@@ -44,9 +44,11 @@ namespace ValroLor
                 if(mainTabs!=null&&mainTabs.SelectedTab==pgOpportunities&&!tourDisplayActive&&readabilityCanvas!=null&&readabilityViewport!=null&&readabilityCanvas.Parent==readabilityViewport&&readabilityCanvas.Location!=readabilityViewport.AutoScrollPosition) readabilityCanvas.Location=readabilityViewport.AutoScrollPosition;
                 // The width never drops below 320. Inside a readability viewport it is also capped
                 // at the part of the viewport to the right of this page, so rows wrap instead of
-                // overflowing.
+                // overflowing. The page's screen position is read only once it has its window: asking
+                // earlier (while the window is still being built) would create the page's window with
+                // no parent, and under Mono it then never shows.
                 var width=Math.Max(320,pgOpportunities.ClientSize.Width-pgOpportunities.Padding.Horizontal-6);
-                if(readabilityViewport!=null&&readabilityViewport.ClientSize.Width>0) width=Math.Min(width,Math.Max(320,readabilityViewport.ClientSize.Width-(pgOpportunities.PointToScreen(Point.Empty).X-readabilityViewport.PointToScreen(Point.Empty).X)-pgOpportunities.Padding.Horizontal-10));
+                if(readabilityViewport!=null&&readabilityViewport.ClientSize.Width>0&&pgOpportunities.IsHandleCreated) width=Math.Min(width,Math.Max(320,readabilityViewport.ClientSize.Width-(pgOpportunities.PointToScreen(Point.Empty).X-readabilityViewport.PointToScreen(Point.Empty).X)-pgOpportunities.Padding.Horizontal-10));
                 var availableLimit=new Size(width,0);
                 oppQueryBar.MaximumSize=availableLimit;
                 // Each row's MaximumSize uses height 0, which limits only width and lets wrapping

@@ -33,6 +33,16 @@ namespace ValroLor.Tests
 
         static string Status(Window w) { return w.Get<Label>("oppStatus").Text; }
 
+        // Under Mono every control has an X window of its own; it shows only inside its parent's. A window
+        // made for the page while the main window was still being put together has no parent and never shows.
+        static IntPtr NativeParent(Control control)
+        {
+            var hwnd = typeof(Control).Assembly.GetType("System.Windows.Forms.Hwnd");
+            var flags = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
+            object parent = hwnd.GetField("parent", flags).GetValue(hwnd.GetMethod("ObjectFromHandle").Invoke(null, new object[] { control.Handle }));
+            return parent == null ? IntPtr.Zero : (IntPtr)hwnd.GetField("handle", flags).GetValue(parent);
+        }
+
         // O2, O6, O7: Brazil PNCP open proposals for one state, then the exact record with its items and
         // documents, then the text of its PDF edital.
         [Fact]
@@ -40,6 +50,7 @@ namespace ValroLor.Tests
         {
             using (var w = Open("opp-pncp"))
             {
+                Assert.Equal(w.Get<TabControl>("mainTabs").Handle, NativeParent(w.Get<TabPage>("pgOpportunities")));
                 w.Get<DateTimePicker>("oppTo").Value = DateTime.Today.AddDays(30);
                 w.Get<TextBox>("oppState").Text = "sp";
                 Run(w, "OpportunitySearch");
