@@ -22,6 +22,10 @@ namespace ValroLor
     internal static class FairHotels
     {
         const string Endpoint = "https://brivador.example/api/hotels";
+        static string endpointBase;
+        // Another base for the service (the ServiceStandIns setting), which then also serves the supplier photos
+        // as <base>/photos/<host><path>; https, or http on this computer. Null keeps Endpoint.
+        internal static string EndpointBase { get { return endpointBase; } set { Uri parsed; if (value != null && (!Uri.TryCreate(value, UriKind.Absolute, out parsed) || !CatalogueDownload.Allowed(parsed) || parsed.Query.Length > 0 || parsed.Fragment.Length > 0)) throw new ArgumentException("The hotel endpoint must be https, or http on this computer (127.0.0.1 / localhost)."); endpointBase = value == null ? null : value.TrimEnd('/'); } }
         const int MaxJson = 2 * 1024 * 1024, MaxPhoto = 8 * 1024 * 1024, MaxPdf = 10 * 1024 * 1024, Seconds = 45;
         static readonly CultureInfo IC = CultureInfo.InvariantCulture;
         static readonly string[] Currencies = { "USD", "EUR", "GBP", "CAD", "AUD", "CHF", "AED", "SAR", "DZD" };
@@ -238,7 +242,7 @@ namespace ValroLor
         {
             RequireAccess();
             if (!PublicHttps(url, 4096)) throw new ArgumentException(L.T("hotelBadResponse"));
-            byte[] data = Send(url, null, "image/*", MaxPhoto, stop);
+            byte[] data = Send(endpointBase == null ? url : endpointBase + "/photos/" + new Uri(url).Host + new Uri(url).PathAndQuery, null, "image/*", MaxPhoto, stop);
             return ParsePhoto(data);
         }
 
@@ -308,7 +312,7 @@ namespace ValroLor
         {
             RequireAccess();
             if (!ValidToken(token)) throw new ArgumentException(L.T("hotelBadResponse"));
-            return ParseConfirmation(Send(Endpoint + "/confirmation", SupplierDeskJson.Encode(new Dictionary<string, object> { { "booking_token", token } }), "application/pdf", MaxPdf, stop));
+            return ParseConfirmation(Send((endpointBase ?? Endpoint) + "/confirmation", SupplierDeskJson.Encode(new Dictionary<string, object> { { "booking_token", token } }), "application/pdf", MaxPdf, stop));
         }
 
         internal static object CheckCancellation(string token, string management, Func<bool> stop)
@@ -586,7 +590,7 @@ namespace ValroLor
 
         static string Json(string route, string body, Func<bool> stop, Stopwatch clock)
         {
-            byte[] data = Send(Endpoint + "/" + route, body, "application/json", MaxJson, stop);
+            byte[] data = Send((endpointBase ?? Endpoint) + "/" + route, body, "application/json", MaxJson, stop);
             if (clock != null) clock.Start();
             try { return new UTF8Encoding(false, true).GetString(data); }
             catch (DecoderFallbackException) { throw Bad(); }

@@ -7,6 +7,8 @@ using System.Text;
 namespace ValroLor{public static class FairLive{
  public const int SearchRequests=170;public const int SearchProfiles=120;public const int SearchSeconds=170;public const int MaxResults=500;
  internal static Func<string,string> FetchOverride;internal static Func<string,string,string> PostJsonOverride;static readonly CultureInfo IC=CultureInfo.InvariantCulture;
+ // The official directories' stand-in (the ServiceStandIns setting): each checked https address is requested as <base>/<host><path>; https, or http on this computer.
+ static string endpointBase;internal static string EndpointBase{get{return endpointBase;}set{Uri parsed;if(value!=null&&(!Uri.TryCreate(value,UriKind.Absolute,out parsed)||!CatalogueDownload.Allowed(parsed)||parsed.Query.Length>0||parsed.Fragment.Length>0))throw new ArgumentException("The directory endpoint must be https, or http on this computer (127.0.0.1 / localhost).");endpointBase=value==null?null:value.TrimEnd('/');}}
  static bool Contains(string text,string part){return (text??"").IndexOf(part??"",StringComparison.OrdinalIgnoreCase)>=0;}
  static string Id(string text){using(var h=SHA256.Create())return BitConverter.ToString(h.ComputeHash(Encoding.UTF8.GetBytes(text))).Replace("-","").ToLowerInvariant();}
  static DateTime Day(string value,string name){DateTime d;if(!DateTime.TryParseExact(value,"yyyy-MM-dd",IC,DateTimeStyles.None,out d))throw new ArgumentException(name+" must use yyyy-MM-dd.");return d.Date;}

@@ -265,11 +265,11 @@ namespace ValroLor {
                     if (fixture == null || Encoding.UTF8.GetByteCount(fixture) > MaxBytes) throw new InvalidOperationException("Official-directory response exceeds the 2 MB query limit.");
                     return CheckBody(fixture);
                 }
-                ResolvePublicHost(uri.DnsSafeHost);
+                if (FairLive.EndpointBase == null) ResolvePublicHost(uri.DnsSafeHost);
                 // TLS 1.2 is OR-ed into the process-wide setting rather than replacing the
                 // protocols already enabled.
                 ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
-                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(uri);
+                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(FairLive.EndpointBase == null ? uri : new Uri(FairLive.EndpointBase + "/" + uri.DnsSafeHost + uri.PathAndQuery));
                 request.Method = jsonBody == null ? "GET" : "POST";
                 request.UserAgent = "BrivaDor-TradeFairs/1.3 (limited user-requested public exhibitor lookup)";
                 postBytes = jsonBody == null ? null : Encoding.UTF8.GetBytes(jsonBody);

@@ -1168,6 +1168,19 @@ static string JoinWords(List<string> items) {
     return string.Join(", ", items.Take(items.Count - 1).ToArray()) + " and " + items[items.Count - 1];
 }
 
+// The company websites' stand-in (the ServiceStandIns setting): each checked address is requested over plain
+// HTTP from <base>/<host><path>, the one loopback address this lookup accepts; https, or http on this computer.
+static string endpointBase;
+internal static string EndpointBase {
+    get { return endpointBase; }
+    set {
+        Uri parsed;
+        if (value != null && (!Uri.TryCreate(value, UriKind.Absolute, out parsed) || !CatalogueDownload.Allowed(parsed) || parsed.Query.Length > 0 || parsed.Fragment.Length > 0))
+            throw new ArgumentException("The website endpoint must be https, or http on this computer (127.0.0.1 / localhost).");
+        endpointBase = value == null ? null : value.TrimEnd('/');
+    }
+}
+
 public static FairEnrichmentResult Find(FairExhibitor exhibitor, Func<bool> cancelled) {
     PublicWebsiteFetch http = new PublicWebsiteFetch(cancelled);
     return FindCore(exhibitor, http.Fetch, cancelled, () => http.LastUrl);
@@ -1706,6 +1719,7 @@ sealed class PublicWebsiteFetch {
         // its host, or on its www spelling when WwwVariants is set, and must never go from https
         // to http.
         if (home == null) home = target;
+        Uri stand = endpointBase == null ? null : new Uri(endpointBase);
         // A single Fetch makes at most three requests. A response that is still a redirect on the
         // third request ends in the redirect-limit error below.
         for (int redirect = 0; redirect < 3; redirect++) {
@@ -1713,7 +1727,7 @@ sealed class PublicWebsiteFetch {
             // The count belongs to this instance and covers every page and redirect it has
             // fetched. The ninth request throws, whichever page asks for it.
             if (++requests > 8) throw new InvalidOperationException("Company website request limit reached.");
-            IPAddress[] addresses = Resolve(target.DnsSafeHost);
+            IPAddress[] addresses = stand == null ? Resolve(target.DnsSafeHost) : Dns.GetHostAddresses(stand.DnsSafeHost);
             // Each request gets whatever is left of the 20-second budget, clamped to between 1 and
             // 5000 ms. For example, 17000 ms elapsed leaves 3000 ms, and 2000 ms elapsed is capped
             // at 5000 ms.
@@ -1727,7 +1741,7 @@ sealed class PublicWebsiteFetch {
                     try { client.Close(); } catch { }
                 }
             }, null, 50, 50)) {
-                IAsyncResult connect = client.BeginConnect(addresses[0], target.Port, null, null);
+                IAsyncResult connect = client.BeginConnect(addresses[0], stand == null ? target.Port : stand.Port, null, null);
                 using (connect.AsyncWaitHandle) {
                     while (!connect.AsyncWaitHandle.WaitOne(50)) {
                         Guard();
@@ -1740,7 +1754,7 @@ sealed class PublicWebsiteFetch {
                 // Checks the socket once more after connecting. It must be connected to exactly
                 // the public address that was resolved and checked. Without this, a connection
                 // that ended up elsewhere would still be read.
-                if (remote == null || !PublicAddress(remote.Address) || !remote.Address.Equals(addresses[0]))
+                if (remote == null || stand == null && !PublicAddress(remote.Address) || !remote.Address.Equals(addresses[0]))
                     throw new InvalidOperationException("Company website connection was not to its checked public address.");
                 client.ReceiveTimeout = remaining;
                 client.SendTimeout = remaining;
@@ -1752,7 +1766,7 @@ sealed class PublicWebsiteFetch {
                     // The Host header and the TLS server name both need the ASCII (punycode) form
                     // of an internationalised host name.
                     string host = new IdnMapping().GetAscii(target.DnsSafeHost);
-                    if (target.Scheme == "https") {
+                    if (target.Scheme == "https" && stand == null) {
                         tls = new SslStream(stream, false);
                         // Only TLS 1.2 is offered, and certificate revocation is checked. A
                         // failure raises AuthenticationException, which the contact lookup treats
@@ -1762,7 +1776,7 @@ sealed class PublicWebsiteFetch {
                     }
                     // "Connection: close" lets a body without framing headers be read up to the
                     // end of the stream.
-                    byte[] request = Encoding.ASCII.GetBytes("GET " + target.PathAndQuery + " HTTP/1.1\r\nHost: " + host +
+                    byte[] request = Encoding.ASCII.GetBytes("GET " + (stand == null ? "" : stand.AbsolutePath + "/" + host) + target.PathAndQuery + " HTTP/1.1\r\nHost: " + host +
                         "\r\nUser-Agent: BrivaDor-TradeFairs/2 (limited company website lookup)\r\nAccept: text/html,application/xhtml+xml\r\nAccept-Encoding: gzip,deflate\r\nConnection: close\r\n\r\n");
                     stream.Write(request, 0, request.Length);
                     stream.Flush();

@@ -332,9 +332,9 @@ public partial class MainForm : Form {
                             Quiet.Box(dialog, L.T("fairProofRequired"), L.T("fairSources"), MessageBoxButtons.OK, MessageBoxIcon.None); return;
                         }
                         // A blank URL is accepted and clears the setting. A non-blank one must
-                        // pass FairIsSafeUrl.
-                        if ((feedUrl.Text.Trim() != "" && !FairIsSafeUrl(feedUrl.Text.Trim())) ||
-                            (discoveryUrl.Text.Trim() != "" && !FairIsSafeUrl(discoveryUrl.Text.Trim()))) {
+                        // pass FairIsSafeUrl or start with the stand-in's base.
+                        if ((feedUrl.Text.Trim() != "" && !FairIsSafeUrl(feedUrl.Text.Trim()) && !FairUpdates.StandIn(feedUrl.Text.Trim())) ||
+                            (discoveryUrl.Text.Trim() != "" && !FairIsSafeUrl(discoveryUrl.Text.Trim()) && !FairUpdates.StandIn(discoveryUrl.Text.Trim()))) {
                             Quiet.Box(dialog, L.T("fairUnsafeUrl"), L.T("fairSources"), MessageBoxButtons.OK, MessageBoxIcon.None); return;
                         }
                         // Update permission for an edition can only be given together with

@@ -18,6 +18,11 @@ public partial class MainForm {
         // (3) opportunity and market-data sources
 
         // (4) fairs feed, directories, websites, hotels
+        FairDirectoryCatalog.EndpointBase = origin + "/fairs-feed";
+        FairLive.EndpointBase = origin + "/directories";
+        FairWebsiteEnrichment.EndpointBase = origin + "/websites";
+        FairUpdates.EndpointBase = origin + "/fair-updates";
+        FairHotels.EndpointBase = origin + "/hotels";
     }
 }
 }

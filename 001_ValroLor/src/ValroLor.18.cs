@@ -19,13 +19,19 @@ namespace ValroLor
         private static readonly object Sync = new object();
         private static DateTime lastRequest = DateTime.MinValue;
 
+        static string endpointBase;
+        // The update feed's stand-in (the ServiceStandIns setting): the one http address on this computer a feed or
+        // discovery URL may start with; https, or http on this computer.
+        internal static string EndpointBase { get { return endpointBase; } set { Uri parsed; if (value != null && (!Uri.TryCreate(value, UriKind.Absolute, out parsed) || !CatalogueDownload.Allowed(parsed) || parsed.Query.Length > 0 || parsed.Fragment.Length > 0)) throw new ArgumentException("The update endpoint must be https, or http on this computer (127.0.0.1 / localhost)."); endpointBase = value == null ? null : value.TrimEnd('/'); } }
+        internal static bool StandIn(string value) { Uri parsed; return endpointBase != null && Uri.TryCreate(value, UriKind.Absolute, out parsed) && parsed.UserInfo.Length == 0 && parsed.AbsoluteUri.StartsWith(endpointBase + "/", StringComparison.OrdinalIgnoreCase); }
+
         private static Uri Https(string value)
         {
             Uri parsed;
             // The length check runs after TryCreate, so an over-long value is still rejected but
             // only after it has been parsed.
             if (!Uri.TryCreate(value, UriKind.Absolute, out parsed) ||
-                parsed.Scheme != Uri.UriSchemeHttps || parsed.Host.Length == 0 ||
+                parsed.Scheme != Uri.UriSchemeHttps && !StandIn(value) || parsed.Host.Length == 0 ||
                 parsed.UserInfo.Length > 0 || value.Length > 4096)
                 throw new InvalidOperationException("Use an HTTPS update URL without embedded credentials.");
             return parsed;

@@ -26,6 +26,9 @@ namespace ValroLor
         static readonly HashSet<string> Busy=new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         internal static Func<string,string> FetchOverride;
         internal static Func<DateTime> UtcNowOverride;
+        static string endpointBase;
+        // Another base for the feed's path (the ServiceStandIns setting): https, or http on this computer; null keeps FeedUrl.
+        internal static string EndpointBase{ get{return endpointBase;} set{Uri parsed;if(value!=null&&(!Uri.TryCreate(value,UriKind.Absolute,out parsed)||!CatalogueDownload.Allowed(parsed)||parsed.Query.Length>0||parsed.Fragment.Length>0)) throw new ArgumentException("The directory catalog endpoint must be https, or http on this computer (127.0.0.1 / localhost).");endpointBase=value==null?null:value.TrimEnd('/');} }
         sealed class Parsed { public string Version;public string Generated;public List<FairCatalogEntry> Entries; }
         static DateTime Now(){ return UtcNowOverride==null?DateTime.UtcNow:UtcNowOverride().ToUniversalTime(); }
         static string Stamp(DateTime value){ return value.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ",IC); }
@@ -217,7 +220,7 @@ namespace ValroLor
             if(Cancelled(cancelled)) throw new OperationCanceledException();if(FetchOverride!=null){var local=FetchOverride(FeedUrl);if(Cancelled(cancelled))throw new OperationCanceledException();if(local==null||Encoding.UTF8.GetByteCount(local)>MaxFeedBytes) throw new FormatException("The directory catalog exceeds its 128 KB limit.");return local;}
             // Redirects are disabled so the catalog can only come from this exact URL, and no
             // cached copy or Windows credentials are used.
-            ServicePointManager.SecurityProtocol|=SecurityProtocolType.Tls12;var request=(HttpWebRequest)WebRequest.Create(FeedUrl);request.Method="GET";request.Accept="application/json";request.UserAgent="BrivaDor-DirectoryCatalog/1.0";request.AllowAutoRedirect=false;request.UseDefaultCredentials=false;request.Timeout=request.ReadWriteTimeout=12000;request.CachePolicy=new RequestCachePolicy(RequestCacheLevel.NoCacheNoStore);request.AutomaticDecompression=DecompressionMethods.GZip|DecompressionMethods.Deflate;
+            ServicePointManager.SecurityProtocol|=SecurityProtocolType.Tls12;var request=(HttpWebRequest)WebRequest.Create(endpointBase==null?FeedUrl:endpointBase+new Uri(FeedUrl).AbsolutePath);request.Method="GET";request.Accept="application/json";request.UserAgent="BrivaDor-DirectoryCatalog/1.0";request.AllowAutoRedirect=false;request.UseDefaultCredentials=false;request.Timeout=request.ReadWriteTimeout=12000;request.CachePolicy=new RequestCachePolicy(RequestCacheLevel.NoCacheNoStore);request.AutomaticDecompression=DecompressionMethods.GZip|DecompressionMethods.Deflate;
             // The timer aborts the request when cancellation is requested or 12 seconds pass,
             // because the synchronous calls would otherwise block past the limit.
             var clock=Stopwatch.StartNew();using(var timer=new System.Threading.Timer(delegate{try{if(Cancelled(cancelled)||clock.ElapsedMilliseconds>=12000) request.Abort();}catch(Exception){try{request.Abort();}catch(Exception){}}},null,100,100))
