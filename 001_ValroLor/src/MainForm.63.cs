@@ -348,6 +348,8 @@ namespace ValroLor {
       UpdateRfqFinderButtons();
     }
     private void BuildRfqFairButton(Control actions) {
+      // Offered to a user who may write RFQs in this workspace (the button's own enabling rule).
+      RfqFairContactsOffered=RfqWriteAllowed;
       if (!RfqFairContactsOffered) return; fairContactsButton=FairButton(actions);
       fairContactsButton.Name="fairContactsButton";fairContactsButton.Margin=new Padding(0,23,4,0);fairContactsButton.Click+=delegate { RfqGuarded(FairFindContacts); };
     }

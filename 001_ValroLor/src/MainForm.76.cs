@@ -580,9 +580,10 @@ namespace ValroLor
                             + L.F("fairCoverage", result.Incomplete, result.Editions)
                             + (fairShown.Count >= query.Limit ? " " + L.T("fairLimit") : "")
                             + (fairShown.Count == 0 ? " " + L.T("fairIndexedEmpty") : ""));
+                    if (fairUpdateOutcome != null) FairMessage(fairUpdateOutcome);
                 }
                 catch (Exception ex) { FairFail(ex); }
-                finally { FairUpdateActions(); }
+                finally { fairUpdateOutcome = null; FairUpdateActions(); }
             });
             worker.RunWorkerAsync(); FairUpdateActions();
         }
@@ -600,9 +601,9 @@ namespace ValroLor
             // into spaces. Empty values are dropped and duplicates are compared without case.
             List<string> parts = row.Products.Select(p => p.Product.Length > 0
                 ? p.Product : p.CategoryId.Replace('_', ' ')).Where(s => s.Length > 0).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
-            // The categories text goes first, and the second Distinct drops any product that
-            // repeats it.
-            if (!string.IsNullOrWhiteSpace(row.Categories)) { parts.Insert(0, row.Categories); }
+            // The listed categories go first, one by one, and the second Distinct drops any product
+            // or category that repeats one.
+            if (!string.IsNullOrWhiteSpace(row.Categories)) { parts.InsertRange(0, row.Categories.Split(';').Select(c => c.Trim()).Where(c => c.Length > 0)); }
             return string.Join("; ", parts.Distinct(StringComparer.OrdinalIgnoreCase).ToArray());
         }
 

@@ -423,9 +423,11 @@ public partial class MainForm : Form {
             // If the form is closing or disposed, the store is disposed here, after the worker is
             // finished with it, instead of being refreshed.
             if (fairClosing || IsDisposed) { FairDisposeStore(); return; }
+            // The search shows its result count when it ends; the update's outcome is shown after it.
+            if (e.Error == null) fairUpdateOutcome = L.F("fairUpdated", Convert.ToString(e.Result, CultureInfo.InvariantCulture));
             FairSearch();
             if (e.Error != null) FairFail(e.Error);
-            else FairMessage(L.F("fairUpdated", Convert.ToString(e.Result, CultureInfo.InvariantCulture)));
+            else FairMessage(fairUpdateOutcome);
             FairUpdateActions();
         };
         worker.RunWorkerAsync();

@@ -779,6 +779,7 @@ namespace ValroLor {
         internal static DialogResult RfqScopeQuietAnswer = DialogResult.None;
         internal static string RfqListQuietFile;
         internal static bool RfqFairContactsOffered;
+        private string fairUpdateOutcome;
 
         /// <summary>
         /// Country calling codes that are two digits long. Codes in this set are taken as two
