@@ -19,7 +19,7 @@ def data_text(edition, at):
         rows.append({"source_id": exhibitor["id"], "company_id": exhibitor["id"], "name": exhibitor["name"],
                      "country": exhibitor["country"], "website": exhibitor["website"], "email": exhibitor["email"],
                      "phone": exhibitor["phone"], "address": exhibitor["address"], "categories": exhibitor["categories"],
-                     "description": exhibitor["description"], "profile_url": listing["profile"],
+                     "description": exhibitor["description"], "profile_url": listing["profile"], "source_url": listing["profile"],
                      "verified_utc": verified, "attendance": "listed", "brands": exhibitor["brands"],
                      "hall": listing["hall"], "stand": listing["stands"][0]})
     envelope = {"schema_version": "1", "edition": {k: edition[k] for k in ("id", "year", "fair", "start_date", "end_date", "directory_url")},
