@@ -229,8 +229,10 @@ namespace ValroLor.Tests
                 view.Nationality.Text = "BR"; view.Adults.Value = 1; view.Rooms.Value = 1;
                 Window.Press(view.SearchButton);
                 Until(w, () => view.Hotels.Items.Count > 0);
-                Assert.Equal("Messehotel Hannover", view.Hotels.Items[0].Text);
-                view.Hotels.Items[0].Selected = true;
+                // Cheapest first, with the service's note.
+                Assert.Equal(new[] { "Pension am Kronsberg", "Messehotel Hannover" }, view.Hotels.Items.Cast<ListViewItem>().Select(i => i.Text).ToArray());
+                Assert.Contains("city tax", view.Status.Text);
+                view.Hotels.Items[1].Selected = true;
                 Window.Press(view.ContinueButton);
                 var guests = (IEnumerable)typeof(FairHotelsView).GetField("guestInputs", Any).GetValue(view);
                 Until(w, () => guests.Cast<object>().Any());
@@ -247,6 +249,16 @@ namespace ValroLor.Tests
                 Assert.Equal("https://checkout.brivador.example/hotels/pay/" + handed[1], handed[0]);
                 Until(w, () => view.Status.Text == L.T("hotelStatus_awaiting_payment"));
             }
+        }
+
+        // What is not a list of offers is no result: a repeated hotel, a price without currency, a page.
+        [Fact]
+        public void HotelAnswersThatAreNoResultsAreRefused()
+        {
+            const string hotel = "{\"id\":\"h1\",\"name\":\"Hotel Fiera\",\"amount\":300.5,\"currency\":\"EUR\"}";
+            Assert.Throws<FormatException>(() => FairHotels.ParseSearch("{\"search_id\":\"s1\",\"hotels\":[" + hotel + "," + hotel + "]}"));
+            Assert.Throws<FormatException>(() => FairHotels.ParseSearch("{\"search_id\":\"s1\",\"hotels\":[{\"id\":\"h\",\"name\":\"n\",\"amount\":1}]}"));
+            Assert.Throws<FormatException>(() => FairHotels.ParseSearch("<html>maintenance</html>"));
         }
 
         static void Until(Window w, Func<bool> done, int ms = 15000)

@@ -217,8 +217,8 @@ namespace ValroLor.Tests
             Assert.Empty(none.Contacts);
         }
 
-        // ---- F15: hotel reservations. The service address is a constant with no setting, so the
-        // answers are read through the parsers the requests use.
+        // ---- F15: hotel reservations. The booking runs against the stand-in (FairServiceTests); here the
+        // rules of the stay, the checkout and the answers.
 
         static FairHotelStay Stay()
         {
@@ -257,30 +257,6 @@ namespace ValroLor.Tests
             Assert.Equal(L.T("hotelInvalidCountry"), Message(() => FairHotels.Validate(s, DateTime.Today)));
             s = Stay(); s.Currency = "JPY";
             Assert.Equal(L.T("hotelInvalidCurrency"), Message(() => FairHotels.Validate(s, DateTime.Today)));
-        }
-
-        const string Hotel = "{\"id\":\"h1\",\"name\":\"Hotel Fiera\",\"amount\":300.5,\"currency\":\"EUR\",\"offer_id\":\"o1\",\"room_name\":\"Double\",\"stars\":4," +
-            "\"photos\":[\"https://img.example.com/1.jpg\",\"http://img.example.com/2.jpg\"],\"distances\":{\"fair_km\":1.2,\"centre_km\":4,\"sources\":[\"OSM\"]}," +
-            "\"features\":{\"free_cancellation\":true},\"policy\":{\"text\":\"Non-smoking\",\"penalties\":[{\"from\":\"2030-11-01\",\"amount\":\"100\",\"currency\":\"EUR\"}],\"room_conditions\":[\"No pets\"]}}";
-
-        [Fact]
-        public void HotelSearchAnswerIsReadCheapestFirst()
-        {
-            var result = FairHotels.ParseSearch("{\"search_id\":\"s1\",\"hotels\":[" + Hotel + ",{\"id\":\"h2\",\"name\":\"Budget Inn\",\"amount\":120,\"currency\":\"EUR\"},{\"id\":\"h3\",\"name\":\"Sold Out\"}],\"warnings\":[\"Prices exclude city tax\"]}");
-            Assert.Equal("s1", result.SearchId);
-            Assert.Equal(new[] { "h2", "h1", "h3" }, result.Hotels.Select(h => h.Id).ToArray());
-            var fiera = result.Hotels[1];
-            Assert.Equal(new[] { "https://img.example.com/1.jpg" }, fiera.Photos.ToArray());
-            Assert.Equal(1.2m, fiera.Distances.FairKm);
-            Assert.True(fiera.Features.FreeCancellation == true && fiera.Features.BreakfastIncluded == null);
-            Assert.Contains("Non-smoking", fiera.Policy);
-            Assert.Contains("No pets", fiera.Policy);
-            Assert.Equal("Prices exclude city tax", Assert.Single(result.Warnings));
-            Assert.Equal("Hotel Fiera", FairHotels.ParseDetails("{\"hotel\":" + Hotel + "}").Name);
-            // A repeated hotel, a price without currency or a page that is not JSON is not a result.
-            Assert.Throws<FormatException>(() => FairHotels.ParseSearch("{\"search_id\":\"s1\",\"hotels\":[" + Hotel + "," + Hotel + "]}"));
-            Assert.Throws<FormatException>(() => FairHotels.ParseSearch("{\"search_id\":\"s1\",\"hotels\":[{\"id\":\"h\",\"name\":\"n\",\"amount\":1}]}"));
-            Assert.Throws<FormatException>(() => FairHotels.ParseSearch("<html>maintenance</html>"));
         }
 
         static readonly string Token = new string('b', 40), Manage = new string('m', 40);
