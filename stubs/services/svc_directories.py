@@ -3,7 +3,9 @@ The program asks for https://<host><path> as /directories/<host><path>. Every ho
 AGRITECHNICA (digital.agritechnica.com): the landing page, the marketplace page, profiles and
 POST /api/v1/search/exhibitors {page, limit, q, full} -> {code, data:{list, total}}; Automechanika
 (automechanika.messefrankfurt.com and api.messefrankfurt.com): the exhibitor-search page, profiles and the
-exhibitor search API -> {success, result:{hits}}; bauma (exhibitors.bauma.de): the directory page.
+exhibitor search API -> {success, result:{hits}}; EIMA (www.eima.it): the catalogue with its company and
+product-category selectors, the category lists and the profiles; bauma CHINA (community.b-china.cn): the keyword
+search's exhibitor cards and the company profiles; bauma (exhibitors.bauma.de): the directory page.
 Exhibitors and their stands come from data/fairs/exhibitors.json, filtered by the query."""
 import html
 import json
@@ -14,8 +16,10 @@ import fairs_data
 
 PREFIX = "directories"
 ROBOTS = "User-agent: *\nDisallow: /account/\nDisallow: /admin/\nAllow: /\n"
-AGRI, AUTO, AUTO_API, BAUMA = ("digital.agritechnica.com", "automechanika.messefrankfurt.com", "api.messefrankfurt.com",
-                               "exhibitors.bauma.de")
+AGRI, AUTO, AUTO_API, BAUMA, EIMA = ("digital.agritechnica.com", "automechanika.messefrankfurt.com", "api.messefrankfurt.com",
+                                     "exhibitors.bauma.de", "www.eima.it")
+CHINA, CHINA_TITLE = "community.b-china.cn", "Official bauma CHINA 2026 Exhibitor Directory"
+EIMA_TITLE, EIMA_HEADER = "EIMA International 2026", "EIMA International 2026 · Bologna, 10-14 November"
 AUTO_SEARCH = "/service/esb_api/exhibitor-service/api/2.1/public/exhibitor/search"
 PAGE = "text/html; charset=utf-8"
 
@@ -100,6 +104,64 @@ def automechanika_api(req, path, query):
     return Reply(200, {"success": True, "result": {"hits": hits, "metaData": {"hitsTotal": len(found)}}})
 
 
+def eima_categories():
+    """Product categories of the EIMA listings, numbered in the order first met (the selector's values)."""
+    labels = []
+    for e, _ in fairs_data.listed("eima-2026"):
+        labels += [c for c in e["categories"] if c not in labels]
+    return labels
+
+
+def eima_page(title, body):
+    return page(title, '<h1 class="payoff">%s</h1>%s' % (EIMA_HEADER, body))
+
+
+def eima(req, path, query):
+    rows = fairs_data.listed("eima-2026")
+    labels = eima_categories()
+    if path == "/en/catalogo.php":
+        names = "".join('<option value="%s">%s</option>' % (html.escape(urlsplit(l["profile"]).path), html.escape(e["name"])) for e, l in rows)
+        products = "".join('<option value="%d">%s</option>' % (n + 1, html.escape(c)) for n, c in enumerate(labels))
+        return eima_page(EIMA_TITLE + " - Exhibitors catalogue", '<form><select name="RAGSOC"><option value="">Company</option>%s</select>'
+                         '<select name="PRODOTTI"><option value="">Product</option>%s</select></form>' % (names, products))
+    if path == "/en/elenco_espositori.php":
+        try:
+            label = labels[int(query.get("PRODOTTI", ["0"])[0]) - 1]
+        except (ValueError, IndexError):
+            return not_found()
+        links = "".join('<li><a href="%s">%s</a></li>' % (urlsplit(l["profile"]).path, html.escape(e["name"])) for e, l in rows if label in e["categories"])
+        return eima_page(EIMA_TITLE + " - " + label, "<ul>%s</ul>" % links)
+    for e, l in rows:
+        if path == urlsplit(l["profile"]).path:
+            info = '<div class="SEinfo">%s<br>%s<br><a href="mailto:%s">%s</a><br><a href="tel:%s">%s</a><br><a href="%s">%s</a></div>' % (
+                html.escape(e["address"]), e["country"], e["email"], e["email"], e["phone"], e["phone"], e["website"], e["website"])
+            kinds = '<div class="SEtipologia">%s</div>' % "".join('<a href="#">%s</a> ' % html.escape(c) for c in e["categories"])
+            places = '<div class="SEposizione">%s</div>' % "".join("<a href=\"#\">%s Stand %s</a> " % (l["hall"], s) for s in l["stands"])
+            return page(e["name"] + " - " + EIMA_TITLE, '<link rel="canonical" href="%s"><h1>%s</h1><div class="payoff">%s</div>%s%s<div id="SEazienda">%s</div>%s' % (
+                l["profile"], html.escape(e["name"]), EIMA_HEADER, info, kinds, html.escape(e["description"]), places))
+    return not_found()
+
+
+def china(req, path, query):
+    rows = fairs_data.listed("bauma-china-2026")
+    if path == "/en/exhibitions":
+        term = query.get("keyword", [""])[0]
+        found = items("bauma-china-2026", term) if term else rows
+        if not found:
+            return page(CHINA_TITLE, '<div class="online-main"><div class="nodedata">No results available</div></div>')
+        cards = "".join('<div class="item"><div class="txtbox"><a href="/en/exhibition/info/%s"><h3>%s</h3><span>Country/Region: %s</span>%s</a></div></div>' % (
+            l["info"], html.escape(e["name"]), e["country"],
+            "".join('<span class="p luenone"><span class="booth-tag">%s</span><span class="mobile-two">Hall %s.%s</span></span>' % (l["venue"], l["hall"], s) for s in l["stands"]))
+            for e, l in found)
+        return page(CHINA_TITLE, '<div class="online-main"><div id="onlineCard" class="online-list">%s</div></div>' % cards)
+    for e, l in rows:
+        if path == "/en/exhibition/info/" + l["info"]:
+            tags = "".join('<div class="item-tit">%s</div>' % html.escape(c) for c in e["categories"])
+            return page(CHINA_TITLE, '<div class="companyname">%s</div><div class="js-introduction">%s</div>%s' % (
+                html.escape(e["name"]), html.escape(e["description"]), tags))
+    return not_found()
+
+
 def handle(req):
     parts = req.path.lstrip("/").split("/", 1)
     host = parts[0].lower()
@@ -113,6 +175,10 @@ def handle(req):
         return automechanika(req, path, query)
     if host == AUTO_API:
         return automechanika_api(req, path, query)
+    if host == CHINA:
+        return china(req, path, query)
+    if host == EIMA:
+        return eima(req, path, query)
     if host == BAUMA and path == "/en/":
         return page("bauma 2025 exhibitor directory", "<h1>Exhibitors and brands</h1><p>Search the bauma 2025 exhibitor directory.</p>")
     return not_found()
