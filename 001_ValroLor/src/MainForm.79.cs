@@ -332,9 +332,9 @@ public partial class MainForm : Form {
                             Quiet.Box(dialog, L.T("fairProofRequired"), L.T("fairSources"), MessageBoxButtons.OK, MessageBoxIcon.None); return;
                         }
                         // A blank URL is accepted and clears the setting. A non-blank one must
-                        // pass FairIsSafeUrl.
-                        if ((feedUrl.Text.Trim() != "" && !FairIsSafeUrl(feedUrl.Text.Trim())) ||
-                            (discoveryUrl.Text.Trim() != "" && !FairIsSafeUrl(discoveryUrl.Text.Trim()))) {
+                        // pass FairIsSafeUrl or start with the stand-in's base.
+                        if ((feedUrl.Text.Trim() != "" && !FairIsSafeUrl(feedUrl.Text.Trim()) && !FairUpdates.StandIn(feedUrl.Text.Trim())) ||
+                            (discoveryUrl.Text.Trim() != "" && !FairIsSafeUrl(discoveryUrl.Text.Trim()) && !FairUpdates.StandIn(discoveryUrl.Text.Trim()))) {
                             Quiet.Box(dialog, L.T("fairUnsafeUrl"), L.T("fairSources"), MessageBoxButtons.OK, MessageBoxIcon.None); return;
                         }
                         // Update permission for an edition can only be given together with
@@ -423,9 +423,11 @@ public partial class MainForm : Form {
             // If the form is closing or disposed, the store is disposed here, after the worker is
             // finished with it, instead of being refreshed.
             if (fairClosing || IsDisposed) { FairDisposeStore(); return; }
+            // The search shows its result count when it ends; the update's outcome is shown after it.
+            if (e.Error == null) fairUpdateOutcome = L.F("fairUpdated", Convert.ToString(e.Result, CultureInfo.InvariantCulture));
             FairSearch();
             if (e.Error != null) FairFail(e.Error);
-            else FairMessage(L.F("fairUpdated", Convert.ToString(e.Result, CultureInfo.InvariantCulture)));
+            else FairMessage(fairUpdateOutcome);
             FairUpdateActions();
         };
         worker.RunWorkerAsync();

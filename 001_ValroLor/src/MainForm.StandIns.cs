@@ -27,6 +27,11 @@ public partial class MainForm {
             OpportunityHttp.SetEndpointBase(pair.Split(' ')[0], origin + "/" + pair.Split(' ')[1]);
 
         // (4) fairs feed, directories, websites, hotels
+        FairDirectoryCatalog.EndpointBase = origin + "/fairs-feed";
+        FairLive.EndpointBase = origin + "/directories";
+        FairWebsiteEnrichment.EndpointBase = origin + "/websites";
+        FairUpdates.EndpointBase = origin + "/fair-updates";
+        FairHotels.EndpointBase = origin + "/hotels";
     }
 }
 }
