@@ -1129,10 +1129,8 @@ namespace ValroLor
         {
             Xref x = new Xref();
             x.Same = SameNumber(part);
-            // FirstOrDefault yields 0 when no Cummins record shares the number, so the brand check
-            // below falls back to the part asked for.
-            x.Main = x.Same.FirstOrDefault(p => Brand[p] == "Cummins");
-            if (Brand[x.Main] != "Cummins") x.Main = part;
+            // The first Cummins record that shares the number; with none, the part asked for.
+            x.Main = x.Same.Where(p => Brand[p] == "Cummins").DefaultIfEmpty(part).First();
             x.Core = new HashSet<int>(x.Same);
             Queue<int> q = new Queue<int>(x.Same);
             // Breadth-first over R supersession links, in both directions, gathering every record

@@ -36,6 +36,8 @@ namespace ValroLor
                 var results = session.ApplicationParts(
                     FinderScope, identity.Family, identity.Model,
                     finderIncludeCandidates.Checked, 500);
+                // A typed serial drops the parts whose recorded applications all lie outside it.
+                if (identity.Serial != "") results = results.Where(p => session.Catalog.Assess(p.Id, new EngineIdentity { Family = identity.Family, Model = identity.Model, Serial = identity.Serial }).Status != "outside_recorded_scope").ToList();
                 // The lookup can take long enough for the catalogue to be reloaded or access
                 // revoked; a stale result set is dropped instead of being shown against the new
                 // session.

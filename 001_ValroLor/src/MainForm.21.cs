@@ -106,11 +106,13 @@ namespace ValroLor {
     var rows=new List<DataGridViewRow>();
     foreach(var item in finderDetailRecord.References.Concat(finderDetailRecord.OtherNumbers)){
      var row=new DataGridViewRow();row.CreateCells(finderReferenceGrid);
-     if(item.Resolved)row.Cells[1]=new DataGridViewLinkCell{TrackVisitedState=false,LinkBehavior=LinkBehavior.HoverUnderline};
      row.Cells[0].Value=item.Brand;row.Cells[1].Value=item.Number;row.Cells[2].Value=item.Relationship;row.Tag=item;rows.Add(row);
     }
     // No row starts selected, so Enter or Ctrl+C do nothing until the user picks a row.
-    finderReferenceGrid.Rows.AddRange(rows.ToArray());finderReferenceGrid.ClearSelection();finderReferenceGrid.CurrentCell=null;
+    finderReferenceGrid.Rows.AddRange(rows.ToArray());
+    // A resolved number becomes a link once its row is in the grid (Mono cannot add a row whose cell was swapped).
+    for(int i=0;i<rows.Count;i++)if(((FinderDetailReference)rows[i].Tag).Resolved)finderReferenceGrid.Rows[i].Cells[1]=new DataGridViewLinkCell{TrackVisitedState=false,LinkBehavior=LinkBehavior.HoverUnderline,Value=rows[i].Cells[1].Value};
+    finderReferenceGrid.ClearSelection();finderReferenceGrid.CurrentCell=null;
    }
    finderReferenceGrid.Visible=references;finderSectionText.Visible=!references;finderSectionText.Text=VaultSectionBody(body??"");
    finderDetailCopyNumber.Enabled=StructuredFinderAllowed&&finderDetailRecord!=null&&!string.IsNullOrEmpty(finderDetailRecord.Number);

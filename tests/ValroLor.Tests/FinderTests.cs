@@ -17,7 +17,7 @@ namespace ValroLor.Tests
     public class FinderTests : IDisposable
     {
         // A small Cummins pack in the sectioned text format Data.ReadCatalogue reads (PARTS sorted by Norm).
-        const string PackText =
+        internal const string PackText =
             "#SRC 2\n" +
             "0\tCummins parts catalogue\tCummins Inc.\t0.95\thttps://parts.example.test/cat\n" +
             "1\tDealer list\tSample Dealer\t0.5\n" +
@@ -50,7 +50,7 @@ namespace ValroLor.Tests
             try { Directory.Delete(dir, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
         }
 
-        static Data Pack(string extra = "") { return Data.ReadCatalogue(new StringReader(PackText + extra)); }
+        internal static Data Pack(string extra = "") { return Data.ReadCatalogue(new StringReader(PackText + extra)); }
 
         static string Folder(string root, params string[] nameThenText)
         {
@@ -64,7 +64,7 @@ namespace ValroLor.Tests
             "dz1\tDEUTZ parts list\tDEUTZ AG\thttps://parts.example.test/deutz\tdistributable\tPublic list, licence on page 2\tTCD 2012\t2020\t5\tCounted index pages\n";
 
         // A DEUTZ TSV bundle as the Catalogues dialog imports it.
-        string DeutzBundle(string name)
+        internal static string DeutzBundle(string dir, string name)
         {
             return Folder(Path.Combine(dir, name),
                 "sources", DeutzSources,
@@ -81,7 +81,7 @@ namespace ValroLor.Tests
         DeutzCatalog Deutz()
         {
             var deutz = DeutzCatalog.Load(DeutzCatalog.DefaultDirectory);
-            deutz.ImportBundle(DeutzBundle("deutz-bundle"), false);
+            deutz.ImportBundle(DeutzBundle(dir, "deutz-bundle"), false);
             return deutz;
         }
 
@@ -177,13 +177,13 @@ namespace ValroLor.Tests
         public void DeutzBundleImportsCoversAndExports()
         {
             var deutz = DeutzCatalog.Load(DeutzCatalog.DefaultDirectory);
-            var report = deutz.ImportBundle(DeutzBundle("deutz-bundle"), false);
+            var report = deutz.ImportBundle(DeutzBundle(dir, "deutz-bundle"), false);
             Assert.Equal(2, report.AddedReferences);
             Assert.Equal(3, report.AddedRelations);
             Assert.Equal(1, report.AddedApplications);
             Assert.NotNull(report.Generation);
             Assert.Equal(report.Generation, File.ReadAllText(Path.Combine(DeutzCatalog.DefaultDirectory, "current.txt")).Trim());
-            var again = deutz.ImportBundle(DeutzBundle("deutz-bundle"), false);
+            var again = deutz.ImportBundle(DeutzBundle(dir, "deutz-bundle"), false);
             Assert.Equal(0, again.AddedEvidence);
             Assert.Null(again.Generation);
             var reloaded = DeutzCatalog.Load(DeutzCatalog.DefaultDirectory, true);
@@ -315,7 +315,7 @@ namespace ValroLor.Tests
             Assert.Empty(outside.Matches);
         }
 
-        static byte[] Gzip(byte[] plain)
+        internal static byte[] Gzip(byte[] plain)
         {
             var memory = new MemoryStream();
             using (var gzip = new GZipStream(memory, CompressionMode.Compress)) gzip.Write(plain, 0, plain.Length);
