@@ -100,11 +100,14 @@ class Handler(BaseHTTPRequestHandler):
 def main():
     parser = argparse.ArgumentParser(description=__doc__.splitlines()[0])
     parser.add_argument("--port", type=int, default=8470)
+    parser.add_argument("--stdin-bound", action="store_true", help="stop when standard input closes (the starter ended)")
     args = parser.parse_args()
     sys.path.insert(0, HERE)
     Handler.services = load_services()
     server = ThreadingHTTPServer(("127.0.0.1", args.port), Handler)
     print("listening on http://127.0.0.1:%d" % server.server_address[1], flush=True)
+    if args.stdin_bound:
+        threading.Thread(target=lambda: (sys.stdin.read(), os._exit(0)), daemon=True).start()
     server.serve_forever()
 
 

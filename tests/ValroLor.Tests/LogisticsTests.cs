@@ -283,8 +283,8 @@ namespace ValroLor.Tests
                 Assert.True(freight.Currency == "USD" && freight.Fx.Rate == 0m);
                 Assert.False(m.Get<LandedResult>("lcRes").Ok);
                 row = grid.Rows.Cast<DataGridViewRow>().First(x => x.Tag == freight);
-                row.Cells["rate"].Value = "abc";
                 int asked = Boxes();
+                row.Cells["rate"].Value = "abc";
                 m.Call("ExpenseEdited", row.Index, grid.Columns["rate"].Index);
                 Assert.True(Boxes() > asked && freight.Fx.Rate == 0m);
 

@@ -26,12 +26,11 @@ namespace ValroLor.Tests
         {
             if (server == null || server.HasExited)
             {
-                var start = new ProcessStartInfo("python3", "\"" + Path.Combine(Repo, "stubs", "services", "serve.py") + "\" --port 0")
-                { UseShellExecute = false, RedirectStandardOutput = true };
+                var start = new ProcessStartInfo("python3", "\"" + Path.Combine(Repo, "stubs", "services", "serve.py") + "\" --port 0 --stdin-bound")
+                { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardInput = true };
                 server = Process.Start(start);
                 string line = server.StandardOutput.ReadLine() ?? "";
                 Origin = line.Substring(line.IndexOf("http://", StringComparison.Ordinal));
-                AppDomain.CurrentDomain.ProcessExit += (s, e) => { try { server.Kill(); } catch (InvalidOperationException) { } };
             }
             MainForm.UseServiceStandIns(Origin);
             return Origin;
