@@ -41,7 +41,7 @@ namespace ValroLor.Tests
             using (var main = Lease.Track(new MainForm(Path.Combine(dir, "kk-cummins.pack"))))
             {
                 main.Show();
-                Pump(() => false, 300);
+                Pump(() => false, 300); // the window's first events
                 ((ComboBox)Member(main, "brandBox")).SelectedItem = brand;
                 var list = (ListView)Member(main, "partList");
                 var details = (TextBox)Member(main, "details");
@@ -80,8 +80,7 @@ namespace ValroLor.Tests
             Assert.Contains("Oil filter", detail);
             Assert.Contains("Perkins part numbers (sample)", detail);
         }
-        // The landed screen of a main window on this workspace (not shown: Mono hands a shown window's tab
-        // changes to user32), with a new shipment.
+
         static object Call(MainForm f, string name, params object[] a)
         {
             var mi = typeof(MainForm).GetMethods(BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static).First(x => x.Name == name && x.GetParameters().Length == a.Length);
@@ -93,6 +92,8 @@ namespace ValroLor.Tests
             return (T)o.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
         }
 
+        // The landed screen of a main window on this workspace (not shown: Mono hands a shown window's tab
+        // changes to user32), with a new shipment of this mode between these countries.
         MainForm Landed(TransportMode mode, string origin, string destination)
         {
             var f = Lease.Track(new MainForm(Path.Combine(dir, "kk-cummins.pack")));
@@ -195,26 +196,40 @@ namespace ValroLor.Tests
             }
         }
 
+        // The assessment review's Choose cells open the reference search: a freight charge for an expense, a unit
+        // and a package for a goods line.
         [Fact]
         public void AssessmentPickersListChargesUnitsAndPackages()
         {
             using (var f = Landed(TransportMode.Sea, "CN", "DZ"))
             {
-                foreach (var pick in new[] { new[] { "freight", "Terminal handling", "201000:0:0" }, new[] { "unit", "kilogram", "KGM" }, new[] { "package", "Pallet", "PX" } })
+                ((Shipment)Member(f, "lcCur")).Lines.Add(new ShipLine { Id = "L1", Number = "1R-0750", Name = "Fuel filter", Qty = 4, UnitPrice = 20m });
+                var picked = new System.Collections.Generic.List<string>();
+                Answer(x => x.Name == "LandedAssessmentDialog", review =>
                 {
-                    Answer(x => x.Text == Call(f, "AT", "search") as string, x =>
+                    Descendants(review).OfType<CheckBox>().Single(c => c.Name == "assessmentEnable").Checked = true;
+                    var grids = Descendants(review).OfType<DataGridView>().ToList();
+                    foreach (var pick in new[] { new[] { "chooseFreight", "Terminal handling", "freight" }, new[] { "chooseUnit", "kilogram", "unit" }, new[] { "choosePackage", "Pallet", "package" } })
                     {
-                        var list = Descendants(x).OfType<ListView>().Single();
-                        Descendants(x).OfType<TextBox>().Single().Text = pick[1];
-                        list.Items[0].Selected = true;
-                        list.GetType().GetMethod("OnDoubleClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(list, new object[] { EventArgs.Empty });
-                    });
-                    object chosen = Call(f, "PickAssessmentReference", pick[0], "");
-                    Assert.NotNull(chosen);
-                    Assert.Equal(pick[2], chosen is FreightChargeReference ? ((FreightChargeReference)chosen).Key : chosen is UnitReference ? ((UnitReference)chosen).Code : ((PackageReference)chosen).Code);
-                }
+                        var grid = grids.Single(g => g.Columns.Contains(pick[0]));
+                        Answer(x => x.Text == AT("search"), search =>
+                        {
+                            Descendants(search).OfType<TextBox>().Single().Text = pick[1];
+                            var list = Descendants(search).OfType<ListView>().Single();
+                            list.Items[0].Selected = true;
+                            Descendants(search).OfType<Button>().Single(b => b.Text == AT("choose")).PerformClick();
+                        });
+                        typeof(DataGridView).GetMethod("OnCellContentClick", BindingFlags.NonPublic | BindingFlags.Instance)
+                            .Invoke(grid, new object[] { new DataGridViewCellEventArgs(grid.Columns[pick[0]].Index, 0) });
+                        picked.Add(Convert.ToString(grid.Rows[0].Cells[pick[2]].Value));
+                    }
+                });
+                Click((Control)Member(f, "lcProductReviewB"));
+                Assert.Equal(new[] { "201000:0:0", "KGM", "PX" }, picked);
             }
         }
+
+        static string AT(string key) { return (string)Call(null, "AT", key); }
 
         static System.Collections.Generic.IEnumerable<Control> Descendants(Control c)
         {
