@@ -284,7 +284,11 @@ def start():
             base = int(sys.argv[i + 1])
         elif a.startswith("--port="):
             base = int(a.split("=", 1)[1])
-    context = tls_context()
+    try:
+        context = tls_context()
+    except (OSError, subprocess.CalledProcessError) as error:  # no openssl: the other services still run
+        sys.stderr.write("mail stand-in not started: %s\n" % error)
+        return
     step = (lambda n: base + n) if base else (lambda n: 0)
     ports["smtps"] = listen(step(1), smtp, context, True)
     ports["smtp"] = listen(step(2), smtp, context, False)
