@@ -183,5 +183,36 @@ namespace ValroLor.Tests
                 }
             });
         }
+
+        // O5: each national source (in the order of the source list) searched for the last 30 days and
+        // a keyword shows the one open notice its stand-in holds for them.
+        [Fact]
+        public void NationalSourcesShowTheFilteredNotices()
+        {
+            var expected = new[] {
+                "filters|Supply of diesel engine filters for highways fleet", "filtres|Fourniture de filtres pour moteurs diesel de la flotte communale",
+                "filters|Supply and delivery of engine filters for municipal trucks", "filtros|Suministro de filtros para maquinaria amarilla",
+                "filtros|Adquisicion de filtros para vehiculos de la intendencia", "filters|Filters for diesel engines of municipal buses",
+                "filters|Engine filters for fleet vehicles", "filters|Supply of diesel engine spare parts and filters",
+                "filtros|Adquisicion de filtros para maquinaria vial", "filtros|Suministro de filtros para vehiculos del servicio de limpieza" };
+            using (var w = Open("opp-national"))
+            {
+                w.Get<ComboBox>("oppRegion").SelectedIndex = 3;
+                var failures = new System.Collections.Generic.List<string>();
+                for (int i = 0; i < expected.Length; i++)
+                {
+                    w.Get<ComboBox>("oppNationalSource").SelectedIndex = i;
+                    // SERCOP searches one calendar year.
+                    DateTime from = DateTime.Today.AddDays(-30);
+                    w.Get<DateTimePicker>("oppFrom").Value = i == 8 && from.Year < DateTime.Today.Year ? new DateTime(DateTime.Today.Year, 1, 1) : from;
+                    w.Get<DateTimePicker>("oppTo").Value = DateTime.Today;
+                    w.Get<TextBox>("oppNationalKeywords").Text = expected[i].Split('|')[0];
+                    Run(w, "OpportunitySearch");
+                    string shown = string.Join(" / ", Column(w, "oppResults", 1));
+                    if (shown != expected[i].Split('|')[1]) failures.Add(w.Get<ComboBox>("oppNationalSource").Text + ": " + shown + " · " + Status(w));
+                }
+                Assert.Empty(failures);
+            }
+        }
     }
 }
