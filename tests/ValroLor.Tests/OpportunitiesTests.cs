@@ -365,21 +365,13 @@ namespace ValroLor.Tests
             finally { Directory.Delete(dir, true); }
         }
 
-        // O7: the text of a PNCP PDF attachment is read row by row with page locators and a hash.
+        // O7: an attachment that is not a PDF is not read (a PDF's text through Read document: OpportunitySourceTests).
         [Fact]
-        public void PdfAttachmentTextIsExtracted()
+        public void AttachmentThatIsNoPdfIsNotRead()
         {
-            var builder = new UglyToad.PdfPig.Writer.PdfDocumentBuilder();
-            var font = builder.AddStandard14Font(UglyToad.PdfPig.Fonts.Standard14Fonts.Standard14Font.Helvetica);
-            var page = builder.AddPage(UglyToad.PdfPig.Content.PageSize.A4);
-            page.AddText("Item 1 filtro de oleo 40 unidades", 12, new UglyToad.PdfPig.Core.PdfPoint(50, 700), font);
             string file = Path.Combine(Path.GetTempPath(), "pncp-" + Guid.NewGuid().ToString("N") + ".pdf");
             try
             {
-                File.WriteAllBytes(file, builder.Build());
-                var doc = PncpClient.ExtractPdf(file, new OpportunityDocument { Id = "1", Title = "Edital" }, null);
-                Assert.Contains("[page 1, row 1] Item 1 filtro de oleo 40 unidades", doc.Text);
-                Assert.StartsWith("sha256:", doc.Hash);
                 File.WriteAllText(file, "<html>not a pdf</html>");
                 Assert.Equal("unparsed: unsupported or malformed PDF.", PncpClient.ExtractPdf(file, new OpportunityDocument { Id = "1" }, null).Note);
             }
