@@ -233,6 +233,7 @@ namespace ValroLor.Tests
                 Assert.Equal(new[] { "Pension am Kronsberg", "Messehotel Hannover" }, view.Hotels.Items.Cast<ListViewItem>().Select(i => i.Text).ToArray());
                 Assert.Contains("city tax", view.Status.Text);
                 view.Hotels.Items[1].Selected = true;
+                Until(w, () => view.Photo.Image != null);
                 Window.Press(view.ContinueButton);
                 var guests = (IEnumerable)typeof(FairHotelsView).GetField("guestInputs", Any).GetValue(view);
                 Until(w, () => guests.Cast<object>().Any());
