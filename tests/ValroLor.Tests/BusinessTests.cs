@@ -245,6 +245,36 @@ namespace ValroLor.Tests
             }
         }
 
+        [Fact]
+        public void DraftExchangeRateAndStampAreSetFromTheSalesTab()
+        {
+            using (var w = new Window("draft-rate"))
+            {
+                var ims = w.Get<ImsStore>("ims");
+                TestGuard.SyntheticCompany(ims);
+                // The ledger's base currency is confirmed once on the Currency tab.
+                w.Get<System.Windows.Forms.TextBox>("currencyBaseCode").Text = "DZD";
+                w.Get<System.Windows.Forms.CheckBox>("currencyConfirm").Checked = true;
+                int boxes = w.Boxes;
+                Window.Press(w.Get<System.Windows.Forms.Button>("currencyConfirmButton"));
+                Assert.True(CurrencyLedger.Confirmed(ims), w.BoxesSince(boxes));
+                w.Get<System.Windows.Forms.TabControl>("mainTabs").SelectedTab = w.Get<System.Windows.Forms.TabPage>("pgSales");
+                w.Call("NewDoc");
+                ShellTests.Modal("CurrencyRateForm", dialog =>
+                {
+                    ((System.Windows.Forms.TextBox)ShellTests.Private(dialog, "original")).Text = "EUR";
+                    ((System.Windows.Forms.TextBox)ShellTests.Private(dialog, "rate")).Text = "150";
+                    ((System.Windows.Forms.TextBox)ShellTests.Private(dialog, "source")).Text = "bank notice";
+                    ((System.Windows.Forms.TextBox)ShellTests.Private(dialog, "stamp")).Text = "200";
+                    ((System.Windows.Forms.CheckBox)ShellTests.Private(dialog, "manual")).Checked = true;
+                    Window.Press(Labelled(dialog, CurrencyText.T("moneySave")));
+                }, () => Window.Press(w.Get<System.Windows.Forms.Button>("currencySalesButton")));
+                var draft = w.Get<ImsDoc>("sCur");
+                Assert.True(draft.Currency == "EUR" && draft.FxRate == 150 && draft.ManualStampConfirmed && draft.Timbre == 200,
+                    draft.Currency + " " + draft.FxRate + " " + draft.Timbre + " " + w.BoxesSince(boxes));
+            }
+        }
+
         internal static System.Windows.Forms.Button Labelled(System.Windows.Forms.Control root, string text)
         {
             return All(root).OfType<System.Windows.Forms.Button>().First(b => b.Text == text);
