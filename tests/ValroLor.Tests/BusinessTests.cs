@@ -275,6 +275,38 @@ namespace ValroLor.Tests
             }
         }
 
+        [Fact]
+        public void IncomingOrderBecomesAnInvoiceDraftAndAFutureOrder()
+        {
+            using (var w = new Window("incoming"))
+            {
+                var ims = w.Get<ImsStore>("ims");
+                TestGuard.SyntheticCompany(ims);
+                ims.AddItem("Cummins", "3978818", "BEARING", "", 5200, 5, 5, 3000, "", true, "main", "");
+                ims.ConfirmCurrencyBaseline("DZD", true);
+                string csv = Path.Combine(w.Ws, "po.csv");
+                File.WriteAllText(csv, "Brand,Reference,Description,Quantity\nCummins,3978818,BEARING,2\n");
+                w.Get<System.Windows.Forms.TabControl>("mainTabs").SelectedTab = w.Get<System.Windows.Forms.TabPage>("pgSales");
+                int boxes = w.Boxes;
+                ShellTests.Modal("IncomingOrderPreviewForm", preview => Window.Press(preview.AcceptButton), () =>
+                    ShellTests.Modal("Review originating company and warehouse", context =>
+                    {
+                        var boxes2 = All(context).OfType<System.Windows.Forms.TextBox>().ToList();
+                        boxes2[0].Text = "Sarl Atlas"; boxes2[1].Text = "Oran";
+                        Window.Press(Labelled(context, "Review allocation"));
+                    }, () => ShellTests.Modal("ImportedPartReviewForm", review => review.GetType().GetMethod("AcceptReview", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(review, null),
+                        () => ShellTests.FileAnswer(csv, () => Window.Press(w.Get<System.Windows.Forms.Control>("salesIncomingOrder"))))));
+                var draft = w.Get<ImsDoc>("sCur");
+                Assert.True(draft.Type == "FAC" && draft.No == "" && draft.Lines.Single().Number == "3978818" && draft.Lines.Single().Qty == 2, w.BoxesSince(boxes));
+                // With the draft's line removed nothing unsaved is at stake, and Future Orders lists
+                // the accepted request.
+                w.Get<System.Windows.Forms.ListView>("sLines").Items[0].Selected = true;
+                Window.Press(w.Get<System.Windows.Forms.Button>("sRemoveLine"));
+                ShellTests.Modal("FutureOrderForm", orders => Assert.Equal(1, ((System.Windows.Forms.ListView)ShellTests.Private(orders, "list")).Items.Count),
+                    () => Window.Press(w.Get<System.Windows.Forms.Control>("salesFutureOrders")));
+            }
+        }
+
         internal static System.Windows.Forms.Button Labelled(System.Windows.Forms.Control root, string text)
         {
             return All(root).OfType<System.Windows.Forms.Button>().First(b => b.Text == text);
