@@ -307,6 +307,31 @@ namespace ValroLor.Tests
             }
         }
 
+        [Fact]
+        public void ManufacturerQuoteOfTheSelectedItemsBecomesASalesQuotation()
+        {
+            using (var w = new Window("maker-quote"))
+            {
+                var ims = w.Get<ImsStore>("ims");
+                TestGuard.SyntheticCompany(ims);
+                ims.AddItem("Cummins", "3978818", "BEARING", "", 5200, 5, 5, 3000, "", true, "main", "");
+                w.Get<System.Windows.Forms.TabControl>("mainTabs").SelectedTab = w.Get<System.Windows.Forms.TabPage>("pgInv");
+                w.Call("RefreshInventory");
+                w.Get<System.Windows.Forms.ListView>("invList").Items[0].Selected = true;
+                string said = "";
+                ShellTests.Modal("inventoryQuoteForm", quote =>
+                {
+                    Window.Find<System.Windows.Forms.ComboBox>(quote, "quote-customer").Text = "Sarl Atlas";
+                    Window.Press(Window.Find<System.Windows.Forms.Button>(quote, "quote-create"));
+                    said = Window.Find<System.Windows.Forms.Label>(quote, "quote-status").Text;
+                }, () => Window.Press(w.Get<System.Windows.Forms.Button>("inventoryQuoteButton")));
+                var draft = w.Get<ImsDoc>("sCur");
+                Assert.True((string)w.Call("SalesDocumentsSelectedType") == "QUO" && draft.Lines.Single().Number == "3978818" && draft.Lines.Single().Price == 5200, said);
+                Assert.Equal("Sarl Atlas", w.Get<System.Windows.Forms.Control>("sCustomer").Text);
+                Assert.Same(w.Get<System.Windows.Forms.TabPage>("pgSales"), w.Get<System.Windows.Forms.TabControl>("mainTabs").SelectedTab);
+            }
+        }
+
         internal static System.Windows.Forms.Button Labelled(System.Windows.Forms.Control root, string text)
         {
             return All(root).OfType<System.Windows.Forms.Button>().First(b => b.Text == text);
