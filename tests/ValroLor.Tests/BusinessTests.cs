@@ -382,6 +382,14 @@ namespace ValroLor.Tests
                 w.Get<System.Windows.Forms.TabControl>("mainTabs").SelectedTab = w.Get<System.Windows.Forms.TabPage>("pgPurchasing");
                 Window.Press(w.Get<System.Windows.Forms.Button>("poNew"));
                 w.Get<System.Windows.Forms.TextBox>("poSupplier").Text = "Shanghai Bearings";
+                // The supplier's registration IDs, in the form of the chosen country.
+                var country = w.Get<System.Windows.Forms.ComboBox>("poSupplierCountry");
+                country.SelectedItem = country.Items.Cast<CompanyCountry>().First(c => c.Code == "DZ");
+                ShellTests.Modal("partyRegistrationDialog", dialog =>
+                {
+                    Window.Find<System.Windows.Forms.DataGridView>(dialog, "partyRegistrationFields").Rows[0].Cells["value"].Value = "000016001234567";
+                    Window.Press(Window.Find<System.Windows.Forms.Button>(dialog, "registrationSave"));
+                }, () => Window.Press(w.Get<System.Windows.Forms.Button>("poSupplierRegistration")));
                 ShellTests.Modal(PurchaseText.T("poAdd"), dialog =>
                 {
                     All(dialog).OfType<System.Windows.Forms.ListView>().Single().Items[0].Selected = true;
@@ -397,6 +405,7 @@ namespace ValroLor.Tests
                 Assert.Equal("", w.BoxesSince(boxes));
                 var order = w.Get<PurchaseOrder>("poCurrent");
                 Assert.Equal("ordered", order.Status);
+                Assert.Contains("000016001234567", order.SupplierRegistration);
                 Assert.Contains(order.Id, Rows(w.Get<System.Windows.Forms.ListView>("poOrders")));
                 ShellTests.Modal("PurchaseReceiveForm", dialog =>
                 {
