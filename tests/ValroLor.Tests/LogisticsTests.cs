@@ -518,13 +518,16 @@ namespace ValroLor.Tests
                 Shipment s = m.Store.Load(followed);
                 s.Tracking.MasterBl = "MEDU1234567";
                 m.Store.Save(s, "tracking");
-                m.Call("RefreshTransit");
+                m.F.Show();
+                m.Get<TabControl>("mainTabs").SelectedTab = m.Get<TabPage>("pgTransit");
+                Window.Press(m.Get<Button>("trRefresh"));
                 ListView list = m.Get<ListView>("trList");
                 // Only a shipment with something to follow is listed.
                 Assert.Single(list.Items);
                 Assert.Equal(followed, ((Shipment)list.Items[0].Tag).Id);
 
-                m.Call("OpenFromTransit", followed);
+                list.Items[0].Selected = true;
+                Window.Press(m.Get<Button>("trOpen"));
                 Assert.Equal(followed, m.Cur.Id);
                 Assert.Same(m.Get<TabPage>("pgLanded"), m.Get<TabControl>("mainTabs").SelectedTab);
                 Assert.Same(m.Get<TabPage>("lcTabTrack"), m.Get<TabControl>("lcTabs").SelectedTab);
