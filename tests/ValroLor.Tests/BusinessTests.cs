@@ -245,6 +245,93 @@ namespace ValroLor.Tests
             }
         }
 
+        [Fact]
+        public void DraftExchangeRateAndStampAreSetFromTheSalesTab()
+        {
+            using (var w = new Window("draft-rate"))
+            {
+                var ims = w.Get<ImsStore>("ims");
+                TestGuard.SyntheticCompany(ims);
+                // The ledger's base currency is confirmed once on the Currency tab.
+                w.Get<System.Windows.Forms.TextBox>("currencyBaseCode").Text = "DZD";
+                w.Get<System.Windows.Forms.CheckBox>("currencyConfirm").Checked = true;
+                int boxes = w.Boxes;
+                Window.Press(w.Get<System.Windows.Forms.Button>("currencyConfirmButton"));
+                Assert.True(CurrencyLedger.Confirmed(ims), w.BoxesSince(boxes));
+                w.Get<System.Windows.Forms.TabControl>("mainTabs").SelectedTab = w.Get<System.Windows.Forms.TabPage>("pgSales");
+                w.Call("NewDoc");
+                ShellTests.Modal("CurrencyRateForm", dialog =>
+                {
+                    ((System.Windows.Forms.TextBox)ShellTests.Private(dialog, "original")).Text = "EUR";
+                    ((System.Windows.Forms.TextBox)ShellTests.Private(dialog, "rate")).Text = "150";
+                    ((System.Windows.Forms.TextBox)ShellTests.Private(dialog, "source")).Text = "bank notice";
+                    ((System.Windows.Forms.TextBox)ShellTests.Private(dialog, "stamp")).Text = "200";
+                    ((System.Windows.Forms.CheckBox)ShellTests.Private(dialog, "manual")).Checked = true;
+                    Window.Press(Labelled(dialog, CurrencyText.T("moneySave")));
+                }, () => Window.Press(w.Get<System.Windows.Forms.Button>("currencySalesButton")));
+                var draft = w.Get<ImsDoc>("sCur");
+                Assert.True(draft.Currency == "EUR" && draft.FxRate == 150 && draft.ManualStampConfirmed && draft.Timbre == 200,
+                    draft.Currency + " " + draft.FxRate + " " + draft.Timbre + " " + w.BoxesSince(boxes));
+            }
+        }
+
+        [Fact]
+        public void IncomingOrderBecomesAnInvoiceDraftAndAFutureOrder()
+        {
+            using (var w = new Window("incoming"))
+            {
+                var ims = w.Get<ImsStore>("ims");
+                TestGuard.SyntheticCompany(ims);
+                ims.AddItem("Cummins", "3978818", "BEARING", "", 5200, 5, 5, 3000, "", true, "main", "");
+                ims.ConfirmCurrencyBaseline("DZD", true);
+                string csv = Path.Combine(w.Ws, "po.csv");
+                File.WriteAllText(csv, "Brand,Reference,Description,Quantity\nCummins,3978818,BEARING,2\n");
+                w.Get<System.Windows.Forms.TabControl>("mainTabs").SelectedTab = w.Get<System.Windows.Forms.TabPage>("pgSales");
+                int boxes = w.Boxes;
+                ShellTests.Modal("IncomingOrderPreviewForm", preview => Window.Press(preview.AcceptButton), () =>
+                    ShellTests.Modal("Review originating company and warehouse", context =>
+                    {
+                        var boxes2 = All(context).OfType<System.Windows.Forms.TextBox>().ToList();
+                        boxes2[0].Text = "Sarl Atlas"; boxes2[1].Text = "Oran";
+                        Window.Press(Labelled(context, "Review allocation"));
+                    }, () => ShellTests.Modal("ImportedPartReviewForm", review => review.GetType().GetMethod("AcceptReview", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(review, null),
+                        () => ShellTests.FileAnswer(csv, () => Window.Press(w.Get<System.Windows.Forms.Control>("salesIncomingOrder"))))));
+                var draft = w.Get<ImsDoc>("sCur");
+                Assert.True(draft.Type == "FAC" && draft.No == "" && draft.Lines.Single().Number == "3978818" && draft.Lines.Single().Qty == 2, w.BoxesSince(boxes));
+                // With the draft's line removed nothing unsaved is at stake, and Future Orders lists
+                // the accepted request.
+                w.Get<System.Windows.Forms.ListView>("sLines").Items[0].Selected = true;
+                Window.Press(w.Get<System.Windows.Forms.Button>("sRemoveLine"));
+                ShellTests.Modal("FutureOrderForm", orders => Assert.Equal(1, ((System.Windows.Forms.ListView)ShellTests.Private(orders, "list")).Items.Count),
+                    () => Window.Press(w.Get<System.Windows.Forms.Control>("salesFutureOrders")));
+            }
+        }
+
+        [Fact]
+        public void ManufacturerQuoteOfTheSelectedItemsBecomesASalesQuotation()
+        {
+            using (var w = new Window("maker-quote"))
+            {
+                var ims = w.Get<ImsStore>("ims");
+                TestGuard.SyntheticCompany(ims);
+                ims.AddItem("Cummins", "3978818", "BEARING", "", 5200, 5, 5, 3000, "", true, "main", "");
+                w.Get<System.Windows.Forms.TabControl>("mainTabs").SelectedTab = w.Get<System.Windows.Forms.TabPage>("pgInv");
+                w.Call("RefreshInventory");
+                w.Get<System.Windows.Forms.ListView>("invList").Items[0].Selected = true;
+                string said = "";
+                ShellTests.Modal("inventoryQuoteForm", quote =>
+                {
+                    Window.Find<System.Windows.Forms.ComboBox>(quote, "quote-customer").Text = "Sarl Atlas";
+                    Window.Press(Window.Find<System.Windows.Forms.Button>(quote, "quote-create"));
+                    said = Window.Find<System.Windows.Forms.Label>(quote, "quote-status").Text;
+                }, () => Window.Press(w.Get<System.Windows.Forms.Button>("inventoryQuoteButton")));
+                var draft = w.Get<ImsDoc>("sCur");
+                Assert.True((string)w.Call("SalesDocumentsSelectedType") == "QUO" && draft.Lines.Single().Number == "3978818" && draft.Lines.Single().Price == 5200, said);
+                Assert.Equal("Sarl Atlas", w.Get<System.Windows.Forms.Control>("sCustomer").Text);
+                Assert.Same(w.Get<System.Windows.Forms.TabPage>("pgSales"), w.Get<System.Windows.Forms.TabControl>("mainTabs").SelectedTab);
+            }
+        }
+
         internal static System.Windows.Forms.Button Labelled(System.Windows.Forms.Control root, string text)
         {
             return All(root).OfType<System.Windows.Forms.Button>().First(b => b.Text == text);
@@ -295,6 +382,14 @@ namespace ValroLor.Tests
                 w.Get<System.Windows.Forms.TabControl>("mainTabs").SelectedTab = w.Get<System.Windows.Forms.TabPage>("pgPurchasing");
                 Window.Press(w.Get<System.Windows.Forms.Button>("poNew"));
                 w.Get<System.Windows.Forms.TextBox>("poSupplier").Text = "Shanghai Bearings";
+                // The supplier's registration IDs, in the form of the chosen country.
+                var country = w.Get<System.Windows.Forms.ComboBox>("poSupplierCountry");
+                country.SelectedItem = country.Items.Cast<CompanyCountry>().First(c => c.Code == "DZ");
+                ShellTests.Modal("partyRegistrationDialog", dialog =>
+                {
+                    Window.Find<System.Windows.Forms.DataGridView>(dialog, "partyRegistrationFields").Rows[0].Cells["value"].Value = "000016001234567";
+                    Window.Press(Window.Find<System.Windows.Forms.Button>(dialog, "registrationSave"));
+                }, () => Window.Press(w.Get<System.Windows.Forms.Button>("poSupplierRegistration")));
                 ShellTests.Modal(PurchaseText.T("poAdd"), dialog =>
                 {
                     All(dialog).OfType<System.Windows.Forms.ListView>().Single().Items[0].Selected = true;
@@ -310,6 +405,7 @@ namespace ValroLor.Tests
                 Assert.Equal("", w.BoxesSince(boxes));
                 var order = w.Get<PurchaseOrder>("poCurrent");
                 Assert.Equal("ordered", order.Status);
+                Assert.Contains("000016001234567", order.SupplierRegistration);
                 Assert.Contains(order.Id, Rows(w.Get<System.Windows.Forms.ListView>("poOrders")));
                 ShellTests.Modal("PurchaseReceiveForm", dialog =>
                 {
