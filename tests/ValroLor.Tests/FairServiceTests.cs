@@ -84,7 +84,7 @@ namespace ValroLor.Tests
             };
             timer.Start();
             try { press(); } finally { timer.Dispose(); }
-            Assert.True(done, "the dialog was not shown");
+            Assert.True(done, "the dialog was not shown: " + string.Join(" / ", Quiet.Boxes.Skip(Math.Max(0, Quiet.Boxes.Count - 2))));
         }
 
         [Fact]
