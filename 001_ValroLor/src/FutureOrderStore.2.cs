@@ -124,6 +124,8 @@ namespace ValroLor
         }
         public ImsDoc Draft(FutureOrderRecord request,FutureOrderPlan plan)
         {FutureOrderCodec.Validate(request);ImsDoc draft=FutureOrderCodec.DecodeDraft(plan.DraftJson);
+            // Like a new document, the draft takes its VAT rate from the settings' "tva".
+            string tva;draft.TvaRate=ims.Settings.TryGetValue("tva",out tva)?ImsStore.ParseNumber(tva.Trim().TrimEnd('%')):0m;
             // The provenance written onto the draft is what Outstanding later reads to link an
             // invoice to this request and plan.
             draft.ImportProvenance=SupplierDeskJson.Encode(new Dictionary<string,object>{{"version",1},{"requestId",request.RequestId},{"allocationId",plan.AllocationId},{"allocationHash",plan.Hash}});return draft;}

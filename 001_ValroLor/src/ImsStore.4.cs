@@ -184,6 +184,7 @@ namespace ValroLor
             if (d.SplitLink != "") { while (columns.Count < 12) columns.Add(""); columns.Add(Esc(d.SplitLink)); }
             return columns;
         }
+        internal void DropCustomer(int id) { Customers.Remove(id); SaveCustomers(); }
         void SaveCustomers()
         {
             WriteAll("customers.tsv", HCust, Customers.Values.OrderBy(c => c.Id).Select(c =>
@@ -477,7 +478,7 @@ namespace ValroLor
             // by a lock.
             EnsureFree("moves.tsv", "audit.tsv");
             int id = NextMoveId();
-            WriteMoves(lines.Select(rl => NewMove(id, rl.ItemId, "IN", rl.Qty, rl.UnitCost, 0m,
+            WriteMoves(lines.Select(rl => NewMove(id++, rl.ItemId, "IN", rl.Qty, rl.UnitCost, 0m,
                 WarehouseId(rl.WarehouseId) == "main" ? shipmentNo : shipmentNo + ":" + WarehouseId(rl.WarehouseId),
                 supplier, note, rl.WarehouseId)).ToList());
             TryAudit("shipment-receive", shipmentNo, lines.Count + " lines, landed cost");

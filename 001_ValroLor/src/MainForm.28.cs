@@ -403,6 +403,7 @@ namespace ValroLor {
                 // Typed entry may add or volontarily change the customer file
                 // only at validation. The imported source name is immutable, and
                 // a failed validation/authorization creates no orphan record.
+                int customers = ims.Customers.Count;
                 if (!hasSourceCustomer) {
                     // The customer is saved only after confirmation, and always with Id 0.
                     ImsCustomer newCustomer = ims.SaveCustomer(new ImsCustomer {
@@ -412,7 +413,8 @@ namespace ValroLor {
                         Country = sCur.CustCountry, Registration = sCur.CustRegistration });
                     sCur.CustomerId = newCustomer.Id;
                 }
-                ims.Validate(sCur);
+                // A refused document takes back the customer record it added.
+                try { ims.Validate(sCur); } catch { if (sCur.No == "" && ims.Customers.Count > customers) ims.DropCustomer(sCur.CustomerId); throw; }
                 AfterStockChange(); RefreshDocs(); LoadDoc(sCur);
                 Quiet.Box(L.F("validated", sCur.No + (sCur.BlNo != "" ? " / " + sCur.BlNo : "")), "Northgate Ledger Works");
             } catch (Exception e) { Warn(e.Message);
