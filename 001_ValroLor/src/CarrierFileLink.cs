@@ -35,8 +35,9 @@ static class CarrierFileLink {
         if (string.IsNullOrWhiteSpace(value) || value.Length > 32767 || !Path.IsPathRooted(value) || value.StartsWith(@"\\", StringComparison.Ordinal) || !string.Equals(Path.GetExtension(value), ".json", StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException(LocalOnly);
         string full = Path.GetFullPath(value);
         // The value must already be its own full path, so forms with "..", an alternate data
-        // stream colon or a non-drive root fail instead of being silently rewritten.
-        if (full.Length < 3 || full[1] != ':' || full.IndexOf(':', 2) >= 0 || !string.Equals(full, value, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException(LocalOnly);
+        // stream colon or a non-drive root (other than "/" where that is the platform's root) fail
+        // instead of being silently rewritten.
+        if (full.Length < 3 || (full[1] != ':' && !(full[0] == '/' && Path.DirectorySeparatorChar == '/')) || full.IndexOf(':', 2) >= 0 || !string.Equals(full, value, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException(LocalOnly);
         var drive = new DriveInfo(Path.GetPathRoot(full));
         if (drive.DriveType != DriveType.Fixed && drive.DriveType != DriveType.Removable) throw new InvalidDataException(LocalOnly);
         CheckLocalDirectory(new DirectoryInfo(Path.GetDirectoryName(full)));

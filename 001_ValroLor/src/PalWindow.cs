@@ -241,7 +241,8 @@ public sealed class PalWindow:Form{
     seenB=new Button{Text=L.T("palSeen"),AutoSize=true,MinimumSize=new Size(60,26),Enabled=false};
     actions.Controls.Add(addB);actions.Controls.Add(revertB);actions.Controls.Add(seenB);
     // Out of flow until there are cartons, so a list nobody packs by cartons gains no button.
-    ctnB=new Button{Text=L.T("palCartons"),AutoSize=true,MinimumSize=new Size(90,26),
+    ctnB=new Button{Text=PalParts.HasCartons(src)?L.F("palCartons",src.Packages.Where(PalParts.IsCarton).Min(p=>p.No).ToString("00"),
+      src.Packages.Where(PalParts.IsCarton).Max(p=>p.No).ToString("00")):L.T("palCartons"),AutoSize=true,MinimumSize=new Size(90,26),
       Margin=new Padding(12,3,3,3),Visible=PalParts.HasCartons(src)};
     actions.Controls.Add(ctnB);
     italic=new Font(grid.Font,FontStyle.Italic);

@@ -769,7 +769,7 @@ namespace ValroLor {
             int baseHeight;
             // A grid without a recorded height yields 0, so only the font-based minimum applies.
             gridHeaderHeights.TryGetValue(grid, out baseHeight);
-            grid.AutoResizeColumnHeadersHeight();
+            if (grid.Columns.Count > 0) grid.AutoResizeColumnHeadersHeight();
             // Never lower than what AutoResizeColumnsHeadersHeight produced, the font minimum, or
             // the design height scaled. A design height of 20 at 150 percent gives 30.
             grid.ColumnHeadersHeight = Math.Max(grid.ColumnHeadersHeight,

@@ -60,8 +60,8 @@ namespace ValroLor
             {
                 string root = Path.GetPathRoot(raw);
                 // A root shorter than three characters rejects relative paths and drive-relative
-                // forms such as "C:", leaving drive or UNC roots.
-                if (root == null || root.Length < 3) throw new InvalidDataException();
+                // forms such as "C:", leaving drive or UNC roots, and "/" where that is the platform's root.
+                if (root == null || (root.Length < 3 && !(root == "/" && Path.DirectorySeparatorChar == '/'))) throw new InvalidDataException();
                 configured = true;
                 return Path.GetFullPath(raw);
             }
