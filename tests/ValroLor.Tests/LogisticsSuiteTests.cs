@@ -46,7 +46,7 @@ namespace ValroLor.Tests
 
         // kk-hs.pack is the maker's licensed download (catalogue server), not in the repository: a small
         // pack in HsData's format holding the tariffs, lines and rules the suite reads stands in for it.
-        static void HsPack(string file)
+        internal static void HsPack(string file)
         {
             var t = new StringBuilder("#TAR\n");
             string[] tariffs = ("EU:FR,DE,IT,ES TH:TH CA:CA CH:CH,LI BR:BR UY:UY SZ:SZ US:US JP:JP KR:KR AU:AU NZ:NZ MX:MX CL:CL CO:CO "

@@ -15,7 +15,7 @@ namespace ValroLor.Tests
     {
         // The main window on a scratch workspace, with the reference tables the program ships. It is
         // not shown: a shown window hands tab changes to user32 (TabHold), which Mono lacks.
-        sealed class Main : IDisposable
+        internal sealed class Main : IDisposable
         {
             const BindingFlags Any = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
             public readonly MainForm F;
