@@ -616,8 +616,6 @@ namespace ValroLor.Tests
                 var list = (ListView)Member(main, "partList");
                 var details = (TextBox)Member(main, "details");
                 Assert.True(box.Enabled);
-                // (A part with a resolved cross reference is not shown here: Mono's DataGridView cannot add the
-                // reference row whose number cell was swapped for a link cell.)
                 box.Text = "3908121";
                 Pump(() => list.Items.Count > 0, 3000);
                 Assert.Equal("3908121", list.Items[0].SubItems[1].Text);
