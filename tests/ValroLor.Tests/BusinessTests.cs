@@ -332,6 +332,23 @@ namespace ValroLor.Tests
             }
         }
 
+        [Fact]
+        public void RequestForQuotationIsExportedAsAWorkbook()
+        {
+            using (var w = new Window("rfq-export"))
+            {
+                ((RfqStore)w.Call("Rfq")).AddLine("Cummins", "KK1004", "Water pump", 2m);
+                w.Call("RfqSave");
+                string xlsx = Path.Combine(w.Ws, "request.xlsx");
+                ShellTests.Modal("rfqRequest", request =>
+                {
+                    Assert.Equal(1, Window.Find<System.Windows.Forms.DataGridView>(request, "rfqLines").Rows.Count);
+                    ShellTests.FileAnswer(xlsx, () => Window.Press(Window.Find<System.Windows.Forms.Button>(request, "rfq-excel")));
+                }, () => Window.Press(w.Get<System.Windows.Forms.Button>("btnRfqOpen")));
+                Assert.Contains("KK1004", SupplierDeskTests.ZipText(File.ReadAllBytes(xlsx)));
+            }
+        }
+
         internal static System.Windows.Forms.Button Labelled(System.Windows.Forms.Control root, string text)
         {
             return All(root).OfType<System.Windows.Forms.Button>().First(b => b.Text == text);
