@@ -516,6 +516,43 @@ namespace ValroLor.Tests
             }
         }
 
+        // Fills an employee dialog's fields in order and saves; the save runs off the window thread
+        // and closes the dialog when done.
+        static void EmployeeSave(Form dialog, params string[] values)
+        {
+            var boxes = dialog.Controls.OfType<TextBox>().ToList();
+            for (int i = 0; i < values.Length; i++) boxes[i].Text = values[i];
+            Window.Press(dialog.AcceptButton);
+            for (int i = 0; i < 1200 && dialog.Visible; i++) { Application.DoEvents(); System.Threading.Thread.Sleep(50); }
+        }
+
+        [Fact]
+        public void EmployeeProfilesAreEnabledAndAddedFromPlanAndFeatures()
+        {
+            var store = EmployeeAccess.Store;
+            try
+            {
+                using (var w = new Window("shell-employees"))
+                {
+                    string rows = null;
+                    Modal("Plan & features", plan => Modal("Local employee profiles", manage =>
+                    {
+                        Modal("Add local employee", add => EmployeeSave(add, "clerk", "Clerk", "Clerk-pass-2030!", "Clerk-pass-2030!"),
+                            () => Window.Press(BusinessTests.Labelled(manage, "Add profile")));
+                        rows = BusinessTests.Rows(BusinessTests.All(manage).OfType<ListView>().Single());
+                    }, () => Modal("Enable local employee profiles", enable => EmployeeSave(enable, "boss", "Boss", "Boss-pass-2030!", "Boss-pass-2030!"),
+                        () => Window.Press(BusinessTests.Labelled(plan, "Employees")))), () => w.Press("planFeatures"));
+                    Assert.Equal("boss|clerk", rows);
+                    Assert.True(EmployeeAccess.Enabled && EmployeeAccess.Current.Login == "boss");
+                }
+            }
+            finally
+            {
+                try { EmployeeAccess.Logout(); } catch (Exception) { }
+                EmployeeAccess.Configure(store);
+            }
+        }
+
         [Fact]
         public void CrashSummariesAreSentOnlyWithConsent()
         {
