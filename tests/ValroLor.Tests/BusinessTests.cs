@@ -432,6 +432,9 @@ namespace ValroLor.Tests
                 Assert.Equal("", w.BoxesSince(boxes));
                 Assert.Equal(7, ims.Items[item.Id].Qty);
                 Assert.Equal("5", Convert.ToString(lines.Rows[0].Cells["received"].Value));
+                // Print writes the order's page and hands it to the browser (none here: the user is told).
+                Window.Press(w.Get<System.Windows.Forms.Button>("poPrint"));
+                Assert.Contains("Shanghai Bearings", File.ReadAllText(Path.Combine(ims.Folder, "purchasing", "prints", order.Id + ".html")));
             }
         }
 
