@@ -360,7 +360,7 @@ namespace ValroLor.Tests
         }
 
         [Fact]
-        public void SalesDocumentDetailsAreSavedOnTheDraftAndAnInvoiceIsCopied()
+        public void SalesDraftDetailsAndRegistrationAreKeptAndAnInvoiceIsCopied()
         {
             using (var w = new Window("sales-docs"))
             {
@@ -377,6 +377,14 @@ namespace ValroLor.Tests
                     Window.Press(Labelled(dialog, L.T("btnSave")));
                 }, () => Window.Press(w.Get<System.Windows.Forms.Button>("sDocumentDetails")));
                 Assert.Equal("30 days net", SalesDocumentDetails.Decode(w.Get<string>("sDocumentMetadata")).PaymentTerms);
+                // The customer's registration IDs, in the form of the customer's country.
+                w.Get<System.Windows.Forms.Control>("sCustomer").Text = "Sarl Atlas";
+                ShellTests.Modal("salesCustomerRegistrationDialog", dialog =>
+                {
+                    Window.Find<System.Windows.Forms.DataGridView>(dialog, "salesRegistrationFields").Rows[0].Cells["value"].Value = "000016001234567";
+                    Window.Press(Labelled(dialog, L.T("btnSave")));
+                }, () => Window.Press(w.Get<System.Windows.Forms.Button>("sRegistrationEdit")));
+                Assert.Contains("000016001234567", w.Get<string>("sRegistrationJson"));
                 // Copy: the issued invoice picked in the list becomes a new draft with its lines.
                 w.Call("RefreshDocs");
                 var docs = w.Get<System.Windows.Forms.ListView>("sDocs");
