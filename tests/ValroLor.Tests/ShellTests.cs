@@ -19,14 +19,14 @@ namespace ValroLor.Tests
     {
         // Runs act on the named modal window once open() shows it, then closes it; a failure inside
         // act is thrown after the window is gone.
-        internal static void Modal(string name, Action<Form> act, Action open)
+        internal static void Modal(string name, Action<Form> act, Action open, Func<Form, bool> which = null)
         {
             Exception failure = null;
             bool done = false;
             var timer = new Timer { Interval = 50 };
             timer.Tick += delegate
             {
-                var form = Application.OpenForms.Cast<Form>().FirstOrDefault(f => (f.Name == name || f.GetType().Name == name || f.Text == name) && f.Visible && f.Modal);
+                var form = Application.OpenForms.Cast<Form>().FirstOrDefault(f => (f.Name == name || f.GetType().Name == name || f.Text == name) && f.Visible && f.Modal && (which == null || which(f)));
                 if (form == null || done) return;
                 done = true;
                 timer.Stop();
@@ -45,12 +45,20 @@ namespace ValroLor.Tests
         // modal DialogForm that holds its dialog in "owner").
         internal static void FileAnswer(string path, Action open)
         {
+            Func<Form, object> owner = form => form.GetType().GetField("owner", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
             Modal("DialogForm", form =>
             {
-                var dialog = form.GetType().GetField("owner", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+                var dialog = owner(form);
+                var folder = dialog as FolderBrowserDialog;
+                if (folder != null)
+                {
+                    folder.SelectedPath = path;
+                    ((Button)typeof(FolderBrowserDialog).GetField("okButton", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(folder)).PerformClick();
+                    return;
+                }
                 ((ComboBox)typeof(FileDialog).GetField("fileNameComboBox", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(dialog)).Text = path;
                 ((Button)typeof(FileDialog).GetField("openSaveButton", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(dialog)).PerformClick();
-            }, open);
+            }, open, form => owner(form) is FolderBrowserDialog == Directory.Exists(path));
         }
 
         internal static object Private(object target, string name)
@@ -338,9 +346,26 @@ namespace ValroLor.Tests
                         () => FileAnswer(zip, () => Window.Press(w.Get<ToolStripMenuItem>("businessSave"))));
                     Assert.Equal(zip, shown);
                     Assert.ThrowsAny<Exception>(() => BusinessBackup.Save(ims, Path.Combine(ims.Folder, "inside.zip")));
-                    var restored = BusinessBackup.Restore(ims, zip, outside);
-                    Assert.Contains("KK1004", File.ReadAllText(Path.Combine(restored.Workspace, "Requests", "requests.json")));
-                    Assert.True(File.Exists(restored.SafetyBackup));
+                    // Restore: the archive, then the parent folder, then the question (answered OK) and
+                    // the result with the offer to restart (answered No).
+                    var said = new List<string>();
+                    var handled = new HashSet<Form>();
+                    using (var answer = new Timer { Interval = 50 })
+                    {
+                        answer.Tick += delegate
+                        {
+                            var box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "MessageBoxForm" && f.Visible && handled.Add(f));
+                            if (box == null) return;
+                            said.Add((string)Private(box, "msgbox_text"));
+                            ((Button[])Private(box, "buttons")).First(b => b != null && b.Text.Replace("&", "") == (said.Count == 1 ? "OK" : "No")).PerformClick();
+                        };
+                        answer.Start();
+                        FileAnswer(outside, () => FileAnswer(zip, () => Window.Press(w.Get<ToolStripMenuItem>("businessRestore"))));
+                    }
+                    Assert.Equal(2, said.Count);
+                    string[] result = said[1].Split(new[] { "\r\n" }, StringSplitOptions.None);
+                    Assert.Contains("KK1004", File.ReadAllText(Path.Combine(result[1], "Requests", "requests.json")));
+                    Assert.True(File.Exists(result[4]), said[1]);
                     Assert.Throws<IOException>(() => BusinessBackup.Restore(ims, zip, Path.Combine(ims.Folder, "Requests")));
                     // A damaged archive restores nothing.
                     File.WriteAllBytes(Path.Combine(outside, "bad.zip"), new byte[] { 80, 75, 3, 4, 1, 2, 3 });
@@ -349,7 +374,7 @@ namespace ValroLor.Tests
                     Assert.Equal(before, Directory.GetDirectories(outside).Length);
 
                     string csv = Path.Combine(outside, "tables.zip");
-                    BusinessBackup.Export(ims, csv);
+                    Modal("MessageBoxForm", box => { }, () => FileAnswer(csv, () => Window.Press(w.Get<ToolStripMenuItem>("businessExport"))));
                     string text = SupplierDeskTests.ZipText(File.ReadAllBytes(csv), ".csv");
                     Assert.Contains("Requests/requests.json", text);
                     Assert.Contains("KK1004", text);
