@@ -225,7 +225,8 @@ namespace ValroLor.Tests
                 var list = w.Get<System.Windows.Forms.ListView>("cList");
                 Func<string> balance = () => list.Items[0].SubItems[2].Text;
                 list.SelectedIndices.Add(0);
-                Assert.Contains("1", balance());
+                // Due in 2024, the balance is overdue.
+                Assert.True(balance().Contains("1") && list.Items[0].SubItems[3].Text.Contains("1"), list.Items[0].SubItems[3].Text);
                 // The opening balance is voided with a reason from the account's open items.
                 var items = w.Get<System.Windows.Forms.ListView>("cItems");
                 items.Items[w.Get<List<object>>("cItemTags").FindIndex(t => t is OpenItem)].Selected = true;

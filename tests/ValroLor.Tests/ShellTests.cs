@@ -425,6 +425,7 @@ namespace ValroLor.Tests
                     order = purchases.SaveDraft(order);
                     typeof(MainForm).GetField("poCurrent", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(w.Main, order);
                     Assert.Throws<UnauthorizedAccessException>(() => new BusinessApprovalStore(ims).RequireApproved(purchases.Load(order.Id)));
+                    Assert.Throws<UnauthorizedAccessException>(() => new BusinessApprovalStore(ims).Configure(false));
                     Modal("businessApprovalsDialog", dialog =>
                     {
                         Window.Press(Window.Find<Button>(dialog, "approvalSubmit"));
