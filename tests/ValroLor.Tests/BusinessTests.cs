@@ -113,6 +113,8 @@ namespace ValroLor.Tests
                 Assert.Equal("3978818|LF9325", Rows(list));
                 w.Get<System.Windows.Forms.TextBox>("invSearch").Text = "filter";
                 Assert.Equal("LF9325", Rows(list));
+                w.Get<System.Windows.Forms.TextBox>("invSearch").Text = InventoryBarcode.Value(ims, a.Id);
+                Assert.Equal("3978818", Rows(list));
                 w.Get<System.Windows.Forms.TextBox>("invSearch").Text = "3978-818";
                 Assert.Equal("3978818", Rows(list));
                 Assert.Equal("30", list.Items[0].SubItems[4].Text);
