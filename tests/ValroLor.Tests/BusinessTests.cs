@@ -87,10 +87,12 @@ namespace ValroLor.Tests
                 var ims = w.Get<ImsStore>("ims");
                 TestGuard.SyntheticCompany(ims);
                 var item = ims.AddItem("Cummins", "3978818", "BEARING", "", 5200, 5, 2, 3000, "", true, "main", "");
+                ims.ConfirmCurrencyBaseline("DZD", true);
                 var doc = Invoice(ims, item);
                 w.Press("refreshHome");
                 var rows = w.Find<System.Windows.Forms.ListView>("homeSummary");
-                Assert.Contains("1", Rows(rows, 1).Split('|'));
+                // Today's invoiced amount, and the one item now at its reorder level.
+                Assert.Equal(doc.Net.ToString("N2") + " DZD|0|1", string.Join("|", Rows(rows, 1).Split('|').Take(3)));
                 var recent = rows.Items.Cast<System.Windows.Forms.ListViewItem>().Single(i => i.Tag == doc);
                 Assert.EndsWith(doc.No, recent.SubItems[1].Text);
                 w.Call("OpenHomeRow", doc);
