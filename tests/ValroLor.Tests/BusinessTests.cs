@@ -87,10 +87,12 @@ namespace ValroLor.Tests
                 var ims = w.Get<ImsStore>("ims");
                 TestGuard.SyntheticCompany(ims);
                 var item = ims.AddItem("Cummins", "3978818", "BEARING", "", 5200, 5, 2, 3000, "", true, "main", "");
+                ims.ConfirmCurrencyBaseline("DZD", true);
                 var doc = Invoice(ims, item);
                 w.Press("refreshHome");
                 var rows = w.Find<System.Windows.Forms.ListView>("homeSummary");
-                Assert.Contains("1", Rows(rows, 1).Split('|'));
+                // Today's invoiced amount, and the one item now at its reorder level.
+                Assert.Equal(doc.Net.ToString("N2") + " DZD|0|1", string.Join("|", Rows(rows, 1).Split('|').Take(3)));
                 var recent = rows.Items.Cast<System.Windows.Forms.ListViewItem>().Single(i => i.Tag == doc);
                 Assert.EndsWith(doc.No, recent.SubItems[1].Text);
                 w.Call("OpenHomeRow", doc);
@@ -113,6 +115,8 @@ namespace ValroLor.Tests
                 Assert.Equal("3978818|LF9325", Rows(list));
                 w.Get<System.Windows.Forms.TextBox>("invSearch").Text = "filter";
                 Assert.Equal("LF9325", Rows(list));
+                w.Get<System.Windows.Forms.TextBox>("invSearch").Text = InventoryBarcode.Value(ims, a.Id);
+                Assert.Equal("3978818", Rows(list));
                 w.Get<System.Windows.Forms.TextBox>("invSearch").Text = "3978-818";
                 Assert.Equal("3978818", Rows(list));
                 Assert.Equal("30", list.Items[0].SubItems[4].Text);
@@ -225,7 +229,8 @@ namespace ValroLor.Tests
                 var list = w.Get<System.Windows.Forms.ListView>("cList");
                 Func<string> balance = () => list.Items[0].SubItems[2].Text;
                 list.SelectedIndices.Add(0);
-                Assert.Contains("1", balance());
+                // Due in 2024, the balance is overdue.
+                Assert.True(balance().Contains("1") && list.Items[0].SubItems[3].Text.Contains("1"), list.Items[0].SubItems[3].Text);
                 // The opening balance is voided with a reason from the account's open items.
                 var items = w.Get<System.Windows.Forms.ListView>("cItems");
                 items.Items[w.Get<List<object>>("cItemTags").FindIndex(t => t is OpenItem)].Selected = true;
@@ -332,6 +337,23 @@ namespace ValroLor.Tests
             }
         }
 
+        [Fact]
+        public void RequestForQuotationIsExportedAsAWorkbook()
+        {
+            using (var w = new Window("rfq-export"))
+            {
+                ((RfqStore)w.Call("Rfq")).AddLine("Cummins", "KK1004", "Water pump", 2m);
+                w.Call("RfqSave");
+                string xlsx = Path.Combine(w.Ws, "request.xlsx");
+                ShellTests.Modal("rfqRequest", request =>
+                {
+                    Assert.Equal(1, Window.Find<System.Windows.Forms.DataGridView>(request, "rfqLines").Rows.Count);
+                    ShellTests.FileAnswer(xlsx, () => Window.Press(Window.Find<System.Windows.Forms.Button>(request, "rfq-excel")));
+                }, () => Window.Press(w.Get<System.Windows.Forms.Button>("btnRfqOpen")));
+                Assert.Contains("KK1004", SupplierDeskTests.ZipText(File.ReadAllBytes(xlsx)));
+            }
+        }
+
         internal static System.Windows.Forms.Button Labelled(System.Windows.Forms.Control root, string text)
         {
             return All(root).OfType<System.Windows.Forms.Button>().First(b => b.Text == text);
@@ -343,7 +365,7 @@ namespace ValroLor.Tests
         }
 
         [Fact]
-        public void SalesDocumentDetailsAreSavedOnTheDraftAndAnInvoiceIsCopied()
+        public void SalesDraftDetailsAndRegistrationAreKeptAndAnInvoiceIsCopied()
         {
             using (var w = new Window("sales-docs"))
             {
@@ -360,6 +382,14 @@ namespace ValroLor.Tests
                     Window.Press(Labelled(dialog, L.T("btnSave")));
                 }, () => Window.Press(w.Get<System.Windows.Forms.Button>("sDocumentDetails")));
                 Assert.Equal("30 days net", SalesDocumentDetails.Decode(w.Get<string>("sDocumentMetadata")).PaymentTerms);
+                // The customer's registration IDs, in the form of the customer's country.
+                w.Get<System.Windows.Forms.Control>("sCustomer").Text = "Sarl Atlas";
+                ShellTests.Modal("salesCustomerRegistrationDialog", dialog =>
+                {
+                    Window.Find<System.Windows.Forms.DataGridView>(dialog, "salesRegistrationFields").Rows[0].Cells["value"].Value = "000016001234567";
+                    Window.Press(Labelled(dialog, L.T("btnSave")));
+                }, () => Window.Press(w.Get<System.Windows.Forms.Button>("sRegistrationEdit")));
+                Assert.Contains("000016001234567", w.Get<string>("sRegistrationJson"));
                 // Copy: the issued invoice picked in the list becomes a new draft with its lines.
                 w.Call("RefreshDocs");
                 var docs = w.Get<System.Windows.Forms.ListView>("sDocs");
@@ -415,6 +445,9 @@ namespace ValroLor.Tests
                 Assert.Equal("", w.BoxesSince(boxes));
                 Assert.Equal(7, ims.Items[item.Id].Qty);
                 Assert.Equal("5", Convert.ToString(lines.Rows[0].Cells["received"].Value));
+                // Print writes the order's page and hands it to the browser (none here: the user is told).
+                Window.Press(w.Get<System.Windows.Forms.Button>("poPrint"));
+                Assert.Contains("Shanghai Bearings", File.ReadAllText(Path.Combine(ims.Folder, "purchasing", "prints", order.Id + ".html")));
             }
         }
 
