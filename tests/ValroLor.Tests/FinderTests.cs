@@ -386,7 +386,7 @@ namespace ValroLor.Tests
             // A replacement is followed forward only.
             Assert.Contains(FinderInventoryLookup.ResolveLegacy(ims, d, 3, false), r => r.Number == "4089909");
             Assert.Single(FinderInventoryLookup.ResolveLegacy(ims, d, 4, false));
-            PlanAccess.Grant(new PlanLease(60, "business", "tiers-v2", "sub_test1", new[] { "parts" }, 15, 10, false, 7, "test-device", 3));
+            PlanAccess.Grant(new PlanLease(60, "business", "tiers-v2", "sub_test1", new[] { "parts" }, 15, 10, false, 7, Lease.Device, 3));
             Assert.Throws<UnauthorizedAccessException>(() => FinderInventoryLookup.ResolveLegacy(ims, d, 1, false));
         }
 

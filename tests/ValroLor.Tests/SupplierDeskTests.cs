@@ -390,7 +390,7 @@ namespace ValroLor.Tests
                 string pdf = SupplierDeskExport.Write(dir, enquiry, true);
                 Assert.Equal("%PDF", Encoding.ASCII.GetString(File.ReadAllBytes(pdf), 0, 4));
                 // Without the buying rights nothing is written.
-                PlanAccess.Grant(new PlanLease(60, "business", "tiers-v2", "sub_test1", new[] { "parts" }, 15, 10, false, 7, "test-device", 3));
+                PlanAccess.Grant(new PlanLease(60, "business", "tiers-v2", "sub_test1", new[] { "parts" }, 15, 10, false, 7, Lease.Device, 3));
                 Assert.ThrowsAny<Exception>(() => SupplierDeskExport.Write(Path.Combine(w.Ws, "none"), enquiry, false));
                 Assert.False(Directory.Exists(Path.Combine(w.Ws, "none")) && Directory.GetFiles(Path.Combine(w.Ws, "none")).Length > 0);
             }
