@@ -366,7 +366,7 @@ namespace ValroLor {
         }
         private void ClearTip(Control source) {
             Binding binding;
-            if (bindings.TryGetValue(source, out binding)) { binding.LastTip = null; tip.SetToolTip(source, ""); }
+            if (bindings.TryGetValue(source, out binding)) { if (binding.LastTip != null) tip.SetToolTip(source, ""); binding.LastTip = null; }
         }
         private void InvalidateSource(Control source) {
             // A selection is ended when its label is the changed control or inside it, or can no
