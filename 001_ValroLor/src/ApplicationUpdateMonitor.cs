@@ -16,7 +16,22 @@ namespace ValroLor
     /// </summary>
     internal sealed class ApplicationUpdateMonitor : IDisposable
     {
-        internal const string ReleaseUrl = "https://brivador.example/api/app/latest";
+        static string endpointBase;
+        internal static string ReleaseUrl { get { return (endpointBase ?? "https://brivador.example") + "/api/app/latest"; } }
+
+        /// Redirects the release check at another base address; only https, or http on this computer.
+        internal static string EndpointBase
+        {
+            get { return endpointBase; }
+            set
+            {
+                Uri target;
+                if (value != null && (!Uri.TryCreate(value, UriKind.Absolute, out target) || !CatalogueDownload.Allowed(target)
+                    || target.Query.Length > 0 || target.Fragment.Length > 0))
+                    throw new ArgumentException("The release endpoint must be https, or http on this computer (127.0.0.1 / localhost).");
+                endpointBase = value == null ? null : value.TrimEnd('/');
+            }
+        }
         internal const int MaxAnswerBytes = 4096;
         internal static int TimeoutMs = 15000;
         internal static readonly TimeSpan CheckEvery = TimeSpan.FromHours(6);
@@ -146,9 +161,9 @@ namespace ValroLor
         internal static string Fetch(Func<bool> stop)
         {
             if (stop != null && stop()) return null;
-            // Quiet (test) runs never reach the release service.
-            if (Quiet.On) throw new InvalidOperationException("The release service is not contacted in quiet mode.");
             Uri uri = new Uri(ReleaseUrl);
+            // Quiet (test) runs never reach the release service; only a loopback address may be contacted.
+            if (Quiet.On && !uri.IsLoopback) throw new InvalidOperationException("The release service is not contacted in quiet mode.");
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(uri);
             request.Method = "GET";

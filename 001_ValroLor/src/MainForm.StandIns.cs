@@ -12,6 +12,8 @@ public partial class MainForm {
         // (1) licence, catalogue, update, diagnostics
         LicenseGate.EndpointBase = origin + "/license";
         CatalogueDownload.EndpointBase = origin + "/catalogue";
+        ApplicationUpdateMonitor.EndpointBase = origin + "/update";
+        DesktopDiagnostics.EndpointBase = origin + "/diagnostics";
 
         // (2) fx, supplier desk, companion
 

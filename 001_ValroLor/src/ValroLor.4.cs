@@ -41,6 +41,11 @@ return new DesktopDiagnostics(Path.Combine(Path.GetDirectoryName(ErrorLog.FilePa
 delegate {var p=PlanAccess.Current;return !Quiet.On&&Environment.UserInteractive&&p!=null&&p.IsActive&&TrialCatalogue.IsTrial(p);},
 Post);
 }
+static string endpointBase;
+/// <summary>
+/// Redirects the diagnostics address at another base; only https, or http on this computer.
+/// </summary>
+internal static string EndpointBase{get{return endpointBase;}set{Uri u;if(value!=null&&(!Uri.TryCreate(value,UriKind.Absolute,out u)||!CatalogueDownload.Allowed(u)||u.Query.Length>0||u.Fragment.Length>0))throw new ArgumentException("The diagnostics endpoint must be https, or http on this computer (127.0.0.1 / localhost).");endpointBase=value==null?null:value.TrimEnd('/');}}
 internal bool TrialAvailable{get{return activeTrial();}}
 string Marker(bool trial){return Path.Combine(Root,trial?"trial-consent-v1":"crash-consent-v1");}
 string Token(bool trial)
@@ -188,7 +193,7 @@ static async Task<bool> Post(string packet,CancellationToken cancelled,Func<bool
 if(cancelled.IsCancellationRequested)return false;
 return await Task.Run(delegate
 {
-var q=(HttpWebRequest)WebRequest.Create("https://diagnostics.example/api/desktop/diagnostics");
+var q=(HttpWebRequest)WebRequest.Create((endpointBase??"https://diagnostics.example")+"/api/desktop/diagnostics");
 q.Method="POST";q.ContentType="application/json";q.AllowAutoRedirect=false;q.UseDefaultCredentials=false;
 q.Timeout=7000;q.ReadWriteTimeout=7000;q.KeepAlive=false;
 var bytes=Encoding.ASCII.GetBytes(packet);q.ContentLength=bytes.Length;
@@ -225,7 +230,7 @@ internal string Check()
 if(!Enabled(false)&&!Enabled(true))return null;
 try
 {
-var q=(HttpWebRequest)WebRequest.Create("https://diagnostics.example/api/desktop/diagnostics/status");
+var q=(HttpWebRequest)WebRequest.Create((endpointBase??"https://diagnostics.example")+"/api/desktop/diagnostics/status");
 q.Method="GET";q.AllowAutoRedirect=false;q.UseDefaultCredentials=false;q.Timeout=7000;q.ReadWriteTimeout=7000;q.KeepAlive=false;
 using(var r=(HttpWebResponse)q.GetResponse())
 {

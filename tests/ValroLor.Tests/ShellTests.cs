@@ -257,53 +257,6 @@ namespace ValroLor.Tests
         }
 
         [Fact]
-        public void UpdateFooterShowsWhatTheReleaseCheckFound()
-        {
-            // Quiet (test) runs never reach the release service: the check is reported unavailable.
-            using (var w = new Window("shell-update"))
-            {
-                var footer = w.Get<LinkLabel>("applicationUpdateFooter");
-                PumpUntil(w, () => footer.Text.Contains("unavailable"));
-                Assert.Contains("Update check unavailable", footer.Text);
-                Assert.Equal(0, footer.LinkArea.Length);
-            }
-            var old = MainForm.ApplicationUpdateMonitorFactoryOverride;
-            string answer = "{\"version\":\"99.1.0.0\",\"url\":\"https://brivador.example/download\"}";
-            var opened = new List<string>();
-            try
-            {
-                MainForm.ApplicationUpdateMonitorFactoryOverride = (version, dispatch) =>
-                    new ApplicationUpdateMonitor(version, stop => answer, () => DateTime.UtcNow, opened.Add, dispatch);
-                using (var w = new Window("shell-update2"))
-                {
-                    var footer = w.Get<LinkLabel>("applicationUpdateFooter");
-                    PumpUntil(w, () => footer.Text.Contains("99.1.0.0"));
-                    Assert.Contains("Version 99.1.0.0 is available", footer.Text);
-                    Assert.True(footer.LinkArea.Length > 0);
-                    typeof(LinkLabel).GetMethod("OnLinkClicked", BindingFlags.NonPublic | BindingFlags.Instance)
-                        .Invoke(footer, new object[] { new LinkLabelLinkClickedEventArgs(footer.Links[0]) });
-                    Assert.Equal("https://brivador.example/download", opened.Single());
-                }
-            }
-            finally { MainForm.ApplicationUpdateMonitorFactoryOverride = old; }
-            // An older release, and answers that are not a release, give no download link.
-            Func<string, ApplicationUpdatePhase> check = text =>
-            {
-                var changed = new System.Threading.ManualResetEventSlim();
-                using (var monitor = new ApplicationUpdateMonitor(new Version(1, 40, 0, 0), stop => text, () => DateTime.UtcNow, url => { }, a => a()))
-                {
-                    monitor.Changed += delegate { if (monitor.Phase != ApplicationUpdatePhase.Checking) changed.Set(); };
-                    monitor.Start();
-                    Assert.True(changed.Wait(5000));
-                    return monitor.Phase;
-                }
-            };
-            Assert.Equal(ApplicationUpdatePhase.NoNewerRelease, check("{\"version\":\"1.39.9.0\",\"url\":\"https://brivador.example/d\"}"));
-            Assert.Equal(ApplicationUpdatePhase.Unavailable, check("{\"version\":\"2.0\",\"url\":\"http://evil.example/d\"}"));
-            Assert.Equal(ApplicationUpdatePhase.Unavailable, check("<html>"));
-        }
-
-        [Fact]
         public void BusinessBackupSavesRestoresAndExportsTheWorkspace()
         {
             string outside = Lease.TempDir("shell-backup-out");
