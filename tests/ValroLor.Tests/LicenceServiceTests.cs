@@ -38,7 +38,7 @@ namespace ValroLor.Tests
                 var form = Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible);
                 if (form == null || (bool)(typeof(T).GetProperty(typeof(T) == typeof(CatalogueDownloadForm) ? "Busy" : "Checking",
                     BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form))) return;
-                if (step < steps.Length && ticks++ < 600) { if (steps[step](form)) step++; return; }
+                if (step < steps.Length && ticks++ < 400) { if (steps[step](form)) step++; return; }
                 form.Close();
             };
             timer.Start();
@@ -93,6 +93,36 @@ namespace ValroLor.Tests
                 }, f => { shown = f.StatusText; Assert.False(f.ControlBox); Assert.False(PlanAccess.IsActive); return true; });
             }
             Assert.Equal(LicenseGate.FailureText("KEY_UNKNOWN"), shown);
+        }
+
+        // Main's catalogue offer downloads the packs the licence includes into data beside the exe; the finder then
+        // finds a part of the downloaded Cummins pack by its number.
+        [Fact]
+        public void OfferMissingDownloadsThePacksAndTheFinderSearchesThem()
+        {
+            Lease.Grant();
+            CurrentKey.SetValue(null, "KK1.sub_test1");
+            string exe = Path.Combine(dir, "exe"), data = Path.Combine(exe, "data");
+            OnWindow<CatalogueDownloadForm>(() => Assert.True(CatalogueDownload.OfferMissing(exe)),
+                f => { if (f.Stage == "ready") f.DownloadButton.PerformClick(); return f.Stage != "checking"; });
+            Assert.True(File.Exists(Path.Combine(data, "kk-cummins.pack")));
+            Assert.True(File.Exists(Path.Combine(data, "kk-hs.pack")));
+            using (var hyundai = HyundaiCatalog.Load(Path.Combine(data, "hyundai")))
+                Assert.Equal("Fuel hose", hyundai.Search("11LB-20310", "HYUNDAI", false, 10).Single().Name);
+            using (var claims = VerifiedReplacementClaims.Load(Path.Combine(data, "verified-replacements")))
+                Assert.Contains("11N6-90710", claims.Describe(BrandCatalogRules.IdFor("HYUNDAI", "11N6-90700")));
+            using (var main = Lease.Track(new MainForm(Path.Combine(data, "kk-cummins.pack"))))
+            {
+                main.Show();
+                Func<string, object> member = name => typeof(MainForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(main);
+                for (int i = 0; i < 200 && member("data") == null; i++) { Application.DoEvents(); System.Threading.Thread.Sleep(50); }
+                var list = (ListView)member("partList");
+                ((TextBox)member("partBox")).Text = "3908121";
+                for (int i = 0; i < 100 && list.Items.Count == 0; i++) { Application.DoEvents(); System.Threading.Thread.Sleep(30); }
+                Assert.Equal("3908121", list.Items[0].SubItems[1].Text);
+                Assert.Contains("Fuel filter head", ((TextBox)member("details")).Text);
+                main.Close();
+            }
         }
 
         // The footer shows the newest release the update service lists and opens its download page.
