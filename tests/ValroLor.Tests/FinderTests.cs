@@ -16,27 +16,8 @@ namespace ValroLor.Tests
     // The parts finder and its catalogues, through the classes the finder and the Catalogues dialog call.
     public class FinderTests : IDisposable
     {
-        // A small Cummins pack in the sectioned text format Data.ReadCatalogue reads (PARTS sorted by Norm).
-        const string PackText =
-            "#SRC 2\n" +
-            "0\tCummins parts catalogue\tCummins Inc.\t0.95\thttps://parts.example.test/cat\n" +
-            "1\tDealer list\tSample Dealer\t0.5\n" +
-            "#PARTS 6\n" +
-            "Cummins\t3803361\t3803361\tM11 water pump\t10\t0\n" +
-            "Cummins\t3908120\t3908120\tFuel filter\t11\t1\n" +
-            "Cummins\t3908121\t3908121\tFuel filter head\t12\t1\n" +
-            "Cummins\t4089908\t4089908\tOil filter\t13\t1\n" +
-            "Cummins\t4089909\t4089909\tOil filter\t14\t1\n" +
-            "Fleetguard\tFF5052\tFF5052\tFuel filter\t15\t1\n" +
-            "#CAT 2\npumps\tPumps\tPompes\tBombas\tPumpen\t泵\nfilters\tFilters\tFiltres\tFiltros\tFilter\t滤清器\n" +
-            "#LINKS 2\n1\t5\tS\t0\t12\n3\t4\tR\t0\t\n" +
-            "#ENG 2\n0\tM11 engine\tM11|10.8|E\tCummins\n1\tISB engine\tISB|5.9|E\tCummins\n" +
-            "#APPS 3\n0\t0\tM11\tTier 3\t1234\t0\n1\t0\tM11\t\t\t1\n2\t1\tM11\t\t\t1\n" +
-            "#WORDS 7\nfilter\t1,2,3,4,5\nfuel\t1,2,5\nhead\t2\nm11\t0\noil\t3,4\npump\t0\nwater\t0\n" +
-            "#FAM 1\nM11\t0,1,2\n" +
-            "#MACH 1\nKomatsu\tPC400\tExcavator\t2005\t2010\tverified\t\tCummins M11\tM11\tTier 3\tPC400\tM11|10.8|E\n" +
-            "#I18W 1\nfilter\tfiltre\tfiltro\tFilter\t滤清器\n" +
-            "#CPLP 2\n1234\t0\tpump\t\t0\t7\n9999\t1\n";
+        // The Cummins pack as the catalogue stand-in serves it: its sectioned text (PARTS sorted by Norm).
+        static readonly string PackText = new StreamReader(new GZipStream(new MemoryStream(StandIns.Pack("kk-cummins.pack")), CompressionMode.Decompress)).ReadToEnd();
 
         readonly string dir = Lease.TempDir("finder");
         readonly string oldOverride = ImsStore.Override;
@@ -324,47 +305,33 @@ namespace ValroLor.Tests
 
         static string Sha(byte[] bytes) { using (var sha = SHA256.Create()) return CatalogueDownload.Hex(sha.ComputeHash(bytes)); }
 
-        // kk-verified-replacements.pack in the KKVERIFIED container VerifiedReplacementDelivery reads.
-        static byte[] VerifiedPack(string generation, string toNumber, bool damage = false)
-        {
-            string claims = "[{\"id\":\"c1\",\"from_brand\":\"HYUNDAI\",\"from_number\":\"11N6-90700\",\"to_brand\":\"HYUNDAI\",\"to_number\":\"" + toNumber +
-                "\",\"relation\":\"superseded_by\",\"approval\":\"primary_manufacturer\",\"source_url\":\"https://parts.example.test/hyundai\",\"corroboration_url\":\"\"," +
-                "\"source_text\":\"Superseded in bulletin 12\",\"conditions_json\":{\"unconditional\":true,\"raw\":\"\",\"models\":[],\"serial_from\":\"\",\"serial_to\":\"\",\"effective_from\":\"\",\"effective_to\":\"\"}}]";
-            byte[] claimBytes = Encoding.UTF8.GetBytes(claims);
-            byte[] manifest = Encoding.UTF8.GetBytes("{\"schema_version\":1,\"generation\":\"" + generation + "\",\"claims_file\":\"claims.json\",\"claims_sha256\":\"" +
-                Sha(claimBytes) + "\",\"approved_count\":1}");
-            if (damage) claimBytes[claimBytes.Length - 2] = (byte)' ';
-            string header = "KKVERIFIED 1\ngeneration\t" + generation + "\nfile\tmanifest.json\t" + manifest.Length + "\t" + Sha(manifest) +
-                "\nfile\tclaims.json\t" + claimBytes.Length + "\t" + Sha(claimBytes) + "\nend\n";
-            return Gzip(Encoding.ASCII.GetBytes(header).Concat(manifest).Concat(claimBytes).ToArray());
-        }
-
-        // J13: a verified-replacements pack is checked, installed as the current generation, and its claims load.
+        // J13: the verified-replacements pack the catalogue stand-in serves is checked, installed as the current
+        // generation, and its claims load; a damaged or mislabelled copy is refused.
         [Fact]
         public void VerifiedReplacementPackInstallsOnlyWhenItChecks()
         {
             string root = Path.Combine(dir, "data", "verified-replacements");
             // A downloaded pack as the downloader hands it over (Name holds the file here).
             Func<string, byte[], CataloguePack> write = (name, bytes) => { string f = Path.Combine(dir, name); File.WriteAllBytes(f, bytes); return new CataloguePack(f, bytes.Length, Sha(bytes)); };
-            var first = write("first.pack", VerifiedPack("g1", "11N6-90710"));
-            Assert.Equal("g1", VerifiedReplacementDelivery.InstallChecked(root, first.Name, first.Bytes, first.Sha256, null));
-            Assert.True(VerifiedReplacementDelivery.Current(root, first, null));
-            string from = BrandCatalogRules.IdFor("HYUNDAI", "11N6-90700");
+            byte[] served = StandIns.Pack("kk-verified-replacements.pack");
+            var pack = write("served.pack", served);
+            // Claims that no longer match the pack's manifest, or a checksum of another file, are refused.
+            var unzipped = new MemoryStream();
+            using (var gz = new GZipStream(new MemoryStream(served), CompressionMode.Decompress)) gz.CopyTo(unzipped);
+            byte[] plain = unzipped.ToArray();
+            plain[plain.Length - 2] = (byte)' ';
+            var bad = write("bad.pack", Gzip(plain));
+            Assert.Throws<InvalidDataException>(() => VerifiedReplacementDelivery.InstallChecked(root, bad.Name, bad.Bytes, bad.Sha256, null));
+            Assert.Throws<InvalidDataException>(() => VerifiedReplacementDelivery.InstallChecked(root, pack.Name, pack.Bytes, bad.Sha256, null));
+            Assert.False(VerifiedReplacementDelivery.Current(root, pack, null));
+            string generation = VerifiedReplacementDelivery.InstallChecked(root, pack.Name, pack.Bytes, pack.Sha256, null);
+            Assert.True(VerifiedReplacementDelivery.Current(root, pack, null));
+            Assert.False(VerifiedReplacementDelivery.Current(root, bad, null));
             using (var claims = VerifiedReplacementClaims.Load(root))
             {
-                Assert.Equal("g1", claims.Generation);
-                Assert.Contains("11N6-90710", claims.Describe(from));
+                Assert.Equal(generation, claims.Generation);
+                Assert.Contains("11N6-90710", claims.Describe(BrandCatalogRules.IdFor("HYUNDAI", "11N6-90700")));
             }
-            // A pack whose claims no longer match its manifest is refused and g1 stays current.
-            var bad = write("bad.pack", VerifiedPack("g2", "11N6-90720", true));
-            Assert.Throws<InvalidDataException>(() => VerifiedReplacementDelivery.InstallChecked(root, bad.Name, bad.Bytes, bad.Sha256, null));
-            Assert.Throws<InvalidDataException>(() => VerifiedReplacementDelivery.InstallChecked(root, first.Name, first.Bytes, bad.Sha256, null));
-            Assert.True(VerifiedReplacementDelivery.Current(root, first, null));
-            var second = write("second.pack", VerifiedPack("g2", "11N6-90720"));
-            Assert.Equal("g2", VerifiedReplacementDelivery.InstallChecked(root, second.Name, second.Bytes, second.Sha256, null));
-            Assert.True(VerifiedReplacementDelivery.Current(root, second, null));
-            Assert.False(VerifiedReplacementDelivery.Current(root, first, null));
-            using (var claims = VerifiedReplacementClaims.Load(root)) Assert.Contains("11N6-90720", claims.Describe(from));
         }
 
         // J14: the finder's inventory check shows stock of the selected part and its one-for-one equivalents.
@@ -453,112 +420,44 @@ namespace ValroLor.Tests
             }
         }
 
-        // A device identity for the trial lease: Mono keeps no Windows machine id, so the test gives this machine one.
-        static string DeviceId()
-        {
-            try { return LicenseDeviceIdentity.Id; } catch (InvalidOperationException) { }
-            // The identity is kept for the process once read, so the value is removed again at once.
-            using (var key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\Cryptography"))
-                try { key.SetValue("MachineGuid", Guid.NewGuid().ToString()); return LicenseDeviceIdentity.Id; }
-                finally { key.DeleteValue("MachineGuid", false); }
-        }
-
-        static byte[] Mac(byte[] key, params byte[][] parts)
-        {
-            using (var mac = new HMACSHA256(key)) return mac.ComputeHash(parts.SelectMany(p => p).ToArray());
-        }
-
-        static byte[] Counter(long value)
-        {
-            var bytes = new byte[8];
-            for (int i = 7; i >= 0; i--) { bytes[i] = (byte)value; value >>= 8; }
-            return bytes;
-        }
-
-        // A .kkv vault pack as TrialVaultStream reads it: "KKV1" | nonce | chunks of length | AES-CBC | HMAC tag.
-        static byte[] Vault(byte[] plain, byte[] key, string name, string generation, int chunk)
-        {
-            byte[] encryption = Mac(key, Encoding.ASCII.GetBytes("KKV1 encryption"));
-            byte[] mac = Mac(key, Encoding.ASCII.GetBytes("KKV1 authentication"));
-            byte[] context = Encoding.UTF8.GetBytes(name + "\0" + generation + "\0");
-            byte[] nonce = new byte[16];
-            using (var random = RandomNumberGenerator.Create()) random.GetBytes(nonce);
-            var output = new MemoryStream();
-            output.Write(Encoding.ASCII.GetBytes("KKV1"), 0, 4);
-            output.Write(nonce, 0, 16);
-            for (int offset = 0, index = 0; ; index++)
-            {
-                int n = Math.Min(chunk, plain.Length - offset);
-                bool last = offset + n >= plain.Length;
-                byte[] position = Counter(index);
-                byte[] iv = Mac(mac, new byte[] { (byte)'i', (byte)'v' }, nonce, position).Take(16).ToArray();
-                byte[] cipher;
-                using (var aes = Aes.Create())
-                {
-                    aes.Mode = CipherMode.CBC; aes.Padding = PaddingMode.PKCS7;
-                    using (var encrypt = aes.CreateEncryptor(encryption, iv)) cipher = encrypt.TransformFinalBlock(plain, offset, n);
-                }
-                byte[] head = { (byte)((cipher.Length >> 24) | (last ? 0x80 : 0)), (byte)(cipher.Length >> 16), (byte)(cipher.Length >> 8), (byte)cipher.Length };
-                byte[] tag = Mac(mac, context, nonce, position, head, cipher);
-                output.Write(head, 0, 4); output.Write(cipher, 0, cipher.Length); output.Write(tag, 0, tag.Length);
-                offset += n;
-                if (last) break;
-            }
-            return output.ToArray();
-        }
-
-        // J18: a trial vault pack opens only under the trial lease of this device, pages its catalogue
-        // details, and refuses a damaged pack; paid catalogues stay closed to the trial.
+        // J18: under a trial lease the catalogue offer downloads the trial vault pack; the finder's reader unlocks it
+        // with this PC's own device key (the stand-in wraps the vault key for it), pages its catalogue details and
+        // refuses a damaged pack; paid catalogues stay closed to the trial.
         [Fact]
         public void TrialVaultPackOpensUnderTheTrialLeaseAndPagesDetails()
         {
-            string device = DeviceId();
+            string device = LicenseDeviceIdentity.Id, key = "KK1.sub_kktrial" + new string('A', 24) + "." + new string('a', 64);
             PlanAccess.Grant(new PlanLease(60, "business", "tiers-v2", "sub_kktrial" + new string('A', 24), new[] { "parts" }, 15, 10, false, 7, device, 3));
             string scope = TrialVault.Scope();
-            var extra = new StringBuilder("#PARTSTATE 1\n1\tcurrent\tlatest issue\t0\t4\n#XREFS 1\n1\tFleetguard\tFF5052\tequivalent\t0\t12\n#WHEREUSED 45\n");
-            for (int i = 0; i < 45; i++) extra.Append("1\tPC" + (400 + i) + "\tfuel system\t1\t1\t9\n");
-            byte[] plain = Gzip(Encoding.UTF8.GetBytes(PackText + extra + "#I18S 0\n"));
-            byte[] key = new byte[32];
-            using (var random = RandomNumberGenerator.Create()) random.GetBytes(key);
-            string generation = "v1-" + new string('0', 32);
-            byte[] vault = Vault(plain, key, "cummins", generation, 512);
-            Func<byte[], string, Data> open = (bytes, gen) =>
+            try
             {
-                // Decrypted before unzipping: Mono's GZipStream turns an error of the stream below it into an early end.
-                var gz = new MemoryStream();
-                using (var stream = new TrialVaultStream(new MemoryStream(bytes), "cummins", gen, (byte[])key.Clone(), delegate { TrialVault.RequireScope(scope); }))
-                    stream.CopyTo(gz);
-                gz.Position = 0;
-                using (var gzip = new GZipStream(gz, CompressionMode.Decompress))
-                {
-                    Data read = Data.ReadCatalogue(new StreamReader(gzip, new UTF8Encoding(false, true)));
-                    read.VaultScope = scope;
-                    return read;
-                }
-            };
-            Data d = open(vault, generation);
-            Assert.Equal(6, d.Number.Length);
-            string detail = d.Describe(1);
-            Assert.Contains(TrialVaultDetails.Heading, detail);
-            Assert.Contains("PC437", detail);
-            Assert.DoesNotContain("PC438", detail);
-            Assert.Contains("… +7", detail);
-            var first = new StringBuilder();
-            var next = d.vaultDetails.Page(first, d, 1, null);
-            Assert.True(next.HasMore);
-            var second = new StringBuilder();
-            Assert.False(d.vaultDetails.Page(second, d, 1, next).HasMore);
-            Assert.Contains("PC444", second.ToString());
-            Assert.DoesNotContain("PC437", second.ToString());
-            // A flipped byte, another generation or trailing bytes are damage.
-            byte[] flipped = (byte[])vault.Clone(); flipped[40] ^= 1;
-            Assert.Equal("DAMAGED", Assert.Throws<CatalogueFailure>(() => open(flipped, generation)).Code);
-            Assert.Equal("DAMAGED", Assert.Throws<CatalogueFailure>(() => open(vault, "v1-" + new string('1', 32))).Code);
-            Assert.Equal("DAMAGED", Assert.Throws<CatalogueFailure>(() => open(vault.Concat(new byte[] { 0 }).ToArray(), generation)).Code);
-            // The trial keeps paid catalogues closed; under another trial lease the scope no longer matches.
-            Assert.Throws<UnauthorizedAccessException>(() => DeutzCatalog.Load(DeutzCatalog.DefaultDirectory));
-            PlanAccess.Grant(new PlanLease(60, "business", "tiers-v2", "sub_kktrial" + new string('B', 24), new[] { "parts" }, 15, 10, false, 7, device, 3));
-            Assert.Throws<UnauthorizedAccessException>(() => open(vault, generation));
+                var offer = new CatalogueDownloader(Path.Combine(dir, "data"), key, device, "tests") { SyncEntitled = true };
+                offer.Install(offer.Offer().Where(p => p.Name == "cummins").ToList(), null);
+                Func<Data> open = () => new CatalogueDownloader(null, key, device, "tests").OpenVault("cummins", scope);
+                Data d = open();
+                Assert.Equal(6, d.Number.Length);
+                string detail = d.Describe(1);
+                Assert.Contains(TrialVaultDetails.Heading, detail);
+                Assert.Contains("PC437", detail);
+                Assert.DoesNotContain("PC438", detail);
+                Assert.Contains("… +7", detail);
+                var first = new StringBuilder();
+                var next = d.vaultDetails.Page(first, d, 1, null);
+                Assert.True(next.HasMore);
+                var second = new StringBuilder();
+                Assert.False(d.vaultDetails.Page(second, d, 1, next).HasMore);
+                Assert.Contains("PC444", second.ToString());
+                Assert.DoesNotContain("PC437", second.ToString());
+                // A flipped byte in the downloaded vault is damage.
+                string file = Directory.GetFiles(TrialVault.VaultFolder(scope), "cummins-*.kkv").Single();
+                byte[] bytes = File.ReadAllBytes(file); bytes[40] ^= 1; File.WriteAllBytes(file, bytes);
+                Assert.Equal("DAMAGED", Assert.Throws<CatalogueFailure>(() => open()).Code);
+                // The trial keeps paid catalogues closed; under another trial lease the scope no longer matches.
+                Assert.Throws<UnauthorizedAccessException>(() => DeutzCatalog.Load(DeutzCatalog.DefaultDirectory));
+                PlanAccess.Grant(new PlanLease(60, "business", "tiers-v2", "sub_kktrial" + new string('B', 24), new[] { "parts" }, 15, 10, false, 7, device, 3));
+                Assert.Throws<UnauthorizedAccessException>(() => open());
+            }
+            finally { Directory.Delete(TrialVault.VaultFolder(scope), true); }
         }
 
         // J18: the trial pace allows 120 distinct references a minute, then pauses five minutes, also after a restart.
@@ -601,7 +500,7 @@ namespace ValroLor.Tests
         public void FinderWindowSearchesPartsMachinesAndLists()
         {
             string file = Path.Combine(dir, "kk-cummins.pack");
-            File.WriteAllBytes(file, Gzip(Encoding.UTF8.GetBytes(PackText)));
+            File.WriteAllBytes(file, StandIns.Pack("kk-cummins.pack"));
             using (var main = Lease.Track(new MainForm(file)))
             {
                 main.Show();

@@ -44,27 +44,6 @@ namespace ValroLor.Tests
             throw new DirectoryNotFoundException("001_ValroLor/data");
         }
 
-        // kk-hs.pack is the maker's licensed download (catalogue server), not in the repository: a small
-        // pack in HsData's format holding the tariffs, lines and rules the suite reads stands in for it.
-        static void HsPack(string file)
-        {
-            var t = new StringBuilder("#TAR\n");
-            string[] tariffs = ("EU:FR,DE,IT,ES TH:TH CA:CA CH:CH,LI BR:BR UY:UY SZ:SZ US:US JP:JP KR:KR AU:AU NZ:NZ MX:MX CL:CL CO:CO "
-                + "PE:PE AR:AR TR:TR GB:GB NO:NO IS:IS IN:IN CN:CN ID:ID MY:MY PH:PH VN:VN SA:SA AE:AE EG:EG").Split(' ');
-            foreach (string x in tariffs)
-                t.Append(x.Split(':')[0] + "\t" + x.Split(':')[1] + "\ten\t10\t2026-01-01\t1\topen\n");
-            t.Append("#HS6\n848330\t\tPaliers lisses\tPlain shaft bearings\n");
-            t.Append("#L\n0\t8483 30 32 10\t848330\tBearing housings\t84 > 8483\tPaliers\tBearings\tkg\t2.7%\n");
-            t.Append("1\t8483.30.90\t848330\tOther bearings\t84 > 8483\tAutres\tOther\tkg\t5%\n");
-            t.Append("#RULE\nbearings\t848330\tmain bearing\npistons\t840999\tpiston ring\n");
-            t.Append("hardware\t731815\tscrew\nfilters\t842123\toil filter\n");
-            using (var gz = new GZipStream(File.Create(file), CompressionMode.Compress))
-            {
-                byte[] b = Encoding.UTF8.GetBytes(t.ToString());
-                gz.Write(b, 0, b.Length);
-            }
-        }
-
         [Fact]
         public void LandedSuitePasses()
         {
@@ -74,7 +53,8 @@ namespace ValroLor.Tests
                 Directory.CreateDirectory(data);
                 foreach (string f in Directory.GetFiles(ShippedData(), "*.tsv"))
                     File.Copy(f, Path.Combine(data, Path.GetFileName(f)));
-                HsPack(Path.Combine(data, "kk-hs.pack"));
+                // kk-hs.pack is the licensed download: as the catalogue stand-in serves it.
+                File.WriteAllBytes(Path.Combine(data, "kk-hs.pack"), StandIns.Pack("kk-hs.pack"));
             },
             // The built-in rate key is one of the program's hidden strings: it is not read back here.
             x => x == "the optional rate key is empty or well-formed; an explicit settings key takes precedence");
