@@ -61,7 +61,7 @@ def hyundai_pack():
             row_count INTEGER, revision_raw TEXT, category_path TEXT);
         CREATE TABLE assemblies(id INTEGER PRIMARY KEY, catalogue_id INTEGER, system TEXT, group_number TEXT, title TEXT,
             first_row INTEGER, row_count INTEGER, assembly_key TEXT, state TEXT, reason TEXT, source_system_code TEXT);
-        CREATE TABLE book_rows(id INTEGER PRIMARY KEY, assembly_id INTEGER, pid INTEGER, position TEXT, position_kind TEXT,
+        CREATE TABLE book_rows(id INTEGER PRIMARY KEY, assembly_id INTEGER, pid INTEGER, position TEXT, position_kind INTEGER,
             quantity TEXT, name TEXT, comment TEXT, raw_number TEXT, flags INTEGER, observation_id TEXT, row_type TEXT,
             source_file TEXT, source_table_index INTEGER, source_row_index INTEGER, position_raw TEXT, qty_raw TEXT,
             description_raw TEXT, annotation_raw TEXT, part_number_flag TEXT, serial_applicability_raw TEXT, note_text TEXT);
@@ -103,7 +103,7 @@ def hyundai_pack():
         for i, r in enumerate(own):
             row_id += 1
             key = r[3].strip().upper()
-            db.execute("INSERT INTO book_rows VALUES(?,?,?,?,'item',?,?,?,?,0,?,'part','hyundai.tsv',?,?,?,?,?,?,'1','',?)",
+            db.execute("INSERT INTO book_rows VALUES(?,?,?,?,0,?,?,?,?,0,?,'part','hyundai.tsv',?,?,?,?,?,?,'1','',?)",
                        (row_id, int(a[1]), parts[key]["pid"], r[2], r[5], r[4], r[6], r[3], "obs-%d" % row_id, int(a[1]), i,
                         r[2], r[5], r[4], r[6], r[6]))
     counts = {t: db.execute("SELECT count(*) FROM " + t).fetchone()[0] for t in ("parts", "catalogues", "assemblies",
