@@ -242,7 +242,8 @@ namespace ValroLor
                         while (true)
                         {
                             CatalogueDownload.PackGuard(pack.Name);
-                            if (SyncEntitled) GuardPaid(pack.Name);
+                            // The trial's own download (kk-hs.pack) is no paid delivery.
+                            if (SyncEntitled && !TrialCatalogue.IsActive) GuardPaid(pack.Name);
                             // Checked before every read, so a cancel that arrives between reads
                             // stops the loop even when no request was aborted.
                             if (cancelled) throw new CatalogueFailure("CANCELLED");
@@ -280,7 +281,7 @@ namespace ValroLor
                 // The checks run once more after the response is closed, so the file is never put
                 // in place after a cancellation or a loss of rights.
                 CatalogueDownload.PackGuard(pack.Name);
-                if (SyncEntitled) GuardPaid(pack.Name);
+                if (SyncEntitled && !TrialCatalogue.IsActive) GuardPaid(pack.Name);
                 Place(temp, dest);
                 placed = true;
             }

@@ -420,9 +420,9 @@ namespace ValroLor.Tests
             }
         }
 
-        // J18: under a trial lease the catalogue offer downloads the trial vault pack; the finder's reader unlocks it
-        // with this PC's own device key (the stand-in wraps the vault key for it), pages its catalogue details and
-        // refuses a damaged pack; paid catalogues stay closed to the trial.
+        // J18: under a trial lease the catalogue offer downloads the trial vault pack and the HS pack; the finder's
+        // reader unlocks the vault with this PC's own device key (the stand-in wraps the vault key for it), pages its
+        // catalogue details and refuses a damaged pack; paid catalogues stay closed to the trial.
         [Fact]
         public void TrialVaultPackOpensUnderTheTrialLeaseAndPagesDetails()
         {
@@ -432,7 +432,8 @@ namespace ValroLor.Tests
             try
             {
                 var offer = new CatalogueDownloader(Path.Combine(dir, "data"), key, device, "tests") { SyncEntitled = true };
-                offer.Install(offer.Offer().Where(p => p.Name == "cummins").ToList(), null);
+                offer.Install(offer.Offer(), null);
+                Assert.True(File.Exists(Path.Combine(dir, "data", "kk-hs.pack")));
                 Func<Data> open = () => new CatalogueDownloader(null, key, device, "tests").OpenVault("cummins", scope);
                 Data d = open();
                 Assert.Equal(6, d.Number.Length);
