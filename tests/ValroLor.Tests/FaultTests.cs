@@ -45,7 +45,7 @@ namespace ValroLor.Tests
         static Window Finder(string name)
         {
             var w = new Window(name, false, () => File.WriteAllBytes(Path.Combine(ImsStore.Override, "kk-cummins.pack"),
-                FinderTests.Gzip(Encoding.UTF8.GetBytes(FinderTests.PackText))));
+                StandIns.Pack("kk-cummins.pack")));
             Pump(() => w.Get<Data>("data") != null || w.Get<bool>("catalogueLoadFailed"), 10000);
             if (w.Get<Data>("data") == null)
             {
@@ -275,7 +275,7 @@ namespace ValroLor.Tests
                     m.Call("OpenShipment", m.SaveOld("SHP-2026-0001"));
                     m.Cur.DestCountry = "FR";
                     string pack = Path.Combine(m.Ws, "kk-hs.pack");
-                    LogisticsSuiteTests.HsPack(pack);
+                    File.WriteAllBytes(pack, StandIns.Pack("kk-hs.pack"));
                     cache.SetValue(null, typeof(HsData).GetMethod("Load", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { pack }));
                     var lines = m.Get<DataGridView>("lcLines");
                     lines.CurrentCell = lines.Rows[0].Cells[0];
