@@ -34,6 +34,10 @@ int GetComboBoxInfo(HWND w, void *info) { return 0; }
 int IsWindowVisible(HWND w) { return 0; }
 int RedrawWindow(HWND w, const RECT *r, void *rgn, unsigned flags) { return 0; }
 int ValidateRect(HWND w, const RECT *r) { return 0; }
+typedef struct { void *hdc; int erase; RECT paint; int restore, incUpdate; unsigned char reserved[32]; } PAINTSTRUCT;
+/* No window to paint: BeginPaint hands back an empty paint area and no device context; EndPaint always succeeds. */
+void *BeginPaint(HWND w, PAINTSTRUCT *ps) { memset(ps, 0, sizeof *ps); return 0; }
+int EndPaint(HWND w, const PAINTSTRUCT *ps) { return 1; }
 int SetWindowPos(HWND w, HWND after, int x, int y, int cx, int cy, unsigned flags) { return 0; }
 int EnumChildWindows(HWND w, void *callback, intptr_t lp) { return 0; }
 HWND WindowFromPoint(POINT p) { return 0; }
