@@ -134,7 +134,7 @@ internal sealed class ShippingLabelForm: Form {
     language = new ComboBox { Name = "shippingLabelLanguage", DropDownStyle = ComboBoxStyle.DropDownList, Left = x, Top = 10, Width = L.Names.Max(n => Wide(n, Font)) + 46, TabIndex = 0 };
     // The list shows each language by its name; the model keeps the code.
     language.Items.AddRange(ShippingLabelModel.Languages
-      .Select(code => L.Names[Array.IndexOf(L.Codes, code)]).ToArray());
+      .Select(code => L.Names[Array.IndexOf(L.Codes, code.ToLowerInvariant())]).ToArray());
     // A language the model lists as unknown falls back to the first entry rather than leaving the
     // list unselected.
     language.SelectedIndex = Math.Max(0, Array.IndexOf(ShippingLabelModel.Languages, labels[0].Language));
