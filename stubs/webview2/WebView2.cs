@@ -118,9 +118,13 @@ namespace Microsoft.Web.WebView2.Core
             filters.Add(new Regex("^" + Regex.Escape(uri).Replace("\\*", ".*").Replace("\\?", ".") + "$", RegexOptions.IgnoreCase));
         }
 
-        public void Navigate(string uri) { ui.Post(delegate { Load(uri); }, null); }
+        public void Navigate(string uri)
+        {
+            Uri address = new Uri(uri);
+            ui.Post(delegate { Load(uri, address); }, null);
+        }
 
-        void Load(string uri)
+        void Load(string uri, Uri address)
         {
             if (owner.IsDisposed) return;
             var starting = new CoreWebView2NavigationStartingEventArgs(uri);
@@ -128,12 +132,16 @@ namespace Microsoft.Web.WebView2.Core
             if (starting.Cancel) { NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs(false)); return; }
             var request = new CoreWebView2WebResourceRequestedEventArgs(uri);
             if (filters.Any(f => f.IsMatch(uri))) WebResourceRequested?.Invoke(this, request);
-            Uri address = new Uri(uri);
-            bool ok = request.Response != null ? request.Response.StatusCode < 400 : !address.IsFile || File.Exists(address.LocalPath);
-            html = !ok ? null : request.Response != null ? (request.Response.Content == null ? "" : new StreamReader(request.Response.Content).ReadToEnd())
-                : address.IsFile ? File.ReadAllText(address.LocalPath) : "";
+            CoreWebView2WebResourceResponse answer = request.Response;
+            try
+            {
+                html = answer != null ? (answer.StatusCode >= 400 ? null : answer.Content == null ? "" : new StreamReader(answer.Content).ReadToEnd())
+                    : address.IsFile ? File.ReadAllText(address.LocalPath) : "";
+            }
+            catch (IOException) { html = null; }
+            catch (UnauthorizedAccessException) { html = null; }
             SourceChanged?.Invoke(uri);
-            NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs(ok));
+            NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs(html != null));
         }
 
         public Task<bool> PrintToPdfAsync(string ResultFilePath, CoreWebView2PrintSettings printSettings = null)
@@ -161,7 +169,6 @@ namespace Microsoft.Web.WebView2.Core
         static bool Print(string page, bool scripts, CoreWebView2PrintSettings settings, string file)
         {
             if (page == null) return false;
-            File.Delete(file);
             string args = "-q --disable-local-file-access --load-error-handling ignore --load-media-error-handling ignore"
                 + (scripts ? "" : " --disable-javascript") + (settings.ShouldPrintBackgrounds ? " --background" : " --no-background")
                 + (settings.ShouldPrintHeaderAndFooter ? " --header-left [title] --header-right [date] --footer-right [page]/[topage]" : "")
@@ -169,6 +176,7 @@ namespace Microsoft.Web.WebView2.Core
             var start = new ProcessStartInfo("wkhtmltopdf", args) { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardError = true };
             try
             {
+                File.Delete(file);
                 using (Process p = Process.Start(start))
                 {
                     p.ErrorDataReceived += delegate { };
@@ -180,6 +188,8 @@ namespace Microsoft.Web.WebView2.Core
                 }
             }
             catch (System.ComponentModel.Win32Exception) { return false; }
+            catch (IOException) { return false; }
+            catch (UnauthorizedAccessException) { return false; }
             return File.Exists(file) && new FileInfo(file).Length > 0;
         }
     }
