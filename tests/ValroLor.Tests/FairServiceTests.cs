@@ -84,7 +84,7 @@ namespace ValroLor.Tests
             };
             timer.Start();
             try { press(); } finally { timer.Dispose(); }
-            Assert.True(done, "the dialog was not shown: " + string.Join(" / ", Quiet.Boxes.Skip(Math.Max(0, Quiet.Boxes.Count - 2))));
+            Assert.True(done, "the dialog was not shown");
         }
 
         [Fact]
@@ -191,10 +191,12 @@ namespace ValroLor.Tests
                     form.Close();
                 }, () =>
                 {
-                    // Quiet mode (a workspace override) reads without showing the review; the user sees it.
+                    // Quiet mode (a workspace override, or a suite's switch) reads without showing the review; the user sees it.
                     string workspace = ImsStore.Override;
+                    bool quiet = Quiet.Forced;
                     ImsStore.Override = null;
-                    try { Window.Press(button); } finally { ImsStore.Override = workspace; }
+                    Quiet.Forced = false;
+                    try { Window.Press(button); } finally { ImsStore.Override = workspace; Quiet.Forced = quiet; }
                 });
                 // The company's own contact page, beside what the directory published for each listed exhibitor.
                 Assert.Contains("sales@acme-filtration.example https://www.acme-filtration.example/contact", found);
