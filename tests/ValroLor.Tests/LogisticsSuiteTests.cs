@@ -14,6 +14,8 @@ namespace ValroLor.Tests
         static void Suite(string name, string report, Func<string, int> run, Action<string> prepare = null, Func<string, bool> known = null)
         {
             string dir = Lease.TempDir(name);
+            // A suite turns the program's quiet switch on for its own run; the tests after it start as they were.
+            bool quiet = Quiet.Forced;
             try
             {
                 if (prepare != null) prepare(dir);
@@ -28,6 +30,7 @@ namespace ValroLor.Tests
             }
             finally
             {
+                Quiet.Forced = quiet;
                 PlanAccess.Revoke();
                 try { Directory.Delete(dir, true); } catch (IOException) { }
             }
