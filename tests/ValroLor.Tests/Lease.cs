@@ -37,6 +37,14 @@ namespace ValroLor.Tests
             return form;
         }
 
+        // Mono's file dialog opens on the folder it last used (~/.mono/mwf_config) and, where that is gone, on the
+        // user's Desktop folder; an account without one stops the dialog on a message box. The tests' dialogs have one.
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void DesktopFolder()
+        {
+            Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory));
+        }
+
         internal static string TempDir(string name)
         {
             string dir = Path.Combine(Path.GetTempPath(), name + "-" + Guid.NewGuid().ToString("N"));
