@@ -11,7 +11,7 @@ namespace ValroLor
     {
         protected override void OnPaint(PaintEventArgs e)
         {
-            PrintDocument document = Document;
+            System.Drawing.Printing.PrintDocument document = Document;
             PrintController own = document == null ? null : document.PrintController;
             if (document != null) document.PrintController = null;
             try { base.OnPaint(e); }

@@ -232,7 +232,7 @@ namespace ValroLor.Tests
         }
 
         // Inventory > Shipping labels > Print: one page per copy, each the label of its item (here as Code 128).
-        [Fact(Skip = "Mono leaves PageSettings.PrintableArea empty, so the window's paper check refuses every printer (paperSmall)")]
+        [Fact]
         public void ShippingLabelsPrintOnePagePerCopy()
         {
             using (var w = new Ws())
