@@ -194,12 +194,11 @@ namespace ValroLor {
       object manager = null;
       // Only a call that returns 0 together with a cost of exactly 1 counts as unmetered. No
       // network, missing COM support or denied access all give false, so automatic download stays
-      // off.
+      // off. Off Windows there is no COM (Mono on x86-64 ends the process when the manager is created), so false.
+      if (Environment.OSVersion.Platform != PlatformID.Win32NT) return false;
       try { if (!NetworkInterface.GetIsNetworkAvailable()) return false; manager = Activator.CreateInstance(Type.GetTypeFromCLSID(new Guid("DCB00C01-570F-4A9B-8D69-199FDBA5723B"), true)); uint cost; return ((INetworkCostManager)manager).GetCost(out cost, IntPtr.Zero) == 0 && cost == 1; }
       catch (COMException) { return false; } catch (InvalidCastException) { return false; } catch (UnauthorizedAccessException) { return false; }
       catch (NetworkInformationException) { return false; } catch (System.Security.SecurityException) { return false; } catch (PlatformNotSupportedException) { return false; }
-      // Mono has no COM: creating the cost manager fails with the constructor's error wrapped.
-      catch (System.Reflection.TargetInvocationException) { return false; }
       finally { if (manager != null && Marshal.IsComObject(manager)) Marshal.ReleaseComObject(manager); }
     }
     [ComImport, Guid("DCB00008-570F-4A9B-8D69-199FDBA5723B"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]

@@ -125,6 +125,19 @@ namespace ValroLor.Tests
             }
         }
 
+        // A second start with automatic download saved: the offer asks the connection's cost, which off Windows has
+        // no COM to answer, so it waits for the user instead of downloading, and the process lives on.
+        [Fact]
+        public void OfferMissingWithAutomaticDownloadSavedWaitsForTheUser()
+        {
+            Lease.Grant();
+            CurrentKey.SetValue(null, "KK1.sub_test1");
+            CatalogueTransfers.Automatic = true;
+            string exe = Path.Combine(dir, "exe");
+            OnWindow<CatalogueDownloadForm>(() => Assert.True(CatalogueDownload.OfferMissing(exe)), f => f.Stage == "ready");
+            Assert.False(Directory.Exists(Path.Combine(exe, "data")) && Directory.GetFiles(Path.Combine(exe, "data"), "*.pack").Length > 0);
+        }
+
         // The footer shows the newest release the update service lists and opens its download page.
         [Fact]
         public void UpdateFooterShowsTheNewestReleaseOfTheService()
