@@ -165,12 +165,13 @@ namespace ValroLor
                                 requests.Items.Add(new ListViewItem(new[] { a.Document, a.Revision.ToString(L.DisplayCulture), a.Status, a.SubmittedBy, a.CreatedUtc, a.Reviewer, a.DecidedUtc, a.Reason }) { Tag = a });
                         }
                         catch (Exception ex) { status.Text += ex.Message + " "; }
-                        try
-                        {
-                            foreach (string[] row in store.History())
-                                history.Items.Add(new ListViewItem(Enumerable.Range(0, 5).Select(i => row.Length > i ? row[i] : "").ToArray()));
-                        }
-                        catch (Exception ex) { status.Text += ex.Message; }
+                        if (PlanAccess.Has("audit") && EmployeeAccess.Has("audit.read"))
+                            try
+                            {
+                                foreach (string[] row in store.History())
+                                    history.Items.Add(new ListViewItem(Enumerable.Range(0, 5).Select(i => row.Length > i ? row[i] : "").ToArray()));
+                            }
+                            catch (Exception ex) { status.Text += ex.Message; }
                     }
                     finally { loading = false; }
                     actions();

@@ -408,6 +408,44 @@ namespace ValroLor.Tests
         }
 
         [Fact]
+        public void ClerkSubmitFromApprovalsWindowShowsNoRefusal()
+        {
+            using (var w = new Window("shell-approvals-clerk"))
+            {
+                var ims = w.Get<ImsStore>("ims");
+                var store = EmployeeAccess.Store;
+                try
+                {
+                    EmployeeAccess.Configure(new EmployeeStore(ims.Folder, () => 15, true));
+                    EmployeeAccess.Bootstrap("boss", "Boss", "Boss-pass-2030!");
+                    EmployeeAccess.Store.Add(EmployeeAccess.ActiveSession, "clerk", "Clerk", "Operator", "Clerk-pass-2030!");
+                    new BusinessApprovalStore(ims).Configure(true);
+                    var item = ims.AddItem("Cummins", "KK1004", "Water pump", "", 0m, 0m, 0m, 0m, "");
+
+                    // A clerk, who may not read the audit history, submits a draft from the window.
+                    EmployeeAccess.Authenticate("clerk", "Clerk-pass-2030!");
+                    var purchases = new PurchaseStore(ims);
+                    var order = purchases.NewOrder();
+                    order.Supplier = "Alpha";
+                    order.Lines.Add(new PurchaseLine { ItemId = item.Id, Quantity = 2m, UnitPrice = 10m });
+                    order = purchases.SaveDraft(order);
+                    typeof(MainForm).GetField("poCurrent", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(w.Main, order);
+                    Modal("businessApprovalsDialog", dialog =>
+                    {
+                        Window.Press(Window.Find<Button>(dialog, "approvalSubmit"));
+                        Assert.Equal("", Window.Find<Label>(dialog, "approvalStatus").Text);
+                        Assert.Equal(1, Window.Find<ListView>(dialog, "approvalRequests").Items.Count);
+                    }, () => w.Press("businessApprovals"));
+                }
+                finally
+                {
+                    try { EmployeeAccess.Logout(); } catch (Exception) { }
+                    EmployeeAccess.Configure(store);
+                }
+            }
+        }
+
+        [Fact]
         public void WindowErrorIsLoggedAndAPendingCrashIsReviewed()
         {
             using (var w = new Window("shell-errors"))
