@@ -242,8 +242,10 @@ namespace ValroLor {
    bool previous=poFilling; poFilling=true;
    try {
     // The format keeps up to 28 decimals without trailing zeros, e.g. 1.2500 becomes "1.25" (or
-    // "1,25" in a comma culture).
-    poFx.Text=quote.Rate.ToString("0.############################",CultureInfo.CurrentCulture);
+    // "1,25" in a comma culture); a rate of exactly three decimals keeps a fourth, e.g. "1.0850",
+    // which ImsStore.ParseNumber would otherwise refuse as a possible thousands separator.
+    poFx.Text=quote.Rate.ToString(decimal.Round(quote.Rate,3)==quote.Rate&&decimal.Round(quote.Rate,2)!=quote.Rate
+     ?"0.0000":"0.############################",CultureInfo.CurrentCulture);
     poFxDate.Value=provider; poFxSource.Text=quote.Source;
    } finally { poFilling=previous; }
    poDirty=true; PurchaseRateLabel(); return true;

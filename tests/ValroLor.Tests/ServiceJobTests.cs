@@ -120,6 +120,35 @@ namespace ValroLor.Tests
             finally { Reset(); }
         }
 
+        [Fact]
+        public void OnlineRateOfThreeDecimalsIsSavedWithThePurchaseOrder()
+        {
+            try
+            {
+                using (var w = new Window("fx-purchase-save"))
+                {
+                    StandIns.Use();
+                    Window.Press(w.Get<Button>("poNew"));
+                    Assert.Equal("DZD", w.Get<PurchaseOrder>("poCurrent").StockCurrency);
+                    w.Get<TextBox>("poCurrency").Text = "EUR";
+                    using (OnModal(f => f is PurchaseOnlineRateForm, f =>
+                    {
+                        Button use = f.Controls.OfType<FlowLayoutPanel>().SelectMany(p => p.Controls.OfType<Button>()).First(b => b.Text == PurchaseText.T("poOnlineUse"));
+                        Until(() => use.Enabled, "online rate");
+                        use.PerformClick();
+                    }))
+                        Window.Press(w.Get<Button>("poOnlineRate"));
+                    // The stand-in's table: 134.27 DZD, 0.9234 EUR per US dollar, so 1 EUR = 145.408 DZD.
+                    int boxes = w.Boxes;
+                    Window.Press(w.Get<Button>("poSave"));
+                    Assert.Equal("", w.BoxesSince(boxes));
+                    var order = w.Get<PurchaseOrder>("poCurrent");
+                    Assert.True(order.Id != "" && order.ExchangeRate == 145.408m, order.Id + " " + order.ExchangeRate);
+                }
+            }
+            finally { Reset(); }
+        }
+
         // An open quotation of one workspace item, saved as the Sales tab saves it.
         static ImsDoc Quotation(ImsStore ims)
         {
