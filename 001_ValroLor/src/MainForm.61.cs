@@ -613,7 +613,8 @@ namespace ValroLor
                     .FirstOrDefault(c => c.Code == (order == null ? "" : order.SupplierCountry));
                 poCurrency.Text = order == null ? "" : order.Currency;
                 poFx.Text = order == null ? "1"
-                    : order.ExchangeRate.ToString("0.############################", CultureInfo.CurrentCulture);
+                    : order.ExchangeRate.ToString(decimal.Round(order.ExchangeRate, 3) == order.ExchangeRate && decimal.Round(order.ExchangeRate, 2) != order.ExchangeRate
+                        ? "0.0000" : "0.############################", CultureInfo.CurrentCulture);
                 poFxSource.Text = order == null ? "" : order.FxSource;
                 poNotes.Text = order == null ? "" : order.Notes;
                 poWarehouse.Items.Clear();

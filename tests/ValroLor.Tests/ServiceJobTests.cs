@@ -144,6 +144,9 @@ namespace ValroLor.Tests
                     Assert.Equal("", w.BoxesSince(boxes));
                     var order = w.Get<PurchaseOrder>("poCurrent");
                     Assert.True(order.Id != "" && order.ExchangeRate == 145.408m, order.Id + " " + order.ExchangeRate);
+                    // The saved order shown again is saved again as it stands.
+                    Window.Press(w.Get<Button>("poSave"));
+                    Assert.Equal("", w.BoxesSince(boxes));
                 }
             }
             finally { Reset(); }
