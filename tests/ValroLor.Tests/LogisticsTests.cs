@@ -253,6 +253,35 @@ namespace ValroLor.Tests
         }
 
         [Fact]
+        public void NewInvoiceCurrencyGetsItsOwnRateNotTheOldPairs()
+        {
+            try
+            {
+                using (var w = new Window("fx-new-pair"))
+                {
+                    StandIns.Use();
+                    string data = LogisticsSuiteTests.ShippedData();
+                    Assert.True(LandedRules.Load(Path.Combine(data, "incoterms2020.tsv")), LandedRules.LoadError);
+                    Currencies.Load(Path.Combine(data, "currencies.tsv"));
+                    w.Call("NewShipment");
+                    w.Get<ComboBox>("lcInvCur").Text = "EUR";
+                    w.Get<ComboBox>("lcRepCur").Text = "DZD";
+                    w.Call("HeaderChanged");
+                    Window.Press(w.Get<Button>("lcRates"));
+                    Assert.Equal(145.408274m, w.Get<Shipment>("lcCur").InvoiceFx.Rate);
+                    // The stand-in's table holds 0.7891 GBP and 134.27 DZD per US dollar.
+                    w.Get<ComboBox>("lcInvCur").Text = "GBP";
+                    w.Call("HeaderChanged");
+                    Window.Press(w.Get<Button>("lcRates"));
+                    var fx = w.Get<Shipment>("lcCur").InvoiceFx;
+                    Assert.True(fx.From == "GBP" && fx.To == "DZD" && fx.Rate == 170.155874m && fx.Source.StartsWith("exchangerate-api.com"),
+                        fx.From + fx.To + fx.Rate + fx.Source);
+                }
+            }
+            finally { LandedFx.EndpointBase = null; }
+        }
+
+        [Fact]
         public void ExpensesAreAddedEditedAndCalculated()
         {
             using (var m = new Main())
