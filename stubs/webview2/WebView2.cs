@@ -4,11 +4,13 @@
 // events in the runtime's order (NavigationStarting, the document's WebResourceRequested, NavigationCompleted) on the
 // UI thread after Navigate returns, and keeps the page's HTML: the answer a WebResourceRequested handler gives, or the
 // file of a file: address (other addresses open without content). The page runs no script and asks for no
-// permission, window or download. PrintToPdfAsync hands that HTML to Debian's `wkhtmltopdf` (package wkhtmltopdf),
-// with local files and, when scripts are off, JavaScript refused; ShowPrintUI prints it on the default printer (`lp`).
+// permission, window or download. The control draws that HTML through Debian's `wkhtmltoimage` (package wkhtmltopdf)
+// and PrintToPdfAsync hands it to `wkhtmltopdf`, both with local files and, when scripts are off, JavaScript refused;
+// ShowPrintUI prints it on the default printer (`lp`). A page without HTML stays blank.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -99,6 +101,7 @@ namespace Microsoft.Web.WebView2.Core
         readonly SynchronizationContext ui;
         readonly List<Regex> filters = new List<Regex>();
         internal Action<string> SourceChanged;
+        internal Action<Image> Drawn;
         string html;
 
         internal CoreWebView2(Control owner, SynchronizationContext ui) { this.owner = owner; this.ui = ui; }
@@ -141,6 +144,13 @@ namespace Microsoft.Web.WebView2.Core
             catch (IOException) { html = null; }
             catch (UnauthorizedAccessException) { html = null; }
             SourceChanged?.Invoke(uri);
+            string page = html;
+            bool scripts = Settings.IsScriptEnabled;
+            Task.Run(() =>
+            {
+                Image image = Draw(page, scripts);
+                ui.Post(delegate { if (owner.IsDisposed || page != html) image?.Dispose(); else Drawn?.Invoke(image); }, null);
+            });
             NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs(html != null));
         }
 
@@ -164,16 +174,33 @@ namespace Microsoft.Web.WebView2.Core
             });
         }
 
-        // wkhtmltopdf reads the page from its input; it exits 1 when a refused resource fails to load, so the
-        // written file tells whether the page was printed.
+        static string Refusals(bool scripts)
+        {
+            return "-q --disable-local-file-access --load-error-handling ignore --load-media-error-handling ignore" + (scripts ? "" : " --disable-javascript");
+        }
+
+        static Image Draw(string page, bool scripts)
+        {
+            if (string.IsNullOrEmpty(page)) return null;
+            string file = Path.Combine(Path.GetTempPath(), "webview2-page-" + Guid.NewGuid().ToString("N") + ".png");
+            try { return Run("wkhtmltoimage", Refusals(scripts) + " -f png - \"" + file + "\"", page, file) ? new Bitmap(new MemoryStream(File.ReadAllBytes(file))) : null; }
+            finally { File.Delete(file); }
+        }
+
         static bool Print(string page, bool scripts, CoreWebView2PrintSettings settings, string file)
         {
             if (page == null) return false;
-            string args = "-q --disable-local-file-access --load-error-handling ignore --load-media-error-handling ignore"
-                + (scripts ? "" : " --disable-javascript") + (settings.ShouldPrintBackgrounds ? " --background" : " --no-background")
+            string args = Refusals(scripts) + (settings.ShouldPrintBackgrounds ? " --background" : " --no-background")
                 + (settings.ShouldPrintHeaderAndFooter ? " --header-left [title] --header-right [date] --footer-right [page]/[topage]" : "")
                 + " - \"" + file + "\"";
-            var start = new ProcessStartInfo("wkhtmltopdf", args) { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardError = true };
+            return Run("wkhtmltopdf", args, page, file);
+        }
+
+        // wkhtmltopdf and wkhtmltoimage read the page from their input; they exit 1 when a refused resource fails to
+        // load, so the written file tells whether the page was made.
+        static bool Run(string tool, string args, string page, string file)
+        {
+            var start = new ProcessStartInfo(tool, args) { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardError = true };
             try
             {
                 File.Delete(file);
@@ -199,10 +226,13 @@ namespace Microsoft.Web.WebView2.WinForms
 {
     using Microsoft.Web.WebView2.Core;
 
-    public class WebView2 : Control
+    public class WebView2 : ScrollableControl
     {
         Task init;
         Uri source;
+        Image page;
+
+        public WebView2() { AutoScroll = true; }
 
         public CoreWebView2CreationProperties CreationProperties { get; set; }
         public bool AllowExternalDrop { get; set; } = true;
@@ -222,8 +252,23 @@ namespace Microsoft.Web.WebView2.WinForms
         {
             if (CreationProperties != null && CreationProperties.UserDataFolder != null) Directory.CreateDirectory(CreationProperties.UserDataFolder);
             await Task.Yield();
-            CoreWebView2 = new CoreWebView2(this, SynchronizationContext.Current) { SourceChanged = uri => source = new Uri(uri) };
+            CoreWebView2 = new CoreWebView2(this, SynchronizationContext.Current) { SourceChanged = uri => source = new Uri(uri), Drawn = Show };
             if (source != null) CoreWebView2.Navigate(source.AbsoluteUri);
+        }
+
+        // The page's image, drawn at its size and scrolled like the runtime's page.
+        void Show(Image image)
+        {
+            page?.Dispose();
+            page = image;
+            AutoScrollMinSize = image?.Size ?? Size.Empty;
+            Invalidate();
+        }
+
+        protected override void OnPaint(PaintEventArgs e)
+        {
+            base.OnPaint(e);
+            if (page != null) e.Graphics.DrawImage(page, AutoScrollPosition.X, AutoScrollPosition.Y, page.Width, page.Height);
         }
     }
 }

@@ -161,7 +161,8 @@ namespace ValroLor.Tests
             }
         }
 
-        // Setup > Edit layout: Preview shows the rendered layout in the window's browser control.
+        // Setup > Edit layout: Preview shows the rendered layout in the window's browser control: the control draws the
+        // page, and the company's name is read off its pixels.
         [Fact]
         public void LayoutPreviewOpensInItsBrowserControl()
         {
@@ -173,6 +174,33 @@ namespace ValroLor.Tests
                 Pump(() => preview.Source != null, 10000);
                 Assert.True(preview.Source != null && preview.Source.IsFile && File.Exists(preview.Source.LocalPath));
                 Assert.Empty(form.Controls.Find("layoutOpenPreview", true));
+                string shot = Path.Combine(w.Dir, "preview.png");
+                Pump(() => Drawn(preview, shot), 30000);
+                Assert.True(Drawn(preview, shot), "the browser control drew nothing");
+                var ocr = new System.Diagnostics.ProcessStartInfo("tesseract", "\"" + shot + "\" stdout") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+                ocr.EnvironmentVariables["OMP_THREAD_LIMIT"] = "1";
+                using (var p = System.Diagnostics.Process.Start(ocr))
+                {
+                    p.BeginErrorReadLine();
+                    string text = p.StandardOutput.ReadToEnd();
+                    p.WaitForExit();
+                    Assert.Contains("SYNTHETIC TEST COMPANY", text.ToUpperInvariant());
+                }
+            }
+        }
+
+        // Saves what the control draws into file; true when it is not one flat colour.
+        static bool Drawn(Control control, string file)
+        {
+            using (var image = new Bitmap(control.Width, control.Height))
+            {
+                control.DrawToBitmap(image, new Rectangle(Point.Empty, image.Size));
+                image.Save(file, System.Drawing.Imaging.ImageFormat.Png);
+                Color first = image.GetPixel(0, 0);
+                for (int y = 0; y < image.Height; y += 8)
+                    for (int x = 0; x < image.Width; x += 8)
+                        if (image.GetPixel(x, y) != first) return true;
+                return false;
             }
         }
 
