@@ -188,7 +188,7 @@ namespace ValroLor
             string[] ids = raw.Where(r => r[5] != "").Select(r => r[5]).Distinct(StringComparer.Ordinal).ToArray();
             if (ids.Length > 0)
             {
-                Dictionary<string, CatalogPart> by = parts.ToDictionary(p => p.Id, StringComparer.Ordinal);
+                Dictionary<string, CatalogPart> by = parts.GroupBy(p => p.Id, StringComparer.Ordinal).ToDictionary(g => g.Key, g => g.First(), StringComparer.Ordinal);
                 string custom = String.Join(",", ids.Select(_ => "?").ToArray());
                 // The five empty literals fill the NSN slots, so Evidence sees blanks at 13 and 14
                 // and adds no NSN line. Evidence whose cat_id is not among the loaded parts is
