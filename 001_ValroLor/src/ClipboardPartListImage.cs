@@ -110,7 +110,7 @@ namespace ValroLor
                 "Clipboard image exceeds the 32 megapixel local processing limit; crop it before copying.");
             Bitmap copy=new Bitmap(image.Width,image.Height,PixelFormat.Format32bppArgb);
             try{using(Graphics graphics=Graphics.FromImage(copy)){graphics.Clear(Color.White);
-                    graphics.DrawImageUnscaled(image,0,0);}return copy;}
+                    graphics.DrawImage(image,new Rectangle(0,0,image.Width,image.Height));}return copy;}
             catch{copy.Dispose();throw;}
         }
         private static InvalidDataException TooLarge(){return new InvalidDataException("Clipboard image exceeds the 64 MiB local processing limit; crop it before copying.");}
