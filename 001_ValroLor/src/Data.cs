@@ -326,7 +326,9 @@ namespace ValroLor
                                 {
                                     long from, to; int applies, replaces, src;
                                     long.TryParse(t[3], out from); long.TryParse(t[4], out to);
-                                    int.TryParse(t[5], out applies); int.TryParse(t[6], out replaces); int.TryParse(t[9], out src);
+                                    if (!int.TryParse(t[5], out applies)) { applies = -1; }
+                                    if (!int.TryParse(t[6], out replaces)) { replaces = -1; }
+                                    int.TryParse(t[9], out src);
                                     d.EsnRules.Add(new EsnRule { Family = t[0], Models = t[1], Plant = t[2], From = from, To = to,
                                         Applies = applies, Replaces = replaces, Role = t[7], Text = t[8], Src = src, Page = t[10] });
                                 }

@@ -122,6 +122,16 @@ namespace ValroLor.Tests
             Assert.True(Data.Match(d.Name[1], new[] { "filtre" }, d.TranslateQuery("filtre", out english)));
         }
 
+        // J2: an ESN rule whose applying part is blank marks no part as fitting the plate's ESN.
+        [Fact]
+        public void EsnRuleWithoutAPartMarksNoPart()
+        {
+            var d = Pack("#ESNR 1\nM11\t\t\t10000000\t20000000\t\t\t\tService bulletin\t0\t\n");
+            Machine m = d.Machines.Single();
+            var plate = d.MachineParts(m, d.Family[m.Family], new Data.Plate { Esn = "12345678" }).ToDictionary(r => r.Part);
+            Assert.Equal(Data.FitVerified, plate[0].Fit);
+        }
+
         // J3: a pasted list line finds its part; footers and unknown numbers find none.
         [Fact]
         public void PastedListLinesFindTheirParts()
