@@ -291,6 +291,10 @@ namespace ValroLor
         {
             if (control == null || disposed || !excluded.Add(control)) return;
             control.Disposed += delegate { excluded.Remove(control); };
+            // A control captured before its exclusion is released with its subtree and gets its
+            // original look back.
+            foreach (State state in order.ToArray())
+                if (state.Control == control || control.Contains(state.Control)) { Removed(state.Control, EventArgs.Empty); if (!state.Control.IsDisposed) state.Restore(); }
         }
 
         private void Added(object sender, System.Windows.Forms.ControlEventArgs args)
