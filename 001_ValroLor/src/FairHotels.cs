@@ -1327,11 +1327,13 @@ internal void RefreshAccess(){
  UpdateQuoteClock();
  RecentBookingsButton.Enabled=editable&&!busy;
  recentStatusButton.Enabled=allowed&&CanBrowseRecent;
- CancelBookingButton.Visible=allowed&&managementToken.Length>0&&bookingStatus!=null&&bookingStatus.CancellationAvailable;
- CancelBookingButton.Enabled=CancelBookingButton.Visible&&!cancellationBusy&&!statusBusy;
- confirmCancellation.Visible=CancelBookingButton.Visible&&cancellationQuote!=null&&cancellationQuote.CanCancel;
+ bool canCancel=allowed&&managementToken.Length>0&&bookingStatus!=null&&bookingStatus.CancellationAvailable;
+ CancelBookingButton.Visible=canCancel;
+ CancelBookingButton.Enabled=canCancel&&!cancellationBusy&&!statusBusy;
+ bool canConfirm=canCancel&&cancellationQuote!=null&&cancellationQuote.CanCancel;
+ confirmCancellation.Visible=canConfirm;
  // Confirming a cancellation stays possible only while the reviewed quote is still valid.
- confirmCancellation.Enabled=confirmCancellation.Visible&&!cancellationBusy&&!statusBusy&&cancellationQuote.Remaining(DateTime.UtcNow)>TimeSpan.Zero;
+ confirmCancellation.Enabled=canConfirm&&!cancellationBusy&&!statusBusy&&cancellationQuote.Remaining(DateTime.UtcNow)>TimeSpan.Zero;
  RefreshStatusButton.Enabled=allowed&&bookingToken.Length>0&&!statusBusy&&!cancellationBusy;
  ResumePaymentButton.Enabled=allowed&&!checkoutInFlight&&bookingStatus!=null&&bookingStatus.Status=="awaiting_payment"&&FairHotels.SafePaymentUrl(checkoutUrl);
  NewStayButton.Enabled=allowed&&ReservationResolved;
@@ -1560,7 +1562,7 @@ void RequestQuote(string searchId,FairHotelOffer offer,bool preserveGuests){
   var next=(FairHotelQuote)value;
   // The quote must return exactly the searched occupancy and dates. Any difference is treated as a
   // bad response.
-  if(searchedStay==null||next.RoomPlan.Sum(r=>r.Adults)!=searchedStay.Adults||next.RoomPlan.Count!=searchedStay.Rooms||!next.RoomPlan.SelectMany(r=>r.ChildrenAges).OrderBy(a=>a).SequenceEqual(searchedStay.ChildrenAges.OrderBy(a=>a))||next.CheckIn!=searchedStay.CheckIn.ToString("yyyy-MM-dd")||next.CheckOut!=searchedStay.CheckOut.ToString("yyyy-MM-dd"))throw new FormatException(L.T("hotelBadResponse"));
+  if(searchedStay==null||next.RoomPlan.Sum(r=>r.Adults)!=searchedStay.Adults||next.RoomPlan.Count!=searchedStay.Rooms||!next.RoomPlan.SelectMany(r=>r.ChildrenAges).OrderBy(a=>a).SequenceEqual(searchedStay.ChildrenAges.OrderBy(a=>a))||next.CheckIn!=searchedStay.CheckIn.ToString("yyyy-MM-dd",CultureInfo.InvariantCulture)||next.CheckOut!=searchedStay.CheckOut.ToString("yyyy-MM-dd",CultureInfo.InvariantCulture))throw new FormatException(L.T("hotelBadResponse"));
   if(preserveGuests){
    // On a recheck, each room must keep its adults and children ages in the same order, because the
    // guest rows are bound to those rooms.

@@ -254,6 +254,31 @@ namespace ValroLor.Tests
             }
         }
 
+        // A Buddhist-calendar desktop still takes the quote for the searched dates.
+        [Fact]
+        public void HotelQuoteIsTakenUnderABuddhistCalendar()
+        {
+            var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            using (var w = Open("fair-hotel-th"))
+                try
+                {
+                    Pick(w, "agritechnica-2027");
+                    Window.Press(w.Get<Button>("fairHotelButton"));
+                    w.Pump();
+                    var view = w.Get<FairHotelsView>("fairHotelsView");
+                    view.Nationality.Text = "BR"; view.Adults.Value = 1; view.Rooms.Value = 1;
+                    Window.Press(view.SearchButton);
+                    Until(w, () => view.Hotels.Items.Count > 0);
+                    System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("th-TH");
+                    view.Hotels.Items[1].Selected = true;
+                    Window.Press(view.ContinueButton);
+                    var guests = (IEnumerable)typeof(FairHotelsView).GetField("guestInputs", Any).GetValue(view);
+                    Until(w, () => guests.Cast<object>().Any() || view.Status.Text == L.T("hotelBadResponse"));
+                    Assert.NotEmpty(guests.Cast<object>());
+                }
+                finally { System.Threading.Thread.CurrentThread.CurrentCulture = culture; }
+        }
+
         // What is not a list of offers is no result: a repeated hotel, a price without currency, a page.
         [Fact]
         public void HotelAnswersThatAreNoResultsAreRefused()
