@@ -204,7 +204,7 @@ static bool RobotMatch(string path,string pattern)
  {
   // If the pattern runs out while path characters remain, the rule is a prefix match unless it
   // ended in '$'.
-  if(q==pattern.Length)return!anchored;
+  if(q==pattern.Length){if(!anchored)return true;if(star<0)return false;q=star+1;p=++mark;continue;}
   if(pattern[q]=='*'){star=q++;mark=p;}
   else if(pattern[q]==path[p]){q++;p++;}
   else if(star>=0){q=star+1;p=++mark;}
