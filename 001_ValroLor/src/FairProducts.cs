@@ -121,22 +121,22 @@ namespace ValroLor
             if (direct.Count > 0) return direct;
 
             var ids = new List<string>();
-            var consumed = new List<string>();
+            string remaining = " " + words + " ";
             // Aliases are tried longest first. This way a longer phrase claims its words before
             // any shorter alias that it contains.
             foreach (var entry in Vocabulary.SelectMany(c => c.Aliases.Select(a =>
                         new { Category = c.Id, Alias = Normalize(a) }))
                         .OrderByDescending(a => a.Alias.Length))
             {
-                // An alias that lies inside an alias already matched is not counted again. For
+                // Words already claimed by a matched alias are not counted again. For
                 // example, "piston ring" yields only "piston_rings", not "pistons" as well.
-                if ((" " + words + " ").Contains(" " + entry.Alias + " ") &&
-                    !consumed.Any(a => (" " + a + " ").Contains(" " + entry.Alias + " ")))
+                if (remaining.Contains(" " + entry.Alias + " "))
                 {
+                    while (remaining.Contains(" " + entry.Alias + " "))
+                        remaining = remaining.Replace(" " + entry.Alias + " ", " | ");
                     // Several aliases of one category add its ID once, and IDs keep first-match
                     // order.
                     if (!ids.Contains(entry.Category)) ids.Add(entry.Category);
-                    consumed.Add(entry.Alias);
                 }
             }
             return ids;
