@@ -610,7 +610,7 @@ WHERE x.attendance='listed'";
             sql += " ORDER BY e.start_date,e.fair,x.name,x.hall,x.stand,x.id";
             var editions = Editions().ToDictionary(e=>e.Id,StringComparer.Ordinal);
             var results = new List<FairResult>();
-            // Legacy files cannot filter by products in SQL. They read a single page of 250 and
+            // Legacy files cannot filter by products in SQL. They read pages of 250 and
             // filter in memory.
             int batch = legacySchema ? 250 : query.Limit;
             for (int offset = 0; results.Count < query.Limit; offset += batch) {
@@ -623,7 +623,7 @@ WHERE x.attendance='listed'";
                 for (int index=0;index<rows.Count && results.Count<query.Limit;index++) { FairExhibitor row=rows[index]; if (legacySchema && !FairProducts.Matches(row,query)) { if (S(query.Text).Length==0 || editions[row.EditionId].Fair.IndexOf(query.Text,StringComparison.OrdinalIgnoreCase)<0) continue; FairSearchQuery compatibility=new FairSearchQuery{Brands=query.Brands,Country=query.Country,Category=query.Category,SupplierRole=query.SupplierRole,EvidenceScope=query.EvidenceScope,IncludePossible=query.IncludePossible,AllBrands=query.AllBrands}; if (!FairProducts.Matches(row,compatibility)) continue; } results.Add(new FairResult{Exhibitor=row,Edition=editions[row.EditionId],Shortlisted=page[index][19]=="1",Matches=row.Brands.Where(c=>(brands.Count==0||brands.Contains(BrandKey(c.Brand)))&&(query.IncludePossible||c.Relation!="possible")).ToList()}); }
                 // A short page means the end of the results. Otherwise the next offset is fetched
                 // until the limit is reached.
-                if (legacySchema || page.Count<batch) break;
+                if (page.Count<batch) break;
             }
             GuardRead(); return results; }
         public void SetShortlist(string recordId,bool selected)
