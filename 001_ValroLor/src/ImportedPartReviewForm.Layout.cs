@@ -284,7 +284,7 @@ namespace ValroLor
             {
                 bool strays = Foldable(row); if (strays) any = true;
                 strays = strays && hide;
-                if (row.Visible == strays) continue;
+                if (row.Visible != strays) continue;
                 // The current cell is cleared before its row is hidden, because the grid refuses
                 // to hide the current row.
                 if (strays && grid.CurrentRow == row) grid.CurrentCell = null;

@@ -312,6 +312,25 @@ namespace ValroLor.Tests
             }
         }
 
+        // A picture's lines go to review with the lines that carry no number folded away.
+        [Fact]
+        public void PictureReviewFoldsTheLinesWithoutANumber()
+        {
+            using (var w = new Window("review-fold"))
+            {
+                var doc = new ImportedPartDocument();
+                doc.Lines.Add(new ImportedPartLine { SourceLineId = "l1", Row = 1, Reference = "3978818", Description = "BEARING", OriginalText = "3978818 BEARING" });
+                doc.Lines.Add(new ImportedPartLine { SourceLineId = "l2", Row = 2, OriginalText = "Page 1", Included = false });
+                bool[] shown = null;
+                ShellTests.Modal("ImportedPartReviewForm", review =>
+                {
+                    System.Windows.Forms.Application.DoEvents();
+                    shown = ((System.Windows.Forms.DataGridView)ShellTests.Private(review, "grid")).Rows.Cast<System.Windows.Forms.DataGridViewRow>().Select(r => r.Visible).ToArray();
+                }, () => w.Call("ReviewImportedDocument", doc, null, false, true));
+                Assert.Equal(new[] { true, false }, shown);
+            }
+        }
+
         [Fact]
         public void ManufacturerQuoteOfTheSelectedItemsBecomesASalesQuotation()
         {
