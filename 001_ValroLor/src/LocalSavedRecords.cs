@@ -329,6 +329,7 @@ namespace ValroLor {
                 foreach (KeyValuePair<string, Dictionary<string, object>> version in QuoteVersions(json, local)) {
                     Dictionary<string, object> quote = version.Value;
                     string id = key + "/" + version.Key;
+                    if (recordId != null && recordId != id) continue;
                     if (!lines) {
                         yield return Row(id, quote,
                             "reference", "revision", "company", "currency", "validUntil", "deliveryTerms", "notes");
