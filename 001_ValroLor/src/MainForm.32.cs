@@ -243,7 +243,7 @@ public partial class MainForm : Form {
     string make = makeKeys[makeBox.SelectedIndex];
     filling = true;
     string keep = typeBox.SelectedIndex >= 0 && typeBox.SelectedIndex < typeKeys.Count ? typeKeys[typeBox.SelectedIndex] : null;
-    var types = data.Machines.Where(m => m.Make == make)
+    var types = data.Machines.Where(m => (m.Make ?? "").ToUpperInvariant() == (make ?? "").ToUpperInvariant())
       .GroupBy(m => m.Type ?? "").Select(g => new { T = g.Key, N = g.Select(m => m.ModelFamily).Distinct().Count() })
       .OrderByDescending(g => g.N).ToList();
     // Key "*" at index 0 is the all-types entry, matching the first item added below; its count is
@@ -261,7 +261,7 @@ public partial class MainForm : Form {
   private void FillModels() {
     if (makeBox.SelectedIndex < 0 || typeBox.SelectedIndex < 0) return;
     string make = makeKeys[makeBox.SelectedIndex], type = typeKeys[typeBox.SelectedIndex];
-    var fams = data.Machines.Where(m => m.Make == make && (type == "*" || (m.Type ?? "") == type))
+    var fams = data.Machines.Where(m => (m.Make ?? "").ToUpperInvariant() == (make ?? "").ToUpperInvariant() && (type == "*" || (m.Type ?? "") == type))
       .Select(m => m.ModelFamily).Distinct().OrderBy(f => f, new NaturalOrder()).ToList();
     filling = true;
     // Clearing the text under filling keeps the change handlers from showing variants for a stale
@@ -288,7 +288,7 @@ public partial class MainForm : Form {
   // Lists the engine variants of a model family, limited to the chosen make.
   private void ShowVariants(string family, bool autoPick) {
     string fam = family, mk = makeBox.SelectedIndex >= 0 ? makeKeys[makeBox.SelectedIndex] : null;
-    engHits = data.Machines.Where(m => m.ModelFamily == fam && (mk == null || m.Make == mk))
+    engHits = data.Machines.Where(m => m.ModelFamily == fam && (mk == null || (m.Make ?? "").ToUpperInvariant() == mk.ToUpperInvariant()))
       .OrderBy(m => m.Models.Length == 0 ? 1 : 0).ThenBy(m => m.EngineLabel, new NaturalOrder()).ToList();
     FillEngines(autoPick);
   }

@@ -28,7 +28,7 @@ namespace ValroLor
             Machine m = data.Machines.FirstOrDefault(z => Data.Clean(z.Model).Contains(Data.Clean(ShotMachine)) && z.Family != "");
             if (m != null)
             {
-                makeBox.SelectedIndex = makeKeys.IndexOf(m.Make);
+                makeBox.SelectedIndex = makeKeys.FindIndex(k => string.Equals(k, m.Make, StringComparison.OrdinalIgnoreCase));
                 typeBox.SelectedIndex = Math.Max(0, typeKeys.IndexOf(m.Type ?? ""));
                 int mi = modelBox.Items.IndexOf(m.ModelFamily); if (mi >= 0) modelBox.SelectedIndex = mi;
             }
@@ -44,7 +44,7 @@ namespace ValroLor
             Machine e = data.Machines.FirstOrDefault(z => z.Family.StartsWith("K19") && z.Models.Any(x => x.Tok == "QSK19") && z.Type != "");
             if (e != null)
             {
-                makeBox.SelectedIndex = makeKeys.IndexOf(e.Make);
+                makeBox.SelectedIndex = makeKeys.FindIndex(k => string.Equals(k, e.Make, StringComparison.OrdinalIgnoreCase));
                 typeBox.SelectedIndex = Math.Max(0, typeKeys.IndexOf(e.Type ?? ""));
                 int mi = modelBox.Items.IndexOf(e.ModelFamily); if (mi >= 0) modelBox.SelectedIndex = mi;
                 int p = engHits.IndexOf(e); if (p >= 0) engList.Items[p].Selected = true;

@@ -132,6 +132,20 @@ namespace ValroLor.Tests
             Assert.Equal(Data.FitVerified, plate[0].Fit);
         }
 
+        // J2: a make spelt two ways is one entry on the machine tab, and choosing it lists the models of both spellings.
+        [Fact]
+        public void MakeSpeltTwoWaysListsTheModelsOfBoth()
+        {
+            using (var w = new Window("finder-makes"))
+            {
+                typeof(MainForm).GetField("pendingFinderData", BindingFlags.NonPublic | BindingFlags.Instance)
+                    .SetValue(w.Main, Pack("#MACH 1\nKOMATSU\tPC450\tExcavator\t2006\t2011\tverified\t\tCummins M11\tM11\tTier 3\tPC450\tM11|10.8|E\n"));
+                w.Call("PublishFinderCatalogue");
+                w.Get<ComboBox>("makeBox").SelectedIndex = 0;
+                Assert.Equal(2, w.Get<ComboBox>("modelBox").Items.Count);
+            }
+        }
+
         // J3: a pasted list line finds its part; footers and unknown numbers find none.
         [Fact]
         public void PastedListLinesFindTheirParts()
