@@ -19,6 +19,7 @@ namespace ValroLor {
         bool changed=SdText(sdBuyer,"id")!=SdText(e,"id");
         // Unsent drafts are reloaded only when a different request is shown or the payload carries
         // them, so refreshing the same request keeps drafts typed since the last load.
+        if(!changed && sdMessageInvite!="")sdBuyerUnsent[sdMessageInvite]=sdBuyerMessage.Text;
         if(changed || e.ContainsKey("_unsentMessages"))sdBuyerUnsent=new Dictionary<string,object>(SdObj(e,"_unsentMessages"));
         // Resetting the tracked invitation before the grid is rebuilt stops SdBuyerMessages from
         // saving the old message box text under the previous invitation's id.
