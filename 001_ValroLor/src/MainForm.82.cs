@@ -707,6 +707,7 @@ namespace ValroLor
                             ims.TransferWarehouse(operation,
                                 int.Parse(itemChoice.Id, CultureInfo.InvariantCulture),
                                 amount, fromChoice.Id, toChoice.Id, note.Text);
+                            lastPayload = "";
                             status.Text = WarehouseText.T("whTransferred");
                             AfterStockChange();
                             // Site lists and the main form combos are rebuilt after a transfer,

@@ -658,6 +658,27 @@ namespace ValroLor.Tests
         }
 
         [Fact]
+        public void TwoEqualTransfersFromTheWarehouseDialogBothMove()
+        {
+            using (var w = new Window("wh-transfer"))
+            {
+                var ims = w.Get<ImsStore>("ims");
+                var a = ims.AddItem("Cummins", "3978818", "BEARING,MAIN", "A-12", 5200, 5, 20, 3000, "", true, "main", "");
+                var depot = ims.CreateWarehouse("Depot Oran");
+                ShellTests.Modal(WarehouseText.T("whTitle"), dialog =>
+                {
+                    // The amount row: quantity, note and the transfer button; from/to/item keep their defaults (main, depot, the item).
+                    var row = dialog.Controls.Find("warehouseBody", true)[0].Controls[4].Controls;
+                    var boxes = row.OfType<System.Windows.Forms.TextBox>().ToList();
+                    boxes[0].Text = "4"; boxes[1].Text = "to depot";
+                    var move = row.OfType<System.Windows.Forms.Button>().Single();
+                    Window.Press(move); Window.Press(move);
+                }, () => Window.Press(w.Get<System.Windows.Forms.Button>("whManageButton")));
+                Assert.Equal(8, ims.WarehouseQuantity(a.Id, depot.Id));
+            }
+        }
+
+        [Fact]
         public void PhoneStocktakeCountIsAppliedOnce()
         {
             using (var w = new Ws())
