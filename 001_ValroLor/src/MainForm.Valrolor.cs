@@ -788,7 +788,7 @@ namespace ValroLor {
         /// </summary>
         private static readonly HashSet<string> TwoDigitCallingCodes = new HashSet<string>(new[] {
             "54", "55", "57", "58", "60", "61", "62", "63", "64", "65", "66",
-            "75", "91", "92", "93", "94", "95", "98", "99"
+            "91", "92", "93", "94", "95", "98"
         });
 
         internal static Func<Dictionary<string, object>, Dictionary<string, object>> RfqSupplierDeskBuyer;
