@@ -25,7 +25,7 @@ namespace ValroLor
             // Drops api_key, apikey, api-key, key, authorization and access_token query
             // parameters, case-insensitively. The value ends at an ampersand, whitespace, quote or
             // angle bracket.
-            value = Regex.Replace(value ?? "", @"(?i)([?&])(?:api[_-]?key|key|authorization|access_token)=[^&\s""<>]*(&?)",
+            value = Regex.Replace(value ?? "", @"(?i)(?:([?&])|(?<=[?&]))(?:api[_-]?key|key|authorization|access_token)=[^&\s""<>]*(&?)",
                 match => match.Groups[2].Value.Length == 0 ? "" : match.Groups[1].Value);
             // The extra evidence filtering runs on text that already has key parameters removed.
             return OpportunityUsHttp.SafeEvidence(value, "");

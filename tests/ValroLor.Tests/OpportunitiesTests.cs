@@ -332,6 +332,16 @@ namespace ValroLor.Tests
             Assert.Equal("Prefeitura Exportada", tenders.Rows[1][1]);
         }
 
+        // A second key parameter after the first is dropped from the exported source address too.
+        [Fact]
+        public void ExportDropsASecondKeyParameter()
+        {
+            var notice = PncpClient.ParseNotice("{\"numeroControlePNCP\":\"12345678000190-1-000042/2025\",\"orgaoEntidade\":{\"cnpj\":\"12345678000190\",\"razaoSocial\":\"Prefeitura\"},\"objetoCompra\":\"Filtros\"}", false);
+            notice.SourceUrl = "https://pncp.gov.br/app/editais?key=A1&authorization=SECRET9&x=1";
+            var tenders = Sheets(OpportunityExport.Build(new List<OpportunityNotice> { notice }, new OpportunityProfile { Name = "Seller" }, null, null)).Single(x => x.Name == "Tenders");
+            Assert.DoesNotContain("SECRET9", string.Join("|", tenders.Rows[1]));
+        }
+
         // The workbook read back through the program's own xlsx reader.
         internal static List<Xlsx.Sheet> Sheets(byte[] xlsx)
         {
