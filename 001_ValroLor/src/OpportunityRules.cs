@@ -416,9 +416,9 @@ namespace ValroLor
         {
             // Contact details often look like part numbers; the text before a contact
             // label is assessed on its own.
-            if (Negated(text)) return;
             foreach (string requirementText in Regex.Split(S(text), @"[;\r\n]+"))
             {
+                if (Negated(requirementText)) continue;
                 Match contact = Regex.Match(requirementText, @"\b(contact|contato|telephone|téléphone|telefone|telefon|telefono|responsavel|interlocuteur|interlocutrice|kontaktperson|ansprechpartner(?:in)?|persona\s+de\s+contacto|personne\s+[aà]\s+contacter)\b", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
                 // Only the text before the first contact label is kept. A clause that starts with
                 // a label contributes nothing.
