@@ -271,8 +271,8 @@ namespace ValroLor
                 if (placed.Count == 0)
                 {
                     // Once the payload is reached, no later wall can take the first piece either,
-                    // so the pass stops.
-                    if (pk.Kg + b0.Kg > box.Payload) break;
+                    // so it is put aside and lighter pieces may still load.
+                    if (pk.Kg + b0.Kg > box.Payload) { plan.Left.Add(b0); work.RemoveAt(0); continue; }
                     if (pk.CapFails > nbefore)
                     {
                         // When the floor cap refused the piece, skip ahead to the first x where it

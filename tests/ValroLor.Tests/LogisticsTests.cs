@@ -714,5 +714,25 @@ namespace ValroLor.Tests
                 Directory.Delete(dir, true);
             }
         }
+
+        [Fact]
+        public void CrateOverThePayloadLeavesOnlyItselfBehind()
+        {
+            Lease.Grant();
+            try
+            {
+                // Three 10 t crates and a long light case: the third crate would break the 40HC's
+                // payload, the case still fits behind the first two.
+                PalSettings st = new PalSettings();
+                PalBox box = PalBoxes.Get("40HC");
+                box.PerMetre = st.PerMetre(box);
+                var units = new List<PalUnit>();
+                for (int i = 0; i < 3; i++) units.Add(new PalUnit { Key = "C" + i, L = 3600, W = 2000, H = 1000, Kg = 10000, Ord = i });
+                units.Add(new PalUnit { Key = "TUBE", L = 4000, W = 500, H = 500, Kg = 50, NoStack = true, Ord = 3 });
+                PalOutcome o = PalEngine.Run(units, new List<PalBox> { box }, st, null, false, false);
+                Assert.Equal(new[] { "C2" }, o.Left.Select(u => u.Key).ToArray());
+            }
+            finally { PlanAccess.Revoke(); }
+        }
     }
 }
