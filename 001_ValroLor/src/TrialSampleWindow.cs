@@ -305,6 +305,7 @@ namespace ValroLor
             FlowLayoutPanel linesBar = new FlowLayoutPanel { AutoSize = true };
             linesBar.Controls.Add(ButtonFor("add", delegate
             {
+                if (part.SelectedItem == null) return;
                 ImsItem it = ((KeyValuePair<string, ImsItem>)part.SelectedItem).Value;
                 // Adding the same part twice gives two separate lines; nothing merges them.
                 lines.Add(new KeyValuePair<int, decimal>(it.Id, qty.Value));
