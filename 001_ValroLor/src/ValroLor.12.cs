@@ -171,8 +171,13 @@ namespace ValroLor
             // each, and only when no count was written at all
             if (order.Count == 0 && s45 == "")
             {
+                var seen = new HashSet<string>();
                 foreach (Match m in BoxNo.Matches(t))
                 {
+                    if (!seen.Add(Regex.Replace(m.Value, @"[\s\-]", "")))
+                    {
+                        continue;
+                    }
                     int from = Math.Max(0, m.Index - 30);
                     int to = Math.Min(t.Length, m.Index + m.Length + 30);
                     // from + w.Index turns the window offset back into a position in t, so

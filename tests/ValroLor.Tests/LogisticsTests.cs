@@ -734,5 +734,26 @@ namespace ValroLor.Tests
             }
             finally { PlanAccess.Revoke(); }
         }
+
+        [Fact]
+        public void ContainerNumberWrittenTwiceIsOneBox()
+        {
+            string dir = Lease.TempDir("blsizes");
+            try
+            {
+                Lease.Grant();
+                string bl = Path.Combine(dir, "BL.txt");
+                File.WriteAllText(bl, "BILL OF LADING\nContainer CSQU 305438 3 40HC\nMarks and numbers: CSQU3054383 / 40HC / SEAL 123456\n");
+                string folder = Path.Combine(Dossiers.Root(dir), "Shanghai Bearings");
+                Dossiers.Add(folder, bl, "bl", "");
+                PalBlInfo info = PalBl.Read(folder, Dossiers.List(folder), new PalList()).Single();
+                Assert.Equal(new[] { new KeyValuePair<string, int>("40HC", 1) }, info.Sizes.ToArray());
+            }
+            finally
+            {
+                PlanAccess.Revoke();
+                Directory.Delete(dir, true);
+            }
+        }
     }
 }
