@@ -33,7 +33,7 @@ internal static class CompanyInvoiceLayoutAnalysis
   public static void Infer(CompanyInvoiceProposal p)
   {
     Regex partyRx = new Regex(@"^\s*(supplier|seller|exporter|from|fournisseur|vendeur|émetteur|customer|client|buyer|bill\s*to|sold\s*to|acheteur)\s*[:\-]?\s*(.*)$", RegexOptions.IgnoreCase);
-    Regex fieldRx = new Regex(@"^\s*(NIF|NIS|RC|AI|VAT|VAT\s*(?:number|no)|Tax\s*(?:ID|number)|Article d.imposition|Email|E-mail|Phone|Telephone|Téléphone|Tel|Address|Adresse|Activity|Activité|Capital|RIB|IBAN|Bank|Banque)\s*[:#\-]?\s+(.+)$", RegexOptions.IgnoreCase);
+    Regex fieldRx = new Regex(@"^\s*(NIF|NIS|RC|AI|VAT\s*(?:number|no)|VAT|Tax\s*(?:ID|number)|Article d.imposition|Email|E-mail|Phone|Telephone|Téléphone|Tel|Address|Adresse|Activity|Activité|Capital|RIB|IBAN|Bank|Banque)\s*[:#\-]?\s+(.+)$", RegexOptions.IgnoreCase);
     // Maps each source line that starts a party block to that party. The second pass uses it both
     // to skip those lines and as the set of possible owners.
     var ignores = new Dictionary<CompanySourceText, CompanyInvoiceParty>(); var all = p.Pages.SelectMany(x => x.Text).ToList();

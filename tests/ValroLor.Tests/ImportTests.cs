@@ -386,6 +386,20 @@ namespace ValroLor.Tests
         }
 
         [Fact]
+        public void InvoiceSampleVatNumberKeepsOnlyTheNumber()
+        {
+            string dir = Lease.TempDir("import-vat");
+            try
+            {
+                string txt = Path.Combine(dir, "sample.txt");
+                File.WriteAllLines(txt, new[] { "Supplier: ACME PARTS SARL", "VAT number: FR12345678901" });
+                using (CompanyInvoiceProposal p = CompanyInvoiceImport.Read(txt))
+                    Assert.Contains(p.Parties[0].Fields, f => f.Key == "vat" && f.Value == "FR12345678901");
+            }
+            finally { Directory.Delete(dir, true); }
+        }
+
+        [Fact]
         public void PackingListsFromTextAndPdf()
         {
             string dir = Lease.TempDir("import-pal");
