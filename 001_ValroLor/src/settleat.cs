@@ -271,7 +271,7 @@ public static class Accounts
         List<AccountState> r = new List<AccountState>();
         foreach (ImsCustomer c in ims.Customers.Values.OrderBy(c => c.Id)) r.Add(Compute(ims, x, c.Id, c.Name, Get(x.Docs, c.Id), today));
         // Invoices under a name no customer carries are one account per name.
-        foreach (KeyValuePair<string, List<ImsDoc>> nl in x.Nameless) r.Add(Compute(ims, x, 0, nl.Value[0].CustName.Trim(), nl.Value, today));
+        foreach (KeyValuePair<string, List<ImsDoc>> nl in x.Nameless) r.Add(Compute(ims, x, 0, (nl.Value[0].CustName ?? "").Trim(), nl.Value, today));
         // A payment against an id the books do not hold — one entered against a deleted
         // customer — is still money that came in, and still has to be somewhere.
         foreach (int k in x.Rows.Keys.Where(k => k > 0 && !ims.Customers.ContainsKey(k)).OrderBy(k => k))
@@ -434,7 +434,7 @@ public static class Accounts
         { int i = part.LastIndexOf(':'); if (i <= 0) continue;
           // An amount with a sign or thousands separators, or one that is zero or less, is
           // dropped.
-          decimal v; if (!decimal.TryParse(part.Substring(i + 1), System.Globalization.NumberStyles.AllowDecimalPoint, IC, out v) || v <= 0) continue;
+          decimal v; if (!decimal.TryParse(part.Substring(i + 1).Trim(), System.Globalization.NumberStyles.AllowDecimalPoint, IC, out v) || v <= 0) continue;
           r.Add(new KeyValuePair<string, decimal>(part.Substring(0, i).Trim(), v));
         }
         return r;
