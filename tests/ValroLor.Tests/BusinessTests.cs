@@ -312,6 +312,25 @@ namespace ValroLor.Tests
             }
         }
 
+        // A picture's lines go to review with the lines that carry no number folded away.
+        [Fact]
+        public void PictureReviewFoldsTheLinesWithoutANumber()
+        {
+            using (var w = new Window("review-fold"))
+            {
+                var doc = new ImportedPartDocument();
+                doc.Lines.Add(new ImportedPartLine { SourceLineId = "l1", Row = 1, Reference = "3978818", Description = "BEARING", OriginalText = "3978818 BEARING" });
+                doc.Lines.Add(new ImportedPartLine { SourceLineId = "l2", Row = 2, OriginalText = "Page 1", Included = false });
+                bool[] shown = null;
+                ShellTests.Modal("ImportedPartReviewForm", review =>
+                {
+                    System.Windows.Forms.Application.DoEvents();
+                    shown = ((System.Windows.Forms.DataGridView)ShellTests.Private(review, "grid")).Rows.Cast<System.Windows.Forms.DataGridViewRow>().Select(r => r.Visible).ToArray();
+                }, () => w.Call("ReviewImportedDocument", doc, null, false, true));
+                Assert.Equal(new[] { true, false }, shown);
+            }
+        }
+
         [Fact]
         public void ManufacturerQuoteOfTheSelectedItemsBecomesASalesQuotation()
         {
@@ -635,6 +654,27 @@ namespace ValroLor.Tests
                 var back = w.Reload();
                 Assert.True(back.WarehouseQuantity(a.Id, "main") == 16 && back.WarehouseQuantity(a.Id, depot.Id) == 4
                     && back.Items[a.Id].Qty == 20 && back.Items[a.Id].AvgCost == 3000);
+            }
+        }
+
+        [Fact]
+        public void TwoEqualTransfersFromTheWarehouseDialogBothMove()
+        {
+            using (var w = new Window("wh-transfer"))
+            {
+                var ims = w.Get<ImsStore>("ims");
+                var a = ims.AddItem("Cummins", "3978818", "BEARING,MAIN", "A-12", 5200, 5, 20, 3000, "", true, "main", "");
+                var depot = ims.CreateWarehouse("Depot Oran");
+                ShellTests.Modal(WarehouseText.T("whTitle"), dialog =>
+                {
+                    // The amount row: quantity, note and the transfer button; from/to/item keep their defaults (main, depot, the item).
+                    var row = dialog.Controls.Find("warehouseBody", true)[0].Controls[4].Controls;
+                    var boxes = row.OfType<System.Windows.Forms.TextBox>().ToList();
+                    boxes[0].Text = "4"; boxes[1].Text = "to depot";
+                    var move = row.OfType<System.Windows.Forms.Button>().Single();
+                    Window.Press(move); Window.Press(move);
+                }, () => Window.Press(w.Get<System.Windows.Forms.Button>("whManageButton")));
+                Assert.Equal(8, ims.WarehouseQuantity(a.Id, depot.Id));
             }
         }
 

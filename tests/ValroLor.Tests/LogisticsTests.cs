@@ -714,5 +714,46 @@ namespace ValroLor.Tests
                 Directory.Delete(dir, true);
             }
         }
+
+        [Fact]
+        public void CrateOverThePayloadLeavesOnlyItselfBehind()
+        {
+            Lease.Grant();
+            try
+            {
+                // Three 10 t crates and a long light case: the third crate would break the 40HC's
+                // payload, the case still fits behind the first two.
+                PalSettings st = new PalSettings();
+                PalBox box = PalBoxes.Get("40HC");
+                box.PerMetre = st.PerMetre(box);
+                var units = new List<PalUnit>();
+                for (int i = 0; i < 3; i++) units.Add(new PalUnit { Key = "C" + i, L = 3600, W = 2000, H = 1000, Kg = 10000, Ord = i });
+                units.Add(new PalUnit { Key = "TUBE", L = 4000, W = 500, H = 500, Kg = 50, NoStack = true, Ord = 3 });
+                PalOutcome o = PalEngine.Run(units, new List<PalBox> { box }, st, null, false, false);
+                Assert.Equal(new[] { "C2" }, o.Left.Select(u => u.Key).ToArray());
+            }
+            finally { PlanAccess.Revoke(); }
+        }
+
+        [Fact]
+        public void ContainerNumberWrittenTwiceIsOneBox()
+        {
+            string dir = Lease.TempDir("blsizes");
+            try
+            {
+                Lease.Grant();
+                string bl = Path.Combine(dir, "BL.txt");
+                File.WriteAllText(bl, "BILL OF LADING\nContainer CSQU 305438 3 40HC\nMarks and numbers: CSQU3054383 / 40HC / SEAL 123456\n");
+                string folder = Path.Combine(Dossiers.Root(dir), "Shanghai Bearings");
+                Dossiers.Add(folder, bl, "bl", "");
+                PalBlInfo info = PalBl.Read(folder, Dossiers.List(folder), new PalList()).Single();
+                Assert.Equal(new[] { new KeyValuePair<string, int>("40HC", 1) }, info.Sizes.ToArray());
+            }
+            finally
+            {
+                PlanAccess.Revoke();
+                Directory.Delete(dir, true);
+            }
+        }
     }
 }
