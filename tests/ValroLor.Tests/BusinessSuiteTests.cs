@@ -55,7 +55,7 @@ namespace ValroLor.Tests
 
         // ErpTests checks that the first commit's own code contradicts on purpose: L.All gives seven
         // languages (L.cs "Always seven entries"; the five stored ones are still checked here), items.tsv
-        // carries record_state for deletion tombstones (ImsStore.4.cs SaveItems), and the customer card
+        // carries record_state for deletion tombstones (ImsStore.ItemsAndSettings.cs SaveItems), and the customer card
         // places five boxes, the registration IDs having moved to PartyRegistrationUi (CustomerForm.cs).
         static bool Stale(string check)
         {
