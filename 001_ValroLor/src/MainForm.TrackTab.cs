@@ -6,7 +6,7 @@ using System.Windows.Forms;
 namespace ValroLor
 {
     // The "Containers & tracking" sub-tab of the landed-cost page: its controls and their events.
-    // Showing, reading back and laying out are in MainForm.Tracking.cs and MainForm.75.cs.
+    // Showing, reading back and laying out are in MainForm.Tracking.cs and MainForm.TrackingBoxesAndSteps.cs.
     public partial class MainForm : Form
     {
         /// <summary>The tracking of the open shipment, or null when none is open.</summary>
