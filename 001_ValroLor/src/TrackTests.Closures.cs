@@ -4,6 +4,7 @@ using System.Text;
 using System.Collections;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 
@@ -21,7 +22,7 @@ namespace ValroLor
             public void tgv(object param0, EventArgs param1)
             {
                 ticks++;
-                Form f = System.Linq.Enumerable.FirstOrDefault<Form>(System.Linq.Enumerable.Cast<Form>((System.Collections.IEnumerable)Application.OpenForms), (System.Func<Form, bool>)((Form x) => ((object)x != (object)tgn.m && x.Text == L.T("docTitle"))));
+                Form f = Application.OpenForms.Cast<Form>().FirstOrDefault(x => x != tgn.m && x.Text == L.T("docTitle"));
                 if (f == null)
                 {
                     // The timer gives up after 150 ticks without the window. In that case seen
@@ -44,35 +45,35 @@ namespace ValroLor
                     // so the lambda can call itself.
                     all = delegate(Control c)
                     {
-                        return System.Linq.Enumerable.SelectMany<Control, Control>(System.Linq.Enumerable.Cast<Control>((System.Collections.IEnumerable)c.Controls), (System.Func<Control, IEnumerable<Control>>)((Control x) => System.Linq.Enumerable.Concat<Control>((IEnumerable<Control>)new Control[1] { x }, all(x))));
+                        return c.Controls.Cast<Control>().SelectMany(x => new Control[1] { x }.Concat(all(x)));
                     };
-                    System.Collections.Generic.List<Control> a = System.Linq.Enumerable.ToList<Control>(all((Control)f));
+                    List<Control> a = all(f).ToList();
                     // The window is expected to hold exactly one list view (the files) and one
                     // list box (the suppliers). First throws if either is missing, and the catch
                     // below records that as an error.
-                    ListView d = System.Linq.Enumerable.First<ListView>(System.Linq.Enumerable.OfType<ListView>((System.Collections.IEnumerable)a));
-                    ListBox e = System.Linq.Enumerable.First<ListBox>(System.Linq.Enumerable.OfType<ListBox>((System.Collections.IEnumerable)a));
-                    System.Collections.Generic.List<Button> btns = System.Linq.Enumerable.ToList<Button>(System.Linq.Enumerable.OfType<Button>((System.Collections.IEnumerable)a));
-                    Func<string, Button> get = (Func<string, Button>)((string t) => System.Linq.Enumerable.First<Button>((IEnumerable<Button>)btns, (System.Func<Button, bool>)((Button b) => b.Text == L.T(t))));
+                    ListView d = a.OfType<ListView>().First();
+                    ListBox e = a.OfType<ListBox>().First();
+                    List<Button> btns = a.OfType<Button>().ToList();
+                    Func<string, Button> get = t => btns.First(b => b.Text == L.T(t));
                     // With UseMnemonic on, an '&' in this caption would be taken as an Alt key
                     // marker rather than shown as text.
-                    if (get.Invoke("palBtn2").UseMnemonic)
+                    if (get("palBtn2").UseMnemonic)
                     {
                         docBad.Add("'" + L.T("palBtn2") + "' takes an '&' as an Alt mnemonic");
                     }
                     // The two bottom-docked labels are told apart only by AutoEllipsis. The one
                     // with ellipsis is the tracking status line, and the other is the checklist.
-                    Label label = System.Linq.Enumerable.First<Label>(System.Linq.Enumerable.OfType<Label>((System.Collections.IEnumerable)a), (System.Func<Label, bool>)((Label l) => (l.Dock == DockStyle.Bottom && l.AutoEllipsis)));
-                    Label label2 = System.Linq.Enumerable.First<Label>(System.Linq.Enumerable.OfType<Label>((System.Collections.IEnumerable)a), (System.Func<Label, bool>)((Label l) => (l.Dock == DockStyle.Bottom && !l.AutoEllipsis)));
+                    Label label = a.OfType<Label>().First(l => l.Dock == DockStyle.Bottom && l.AutoEllipsis);
+                    Label label2 = a.OfType<Label>().First(l => l.Dock == DockStyle.Bottom && !l.AutoEllipsis);
                     Pump();
                     Screen[] screens = Screen.AllScreens;
                     // In a test run the window is expected to sit off every screen, so touching
                     // any screen's bounds counts as a failure.
-                    if (System.Linq.Enumerable.Any<Screen>((IEnumerable<Screen>)screens, (System.Func<Screen, bool>)((Screen s) => (s.Bounds.IntersectsWith(f.Bounds)))))
+                    if (screens.Any(s => s.Bounds.IntersectsWith(f.Bounds)))
                     {
                         docBad.Add("the window is on a screen at " + f.Bounds.ToString());
                     }
-                    int width = System.Linq.Enumerable.Sum<ColumnHeader>(System.Linq.Enumerable.Cast<ColumnHeader>((System.Collections.IEnumerable)d.Columns), (System.Func<ColumnHeader, int>)((ColumnHeader c) => (c.Width)));
+                    int width = d.Columns.Cast<ColumnHeader>().Sum(c => c.Width);
                     // -16 is GWL_STYLE and 1048576 (0x100000) is WS_HSCROLL. The file columns must
                     // fit the client width with no horizontal scroll bar.
                     bool sideways = (GetWindowLong(d.Handle, -16) & 1048576) != 0;
@@ -92,11 +93,11 @@ namespace ValroLor
                     {
                         docBad.Add("supplier selected '" + (string)e.SelectedItem + "'");
                     }
-                    System.Collections.Generic.List<ListViewItem> items = System.Linq.Enumerable.ToList<ListViewItem>(System.Linq.Enumerable.Cast<ListViewItem>((System.Collections.IEnumerable)d.Items));
+                    List<ListViewItem> items = d.Items.Cast<ListViewItem>().ToList();
                     // Rows are matched through the DossierFile in Tag, not by row text. The row
                     // text holds the detected document type, which is checked next.
-                    ListViewItem inv = System.Linq.Enumerable.FirstOrDefault(items, (System.Func<ListViewItem, bool>)((ListViewItem r) => (((DossierFile)r.Tag).Name == "PI 2026-018.txt")));
-                    ListViewItem bl = System.Linq.Enumerable.FirstOrDefault(items, (System.Func<ListViewItem, bool>)((ListViewItem r) => (((DossierFile)r.Tag).Name.StartsWith("BILL OF LADING"))));
+                    ListViewItem inv = items.FirstOrDefault(r => ((DossierFile)r.Tag).Name == "PI 2026-018.txt");
+                    ListViewItem bl = items.FirstOrDefault(r => ((DossierFile)r.Tag).Name.StartsWith("BILL OF LADING"));
                     if (inv == null || bl == null)
                     {
                         docBad.Add(items.Count.ToString() + " files listed");
@@ -125,9 +126,9 @@ namespace ValroLor
                         }
                         // Every required document name must appear whole on one line. If any name
                         // is found on no single line, word wrap has split it.
-                        if (System.Linq.Enumerable.Any<string>((IEnumerable<string>)Dossiers.Required, (System.Func<string, bool>)((string t) => (!System.Linq.Enumerable.Any<string>((IEnumerable<string>)label2.Text.Split(new string[1] {
+                        if (Dossiers.Required.Any(t => !label2.Text.Split(new string[1] {
                             "\r\n"
-                        }, StringSplitOptions.None), (System.Func<string, bool>)((string ln) => (ln.Contains(L.T("docT_" + t)))))))))
+                        }, StringSplitOptions.None).Any(ln => ln.Contains(L.T("docT_" + t)))))
                         {
                             docBad.Add("a checklist name broken over two lines: '" + label2.Text + "'");
                         }
@@ -136,7 +137,7 @@ namespace ValroLor
                         // file.
                         inv.Selected = true;
                         Pump();
-                        get.Invoke("docTrack").PerformClick();
+                        get("docTrack").PerformClick();
                         Pump();
                         // The expected status is the "from BL" prefix, two spaces, then the
                         // formatted tracking text. For this data that gives container MEDUHT123456
@@ -147,7 +148,7 @@ namespace ValroLor
                         {
                             docBad.Add("track with the invoice selected: '" + label.Text + "' (want '" + want + "')");
                         }
-                        System.Windows.Forms.ListViewItem order = System.Linq.Enumerable.FirstOrDefault<ListViewItem>((IEnumerable<ListViewItem>)items, (System.Func<ListViewItem, bool>)((ListViewItem r) => (((DossierFile)r.Tag).Name == "Sunon order 2.xlsx")));
+                        ListViewItem order = items.FirstOrDefault(r => ((DossierFile)r.Tag).Name == "Sunon order 2.xlsx");
                         if (order == null)
                         {
                             docBad.Add("the order is not listed");
@@ -164,7 +165,7 @@ namespace ValroLor
                             // The status text is blanked first, so a click that writes nothing
                             // cannot pass on the text left from the invoice run.
                             label.Text = "";
-                            get.Invoke("docTrack").PerformClick();
+                            get("docTrack").PerformClick();
                             Pump();
                             docInfo.Add("track (order): " + label.Text);
                             if (label.Text != want)
@@ -184,10 +185,10 @@ namespace ValroLor
                         int shown = Quiet.Boxes.Count;
                         inv.Selected = true;
                         Pump();
-                        get.Invoke("docRemove").PerformClick();
+                        get("docRemove").PerformClick();
                         Pump();
                         bool fileKept = File.Exists(Path.Combine(sup, "PI 2026-018.txt")) && !Directory.Exists(Path.Combine(sup, "_removed"));
-                        if (Quiet.Boxes.Count != shown + 1 || (System.Linq.Enumerable.Last<string>((IEnumerable<string>)Quiet.Boxes) != L.F("docRemoveAsk", new object[1] { "PI 2026-018.txt" })) || !fileKept)
+                        if (Quiet.Boxes.Count != shown + 1 || (Quiet.Boxes.Last() != L.F("docRemoveAsk", new object[1] { "PI 2026-018.txt" })) || !fileKept)
                         {
                             docBad.Add("remove in a test run: boxes " + (Quiet.Boxes.Count - shown).ToString() + ", file kept " + fileKept.ToString());
                         }
@@ -202,7 +203,7 @@ namespace ValroLor
                         int before = d.Items.Count;
                         // Control.OnDragDrop is protected, so it is called through reflection to
                         // simulate a real drop without mouse input.
-                        typeof(Control).GetMethod("OnDragDrop", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(d, new object[1] { new DragEventArgs(dd, 0, 0, 0, DragDropEffects.Copy, DragDropEffects.Copy) });
+                        typeof(Control).GetMethod("OnDragDrop", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(d, new object[1] { new DragEventArgs(dd, 0, 0, 0, DragDropEffects.Copy, DragDropEffects.Copy) });
                         int during = d.Items.Count;
                         Pump();
                         int after = d.Items.Count;
@@ -650,7 +651,7 @@ namespace ValroLor
             public TabControl mainT;
             public ListView trl;
             public FlowLayoutPanel prow;
-            public System.Collections.Generic.List<Control> lists;
+            public List<Control> lists;
             public Action<Control> walk;
             public PropertyInfo dbProp;
             public bfu()
