@@ -12,17 +12,17 @@ namespace ValroLor
 {
     public static partial class TrackTests
     {
-        private sealed partial class bfa
+        private sealed partial class DocumentsWindowCheck
         {
             /// <summary>
             /// Polls on each timer tick for the documents window. The window is found by its
-            /// localized title, and the main form tgn.m is excluded in case it carries the same
+            /// localized title, and the main form (main.m) is excluded in case it carries the same
             /// title.
             /// </summary>
-            public void tgv(object param0, EventArgs param1)
+            public void CheckWindow(object sender, EventArgs args)
             {
                 ticks++;
-                Form f = Application.OpenForms.Cast<Form>().FirstOrDefault(x => x != tgn.m && x.Text == L.T("docTitle"));
+                Form f = Application.OpenForms.Cast<Form>().FirstOrDefault(x => x != main.m && x.Text == L.T("docTitle"));
                 if (f == null)
                 {
                     // The timer gives up after 150 ticks without the window. In that case seen
@@ -236,19 +236,19 @@ namespace ValroLor
         /// next character, the character removed, and "7" then "X" inserted before it. Last come
         /// the code with "7" appended and the code with "X" appended.
         /// </summary>
-        private sealed class bfg : IEnumerable<string>, IEnumerable, IEnumerator<string>, IEnumerator, IDisposable
+        private sealed class SlipVariants : IEnumerable<string>, IEnumerable, IEnumerator<string>, IEnumerator, IDisposable
         {
             private string current;
             private int state;
             private int threadId;
             public string box;
-            public string tia;
+            public string givenBox;
             public int index;
             public int pairAt;
             [System.Diagnostics.DebuggerHidden]
             IEnumerator<string> IEnumerable<string>.GetEnumerator()
             {
-                TrackTests.bfg a;
+                SlipVariants a;
                 // An enumeration on the creating thread reuses this object only once, from state
                 // -2. Any other call gets a fresh instance starting at state 0.
                 if (Environment.CurrentManagedThreadId == threadId && state == -2)
@@ -258,11 +258,11 @@ namespace ValroLor
                 }
                 else
                 {
-                    a = new TrackTests.bfg(0);
+                    a = new SlipVariants(0);
                 }
-                // The code is copied from tia into box so each enumeration starts from the same
-                // input.
-                a.box = tia;
+                // The code is copied from givenBox into box so each enumeration starts from the
+                // same input.
+                a.box = givenBox;
                 return a;
             }
             [System.Diagnostics.DebuggerHidden]
@@ -382,7 +382,7 @@ namespace ValroLor
                 }
             }
             [System.Diagnostics.DebuggerHidden]
-            public bfg(int a)
+            public SlipVariants(int a)
             {
                 state = a;
                 threadId = Environment.CurrentManagedThreadId;
@@ -393,20 +393,20 @@ namespace ValroLor
         /// yields "ABCD1234567", then "ABCD 123456 7", "ABCD 1234567", "ABCD-123456-7", "ABCD 123
         /// 4567" and "abcd1234567".
         /// </summary>
-        private sealed class bfh : IEnumerable<string>, IEnumerable, IEnumerator<string>, IEnumerator, IDisposable
+        private sealed class SpacingVariants : IEnumerable<string>, IEnumerable, IEnumerator<string>, IEnumerator, IDisposable
         {
             private string current;
             private int state;
             private int threadId;
             public string n;
-            public string tig;
+            public string givenNumber;
             public int length;
             [System.Diagnostics.DebuggerHidden]
             IEnumerator<string> IEnumerable<string>.GetEnumerator()
             {
-                TrackTests.bfh a;
+                SpacingVariants a;
                 // The object is reused on the first enumeration from its own thread, the same rule
-                // as in bfg.
+                // as in SlipVariants.
                 if (Environment.CurrentManagedThreadId == threadId && state == -2)
                 {
                     state = 0;
@@ -414,9 +414,9 @@ namespace ValroLor
                 }
                 else
                 {
-                    a = new TrackTests.bfh(0);
+                    a = new SpacingVariants(0);
                 }
-                a.n = tig;
+                a.n = givenNumber;
                 return a;
             }
             [System.Diagnostics.DebuggerHidden]
@@ -530,118 +530,118 @@ namespace ValroLor
                 }
             }
             [System.Diagnostics.DebuggerHidden]
-            public bfh(int a)
+            public SpacingVariants(int a)
             {
                 state = a;
                 threadId = Environment.CurrentManagedThreadId;
             }
         }
-        private sealed class bfk
+        private sealed class SpanText
         {
             public string text;
-            public bfk()
+            public SpanText()
             {
             }
-            public string tim(int[] sp)
+            public string NormalizedAt(int[] sp)
             {
                 // sp holds a [start, end) span of text. The span is normalized as a container
                 // code.
                 return Iso6346.Normalize(text.Substring(sp[0], sp[1] - sp[0]));
             }
-            public string tin(int[] sp)
+            public string TrimmedAt(int[] sp)
             {
                 return text.Substring(sp[0], sp[1] - sp[0]).Trim();
             }
         }
-        private sealed class bfl
+        private sealed class PieceMapper
         {
-            public bfk tio;
+            public SpanText spans;
             public List<int> map;
-            public bfl()
+            public PieceMapper()
             {
             }
-            public bfj<BoxText.Piece, int, int> tiq(BoxText.Piece p)
+            public PieceRange<BoxText.Piece, int, int> RangeOf(BoxText.Piece p)
             {
                 // Maps a piece's start and its last character (End - 1) through map, giving an
                 // inclusive From..To range.
-                return new bfj<BoxText.Piece, int, int>(p, map[p.Start], map[p.End - 1]);
+                return new PieceRange<BoxText.Piece, int, int>(p, map[p.Start], map[p.End - 1]);
             }
         }
-        private sealed class bfm
+        private sealed class PieceAtIndex
         {
-            public TrackTests.bfl tir;
-            public TrackTests.bfk tis;
+            public PieceMapper mapper;
+            public SpanText spans;
             public int k;
-            public bfm()
+            public PieceAtIndex()
             {
             }
-            public bool tit(bfj<BoxText.Piece, int, int> x)
+            public bool Covers(PieceRange<BoxText.Piece, int, int> x)
             {
                 // Both bounds are inclusive.
                 return x.From <= k && k <= x.To;
             }
         }
-        private sealed class bfn
+        private sealed class SpanCover
         {
-            public TrackTests.bfl tiu;
-            public TrackTests.bfk tiv;
+            public PieceMapper mapper;
+            public SpanText spans;
             public int[] sp;
-            public bfn()
+            public SpanCover()
             {
             }
-            public bool tiw(bfj<BoxText.Piece, int, int> x)
+            public bool CoversSpan(PieceRange<BoxText.Piece, int, int> x)
             {
                 // Only 'R' pieces match, and only when they cover the whole [start, end) span, so
                 // the last index is sp[1] - 1.
                 return x.P.Kind == 'R' && x.From <= sp[0] && sp[1] - 1 <= x.To;
             }
         }
-        private sealed class bfo
+        private sealed class FieldPieceMatch
         {
-            public TrackTests.bfn tix;
-            public TrackTests.bfl tiy;
-            public TrackTests.bfk tiz;
+            public SpanCover cover;
+            public PieceMapper mapper;
+            public SpanText spans;
             public string n;
-            public bfo()
+            public FieldPieceMatch()
             {
             }
-            public bool tja(BoxText.Piece p)
+            public bool Matches(BoxText.Piece p)
             {
                 return p.Kind == 'F' && p.Text == n;
             }
         }
-        private sealed class bfq
+        private sealed class ChangeCounter
         {
             public int changed;
-            public bfq()
+            public ChangeCounter()
             {
             }
-            public void tji(object param0, EventArgs param1)
+            public void Count(object s, EventArgs e)
             {
                 changed++;
             }
         }
-        private sealed class bft
+        private sealed class FormAccess
         {
             public Func<string, object> get;
             public Func<string, object[], object> call;
-            public bft()
+            public FormAccess()
             {
             }
-            public Control tjw(string nm)
+            public Control ControlNamed(string nm)
             {
                 return (Control)get(nm);
             }
-            public void tjx(int li)
+            public void SetLanguage(int li)
             {
                 L.Cur = li;
                 call("ApplyLanguage", new object[0]);
                 Pump();
             }
         }
-        private sealed class bfu
+        private sealed class LayoutProbe
         {
-            public TrackTests.bft tjy;
+            public FormAccess access;
             public StringBuilder seen1;
             public StringBuilder seen2;
             public TabPage pg;
@@ -654,45 +654,45 @@ namespace ValroLor
             public List<Control> lists;
             public Action<Control> walk;
             public PropertyInfo dbProp;
-            public bfu()
+            public LayoutProbe()
             {
             }
-            public void tjz(object s, KeyPressEventArgs e)
+            public void RecordFirstKey(object s, KeyPressEventArgs e)
             {
                 seen1.Append((int)e.KeyChar + " ");
             }
-            public void tka(object s, KeyPressEventArgs e)
+            public void RecordSecondKey(object s, KeyPressEventArgs e)
             {
                 seen2.Append((int)e.KeyChar + " ");
             }
-            public string tkb()
+            public string ScrollReport()
             {
                 return "body " + body.Height.ToString() + ", range " + pg.DisplayRectangle.Height.ToString() + ", visible " + pg.ClientSize.Height.ToString() + (pg.VerticalScroll.Visible ? " V" : "") + (pg.HorizontalScroll.Visible ? " H" : "");
             }
-            public bool tkc()
+            public bool ScrollFits()
             {
                 // The layout passes when the scroll range covers the whole body, no horizontal bar
                 // shows, and the vertical bar shows exactly when the body is taller than the
                 // visible area.
                 return pg.DisplayRectangle.Height >= body.Height && !pg.HorizontalScroll.Visible && pg.VerticalScroll.Visible == (body.Height > pg.ClientSize.Height);
             }
-            public void tkd()
+            public void SelectItemRow()
             {
                 foreach (ListViewItem r in inv.Items)
                 {
                     r.Selected = (r.Text == it.Number);
                 }
             }
-            public int tke(string s)
+            public int TextWidth(string s)
             {
                 // Adds 12 pixels to the measured text width.
                 return TextRenderer.MeasureText(s, trl.Font).Width + 12;
             }
-            public bool tkf(Control c)
+            public bool PastRowEnd(Control c)
             {
                 return c.Right > prow.ClientSize.Width;
             }
-            public void tkg(Control c)
+            public void CollectAll(Control c)
             {
                 foreach (Control x in c.Controls)
                 {
@@ -701,7 +701,7 @@ namespace ValroLor
                     walk(x);
                 }
             }
-            public bool tkh(Control c)
+            public bool LacksDoubleBuffer(Control c)
             {
                 // 4151 is LVM_GETEXTENDEDLISTVIEWSTYLE and 65536 is LVS_EX_DOUBLEBUFFER. A list
                 // view is flagged if it lacks double buffering, and so is a grid whose property
@@ -709,78 +709,78 @@ namespace ValroLor
                 return (c is ListView && c.IsHandleCreated && (((IntPtr)SendMessage(c.Handle, 4151, IntPtr.Zero, IntPtr.Zero)).ToInt64() & 65536L) == 0L) || (c is DataGridView && !(bool)dbProp.GetValue(c, null));
             }
         }
-        private sealed class bfv
+        private sealed class SizeSlot
         {
             public Size sz;
-            public bfv()
+            public SizeSlot()
             {
             }
         }
-        private sealed class bfw
+        private sealed class SizeKeyMatch
         {
-            public TrackTests.bfv tki;
-            public TrackTests.bfu tkj;
-            public TrackTests.bft tkk;
+            public SizeSlot size;
+            public LayoutProbe layout;
+            public FormAccess access;
             public int li;
-            public bfw()
+            public SizeKeyMatch()
             {
             }
-            public bool tkl(string x)
+            public bool Matches(string x)
             {
                 // Matches entries whose key begins with language code, "@", then width "x" height,
                 // for example "code@800x600".
-                return x.StartsWith(L.Codes[li] + "@" + tki.sz.Width + "x" + tki.sz.Height);
+                return x.StartsWith(L.Codes[li] + "@" + size.sz.Width + "x" + size.sz.Height);
             }
         }
-        private sealed class bfx
+        private sealed class MainTabHold
         {
-            public TrackTests.bfu tkm;
-            public TrackTests.bft tkn;
+            public LayoutProbe layout;
+            public FormAccess access;
             public bool[] heldAt;
-            public bfx()
+            public MainTabHold()
             {
             }
-            public void tko(object s, TabControlEventArgs e)
+            public void RecordHold(object s, TabControlEventArgs e)
             {
                 // Records whether the tab hold was active and the tab control was hidden when the
                 // tab changed.
-                heldAt[0] = TabHold.Holding(tkm.mainT) && !IsWindowVisible(tkm.mainT.Handle);
+                heldAt[0] = TabHold.Holding(layout.mainT) && !IsWindowVisible(layout.mainT.Handle);
             }
         }
-        private sealed class bfy
+        private sealed class LineWrapProbe
         {
-            public TrackTests.bfu tkp;
-            public TrackTests.bft tkq;
+            public LayoutProbe layout;
+            public FormAccess access;
             public int lineTop;
-            public bfy()
+            public LineWrapProbe()
             {
             }
-            public bool tkr(Control c)
+            public bool Wrapped(Control c)
             {
                 // A control more than 8 pixels below the first line's top counts as having wrapped
                 // to a new line.
                 return c.Top > lineTop + 8;
             }
         }
-        private sealed class bfz
+        private sealed class TabsSlot
         {
             public TabControl tabsK;
-            public bfz()
+            public TabsSlot()
             {
             }
         }
-        private sealed class bga
+        private sealed class TabHoldProbe
         {
-            public TrackTests.bfz tks;
-            public TrackTests.bfu tkt;
-            public TrackTests.bft tku;
+            public TabsSlot tabs;
+            public LayoutProbe layout;
+            public FormAccess access;
             public bool[] heldAt;
-            public bga()
+            public TabHoldProbe()
             {
             }
-            public void tkv(object s, TabControlEventArgs e)
+            public void RecordHold(object s, TabControlEventArgs e)
             {
-                heldAt[0] = TabHold.Holding(tks.tabsK) && !IsWindowVisible(tks.tabsK.Handle);
+                heldAt[0] = TabHold.Holding(tabs.tabsK) && !IsWindowVisible(tabs.tabsK.Handle);
             }
         }
     }

@@ -250,10 +250,10 @@ namespace ValroLor
                 }, null);
                 docInfo = new List<string>(); docBad = new List<string>();
                 // ShowDossiers blocks while its window is open, so checks are made from the
-                // timer's Tick (bfa.tgv). Stop and Dispose sit in finally so the timer cannot
-                // fire after the window is gone.
+                // timer's Tick (DocumentsWindowCheck.CheckWindow). Stop and Dispose sit in
+                // finally so the timer cannot fire after the window is gone.
                 ticks = 0; seen = false; timer = new Timer { Interval = 100 };
-                timer.Tick += new bfa { tgn = new FormRef { m = m }, pl = pl }.tgv;
+                timer.Tick += new DocumentsWindowCheck { main = new FormRef { m = m }, pl = pl }.CheckWindow;
                 timer.Start();
                 try { call("ShowDossiers", new object[] { "Test Supplier" }); } finally { timer.Stop(); timer.Dispose(); }
                 // seen stays false if the window never opened, and that alone fails the check even

@@ -11,8 +11,9 @@ namespace ValroLor
 {
     public static partial class TrackTests
     {
-        // What the documents window check (PartsListTests, then bfa.tgv on the timer) shares: the
-        // supplier folder, the long supplier name, what was seen and what went wrong.
+        // What the documents window check (PartsListTests, then DocumentsWindowCheck.CheckWindow
+        // on the timer) shares: the supplier folder, the long supplier name, what was seen and
+        // what went wrong.
         private static string longName, sup;
         private static List<string> docInfo, docBad;
         private static int ticks;
@@ -20,19 +21,19 @@ namespace ValroLor
         private static Timer timer;
 
         // The rest of the timer check: the main window and the folder of the parts-list files.
-        private sealed partial class bfa
+        private sealed partial class DocumentsWindowCheck
         {
-            public FormRef tgn;
+            public FormRef main;
             public string pl;
         }
 
         /// <summary>A piece of a pasted text with the range of the paste it came from (From..To, both inclusive).</summary>
-        private sealed class bfj<TP, TFrom, TTo>
+        private sealed class PieceRange<TP, TFrom, TTo>
         {
             public TP P { get; private set; }
             public TFrom From { get; private set; }
             public TTo To { get; private set; }
-            public bfj(TP p, TFrom from, TTo to) { P = p; From = from; To = to; }
+            public PieceRange(TP p, TFrom from, TTo to) { P = p; From = from; To = to; }
         }
 
         /// <summary>
@@ -133,8 +134,9 @@ namespace ValroLor
             }
         }
 
-        // A container number as it was mistyped or misread (bfg), and as it was spaced or cased (bfh).
-        static IEnumerable<string> PastSlips(string box) { return new bfg(-2) { tia = box }; }
-        static IEnumerable<string> PastForms(string n) { return new bfh(-2) { tig = n }; }
+        // A container number as it was mistyped or misread (SlipVariants), and as it was spaced or
+        // cased (SpacingVariants).
+        static IEnumerable<string> PastSlips(string box) { return new SlipVariants(-2) { givenBox = box }; }
+        static IEnumerable<string> PastForms(string n) { return new SpacingVariants(-2) { givenNumber = n }; }
     }
 }
