@@ -139,8 +139,8 @@ namespace ValroLor
 			country.SelectedItem = country.Items.Cast<CompanyCountry>().FirstOrDefault(c => c.Code == registrationCountry);
 			// Attached after the initial selection so that setting it does not overwrite
 			// registrationCountry.
-			country.SelectedIndexChanged += (param0, param1) => registrationCountry = SelectedCountry();
-			registrationButton.Click += (param0, param1) =>
+			country.SelectedIndexChanged += (s, e) => registrationCountry = SelectedCountry();
+			registrationButton.Click += (s, e) =>
 			{
 				string updated;
 				if (PartyRegistrationUi.Edit(this, registrationCountry, registration, boxes[5].Text,
@@ -177,7 +177,7 @@ namespace ValroLor
 					if (Visible) Close();
 				}
 			};
-			EventHandler accessChanged = (param0, param1) =>
+			EventHandler accessChanged = (s, e) =>
 			{
 				// Access events may arrive on another thread or after the form is gone;
 				// BeginInvoke marshals to the UI thread, and its failure during teardown is
@@ -188,9 +188,9 @@ namespace ValroLor
 			};
 			PlanAccess.Changed += accessChanged; EmployeeAccess.Changed += accessChanged;
 			// Unsubscribe on close so the static access events do not keep this form alive.
-			FormClosed += (param0, param1) => { PlanAccess.Changed -= accessChanged; EmployeeAccess.Changed -= accessChanged; };
+			FormClosed += (s, e) => { PlanAccess.Changed -= accessChanged; EmployeeAccess.Changed -= accessChanged; };
 			refreshAccess();
-			ok.Click += (param0, param1) => Save();
+			ok.Click += (s, e) => Save();
 		}
 		private void Save()
 		{

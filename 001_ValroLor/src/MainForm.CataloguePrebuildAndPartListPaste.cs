@@ -182,7 +182,7 @@ namespace ValroLor
         {
             CaterpillarText.T("notice");
             if (!TrialCatalogue.IsActive) brandBox.Items.Add("Caterpillar");
-            FormClosed += (param0, param1) =>
+            FormClosed += (s, e) =>
             {
                 if (caterpillarCatalogue != null) caterpillarCatalogue.Dispose();
             };
@@ -247,8 +247,8 @@ namespace ValroLor
                     previous.Enabled = page > 0;
                     next.Enabled = (page + 1) * 64 < total;
                 };
-                previous.Click += (param0, param1) => { if (page > 0) { --page; refresh(); } };
-                next.Click += (param0, param1) => { if ((page + 1) * 64 < total) { ++page; refresh(); } };
+                previous.Click += (s, e) => { if (page > 0) { --page; refresh(); } };
+                next.Click += (s, e) => { if ((page + 1) * 64 < total) { ++page; refresh(); } };
                 ObservePlanDialog(dialog, () =>
                 {
                     // When read access is lost while open, the text is cleared and paging is
@@ -273,7 +273,7 @@ namespace ValroLor
         {
             if (partListClipboardInitialized) return;
             partListClipboardInitialized = true;
-            Disposed += (param0, param1) =>
+            Disposed += (s, e) =>
             {
                 ReleasePartListClipboardCapture();
                 DeletePartListClipboardFile(partListClipboardPendingPath);

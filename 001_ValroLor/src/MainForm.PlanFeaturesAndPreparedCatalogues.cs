@@ -92,16 +92,16 @@ namespace ValroLor
                 Button open = new Button { Name = "planFeatureOpen", Text = PlanText("Open", "Ouvrir", "Abrir", "Öffnen", "打开"), AutoSize = true, MinimumSize = new Size(85, 28), Enabled = false };
                 Button manage = new Button { Text = PlanManageText(), AutoSize = true, MinimumSize = new Size(85, 28) };
                 Button employees = new Button { Text = PlanText("Employees", "Employés", "Empleados", "Mitarbeiter", "员工"), AutoSize = true, Height = 25 };
-                employees.Click += (param0, param1) => ShowEmployeeManagement();
+                employees.Click += (s, e) => ShowEmployeeManagement();
                 Button businessControls = new Button { Text = PlanText("Business controls", "Contrôles Business", "Controles Business", "Business-Verwaltung", "企业管理"), AutoSize = true, Height = 25 };
-                businessControls.Click += (param0, param1) => ShowBusinessApprovals();
-                manage.Click += (param0, param1) => OpenPlanAccount(null);
+                businessControls.Click += (s, e) => ShowBusinessApprovals();
+                manage.Click += (s, e) => OpenPlanAccount(null);
                 Button devices = new Button { Name = "planManageDevices", Text = PlanText("Manage PCs", "Gérer les PC", "Gestionar PC", "PCs verwalten", "管理电脑"), AutoSize = true, MinimumSize = new Size(85, 28) };
-                devices.Click += (param0, param1) => {
+                devices.Click += (s, e) => {
                     try { Process.Start("https://vendor.example/account/devices"); } catch (Exception ex) { Warn(ex.Message); }
                 };
                 Button custom = new Button { Name = "planCustomContact", Text = PlanText("Custom plan", "Offre sur mesure", "Plan personalizado", "Individueller Tarif", "定制套餐"), AutoSize = true, MinimumSize = new Size(85, 28) };
-                custom.Click += (param0, param1) => {
+                custom.Click += (s, e) => {
                     try { Process.Start("mailto:contact@vendor.example?subject=Fernhill%20Tools%20%E2%80%94%20Custom%20plan"); }
                     catch (Exception ex) { Warn(ex.Message); }
                 };
@@ -138,9 +138,9 @@ namespace ValroLor
                     if (d.Target is TabPage) { mainTabs.SelectedTab = (TabPage)d.Target; f.Close(); }
                     else if (d.Target is Action) ((Action)d.Target)();
                 };
-                list.SelectedIndexChanged += (param0, param1) => refresh();
-                open.Click += (param0, param1) => navigate();
-                list.DoubleClick += (param0, param1) => navigate();
+                list.SelectedIndexChanged += (s, e) => refresh();
+                open.Click += (s, e) => navigate();
+                list.DoubleClick += (s, e) => navigate();
                 buttons.Controls.AddRange(new Control[] { close, open, manage, devices, custom, employees, businessControls });
                 // Docking follows the reverse of the add order: the fill list is added first so
                 // the top labels and bottom buttons claim their edges before it.
