@@ -1,7 +1,5 @@
 using System;
 
-using ValroLor;
-
 namespace ValroLor
 {
     /// <summary>What the landed-cost module says, in the user's own language.</summary>

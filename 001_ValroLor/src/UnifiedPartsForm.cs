@@ -4,7 +4,6 @@ using System.Drawing;
 using System.Linq;
 using System.Text;
 using System.Windows.Forms;
-using ValroLor;
 
 namespace ValroLor {
     public sealed class UnifiedPartsForm : Form {
