@@ -15,13 +15,12 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
-using Forms = System.Windows.Forms;
 
 namespace ValroLor {
  public partial class MainForm : Form {
   sealed partial class GlobalSearchDialog : Form {
    internal GlobalSearchDialog(MainForm owner) {
-    pulse=new Forms.Timer{Interval=45};
+    pulse=new System.Windows.Forms.Timer{Interval=45};
     scans=new Dictionary<GlobalSource, IEnumerator<GlobalHit>>();
     counts=new int[4];
     app=owner;

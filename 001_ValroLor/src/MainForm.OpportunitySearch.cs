@@ -17,7 +17,6 @@ using System.Windows.Forms;
 using System.Data.Common;
 using System.Security;
 using Microsoft.Web.WebView2.Core;
-using SysTimer = System.Windows.Forms.Timer;
 
 namespace ValroLor
 {
