@@ -1,4 +1,4 @@
--- Caterpillar sample catalogue: the tables CaterpillarCatalog reads (src/Program.cs).
+-- Caterpillar sample catalogue: the tables CaterpillarCatalog reads (src/CaterpillarCatalog.cs).
 -- The build (ValroLor.csproj, target BrandCatalogues) turns this text into data/caterpillar/<generation>/cat.sqlite
 -- with its manifest.json and current.txt. Sample entries: check them against the manufacturer's catalogue.
 
