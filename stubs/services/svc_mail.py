@@ -1,4 +1,4 @@
-"""Stand-in for the user's mail server (RfqSender, SmtpSession and ImapSession in MailConnection.cs / Send.cs; the
+"""Stand-in for the user's mail server (RfqSender, SmtpSession and ImapSession in MailConnection.cs / RfqSender.cs; the
 account form MainForm.RfqAccountForm.cs): SMTP over TLS, SMTP with STARTTLS and IMAP over TLS, on 127.0.0.1 with a
 certificate for "localhost" (type localhost as the server). serve.py --port P puts them on P+1 (SMTP, SSL/TLS),
 P+2 (SMTP, STARTTLS) and P+3 (IMAP); --port 0 picks free ports, which GET /mail/ tells.

@@ -1,4 +1,4 @@
-"""Stand-in for Supplier Desk (SupplierDeskApi, ValroLor.Main.cs): POST /supplier-desk/api/supplier-desk/{buyer|supplier|join}
+"""Stand-in for Supplier Desk (SupplierDeskApi.cs): POST /supplier-desk/api/supplier-desk/{buyer|supplier|join}
 with JSON {op, requestId, ..., clientSchema: 2}. The buyer authenticates with "Bearer <licence key>" and sees only
 the enquiries of that key; join takes {code} and hands out a supplier session, which the supplier then sends as
 its Bearer value. It keeps enquiries (with every published revision), invitations (code, messages, quotes, drafts)
