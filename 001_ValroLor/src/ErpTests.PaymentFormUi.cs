@@ -12,7 +12,7 @@ namespace ValroLor
     public static partial class ErpTests
     {
         // ---------------------------------------------------------------
-        // round 1: the form, the refusals, the 5,000-line cap and the
+        // the form, the refusals, the 5,000-line cap and the
         // 5,000 preview in <2 s
         // ---------------------------------------------------------------
         static void UiRound1(string root, Font font)
@@ -233,7 +233,7 @@ namespace ValroLor
             UiRound2(root, font);
         }
 
-        // round 1, rewording: the customer's name takes the room the other
+        // the customer's name takes the room the other
         // columns leave - whole at 900 px, a 71-letter name whole once the
         // dialog is wider, the state column as wide as its widest text,
         // 5 cultures

@@ -45,10 +45,10 @@ namespace ValroLor {
                 "T-ACC-08 after the NUL tail the next row is appended on its own line and loads");
             Ok(ag.Ims.Loaded && ag.Ims.LoadWarnings.Count == 0, "T-ACC-08 the damaged rows never touch the stock and the invoices");
 
-            // payments.tsv that is not a payment log: accounts read only, invoices unaffected (#93)
+            // payments.tsv that is not a payment log: accounts read only, invoices unaffected
             World al = NewWorld(root, "acc08b");
             ImsCustomer cu = Cust(al, "Client U");
-            File.WriteAllText(Path.Combine(al.Dir, "payments.tsv"), "date\tamount\r\n2025-01-01\t100\r\n"); // a CSV with a header (a bare one scans as empty: docs/imstester.md)
+            File.WriteAllText(Path.Combine(al.Dir, "payments.tsv"), "date\tamount\r\n2025-01-01\t100\r\n"); // a CSV with a header (a bare one scans as empty)
             World bl = Reload(al);
             string busy = Err(() => bl.Erp.RecordPayment(cu.Id, Day(0), "CASH", 10m, ""));
             ImsDoc inv = new ImsDoc { Type = "FAC", Date = Day(0), CustName = "X", CustAddress = "Y", TvaRate = 19m, Payment = "CASH" };
@@ -60,7 +60,7 @@ namespace ValroLor {
 
             ImsDoc bill = new ImsDoc { Type = "FAC", Date = Day(0), CustomerId = cu.Id, CustName = cu.Name, CustAddress = "Alger", TvaRate = 19m, Payment = "VIREMENT" };
             bill.Lines.Add(new ImsLine { ItemId = bl.Item.Id, Qty = 1m, Price = 400000m });
-            bl.Ims.Validate(bill);   // a bill, so Owes is non-empty (Net is computed at validation; Line reads the cache - #67)
+            bl.Ims.Validate(bill);   // a bill, so Owes is non-empty (Net is computed at validation; Line reads the cache)
             AccountState sa = Accounts.Of(bl.Ims, bl.Erp, cu.Id, DateTime.Today);
             var all = Accounts.All(bl.Ims, bl.Erp, DateTime.Today);
             Ok(sa.Unknown && sa.Tone == "bad" && sa.Line == bl.Erp.BadText && sa.Line == L.F("erpBadFile", "payments.tsv")
@@ -68,7 +68,7 @@ namespace ValroLor {
                 && all.All(a => a.Unknown && a.Line == sa.Line),
                 "T-ACC-08 payments.tsv not readable: every account is 'unknown' with the red reason as its line (never 'Owes " + bill.Net + "'), and the validation question says so: '" + Accounts.Question(sa) + "'");
 
-            // payments.tsv in use by another program: the same read only (#93)
+            // payments.tsv in use by another program: the same read only
             World aj = NewWorld(root, "acc08c");
             ImsCustomer cax = Cust(aj, "Client Busy");
             aj.Erp.RecordPayment(cax.Id, Day(0), "CASH", 100m, "");
@@ -91,10 +91,10 @@ namespace ValroLor {
             TornRound2(root);
         }
 
-        // T-ACC-08 round 2 (docs/imstester.md): the detection rules (signed or zero amount) and
+        // T-ACC-08: the detection rules (signed or zero amount) and
         // the special files (BOM-only, empty, open in Excel).
         static void TornRound2(string root) {
-            // 2a. A signed amount, a zero amount, a signed old debt (OB), a customer_id 0 and a copied line are skipped
+            // A signed amount, a zero amount, a signed old debt (OB), a customer_id 0 and a copied line are skipped
             // and reported on load; the valid rows around them load.
             World wx = NewWorld(root, "acc08n");
             ImsCustomer cpn = Cust(wx, "Client Neg");
@@ -110,7 +110,7 @@ namespace ValroLor {
                 + rawRow(4, "OB", cpn.Id, "-3000.00")     // a signed old debt raises what they owe
                 + rawRow(5, "PAY", cpn.Id, "+100.00")     // a signed amount cannot be trusted
                 + rawRow(6, "PAY", 0, "500.00")           // customer_id 0, a walk-in
-                + dupLine                                  // copied whole: seq 1 twice (docs/imstester.md).
+                + dupLine                                  // copied whole: seq 1 twice.
                 + rawRow(7, "PAY", cpn.Id, "2000.00"),    // a valid one, after the rejected rows
                 new UTF8Encoding(false));
             World wy = Reload(wx);
@@ -123,7 +123,7 @@ namespace ValroLor {
                 "T-ACC-08 a payment of -5 000, 0 or +100, an old debt of -3 000, a payment of customer 0 and a line copied whole (seq 1 twice) are skipped and reported (lines "
                 + string.Join(",", wy.Erp.Torn.Select(t => t.Value.ToString(IC)).ToArray()) + "): owes 10 000 - 2 000 = 8 000 (got " + sy.Balance + ")");
 
-            // 2b. Byte order mark only, 0 bytes, and payments.tsv open in Excel: docs/imstester.md
+            // Byte order mark only, 0 bytes, and payments.tsv open in Excel.
             World wb2 = NewWorld(root, "acc08bom");
             ImsCustomer cb2 = Cust(wb2, "Client Bom");
             string p2 = Path.Combine(wb2.Dir, "payments.tsv");
@@ -139,7 +139,7 @@ namespace ValroLor {
             Ok(missingAsk && wmb.Erp.Bad == "" && wn.Erp.Bad == "" && wn.Erp.Payments.Count == 1
                 && File.ReadAllText(p2, new UTF8Encoding(false)).StartsWith("seq\ttime\tuser\tkind\tdate\tcustomer_id\tmode\tamount\tref\tbank\texpected\talloc\tlink\tby\tnote\tend\r\n"),
                 "T-ACC-08 payments.tsv holding only a byte order mark: read only ('" + busy + "'), the file untouched; an empty file (0 bytes) gets its header with the first payment");
-            // The error right before writing (#93): payments.tsv open in Excel during the pre-lock reload.
+            // The error right before writing: payments.tsv open in Excel during the pre-lock reload.
             World wo = NewWorld(root, "acc08xl");
             ImsCustomer co = Cust(wo, "Client Excel");
             PayRow prepared = wo.Erp.RecordPayment(co.Id, Day(0), "CASH", 100m, "");
