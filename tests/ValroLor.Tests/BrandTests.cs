@@ -33,7 +33,7 @@ namespace ValroLor.Tests
             for (int waited = 0; waited < milliseconds && !done(); waited += 20) { Application.DoEvents(); System.Threading.Thread.Sleep(20); }
         }
 
-        // J7: the brand box's choice opens the shipped catalogue; a typed number finds its part and the
+        // The brand box's choice opens the shipped catalogue; a typed number finds its part and the
         // detail pane shows it with its source. Returns the detail text. (Parts with a cross reference are not
         // shown here: Mono's DataGridView cannot add the reference row whose number cell was swapped for a link cell.)
         string FindInBrand(string brand, string number, string display)

@@ -64,7 +64,7 @@ namespace ValroLor.Tests
             return list;
         }
 
-        // Issue 16 items 4 and 5: a hit without a Cummins twin shows itself, and a part with a resolved
+        // A hit without a Cummins twin shows itself, and a part with a resolved
         // cross reference shows its reference grid and leaves the search running.
         [Fact]
         public void FinderShowsTheHitItselfAndItsResolvedReferences()
@@ -79,7 +79,7 @@ namespace ValroLor.Tests
             }
         }
 
-        // Issue 20 item 5: Machine tab > Find applications keeps only the parts whose recorded serial range
+        // Machine tab > Find applications keeps only the parts whose recorded serial range
         // holds the typed serial (the DEUTZ bundle records 10000000-19999999 for 04123457).
         [Fact]
         public void FindApplicationsHonoursTheTypedSerial()
@@ -98,7 +98,7 @@ namespace ValroLor.Tests
                 Assert.Equal(0, results.Items.Count);
             }
         }
-        // Issue 16 item 1: a shipment of two lines received into stock gives each line its own move.
+        // A shipment of two lines received into stock gives each line its own move.
         [Fact]
         public void ReceivedShipmentGivesEachLineItsOwnMove()
         {
@@ -118,7 +118,7 @@ namespace ValroLor.Tests
             }
         }
 
-        // Issue 16 item 2: Inventory > Shipping labels opens with the label languages listed by name.
+        // Inventory > Shipping labels opens with the label languages listed by name.
         [Fact]
         public void ShippingLabelsOpenFromInventory()
         {
@@ -134,7 +134,7 @@ namespace ValroLor.Tests
             }
         }
 
-        // Issue 16 item 3: Sales > Validate refuses an invoice whose new customer has no address and keeps no customer.
+        // Sales > Validate refuses an invoice whose new customer has no address and keeps no customer.
         [Fact]
         public void RefusedInvoiceKeepsNoNewCustomer()
         {
@@ -153,7 +153,7 @@ namespace ValroLor.Tests
             }
         }
 
-        // Issue 16 item 6 / issue 20 item 2: File > Open shared records opens the viewer, which shows a published register.
+        // File > Open shared records opens the viewer, which shows a published register.
         [Fact]
         public void SharedRecordsOpenInTheViewer()
         {
@@ -185,7 +185,7 @@ namespace ValroLor.Tests
             finally { Directory.Delete(outside, true); }
         }
 
-        // Issue 16 item 7: the packing window's cartons button names the first and last carton.
+        // The packing window's cartons button names the first and last carton.
         [Fact]
         public void PackingWindowNamesTheCartonRange()
         {
@@ -199,7 +199,7 @@ namespace ValroLor.Tests
             }
         }
 
-        // Issue 16 item 9: after Business backup > Restore and its restart, the pointer to the restored workspace is used.
+        // After Business backup > Restore and its restart, the pointer to the restored workspace is used.
         [Fact]
         public void RestoredWorkspaceOpensAtTheRestart()
         {
@@ -229,7 +229,7 @@ namespace ValroLor.Tests
             }
         }
 
-        // Issue 20 item 1: Sales > Invoice from PO / quotation drafts the invoice at the workspace's VAT rate.
+        // Sales > Invoice from PO / quotation drafts the invoice at the workspace's VAT rate.
         [Fact]
         public void InvoiceFromAPurchaseOrderCarriesTheVatRate()
         {
@@ -262,7 +262,7 @@ namespace ValroLor.Tests
             foreach (Control c in root.Controls) { yield return c; foreach (Control d in Descendants(c)) yield return d; }
         }
 
-        // Issue 20 item 3: the goods line's HS prompt and the found-contacts count show their texts, not their keys.
+        // The goods line's HS prompt and the found-contacts count show their texts, not their keys.
         [Fact]
         public void HsPromptAndContactCountShowTheirTexts()
         {
@@ -299,7 +299,7 @@ namespace ValroLor.Tests
             }
         }
 
-        // Issue 20 item 4: Container tracking > Linked event file links a local file of this platform.
+        // Container tracking > Linked event file links a local file of this platform.
         [Fact]
         public void CarrierEventFileIsLinked()
         {

@@ -81,7 +81,7 @@ namespace ValroLor.Tests
             return volvo;
         }
 
-        // J1: number, prefixed number, word, translated word and CPL search of the Cummins pack.
+        // Number, prefixed number, word, translated word and CPL search of the Cummins pack.
         [Fact]
         public void CumminsPackIsSearchedByNumberWordsAndCpl()
         {
@@ -101,7 +101,7 @@ namespace ValroLor.Tests
             Assert.Contains("Fuel filter", detail);
         }
 
-        // J2: machine → family parts ranked by engine model and source trust, then refined by the plate CPL.
+        // Machine → family parts ranked by engine model and source trust, then refined by the plate CPL.
         [Fact]
         public void MachinePartsAreRankedByEngineAndPlate()
         {
@@ -122,7 +122,7 @@ namespace ValroLor.Tests
             Assert.True(Data.Match(d.Name[1], new[] { "filtre" }, d.TranslateQuery("filtre", out english)));
         }
 
-        // J3: a pasted list line finds its part; footers and unknown numbers find none.
+        // A pasted list line finds its part; footers and unknown numbers find none.
         [Fact]
         public void PastedListLinesFindTheirParts()
         {
@@ -137,7 +137,7 @@ namespace ValroLor.Tests
             Assert.Equal("9999999", q);
         }
 
-        // J21: a stock CSV overlays quantities on the pack; spellings of one number are totalled.
+        // A stock CSV overlays quantities on the pack; spellings of one number are totalled.
         [Fact]
         public void StockFileTotalsQuantitiesPerNumber()
         {
@@ -153,7 +153,7 @@ namespace ValroLor.Tests
             Assert.Equal("", d.StockText(2, null));
         }
 
-        // J9 (DEUTZ): import a bundle into a new generation, re-import adds nothing, coverage, export and re-import.
+        // DEUTZ: import a bundle into a new generation, re-import adds nothing, coverage, export and re-import.
         [Fact]
         public void DeutzBundleImportsCoversAndExports()
         {
@@ -181,7 +181,7 @@ namespace ValroLor.Tests
             Assert.Throws<UnauthorizedAccessException>(() => reloaded.ImportBundle(export, false));
         }
 
-        // J9 (DEUTZ): bundles that break the provenance and number rules are refused whole.
+        // DEUTZ: bundles that break the provenance and number rules are refused whole.
         [Fact]
         public void DeutzBundleRulesRefuseBadData()
         {
@@ -202,7 +202,7 @@ namespace ValroLor.Tests
             Assert.Equal(1, DeutzCatalog.Load(DeutzCatalog.DefaultDirectory).PartsCount);
         }
 
-        // J9 (Volvo): import with its alias table, coverage, and the local-use export rule.
+        // Volvo: import with its alias table, coverage, and the local-use export rule.
         [Fact]
         public void VolvoBundleImportsWithAliases()
         {
@@ -221,7 +221,7 @@ namespace ValroLor.Tests
             Assert.Throws<InvalidDataException>(() => volvo.ImportBundle(Path.Combine(dir, "volvo-export"), false));
         }
 
-        // J7/J10: the shared catalogue joins the Cummins pack, DEUTZ and Volvo: search, replacement chain, fitment.
+        // The shared catalogue joins the Cummins pack, DEUTZ and Volvo: search, replacement chain, fitment.
         [Fact]
         public void SharedCatalogueSearchesChainsAndAssesses()
         {
@@ -243,7 +243,7 @@ namespace ValroLor.Tests
             Assert.Contains("serial", missing.MissingFields);
         }
 
-        // J7/J8: the DEUTZ brand finder redirects a supplier number to its original and lists engine applications.
+        // The DEUTZ brand finder redirects a supplier number to its original and lists engine applications.
         [Fact]
         public void BrandFinderRedirectsToOriginalsAndListsApplications()
         {
@@ -254,7 +254,7 @@ namespace ValroLor.Tests
             Assert.Empty(session.ApplicationParts("DEUTZ", "912", "", false, 100));
         }
 
-        // J11: manufacturer references offered for a DEUTZ original; candidate links only on request.
+        // Manufacturer references offered for a DEUTZ original; candidate links only on request.
         [Fact]
         public void ManufacturerCandidatesHonourCandidateChoice()
         {
@@ -270,7 +270,7 @@ namespace ValroLor.Tests
             Assert.True(session.Candidates(original.Id, new[] { "HENGST" }, true).Single().Candidate);
         }
 
-        // J12: related variants of a water pump from the variant bundle, scoped by engine.
+        // Related variants of a water pump from the variant bundle, scoped by engine.
         [Fact]
         public void VariantsCompareDocumentedAttributesWithinEngineScope()
         {
@@ -305,7 +305,7 @@ namespace ValroLor.Tests
 
         static string Sha(byte[] bytes) { using (var sha = SHA256.Create()) return CatalogueDownload.Hex(sha.ComputeHash(bytes)); }
 
-        // J13: the verified-replacements pack the catalogue stand-in serves is checked, installed as the current
+        // The verified-replacements pack the catalogue stand-in serves is checked, installed as the current
         // generation, and its claims load; a damaged or mislabelled copy is refused.
         [Fact]
         public void VerifiedReplacementPackInstallsOnlyWhenItChecks()
@@ -334,7 +334,7 @@ namespace ValroLor.Tests
             }
         }
 
-        // J14: the finder's inventory check shows stock of the selected part and its one-for-one equivalents.
+        // The finder's inventory check shows stock of the selected part and its one-for-one equivalents.
         [Fact]
         public void InventoryCheckFindsStockOfThePartAndItsEquivalents()
         {
@@ -357,7 +357,7 @@ namespace ValroLor.Tests
             Assert.Throws<UnauthorizedAccessException>(() => FinderInventoryLookup.ResolveLegacy(ims, d, 1, false));
         }
 
-        // J15: recent searches (the newest 20, case-insensitive) and favourites in the per-user store.
+        // Recent searches (the newest 20, case-insensitive) and favourites in the per-user store.
         [Fact]
         public void SavedFinderKeepsTwentyRecentSearchesAndFavourites()
         {
@@ -385,7 +385,7 @@ namespace ValroLor.Tests
             Assert.Empty(store.Recent());
         }
 
-        // J16: the download manifest keeps the known packs in order and refuses any malformed entry whole.
+        // The download manifest keeps the known packs in order and refuses any malformed entry whole.
         [Fact]
         public void DownloadManifestIsParsedStrictly()
         {
@@ -404,7 +404,7 @@ namespace ValroLor.Tests
             Assert.Null(CatalogueDownload.ParseManifest("<packs/>"));
         }
 
-        // J17: the derived SQLite catalogue is built once, then reused while its sources are unchanged.
+        // The derived SQLite catalogue is built once, then reused while its sources are unchanged.
         [Fact]
         public void CatalogueCacheIsBuiltOnceAndReused()
         {
@@ -420,7 +420,7 @@ namespace ValroLor.Tests
             }
         }
 
-        // J18: under a trial lease the catalogue offer downloads the trial vault pack and the HS pack; the finder's
+        // Under a trial lease the catalogue offer downloads the trial vault pack and the HS pack; the finder's
         // reader unlocks the vault with this PC's own device key (the stand-in wraps the vault key for it), pages its
         // catalogue details and refuses a damaged pack; paid catalogues stay closed to the trial.
         [Fact]
@@ -461,7 +461,7 @@ namespace ValroLor.Tests
             finally { Directory.Delete(TrialVault.VaultFolder(scope), true); }
         }
 
-        // J18: the trial pace allows 120 distinct references a minute, then pauses five minutes, also after a restart.
+        // The trial pace allows 120 distinct references a minute, then pauses five minutes, also after a restart.
         [Fact]
         public void TrialLookupPacePausesAfterTooManyReferences()
         {
@@ -495,7 +495,7 @@ namespace ValroLor.Tests
             typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(button, new object[] { EventArgs.Empty });
         }
 
-        // J1, J2 and J3 through the finder window: the pack is loaded behind the lease and the finder's own
+        // The finder window: the pack is loaded behind the lease and the finder's own
         // handlers search it by part number, by machine and by pasted list.
         [Fact]
         public void FinderWindowSearchesPartsMachinesAndLists()
@@ -523,7 +523,7 @@ namespace ValroLor.Tests
                 box.Text = "cpl 1234";
                 Pump(() => list.Items.Count == 1 && list.Items[0].SubItems[1].Text == "3803361", 3000);
                 Assert.Equal("3803361", list.Items[0].SubItems[1].Text);
-                // J2 through the Machine tab: the engine list's choice ranks the family's parts; "All" lists every category.
+                // Machine search through the Machine tab: the engine list's choice ranks the family's parts; "All" lists every category.
                 var loaded = (Data)Member(main, "data");
                 typeof(MainForm).GetMethod("EngineSelected", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(main, new object[] { loaded.Machines[0] });
                 var categories = ((Control)Member(main, "catPanel")).Controls.Cast<Control>().ToList();
@@ -533,7 +533,7 @@ namespace ValroLor.Tests
                 Assert.Equal(new[] { "3803361", "3908120", "3908121" }, fitting.Items.Cast<ListViewItem>().Select(i => i.SubItems[1].Text).ToArray());
                 Click(categories.Single(c => (int)c.Tag == 0));
                 Assert.Equal("3803361", fitting.Items.Cast<ListViewItem>().Single().SubItems[1].Text);
-                // J3 through the List tab: a pasted list is looked up with the "Look up" button.
+                // Pasted-list search through the List tab: a pasted list is looked up with the "Look up" button.
                 ((TabControl)Member(main, "tabs")).SelectedIndex = 2;
                 ((TextBox)Member(main, "listBox")).Text = "1\t3908121\tFuel filter head\t2\r\n9999999\tUnknown part";
                 Click((Control)Member(main, "lookupBtn"));
