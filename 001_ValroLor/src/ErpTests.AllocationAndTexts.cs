@@ -131,7 +131,7 @@ namespace ValroLor
         }
 
         /// <summary>An IMS company written by the build before the Accounting tab is opened as it was: no payments.tsv is no payment yet.</summary>
-        private static void Upg(string root)
+        private static void CompanyFromEarlierBuild(string root)
         {
             World w = NewWorld(root, "upg");
             ImsCustomer c = Cust(w, "Client Upg");
@@ -338,7 +338,7 @@ namespace ValroLor
                 }
                 finally { if (r != null) r.Dispose(); }
             }
-            UiRound1(root, f);
+            UiRefusalsAndLineCap(root, f);
         }
     }
 }

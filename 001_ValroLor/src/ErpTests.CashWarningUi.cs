@@ -21,7 +21,7 @@ using System.Linq;
 
 namespace ValroLor {
 public static partial class ErpTests {
-    static void UiRound3(string root, Font font)
+    static void UiCashWarning(string root, Font font)
     {
         World w = NewWorld(root, "ui4");
         var c = Cust(w, "SARL Chantier");

@@ -9,7 +9,7 @@ using System.Windows.Forms;
 namespace ValroLor {
   public static partial class ErpTests {
     /// <summary>Open items and allocated payments.</summary>
-    private static void Acc(string root) {
+    private static void OpenItemsAndPayments(string root) {
       ErpTests.World w = NewWorld(root, "acc01");
       ImsCustomer a = Cust(w, "Client A");
       // Paid at issue: cash, bank cheque.

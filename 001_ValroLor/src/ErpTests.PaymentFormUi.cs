@@ -15,7 +15,7 @@ namespace ValroLor
         // the form, the refusals, the 5,000-line cap and the
         // 5,000 preview in <2 s
         // ---------------------------------------------------------------
-        static void UiRound1(string root, Font font)
+        static void UiRefusalsAndLineCap(string root, Font font)
         {
             var w = NewWorld(root, "ui2");
             var c = Cust(w, "Client Pay");
@@ -230,14 +230,14 @@ namespace ValroLor
                 "ui: Opening balances - every cell of the preview whole, the state naming the customer a line goes to, 5 languages"
                 + (probs.Count > 0 ? ": " + string.Join(" | ", probs.ToArray()) : ""));
 
-            UiRound2(root, font);
+            UiNameColumnAndUnappliedNote(root, font);
         }
 
         // the customer's name takes the room the other
         // columns leave - whole at 900 px, a 71-letter name whole once the
         // dialog is wider, the state column as wide as its widest text,
         // 5 cultures
-        static void UiRound2(string root, Font font)
+        static void UiNameColumnAndUnappliedNote(string root, Font font)
         {
             var w = NewWorld(root, "ui3");
             var c = Cust(w, "Client Reste");
@@ -325,7 +325,7 @@ namespace ValroLor
                 "ui: Opening balances - the customer's name takes the room the other columns leave (whole at 900 px; a 71-letter name whole once the dialog is wider, the state column as wide as its texts), 5 languages"
                 + (probs2.Count > 0 ? ": " + string.Join(" | ", probs2.ToArray()) : ""));
 
-            UiRound3(root, font);
+            UiCashWarning(root, font);
         }
 
         // HorizontalScrollBar is non-public

@@ -148,12 +148,12 @@ namespace ValroLor
 
             // One write per import, never one per line.
             Ok(w.Erp.Appends == appends + 3, "T-ACC-09 one write per import (" + (w.Erp.Appends - appends) + ")");
-            RepriseRound2(root);
+            RepriseDoublesHeadersAndEmptyClients(root);
         }
 
-        // The reprise rules the first round missed: a doubled line, no header
+        // Reprise rules for a doubled line, no header
         // row with no customer on the first line, a customer cell left empty.
-        static void RepriseRound2(string root)
+        static void RepriseDoublesHeadersAndEmptyClients(string root)
         {
             World w = NewWorld(root, "acc09b");
             ImsCustomer atlas = Cust(w, "SARL ATLAS");

@@ -88,12 +88,12 @@ namespace ValroLor {
             Ok(retry.Bad == "" && retry.CanWrite && retry.Payments.Count == 1,
                 "T-ACC-08 payments.tsv released 0.1 s later: read on the next try (3 tries over 0.6 s)");
 
-            TornRound2(root);
+            TornRowRulesAndSpecialFiles(root);
         }
 
         // T-ACC-08: the detection rules (signed or zero amount) and
         // the special files (BOM-only, empty, open in Excel).
-        static void TornRound2(string root) {
+        static void TornRowRulesAndSpecialFiles(string root) {
             // A signed amount, a zero amount, a signed old debt (OB), a customer_id 0 and a copied line are skipped
             // and reported on load; the valid rows around them load.
             World wx = NewWorld(root, "acc08n");

@@ -64,8 +64,8 @@ namespace ValroLor
 				// passing with nothing tested.
 				if (!all && Array.IndexOf(new[] { "acc", "upg", "texts", "ui", "layout" }, suite) < 0)
 					Ok(false, "unknown suite '" + suite + "' (acc, upg, texts, ui, layout)");
-				if (all || suite == "acc") Acc(dir);
-				if (all || suite == "upg") Upg(dir);
+				if (all || suite == "acc") OpenItemsAndPayments(dir);
+				if (all || suite == "upg") CompanyFromEarlierBuild(dir);
 				if (all || suite == "texts") Texts();
 				if (all || suite == "ui") Ui(dir);
 				if (all || suite == "layout") Layout(dir);
