@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Collections;
 using System.Globalization;
 using System.Reflection;
-using StdHash = System.Collections.Hashtable;
-using StdButton = System.Windows.Forms.Button;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.Drawing.Drawing2D;
@@ -66,7 +64,7 @@ public static partial class ErpTests {
                     Application.DoEvents();
                     var warn = f.WarnLabel;
                     var lErr = (System.Windows.Forms.Label)typeof(PayForm).GetField("lErr", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f);
-                    var btn = f.Controls.OfType<StdButton>().First(b => b.Text == "OK");
+                    var btn = f.Controls.OfType<Button>().First(b => b.Text == "OK");
                     string tipWarn = ((ToolTip)typeof(PayForm).GetField("tip", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(f)).GetToolTip(warn);
                     int needW = H(warn.Text, warn.Font, warn.Width);
                     // The expected text lists the references in invoice order: the first two for
