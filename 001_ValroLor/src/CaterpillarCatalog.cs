@@ -17,14 +17,14 @@ public sealed class CaterpillarCatalog : UnifiedPartCatalog, IDisposable {
  /// "9x-1234" -&gt; "9X1234" (6 characters). An all-zero number, control characters or more than
  /// 100 characters yield null.
  /// </summary>
- internal static string NumberKey(string value){if(value==null||value.Length>100||value.Any(char.IsControl))return null;string s=value.ToUpperInvariant();if(!Regex.IsMatch(s,"^(?:[0-9]{3}-?[0-9]{4}|[0-9]{1,2}[A-Z]-?[0-9]{4})$"))return null;s=s.Replace("-","");string result=s=="0000000"?null:s;return result;}
+ internal static string NumberKey(string value){if(value==null||value.Length>100||value.Any(char.IsControl))return null;string s=value.ToUpperInvariant();if(!Regex.IsMatch(s,"^(?:[0-9]{3}-?[0-9]{4}|[0-9]{1,2}[A-Z]-?[0-9]{4})$"))return null;s=s.Replace("-","");return s=="0000000"?null:s;}
  internal static string[] Tokens(string value){string[] result=Regex.Matches((value??"").ToUpperInvariant(),@"[\p{L}\p{N}]+").Cast<Match>().Select(m=>m.Value).Distinct(StringComparer.Ordinal).ToArray();return result;}
  internal Func<List<string>,Func<int>,int> PreparedOverlapCount;
  readonly Dictionary<string,string> metadata=new Dictionary<string,string>(StringComparer.Ordinal); FairSqliteDb database; internal string UnavailableReason=""; internal string Generation="";
  CaterpillarCatalog():base(new CatalogProjection()){}
- internal static string DefaultDirectory{get{string result=OverrideDirectory??Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"data","caterpillar");return result;}}
- internal bool Available{get{Guard();bool result=database!=null;return result;}}
- internal int PairCount{get{Guard();int result=MetaInt("checked_pairs");return result;}}
+ internal static string DefaultDirectory{get{return OverrideDirectory??Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"data","caterpillar");}}
+ internal bool Available{get{Guard();return database!=null;}}
+ internal int PairCount{get{Guard();return MetaInt("checked_pairs");}}
  internal string Metadata(string key){Guard();string result;return metadata.TryGetValue(key,out result)?result:"";}
  int MetaInt(string key){string value;int result;return database==null||!metadata.TryGetValue(key,out value)||!int.TryParse(value,NumberStyles.None,CultureInfo.InvariantCulture,out result)?0:result;}
  /// <summary>
@@ -56,35 +56,35 @@ public sealed class CaterpillarCatalog : UnifiedPartCatalog, IDisposable {
  // drift at load time instead of during a later search.
  foreach(string name in new[]{"parts","supplier_refs","sources","evidence","relations","relation_evidence","nsn_metadata","search_tokens"})if(database.Scalar("SELECT name FROM sqlite_master WHERE type='table' AND name=?",name)!=name)throw new InvalidDataException("Missing catalogue table.");database.Query("SELECT "+PartColumns+" FROM parts p LIMIT 0");database.Query("SELECT e.id,e.cat_id,e.source_id,e.location,e.native_number,e.description,e.assertion_kind,e.qualification,e.rights,e.manufacturer_verified,e.note,e.assertion_sha256,s.source_id,s.url,s.title,s.publisher,s.edition,s.rights,s.artifact_sha256 FROM evidence e JOIN sources s ON s.id=e.source_id LIMIT 0");database.Query("SELECT id,brand,number_key,display_number,description FROM supplier_refs LIMIT 0");database.Query("SELECT r.id,r.cat_id,r.supplier_id,r.kind,r.qualification,re.evidence_id FROM relations r JOIN relation_evidence re ON re.relation_id=r.id LIMIT 0");database.Query("SELECT token,cat_id FROM search_tokens LIMIT 0");database.Query("SELECT evidence_id,nsn,niin,rncc,rnvc,source_status FROM nsn_metadata LIMIT 0");
  Generation=generation;}
- public override int Count{get{Guard();int result=MetaInt("checked_parts");return result;}}
- public override List<string> Brands{get{Guard();var result=new List<string>{"CATERPILLAR"};return result;}}
+ public override int Count{get{Guard();return MetaInt("checked_parts");}}
+ public override List<string> Brands{get{Guard();return new List<string>{"CATERPILLAR"};}}
  /// <summary>
  /// A row counts as an original part only when number_key is already its own normalized form, the
  /// id equals the brand id derived from that key, and the display number normalizes to the same
  /// key. Otherwise the whole result is rejected as unavailable.
  /// </summary>
- CatalogPart Original(string[] row){string number=NumberKey(row[1]);if(number!=row[1]||BrandCatalogRules.IdFor("CATERPILLAR",number)!=row[0]||NumberKey(row[2])!=number)throw new InvalidDataException(CaterpillarText.T("unavailable"));var result=new CatalogPart{Id=row[0],Brand="CATERPILLAR",NumberKey=number,DisplayNumber=row[2],Name=row[3],Status="listed"};return result;}
+ CatalogPart Original(string[] row){string number=NumberKey(row[1]);if(number!=row[1]||BrandCatalogRules.IdFor("CATERPILLAR",number)!=row[0]||NumberKey(row[2])!=number)throw new InvalidDataException(CaterpillarText.T("unavailable"));return new CatalogPart{Id=row[0],Brand="CATERPILLAR",NumberKey=number,DisplayNumber=row[2],Name=row[3],Status="listed"};}
  List<CatalogPart> Rows(string sql,params object[] args){Guard();var rowsData=database.Query(sql,args);var rows=rowsData.Select(Original).ToList();
  // Preferred evidence is fetched in one query for the whole page. The columns are ordered to match
  // Evidence after the cat_id column is skipped, and empty strings stand in for the missing NSN
  // columns.
  var preferred=rowsData.Where(r=>r[5]!="").Select(r=>r[5]).Distinct(StringComparer.Ordinal).ToArray();if(preferred.Length>0){var parts=rows.ToDictionary(p=>p.Id,StringComparer.Ordinal);var placeholders=string.Join(",",preferred.Select(_=>"?"));foreach(var r in database.Query("SELECT e.cat_id,s.source_id,s.title,s.publisher,s.url,e.location,s.edition,e.assertion_kind,e.qualification,e.rights,e.note,e.native_number,e.description,e.manufacturer_verified,'','','','','' FROM evidence e JOIN sources s ON s.id=e.source_id WHERE e.id IN("+placeholders+")",preferred.Cast<object>().ToArray())){CatalogPart part;if(parts.TryGetValue(r[0],out part))part.Evidence.Add(Evidence(r.Skip(1).ToArray()));}}
  Guard();return rows;}
- internal bool IsOriginal(string id){Guard();bool result=database!=null&&!string.IsNullOrEmpty(id)&&database.Scalar("SELECT id FROM parts WHERE id=?",id)==id;return result;}
+ internal bool IsOriginal(string id){Guard();return database!=null&&!string.IsNullOrEmpty(id)&&database.Scalar("SELECT id FROM parts WHERE id=?",id)==id;}
  /// <summary>
  /// The id list is deduplicated and sorted before counting, so duplicates are counted once. A
  /// prepared counter may replace the batched query, but its result must lie between 0 and the
  /// number of distinct ids, or the call throws.
  /// </summary>
  internal int CountShared(IEnumerable<string> ids){Guard();if(ids==null)throw new ArgumentNullException("ids");if(database==null)return 0;var snapshot=ids.Where(id=>!string.IsNullOrEmpty(id)).Distinct(StringComparer.Ordinal).OrderBy(id=>id,StringComparer.Ordinal).ToList();Func<List<string>,Func<int>,int> prepared=PreparedOverlapCount;Func<int> fallback=()=>CountSharedRaw(snapshot);Guard();int result=prepared==null?fallback():prepared(new List<string>(snapshot),fallback);Guard();if(result<0||result>snapshot.Count)throw new InvalidDataException("Invalid prepared catalogue overlap count.");return result;}
- internal static UnifiedPartCatalog Combine(UnifiedPartCatalog legacy,UnifiedPartCatalog cat){var result=new CompositePartCatalog(legacy,(CaterpillarCatalog)cat);return result;}
+ internal static UnifiedPartCatalog Combine(UnifiedPartCatalog legacy,UnifiedPartCatalog cat){return new CompositePartCatalog(legacy,(CaterpillarCatalog)cat);}
  /// <summary>
  /// Ids are sent in batches of 250 so each IN list stays within SQLite's bound-parameter limit;
  /// e.g. 600 ids run as 250, 250 and 100.
  /// </summary>
  int CountSharedRaw(List<string> ids){Guard();int total=0;var batch=new List<string>(250);foreach(string id in ids){batch.Add(id);if(batch.Count==250){total+=CountSharedBatch(batch);batch.Clear();}}if(batch.Count>0)total+=CountSharedBatch(batch);Guard();return total;}
- int CountSharedBatch(List<string> ids){var result=int.Parse(database.Scalar("SELECT count(*) FROM parts WHERE id IN("+string.Join(",",ids.Select(_=>"?"))+")",ids.Cast<object>().ToArray()),CultureInfo.InvariantCulture);return result;}
- internal bool IsSupplier(string id){Guard();bool result=database!=null&&!string.IsNullOrEmpty(id)&&database.Scalar("SELECT id FROM supplier_refs WHERE id=?",id)==id;return result;}
+ int CountSharedBatch(List<string> ids){return int.Parse(database.Scalar("SELECT count(*) FROM parts WHERE id IN("+string.Join(",",ids.Select(_=>"?"))+")",ids.Cast<object>().ToArray()),CultureInfo.InvariantCulture);}
+ internal bool IsSupplier(string id){Guard();return database!=null&&!string.IsNullOrEmpty(id)&&database.Scalar("SELECT id FROM supplier_refs WHERE id=?",id)==id;}
  /// <summary>
  /// The first EvidenceLimit rows are returned. When more exist, an extra non-candidate entry
  /// reports shown and total counts, e.g. 64 of 130. If the id is not an original part, it is looked
@@ -102,13 +102,13 @@ public sealed class CaterpillarCatalog : UnifiedPartCatalog, IDisposable {
  /// Columns 13 to 17 are NSN data from the left join. The NSN line is added only when an NSN or
  /// NIIN is present.
  /// </summary>
- static CatalogEvidence Evidence(string[] r){string note=CaterpillarText.T("assertion")+": "+r[6]+"\r\n"+CaterpillarText.T("qualification")+": "+r[7]+"\r\n"+CaterpillarText.T("rights")+": "+r[8]+"\r\n"+CaterpillarText.T("nativeNumber")+": "+r[10]+"\r\n"+r[11]+"\r\n"+r[9];if(r[13]!=""||r[14]!="")note+="\r\n"+CaterpillarText.T("nsn")+": "+r[13]+" · NIIN "+r[14]+" · RNCC "+r[15]+" · RNVC "+r[16]+" · "+r[17];var result=new CatalogEvidence{SourceId=r[0],Title=r[1],Publisher=r[2],Url=r[3],Page=r[4],Edition=r[5],Note=note,Candidate=false};return result;}
+ static CatalogEvidence Evidence(string[] r){string note=CaterpillarText.T("assertion")+": "+r[6]+"\r\n"+CaterpillarText.T("qualification")+": "+r[7]+"\r\n"+CaterpillarText.T("rights")+": "+r[8]+"\r\n"+CaterpillarText.T("nativeNumber")+": "+r[10]+"\r\n"+r[11]+"\r\n"+r[9];if(r[13]!=""||r[14]!="")note+="\r\n"+CaterpillarText.T("nsn")+": "+r[13]+" · NIIN "+r[14]+" · RNCC "+r[15]+" · RNVC "+r[16]+" · "+r[17];return new CatalogEvidence{SourceId=r[0],Title=r[1],Publisher=r[2],Url=r[3],Page=r[4],Edition=r[5],Note=note,Candidate=false};}
  /// <summary>
  /// The prefix is a partial number key with the hyphen removed, e.g. "123-45" -&gt; "12345" and
  /// "7A" -&gt; "7A". Anything else returns null so the range search is skipped.
  /// </summary>
- static string Prefix(string query){string upper=query.ToUpperInvariant();string result=Regex.IsMatch(upper,"^[0-9]{1,7}$")||Regex.IsMatch(upper,"^[0-9]{3}-[0-9]{0,4}$")||Regex.IsMatch(upper,"^[0-9]{1,2}[A-Z](?:-?[0-9]{0,4})?$")?upper.Replace("-",""):null;return result;}
- public override List<CatalogPart> Search(string query,string brand,bool includeCandidates,int limit){var result=SearchWithManufacturers(query,brand,includeCandidates,limit,null);return result;}
+ static string Prefix(string query){string upper=query.ToUpperInvariant();return Regex.IsMatch(upper,"^[0-9]{1,7}$")||Regex.IsMatch(upper,"^[0-9]{3}-[0-9]{0,4}$")||Regex.IsMatch(upper,"^[0-9]{1,2}[A-Z](?:-?[0-9]{0,4})?$")?upper.Replace("-",""):null;}
+ public override List<CatalogPart> Search(string query,string brand,bool includeCandidates,int limit){return SearchWithManufacturers(query,brand,includeCandidates,limit,null);}
  internal List<CatalogPart> SearchWithManufacturers(string query,string brand,bool includeCandidates,int limit,IEnumerable<string> manufacturers){Guard();Limit(limit,500);query=query??"";if(query.Length>512||query.Any(char.IsControl))throw new ArgumentException(CaterpillarText.T("invalidQuery"));if(database==null||(!string.IsNullOrWhiteSpace(brand)&&!Selected(brand)))return new List<CatalogPart>();query=query.Trim();
  // Asking for CATERPILLAR removes the filter, because every result is already a Caterpillar part.
  // An empty manufacturer list returns nothing. More than 500 distinct brands throws, and Take(501)
@@ -116,7 +116,7 @@ public sealed class CaterpillarCatalog : UnifiedPartCatalog, IDisposable {
  var manufacturerFilter=manufacturers==null?null:manufacturers.Select(BrandCatalogRules.CanonicalBrand).Distinct(StringComparer.Ordinal).Take(501).ToArray();if(manufacturerFilter!=null&&manufacturerFilter.Length>500)throw new ArgumentOutOfRangeException("manufacturers");if(manufacturerFilter!=null&&manufacturerFilter.Contains("CATERPILLAR"))manufacturerFilter=null;if(manufacturerFilter!=null&&manufacturerFilter.Length==0)return new List<CatalogPart>();string brandClause=manufacturerFilter==null?"":" AND p.id IN(SELECT fr.cat_id FROM relations fr JOIN supplier_refs fs ON fs.id=fr.supplier_id WHERE fr.kind='source_cross_reference' AND fs.brand IN("+string.Join(",",manufacturerFilter.Select(_=>"?"))+"))";object[] brandArguments=manufacturerFilter==null?new object[0]:manufacturerFilter.Cast<object>().ToArray();Func<IEnumerable<object>,int,object[]> withBrand=(head,cap)=>head.Concat(brandArguments).Concat(new object[]{cap}).ToArray();
  // Results from the lookup stages are merged in order without repeated ids, and merging stops once
  // the limit is reached.
- if(query==""){var result=Rows("SELECT "+PartColumns+" FROM parts p WHERE 1=1"+brandClause+" ORDER BY p.number_key LIMIT ?",withBrand(new object[0],limit));return result;}var results=new List<CatalogPart>();var seen=new HashSet<string>(StringComparer.Ordinal);Action<IEnumerable<CatalogPart>> add=rows=>{foreach(var part in rows)if(results.Count<limit&&seen.Add(part.Id))results.Add(part);};
+ if(query==""){return Rows("SELECT "+PartColumns+" FROM parts p WHERE 1=1"+brandClause+" ORDER BY p.number_key LIMIT ?",withBrand(new object[0],limit));}var results=new List<CatalogPart>();var seen=new HashSet<string>(StringComparer.Ordinal);Action<IEnumerable<CatalogPart>> add=rows=>{foreach(var part in rows)if(results.Count<limit&&seen.Add(part.Id))results.Add(part);};
  // An exact number-key match is asked for at most one row, so it always comes first.
  string key=NumberKey(query);if(key!=null)add(Rows("SELECT "+PartColumns+" FROM parts p WHERE p.number_key=?"+brandClause+" LIMIT ?",withBrand(new object[]{key},1)));
  // The supplier stage matches the raw uppercased query, hyphens included, against supplier number
@@ -139,7 +139,7 @@ public sealed class CaterpillarCatalog : UnifiedPartCatalog, IDisposable {
  /// An original part anchors to itself. A supplier id anchors to the original parts it
  /// cross-references, up to 500.
  /// </summary>
- internal List<CatalogPart> Anchors(string id){Guard();if(database==null)return new List<CatalogPart>();if(IsOriginal(id)){var part=Get(id);var result=part==null?new List<CatalogPart>():new List<CatalogPart>{part};return result;}var rows=Rows("SELECT DISTINCT "+PartColumns+" FROM relations r JOIN parts p ON p.id=r.cat_id WHERE r.supplier_id=? AND r.kind='source_cross_reference' ORDER BY p.number_key LIMIT 500",id);return rows;}
+ internal List<CatalogPart> Anchors(string id){Guard();if(database==null)return new List<CatalogPart>();if(IsOriginal(id)){var part=Get(id);return part==null?new List<CatalogPart>():new List<CatalogPart>{part};}var rows=Rows("SELECT DISTINCT "+PartColumns+" FROM relations r JOIN parts p ON p.id=r.cat_id WHERE r.supplier_id=? AND r.kind='source_cross_reference' ORDER BY p.number_key LIMIT 500",id);return rows;}
  public override List<CatalogApplication> Applications(string id){Guard();return new List<CatalogApplication>();}
  public override CatalogReplacementResult ReplacementChains(string id,int maxDepth,int maxNodes){Guard();return new CatalogReplacementResult();}
  public override CatalogCompatibility Assess(string id,EngineIdentity engine){Guard();return new CatalogCompatibility{Status="unknown"};}
