@@ -1,356 +1,145 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
-using System.Globalization;
-using System.IO;
-using System.IO.Compression;
 using System.Linq;
-using System.Net;
-using System.Net.Cache;
-using System.Runtime.Serialization.Json;
+using System.Globalization;
+using System.Security.Cryptography;
 using System.Text;
-using System.Text.RegularExpressions;
-using System.Threading;
-using System.Windows.Forms;
-using Microsoft.Web.WebView2.WinForms;
-
-namespace ValroLor {
-    public sealed class FairLiveSourceStatus {
-        public int Matches;
-        public string EditionId = "";
-        public string Fair = "";
-        public string Status = "unsupported";
-        public string Message = "";
-        public string DirectoryUrl = "";
+namespace ValroLor{public static class FairLive{
+ public const int SearchRequests=170;public const int SearchProfiles=120;public const int SearchSeconds=170;public const int MaxResults=500;
+ internal static Func<string,string> FetchOverride;internal static Func<string,string,string> PostJsonOverride;static readonly CultureInfo IC=CultureInfo.InvariantCulture;
+ // The official directories' stand-in (the ServiceStandIns setting): each checked https address is requested as <base>/<host><path>; https, or http on this computer.
+ static string endpointBase;internal static string EndpointBase{get{return endpointBase;}set{Uri parsed;if(value!=null&&(!Uri.TryCreate(value,UriKind.Absolute,out parsed)||!CatalogueDownload.Allowed(parsed)||parsed.Query.Length>0||parsed.Fragment.Length>0))throw new ArgumentException("The directory endpoint must be https, or http on this computer (127.0.0.1 / localhost).");endpointBase=value==null?null:value.TrimEnd('/');}}
+ static bool Contains(string text,string part){return (text??"").IndexOf(part??"",StringComparison.OrdinalIgnoreCase)>=0;}
+ static string Id(string text){using(var h=SHA256.Create())return BitConverter.ToString(h.ComputeHash(Encoding.UTF8.GetBytes(text))).Replace("-","").ToLowerInvariant();}
+ static DateTime Day(string value,string name){DateTime d;if(!DateTime.TryParseExact(value,"yyyy-MM-dd",IC,DateTimeStyles.None,out d))throw new ArgumentException(name+" must use yyyy-MM-dd.");return d.Date;}
+ static FairEdition LiveEdition(FairEdition canonical,FairEdition permission,string checkedUtc){return new FairEdition{Id=canonical.Id,Fair=canonical.Fair,Year=canonical.Year,Country=canonical.Country,City=canonical.City,StartDate=canonical.StartDate,EndDate=canonical.EndDate,DirectoryUrl=canonical.DirectoryUrl,Completeness="partial",PermissionStatus=permission.PermissionStatus,PermissionEvidence=permission.PermissionEvidence,RedistributionAllowed=permission.RedistributionAllowed,VerifiedUtc=checkedUtc};}
+ public static string DirectoryLink(FairSearchQuery query,FairEdition edition){
+  if(edition==null)return "";
+  FairEdition canonical=FairSources.DefaultEditions().FirstOrDefault(e=>SameLiveEdition(e,edition));
+  if(canonical==null)return "";
+  if(FairLiveGlobal.Supports(canonical))return FairLiveGlobal.DirectoryLink(query,canonical);
+  string raw=query==null?"":(query.Brands??new List<string>()).FirstOrDefault(b=>!string.IsNullOrWhiteSpace(b))??"";
+  if(raw.Length==0&&query!=null)raw=query.Text??"";raw=raw.Trim();
+  // A keyword over 128 characters or with control characters is dropped, and the plain directory
+  // URL is returned.
+  if(raw.Length>128||raw.Any(char.IsControl))raw="";
+  if(canonical.Id=="automechanika-2028")return "https://automechanika.messefrankfurt.com/frankfurt/en.html";
+  if(raw.Length==0)return canonical.DirectoryUrl;
+  if(canonical.Id=="agritechnica-2025")return "https://digital.agritechnica.com/marketplace/exhibitors?q="+Uri.EscapeDataString(raw)+"&limit=12&pageNumber=1";
+  if(canonical.Id=="automechanika-2026")return FairLiveAutomechanika.OfficialSearchUrl(new FairSearchQuery{Text=raw},canonical);
+  return canonical.DirectoryUrl;
+ }
+ static bool SameLiveEdition(FairEdition canonical,FairEdition edition){return canonical!=null&&edition!=null&&canonical.Id==edition.Id&&canonical.Fair==edition.Fair&&canonical.Year==edition.Year&&canonical.StartDate==edition.StartDate&&canonical.EndDate==edition.EndDate&&FairSeries.ForEdition(edition)!=null&&string.Equals(canonical.City,edition.City,StringComparison.OrdinalIgnoreCase);}
+ static bool Match(FairExhibitor row,FairSearchQuery query,List<string> brands){
+  // Shortlist-only queries never match live rows.
+  if(query.OnlyShortlist)return false;
+  return FairProducts.Matches(row,query);
+ }
+ public static FairLiveReport Search(FairSearchQuery query,IEnumerable<FairEdition> editions,Func<bool> cancelled){return Search(query,editions,cancelled,null);}
+ public static FairLiveReport Search(FairSearchQuery query,IEnumerable<FairEdition> editions,Func<bool> cancelled,Action<string> progress){return Search(query,editions,cancelled,progress,null);}
+ static FairResult CheckedResult(FairExhibitor source,FairEdition edition,FairSearchQuery query,List<string> brands,string stamp){
+  // Only rows for this edition marked "listed" count; AllowedUrl is called on both URLs before
+  // matching.
+  if(source==null||source.EditionId!=edition.Id||source.Attendance!="listed")return null;
+  FairLiveContext.AllowedUrl(source.ProfileUrl);FairLiveContext.AllowedUrl(source.SourceUrl);
+  // Works on a snapshot and blanks email, phone and address before matching, so contact details
+  // never reach a result or a preview.
+  FairExhibitor row=source.LiveSnapshot();row.Email=row.Phone=row.Address="";row.VerifiedUtc=stamp;
+  if(!Match(row,query,brands))return null;
+  // Live ids hash the edition, profile URL, hall, stand and section, so the same exhibitor at two
+  // stands stays two rows, and a rerun yields the same id for the same listing.
+  row.Id="live-"+Id(edition.Id+"\n"+row.ProfileUrl+"\n"+row.Hall+"\n"+row.Stand+"\n"+row.Section);
+  return new FairResult{Edition=edition,Exhibitor=row,Matches=row.Brands.Where(c=>(brands.Count==0||brands.Contains(FairStore.BrandKey(c.Brand)))&&(query.IncludePossible||c.Relation!="possible")).ToList()};
+ }
+ public static FairLiveReport Search(FairSearchQuery query,IEnumerable<FairEdition> editions,Func<bool> cancelled,Action<string> progress,Action<int,int,List<FairResult>> partial){
+  PlanAccess.Require("tradefairs");
+  if(query==null)throw new ArgumentNullException("query");
+  // Brand keys are normalised and deduplicated before the 20-brand limit is checked, so repeated
+  // spellings count once.
+  var brands=(query.Brands??new List<string>()).Select(FairStore.BrandKey).Where(b=>b.Length>0).Distinct().ToList();
+  if(brands.Count==0&&string.IsNullOrWhiteSpace(query.Text)&&string.IsNullOrWhiteSpace(query.Category))throw new ArgumentException("Choose a machinery brand or enter a company, product or category keyword before making a live query.");
+  if(brands.Count>20||brands.Any(b=>b.Length>128||b.Any(char.IsControl))||(query.Text??"").Length>128||(query.Category??"").Length>128||(query.Text??"").Any(char.IsControl)||(query.Category??"").Any(char.IsControl))throw new ArgumentException("Limit live searches to 20 brands and short company/product keywords.");
+  if(query.Limit<1||query.Limit>10000)throw new ArgumentException("The live result limit must be between 1 and 10000.");
+  var from=string.IsNullOrWhiteSpace(query.FromDate)?(DateTime?)null:Day(query.FromDate,"From date");
+  var to=string.IsNullOrWhiteSpace(query.ToDate)?(DateTime?)null:Day(query.ToDate,"To date");
+  if(from.HasValue&&to.HasValue&&from.Value>to.Value)throw new ArgumentException("The live search date range is reversed.");
+  var report=new FairLiveReport{QueriedUtc=DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ",IC)};
+  // Losing the tradefairs plan mid-search is treated like a user cancel, so the remaining sources
+  // stop.
+  var context=new FairLiveContext(()=>!PlanAccess.Has("tradefairs")||cancelled!=null&&cancelled());context.Extend(SearchRequests,SearchProfiles,SearchSeconds*1000L);context.Progress=progress;
+  var seen=new HashSet<string>(StringComparer.Ordinal);
+  var official=FairSources.DefaultEditions().ToDictionary(e=>e.Id,StringComparer.Ordinal);
+  // Duplicate edition ids keep their first entry, and at most 50 editions are searched.
+  var sources=(editions??FairSources.DefaultEditions()).Where(e=>e!=null).GroupBy(e=>e.Id,StringComparer.Ordinal).Select(g=>g.First()).Take(50).ToList();
+  // Results are capped at MaxResults (500) whatever the query allows; Limit 10000 still yields
+  // 500.
+  int completed=0;int limit=Math.Min(MaxResults,query.Limit);
+  if(partial!=null)partial(0,sources.Count,new List<FairResult>());
+  foreach(var edition in sources){
+   context.BeginSource();context.Report(edition.Fair+" "+edition.Year.ToString(IC)+"…");
+   var status=new FairLiveSourceStatus{EditionId=edition.Id,Fair=edition.Fair,DirectoryUrl=edition.DirectoryUrl};report.Sources.Add(status);
+   if(context.Cancelled()){report.Cancelled=true;status.Status="cancelled";status.Message="Live query cancelled; no further sources were contacted.";break;}
+   try{
+    FairEdition liveEdition=null;
+    // An edition is searched only when it equals a built-in edition on id, fair, year, dates and
+    // city; a caller cannot point a connector at another edition or country.
+    if(!official.TryGetValue(edition.Id,out liveEdition)||!SameLiveEdition(liveEdition,edition))throw new FairLiveUnavailableException("unsupported","This exhibition edition or location has no verified official live connector. Its attendance cannot be substituted from another edition or country.");
+    status.DirectoryUrl=DirectoryLink(query,liveEdition);
+    // With both dates empty the edition is reported as unannounced and skipped; with only one
+    // empty, Day throws and the source ends as an error.
+    if(string.IsNullOrEmpty(edition.StartDate)&&string.IsNullOrEmpty(edition.EndDate)){status.Status="dates_unannounced";status.Message="The organizer has not announced exact dates for this edition. Open its official site; no dates or attendance were guessed.";continue;}
+    var start=Day(edition.StartDate,"Exhibition start");var end=Day(edition.EndDate,"Exhibition end");
+    // The start date must fall in the edition's own year, so a mislabelled edition is rejected
+    // rather than searched.
+    if(start>end||start.Year!=edition.Year)throw new InvalidOperationException("Exhibition edition year and dates do not agree.");
+    if(query.UpcomingOnly&&end<DateTime.Today){status.Status="historical";status.Message="Historical edition. Its past attendance cannot confirm an upcoming fair; open the official directory for reference.";continue;}
+    // Keeps any edition that overlaps the range: it is dropped only when it ends before From or
+    // starts after To.
+    if(from.HasValue&&end<from.Value||to.HasValue&&start>to.Value){status.Status="filtered";status.Message="This exhibition is outside the chosen date range.";continue;}
+    liveEdition=LiveEdition(liveEdition,edition,report.QueriedUtc);
+    int noticeStart=context.Notices.Count;
+    var preview=new List<FairResult>(report.Results);var indices=new Dictionary<string,int>(StringComparer.Ordinal);var sinceUpdate=System.Diagnostics.Stopwatch.StartNew();
+    if(partial!=null)context.ResultReady=row=>{
+     var checkedRow=CheckedResult(row,liveEdition,query,brands,report.QueriedUtc);if(checkedRow==null)return;
+     string id=checkedRow.Exhibitor.Id;int index;
+     // A row already in the preview is replaced in place, so a later, fuller copy of the same
+     // exhibitor updates it without taking another slot.
+     if(indices.TryGetValue(id,out index))preview[index]=checkedRow;
+     else{if(preview.Count>=limit||seen.Contains(id))return;indices.Add(id,preview.Count);preview.Add(checkedRow);}
+     // Pushes the first row at once, then at most one update per 120 ms; each call gets a copy so
+     // the callback never sees the list change under it.
+     if(indices.Count==1||sinceUpdate.ElapsedMilliseconds>=120){partial(completed,sources.Count,new List<FairResult>(preview));sinceUpdate.Restart();}
+    };
+    var effective=query;
+    // A category-only query is sent to connectors with the category as its text, since a connector
+    // may search by text only; OnlyShortlist is not copied here.
+    if(brands.Count==0&&string.IsNullOrWhiteSpace(query.Text)&&!string.IsNullOrWhiteSpace(query.Category))effective=new FairSearchQuery{Brands=new List<string>(),Text=query.Category,Category=query.Category,Country=query.Country,UpcomingOnly=query.UpcomingOnly,FromDate=query.FromDate,ToDate=query.ToDate,IncludePossible=query.IncludePossible,AllBrands=query.AllBrands,Limit=query.Limit};
+    // Dispatch is by edition id prefix; any edition matching no earlier branch falls through to
+    // FairLiveIntermat.
+    var rows=FairLiveGlobal.Supports(liveEdition)?FairLiveGlobal.Search(context,effective,liveEdition):edition.Id.StartsWith("eima-",StringComparison.Ordinal)?FairLiveEima.Search(context,effective,liveEdition):edition.Id.StartsWith("bauma-",StringComparison.Ordinal)?FairLiveBauma.Search(context,effective,liveEdition):edition.Id.StartsWith("agritechnica-",StringComparison.Ordinal)?FairLiveAgritechnica.Search(context,effective,liveEdition):edition.Id.StartsWith("automechanika-",StringComparison.Ordinal)?FairLiveAutomechanika.Search(context,effective,liveEdition):FairLiveIntermat.Search(context,effective,liveEdition);
+    foreach(var candidate in rows){
+     var row=CheckedResult(candidate,liveEdition,query,brands,report.QueriedUtc);if(row==null)continue;
+     // Duplicates across sources are dropped before the limit check, so an already seen row never
+     // sets Limited.
+     if(seen.Add(row.Exhibitor.Id)){
+      // Limited is set only when a new distinct row arrives after the limit is reached, not merely
+      // when the count reaches it.
+      if(report.Results.Count>=limit){report.Limited=true;break;}
+      report.Results.Add(row);status.Matches++;
+     }
     }
-
-    public sealed class FairLiveReport {
-        public int RequestCount;
-        public bool Cancelled;
-        public bool Limited;
-        public List<FairResult> Results = new List<FairResult>();
-        public List<FairLiveSourceStatus> Sources = new List<FairLiveSourceStatus>();
-        public string QueriedUtc = "";
-    }
-
-    public sealed class FairLiveLimitException : InvalidOperationException {
-        public FairLiveLimitException(string message) : base(message) { }
-    }
-
-    public sealed class FairLiveAccessException : InvalidOperationException {
-        public FairLiveAccessException(string message) : base(message) { }
-    }
-
-    public sealed class FairLiveUnavailableException : InvalidOperationException {
-        public string Status { get; private set; }
-        public FairLiveUnavailableException(string status, string message) : base(message) {
-            if (status != "not_published" && status != "permission_required" && status != "api_access_required"
-                && status != "unsupported" && status != "blocked" && status != "historical")
-                throw new ArgumentException("Unknown official-directory availability status.");
-            Status = status;
-        }
-    }
-
-    // A per-operation budget enforced in the fetch core.
-    public sealed class FairLiveContext {
-		/// <summary>
-		/// Response bodies are capped at 2 MiB (2,097,152 bytes), whether they come from the
-		/// network or from a fixture.
-		/// </summary>
-		private const int MaxBytes = 2097152;
-		private readonly Func<bool> cancelled;
-		private readonly Func<long> elapsedFixture;
-		private readonly HashSet<string> profiles = new HashSet<string>(StringComparer.Ordinal);
-		private readonly Stopwatch elapsed = Stopwatch.StartNew();
-		private int maxRequests = 32;
-		private int maxProfiles = 24;
-		private long maxMs = 60000; // whole-request wall clock
-		/// <summary>
-		/// This is static, so the one-second pacing applies across every context in the process,
-		/// not just to this operation.
-		/// </summary>
-		private static DateTime lastRequest = DateTime.MinValue;
-		private static readonly object RequestGate = new object();
-		private int requests;
-		private bool exhausted;
-        public readonly List<string> Notices = new List<string>();
-		internal Action<string> Progress;
-        internal Action<FairExhibitor> ResultReady;
-        internal void Publish(FairExhibitor row) { if (ResultReady != null) ResultReady(row); }
-		internal FairLiveContext(Func<bool> cancelled) : this(cancelled, null) { }
-		/// <summary>
-		/// The elapsedFixture, when given, replaces the stopwatch so time-limit behaviour can be
-		/// driven deterministically.
-		/// </summary>
-		internal FairLiveContext(Func<bool> cancelled, Func<long> elapsedFixture) { this.cancelled = cancelled; this.elapsedFixture = elapsedFixture; }
-		private long ElapsedMs { get { return elapsedFixture != null ? elapsedFixture() : elapsed.ElapsedMilliseconds; } }
-		public int RequestCount { get { return requests; } }
-		public long ElapsedMilliseconds { get { return ElapsedMs; } }
-		public long LimitMilliseconds { get { return maxMs; } }
-
-		/// <summary>
-		/// Limits only ever grow here. Passing values below the defaults (32 requests, 24 profiles,
-		/// 60 s) leaves the defaults in force.
-		/// </summary>
-		internal void Extend(int requests, int profiles, long milliseconds) {
-			maxRequests = Math.Max(maxRequests, requests); maxProfiles = Math.Max(maxProfiles, profiles); maxMs = Math.Max(maxMs, milliseconds);
-		}
-		public void Report(string message) {
-			var reporter = Progress;
-			if (reporter == null || string.IsNullOrWhiteSpace(message)) return;
-			// A failing progress handler must not abort the fetch, so its exceptions are
-			// swallowed.
-			try { reporter(message); } catch (Exception) { }
-		}
-        public int ProfileCount { get { return profiles.Count; } }
-        public bool Exhausted { get { return exhausted; } }
-        public bool Blocked { get; private set; }
-        public bool Failed { get; private set; }
-        public bool Cancelled() { return cancelled != null && cancelled(); }
-        /// <summary>
-        /// This resets per-source flags and notices only. The exhausted flag and the request and
-        /// profile counts carry across sources, so the budget is shared by the whole operation.
-        /// </summary>
-        internal void BeginSource() { Blocked = false; Failed = false; Notices.Clear(); }
-        public void Block(string message) { Blocked = true; Status(message); }
-        public void Limit(string message) { exhausted = true; Status(message); }
-        public void Fail(string message) { Failed = true; Status(message); }
-        public void ThrowIfStopped() {
-            if (Cancelled()) throw new OperationCanceledException("Live exhibitor search cancelled.");
-			// The message shows whole seconds from integer division, for example 60000 ms becomes
-			// "60-second".
-			if (ElapsedMs >= maxMs) { exhausted = true; throw new FairLiveLimitException("The live query reached its " + (maxMs / 1000).ToString(CultureInfo.InvariantCulture) + "-second time limit. Results are partial; retry with fewer brands."); }
-            if (Blocked) throw new FairLiveAccessException("This official source restricted access. No additional pages will be requested.");
-        }
-        public void Status(string message) {
-            // Notices are capped at 20 entries of at most 1024 characters each. Duplicates are
-            // dropped, and blank messages are ignored.
-            if (string.IsNullOrWhiteSpace(message) || Notices.Count >= 20) return;
-            var clean = message.Trim(); if (clean.Length > 1024) clean = clean.Substring(0, 1024);
-            if (!Notices.Contains(clean)) Notices.Add(clean);
-        }
-
-        internal static Uri AllowedUrl(string value) {
-            Uri uri;
-            // Only absolute https on the default port 443 passes, with no user info or fragment
-            // and at most 2048 characters.
-            if (value == null || value.Length > 2048 || !Uri.TryCreate(value, UriKind.Absolute, out uri)
-                || uri.Scheme != "https" || uri.Port != 443 || uri.UserInfo.Length != 0 || uri.Fragment.Length != 0) throw new InvalidOperationException("Live queries require an approved official HTTPS URL without credentials or fragments.");
-            var path = uri.AbsolutePath;
-            bool fairPath = (uri.DnsSafeHost == "www.eima.it" || uri.DnsSafeHost == "eima.it")
-                && (path == "/robots.txt" || path == "/en/catalogo.php" || path == "/en/elenco_espositori.php" || Regex.IsMatch(path, "^/en/[0-9]+/[a-z0-9-]+/?$", RegexOptions.CultureInvariant));
-            // A URL passes if any supported fair accepts it as either a listing request or a
-            // profile. Agritechnica and Automechanika profiles are accepted directly here.
-            if (!fairPath && !FairLiveGlobal.AllowsRequest(uri) && !FairLiveBauma.AllowsRequest(uri) && !FairLiveAgritechnica.AllowsRequest(uri) && !FairLiveAutomechanika.AllowsRequest(uri) && !FairLiveIntermat.AllowsRequest(uri)
-                && !FairLiveAgritechnica.AllowsProfile(uri) && !FairLiveAutomechanika.AllowsProfile(uri))
-                throw new InvalidOperationException("This official-site path is outside the supported public exhibitor search.");
-            if (uri.Query.Length > 512) throw new InvalidOperationException("The official-directory query is too long.");
-            return uri;
-        }
-
-        public bool ReserveProfile(string url) {
-            Uri uri = AllowedUrl(url);
-            bool fairProfile = (uri.DnsSafeHost == "www.eima.it" || uri.DnsSafeHost == "eima.it") && Regex.IsMatch(uri.AbsolutePath, "^/en/[0-9]+/[a-z0-9-]+/?$", RegexOptions.CultureInvariant);
-            if (!fairProfile && !FairLiveGlobal.AllowsProfile(uri) && !FairLiveBauma.AllowsProfile(uri) && !FairLiveAgritechnica.AllowsProfile(uri) && !FairLiveAutomechanika.AllowsProfile(uri) && !FairLiveIntermat.AllowsProfile(uri)) throw new InvalidOperationException("Only an explicit official exhibitor profile can be reserved.");
-            // A profile already reserved returns false without counting again. Identity is the
-            // normalized AbsoluteUri, compared ordinally.
-            if (profiles.Contains(uri.AbsoluteUri)) return false;
-            // When the profile budget is full, the operation is marked exhausted and the caller
-            // gets false rather than an exception.
-            if (profiles.Count >= maxProfiles) { exhausted = true; Status("Profile limit reached. This is a partial query, not a full directory search."); return false; }
-            profiles.Add(uri.AbsoluteUri); return true;
-        }
-
-        private static bool PublicAddress(IPAddress address) {
-            if (IPAddress.IsLoopback(address)) return false;
-            byte[] b = address.GetAddressBytes();
-            if (address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork) {
-                // Rejects 0/8, 10/8, 127/8, 224/8 and above, 169.254/16, 172.16/12, 192.168/16,
-                // 100.64/10 and 198.18/15.
-                return b[0] != 0 && b[0] != 10 && b[0] != 127 && b[0] < 224 && !(b[0] == 169 && b[1] == 254)
-                    && !(b[0] == 172 && b[1] >= 16 && b[1] <= 31) && !(b[0] == 192 && b[1] == 168)
-                    && !(b[0] == 100 && b[1] >= 64 && b[1] <= 127) && !(b[0] == 198 && (b[1] == 18 || b[1] == 19));
-            }
-            if (address.AddressFamily != System.Net.Sockets.AddressFamily.InterNetworkV6 || address.IsIPv6LinkLocal
-                || address.IsIPv6Multicast || address.IsIPv6SiteLocal || (b[0] & 0xfe) == 0xfc) return false;
-            bool mapped = true;
-            for (int i = 0; i < 10; i++) if (b[i] != 0) mapped = false;
-            if (mapped && b[10] == 0xff && b[11] == 0xff) return PublicAddress(new IPAddress(new[] { b[12], b[13], b[14], b[15] }));
-            // The unspecified address :: is rejected.
-            return !b.All(v => v == 0);
-        }
-
-        private IPAddress[] ResolvePublicHost(string host) {
-            IPAddress[] addresses = null; Exception failure = null;
-            using (var done = new ManualResetEvent(false)) {
-                // The lookup callback may run after an early throw has disposed the event, which
-                // is why it ignores ObjectDisposedException.
-                Dns.BeginGetHostAddresses(host, lookup => {
-                    try { addresses = Dns.EndGetHostAddresses(lookup); } catch (Exception ex) { failure = ex; }
-                    finally { try { done.Set(); } catch (ObjectDisposedException) { } }
-                }, null);
-                while (!done.WaitOne(50)) ThrowIfStopped();
-                ThrowIfStopped();
-                if (failure != null) throw new InvalidOperationException("The official directory's public host could not be resolved.", failure);
-            }
-            // The host is rejected if any resolved address is non-public, not only if all of them
-            // are.
-            if (addresses == null || addresses.Length == 0 || addresses.Any(a => !PublicAddress(a))) throw new InvalidOperationException("The official directory did not resolve to a public network address.");
-            return addresses;
-        }
-
-        private void BeforeRequest() {
-            ThrowIfStopped();
-            // A redirect hop counts as a request too, because FetchCore calls BeforeRequest on
-            // every attempt.
-            if (requests >= maxRequests) { exhausted = true; throw new FairLiveLimitException("Live query request limit reached. Existing results are partial."); }
-            bool paced = false;
-            try {
-                Monitor.Enter(RequestGate, ref paced);
-                // Pacing is skipped only when a fixture override is installed, so tests do not
-                // sleep.
-                if (FairLive.FetchOverride == null && FairLive.PostJsonOverride == null)
-                while (DateTime.UtcNow - lastRequest < TimeSpan.FromSeconds(1.0)) { ThrowIfStopped(); Thread.Sleep(50); }
-                lastRequest = DateTime.UtcNow;
-                requests++;
-            } finally { if (paced) Monitor.Exit(RequestGate); }
-        }
-
-        private string CheckBody(string body) {
-            string bodyLower = body.ToLowerInvariant();
-            if (bodyLower.Contains("<title>just a moment") || bodyLower.Contains("<title>access denied") || bodyLower.Contains("<title>attention required") || bodyLower.Contains("cf-chl-") || bodyLower.Contains("verify you are human") || (bodyLower.Contains("captcha") && (bodyLower.Contains("complete the captcha") || bodyLower.Contains("solve the captcha")))) {
-                Block("The official source returned an access restriction or human-verification challenge. The query stopped; no bypass was attempted.");
-                // The access exception carries the block notice just recorded.
-                throw new FairLiveAccessException(Notices[Notices.Count - 1]);
-            }
-            return body;
-        }
-
-        // No account/keys. Follows only HTTPS same-host redirects, bypasses caches, bounds by deadline too.
-        public string Fetch(string url) {
-            return FetchCore(url, false, null);
-        }
-
-        public string FetchJson(string url) {
-            return FetchCore(url, true, null);
-        }
-
-        public string PostJson(string url, string jsonBody) {
-            if (string.IsNullOrWhiteSpace(jsonBody) || Encoding.UTF8.GetByteCount(jsonBody) > 4096) throw new ArgumentException("A bounded public search requires a JSON body of at most 4096 bytes.");
-            var body = FairSources.Object(FairSources.ParseJson(jsonBody));
-            int page, limit;
-            var keyword = FairSources.Value(body, "q").Trim();
-            // NumberStyles.None rejects signs, whitespace and separators, so page must be exactly
-            // "1" and limit must be 1–12. Besides q, page and limit, only the key "full" is
-            // tolerated.
-            if (keyword.Length == 0 || keyword.Length > 128 || !int.TryParse(FairSources.Value(body, "page"), NumberStyles.None, CultureInfo.InvariantCulture, out page) || page != 1
-                || !int.TryParse(FairSources.Value(body, "limit"), NumberStyles.None, CultureInfo.InvariantCulture, out limit) || limit < 1 || limit > 12
-                || body.Keys.Any(k => k != "q" && k != "page" && k != "limit" && k != "full"))
-                throw new ArgumentException("Only a first-page keyword query of at most twelve exhibitors is supported.");
-            Uri uri = AllowedUrl(url);
-            if (uri.DnsSafeHost != "digital.agritechnica.com" || uri.AbsolutePath != "/api/v1/search/exhibitors" || uri.Query.Length != 0) throw new InvalidOperationException("POST is only supported for the observed read-only AGRITECHNICA public search endpoint.");
-            return FetchCore(url, true, jsonBody);
-        }
-
-        private string FetchCore(string url, bool json, string jsonBody) {
-            Uri uri = AllowedUrl(url);
-            // Three iterations allow at most two redirects. A third redirect falls through to the
-            // final throw.
-            for (int attempt = 0; attempt < 3; attempt++) {
-                byte[] postBytes;
-                BeforeRequest();
-                if ((jsonBody == null && FairLive.FetchOverride != null) || (jsonBody != null && FairLive.PostJsonOverride != null)) {
-                    string fixture = jsonBody == null ? FairLive.FetchOverride(uri.AbsoluteUri) : FairLive.PostJsonOverride(uri.AbsoluteUri, jsonBody);
-                    // A null fixture is treated the same as an oversized response.
-                    if (fixture == null || Encoding.UTF8.GetByteCount(fixture) > MaxBytes) throw new InvalidOperationException("Official-directory response exceeds the 2 MB query limit.");
-                    return CheckBody(fixture);
-                }
-                if (FairLive.EndpointBase == null) ResolvePublicHost(uri.DnsSafeHost);
-                // TLS 1.2 is OR-ed into the process-wide setting rather than replacing the
-                // protocols already enabled.
-                ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
-                HttpWebRequest request = (HttpWebRequest)WebRequest.Create(FairLive.EndpointBase == null ? uri : new Uri(FairLive.EndpointBase + "/" + uri.DnsSafeHost + uri.PathAndQuery));
-                request.Method = jsonBody == null ? "GET" : "POST";
-                request.UserAgent = "BrivaDor-TradeFairs/1.3 (limited user-requested public exhibitor lookup)";
-                postBytes = jsonBody == null ? null : Encoding.UTF8.GetBytes(jsonBody);
-                if (postBytes != null) {
-                    request.ContentType = "application/json";
-                    request.ContentLength = postBytes.Length;
-                    request.Headers["x-application"] = "3";
-                    request.Headers["x-lang"] = "en";
-                }
-                request.Accept = json ? "application/json" : "text/html,application/xhtml+xml,text/plain;q=0.5";
-                // Redirects are handled manually so each hop is revalidated against the allowlist
-                // and the same-host rule.
-                request.AllowAutoRedirect = false;
-                request.UseDefaultCredentials = false;
-                request.CachePolicy = new RequestCachePolicy(RequestCacheLevel.NoCacheNoStore);
-                // The timeout is the time left before the deadline, clamped to 1–12000 ms. For
-                // example, with maxMs 60000 and 55000 ms elapsed it is 5000; with 10000 ms elapsed
-                // it is 12000; once the deadline is past it is 1.
-                int remaining = (int)Math.Max(1, Math.Min(12000, maxMs - ElapsedMs));
-                request.Timeout = remaining; request.ReadWriteTimeout = remaining;
-                request.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
-                TimerCallback cancel = ignored => {
-                    try { if (Cancelled() || ElapsedMs >= maxMs) request.Abort(); }
-                    catch (Exception) { try { request.Abort(); } catch (Exception) { } }
-                };
-                // Timeout only bounds single calls, so this watchdog aborts the request every 100
-                // ms check once the operation is cancelled or past its deadline. The resulting
-                // WebException then reaches ThrowIfStopped in the catch block.
-                using (System.Threading.Timer watchdog = new System.Threading.Timer(cancel, null, 100, 100)) try {
-                    if (postBytes != null) using (Stream output = request.GetRequestStream()) { ThrowIfStopped(); output.Write(postBytes, 0, postBytes.Length); }
-                    using (HttpWebResponse response = (HttpWebResponse)request.GetResponse()) {
-                        int code = (int)response.StatusCode;
-                        if (code >= 300 && code < 400) {
-                            // A POST is never followed to another location.
-                            if (postBytes != null) throw new InvalidOperationException("The official read-only search redirected unexpectedly; its POST body was not forwarded.");
-                            // A relative Location is resolved against the current URI. A missing
-                            // Location resolves to the current URI and is retried as a normal hop.
-                            Uri redirect = AllowedUrl(new Uri(uri, response.Headers["Location"] ?? "").AbsoluteUri);
-                            if (!string.Equals(redirect.DnsSafeHost, uri.DnsSafeHost, StringComparison.OrdinalIgnoreCase))
-                                throw new InvalidOperationException("Cross-host official-directory redirects are not allowed.");
-                            uri = redirect; continue;
-                        }
-                        // ContentLength is -1 when the length is unknown, which passes here. The
-                        // read loop enforces the real size instead.
-                        if (code != 200 || response.ContentLength > 2097152) throw new InvalidOperationException("The official directory is unavailable or its response is too large.");
-                        string type = response.ContentType ?? "";
-                        bool typeOk = json ? type.IndexOf("application/json", StringComparison.OrdinalIgnoreCase) >= 0
-                            : type.IndexOf("text/html", StringComparison.OrdinalIgnoreCase) >= 0 || type.IndexOf("application/xhtml+xml", StringComparison.OrdinalIgnoreCase) >= 0
-                              || (uri.AbsolutePath == "/robots.txt" && type.IndexOf("text/plain", StringComparison.OrdinalIgnoreCase) >= 0);
-                        // An empty Content-Type is accepted. Only a declared but unexpected type
-                        // is rejected.
-                        if (type.Length > 0 && !typeOk) throw new InvalidOperationException(json ? "The official directory did not return the expected public JSON response." : "The official directory did not return a supported public HTML page.");
-                        using (Stream stream = response.GetResponseStream()) using (MemoryStream buffer = new MemoryStream()) {
-                            byte[] chunk = new byte[8192]; int got;
-                            while ((got = stream.Read(chunk, 0, chunk.Length)) > 0) {
-                                ThrowIfStopped();
-                                // This counts bytes actually received after decompression, so it
-                                // holds even without a Content-Length.
-                                if (buffer.Length + got > 2097152) throw new InvalidOperationException("Official-directory response exceeds the 2 MB query limit.");
-                                buffer.Write(chunk, 0, got);
-                            }
-                            // The strict decoder throws on invalid UTF-8 instead of substituting
-                            // characters.
-                            return CheckBody(new UTF8Encoding(false, true).GetString(buffer.ToArray()));
-                        }
-                    }
-                } catch (WebException webError) {
-                    // Cancellation and the deadline are checked first, so an abort caused by the
-                    // watchdog surfaces as a stop rather than as unavailability.
-                    ThrowIfStopped();
-                    using (HttpWebResponse response = webError.Response as HttpWebResponse) {
-                        if (response != null) { int code = (int)response.StatusCode;
-                            // HTTP 401, 403 and 429 block the current source. Later requests
-                            // through ThrowIfStopped then fail until BeginSource resets the flag.
-                            if (code == 401 || code == 403 || code == 429) { Block("The official source returned HTTP " + code.ToString(CultureInfo.InvariantCulture) + ". Access was stopped; no retry or alternative route was attempted."); throw new FairLiveAccessException(Notices[Notices.Count - 1]); }
-                        }
-                        throw new InvalidOperationException("The official public directory is temporarily unavailable. Existing offline data was not changed.", webError);
-                    }
-                }
-            }
-            throw new InvalidOperationException("Too many official-directory redirects.");
-        }
-    }
-}
+    // Blocked outranks failed, which outranks cancelled; a source that runs cleanly is still
+    // "partial" because no connector claims a complete directory.
+    status.Status=context.Blocked?"blocked":context.Failed?"error":context.Cancelled()?"cancelled":"partial";
+    status.Message=(edition.Id.StartsWith("eima-",StringComparison.Ordinal)?"Limited official company-name and product-category lookup. This does not search every supplier's product descriptions or prove a brand relationship. ":"Limited official directory lookup. This is not a complete directory or proof of a brand relationship. ")+string.Join(" ",context.Notices.Skip(noticeStart).ToArray());
+   }catch(OperationCanceledException){report.Cancelled=true;status.Status="cancelled";status.Message="Live query cancelled; no further pages were requested.";}
+    catch(FairLiveUnavailableException exception){status.Status=exception.Status;status.Message=exception.Message;}
+    catch(FairLiveLimitException exception){report.Limited=true;status.Status="partial";status.Message=exception.Message;}
+    catch(FairLiveAccessException exception){status.Status="blocked";status.Message=exception.Message;}
+    catch(Exception exception){status.Status="error";status.Message="This official source was not fully searched: "+exception.Message;}
+   finally{context.ResultReady=null;if(!context.Cancelled()&&status.Status!="cancelled")completed++;if(partial!=null)partial(completed,sources.Count,new List<FairResult>(report.Results));}
+  }
+  report.RequestCount=context.RequestCount;report.Cancelled=report.Cancelled||context.Cancelled();report.Limited=report.Limited||context.Exhausted;
+  return report;
+ }
+}}
