@@ -36,15 +36,15 @@ namespace ValroLor.Tests
             }
         }
 
-        // The reference tables the program ships (001_ValroLor/data), found above the test's folder.
+        // The reference tables the program ships (ValroLor/data), found above the test's folder.
         internal static string ShippedData()
         {
             for (var d = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory); d != null; d = d.Parent)
             {
-                string p = Path.Combine(d.FullName, "001_ValroLor", "data");
+                string p = Path.Combine(d.FullName, "ValroLor", "data");
                 if (Directory.Exists(p)) return p;
             }
-            throw new DirectoryNotFoundException("001_ValroLor/data");
+            throw new DirectoryNotFoundException("ValroLor/data");
         }
 
         [Fact]
