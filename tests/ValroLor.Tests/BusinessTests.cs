@@ -539,7 +539,7 @@ namespace ValroLor.Tests
             }
         }
 
-        // Job 1: the main window opens the workspace; a second copy finds ims.lock taken and stays read-only,
+        // The main window opens the workspace; a second copy finds ims.lock taken and stays read-only,
         // the owner takes the daily copy.
         [Fact]
         public void WorkspaceIsOpenedReadOnlyWhileAnotherCopyHoldsItsLock()

@@ -39,7 +39,7 @@ namespace ValroLor.Tests
             return new FairResult { Edition = edition, Exhibitor = exhibitor, Matches = exhibitor.Brands.ToList() };
         }
 
-        // F17: the first commit's own suites (Main returns 2 for every test switch, so they are called here).
+        // The first commit's own suites (Main returns 2 for every test switch, so they are called here).
         [Fact]
         public void TradeFairsSuitePasses()
         {
@@ -72,7 +72,7 @@ namespace ValroLor.Tests
             Assert.True(code == 0 && text.StartsWith("ALL PASS"), text);
         }
 
-        // F2: the edition picker lists the curated series in their order, unknown series last,
+        // The edition picker lists the curated series in their order, unknown series last,
         // and marks an edition archived only once its last day has passed.
         [Fact]
         public void EditionPickerOrdersSeriesAndMarksArchive()
@@ -96,7 +96,7 @@ namespace ValroLor.Tests
             Assert.False(FairSeries.IsHistorical(eima, today.AddYears(2)));
         }
 
-        // F7 and F3: a supplier saved to the shortlist is found by the saved-data search, keeps its
+        // A supplier saved to the shortlist is found by the saved-data search, keeps its
         // notes, can be removed and restored; saving the same occurrence twice keeps one entry.
         [Fact]
         public void SavedSuppliersAreListedRemovedAndRestored()
@@ -128,7 +128,7 @@ namespace ValroLor.Tests
             }
         }
 
-        // F8: the export has the 20 titled columns and one row per shown result.
+        // The export has the 20 titled columns and one row per shown result.
         [Fact]
         public void ExportWritesTwentyColumnsPerResult()
         {
@@ -145,7 +145,7 @@ namespace ValroLor.Tests
             Assert.ThrowsAny<UnauthorizedAccessException>(() => MainForm.FairExportBytes(rows));
         }
 
-        // F9: adding an exhibitor to the suppliers writes its profile into the supplier's dossier.
+        // Adding an exhibitor to the suppliers writes its profile into the supplier's dossier.
         [Fact]
         public void AddToSuppliersWritesTheDossierProfile()
         {
@@ -163,7 +163,7 @@ namespace ValroLor.Tests
             Assert.Equal(2, Dossiers.List(folder).Count);
         }
 
-        // F10: product and supplier-role statements on the company's own pages become evidence
+        // Product and supplier-role statements on the company's own pages become evidence
         // proposals; the evidence is saved on the saved supplier. A site naming another company gives nothing.
         [Fact]
         public void WebsiteCheckProposesProductAndRoleEvidence()
@@ -199,7 +199,7 @@ namespace ValroLor.Tests
             Assert.True(skipped.Skipped, skipped.Summary);
         }
 
-        // F11: contacts are read from the exhibitor's own site and contact page.
+        // Contacts are read from the exhibitor's own site and contact page.
         [Fact]
         public void ContactLookupReadsOwnSiteContacts()
         {
@@ -217,7 +217,7 @@ namespace ValroLor.Tests
             Assert.Empty(none.Contacts);
         }
 
-        // ---- F15: hotel reservations. The booking runs against the stand-in (FairServiceTests); here the
+        // ---- Hotel reservations. The booking runs against the stand-in (FairServiceTests); here the
         // rules of the stay, the checkout and the answers.
 
         static FairHotelStay Stay()
@@ -329,7 +329,7 @@ namespace ValroLor.Tests
             Assert.Throws<FormatException>(() => FairHotels.ParsePhoto(new byte[] { 1, 2, 3 }));
         }
 
-        // F16: --trade-fairs opens the first Trade Fairs section the plan and rights allow.
+        // --trade-fairs opens the first Trade Fairs section the plan and rights allow.
         [Fact]
         public void TradeFairsSwitchOpensTheAllowedSection()
         {

@@ -15,7 +15,7 @@ namespace ValroLor.Tests
 
         static UsSourceResponse Json(string body) { return new UsSourceResponse { StatusCode = 200, ContentType = "application/json; charset=utf-8", Body = body }; }
 
-        // O2: open PNCP proposals; page 2 fails after page 1 was read, so the result is partial.
+        // Open PNCP proposals; page 2 fails after page 1 was read, so the result is partial.
         [Fact]
         public void PncpSearchReadsPagesAndKeepsPartialCoverage()
         {
@@ -40,7 +40,7 @@ namespace ValroLor.Tests
             Assert.Throws<ArgumentException>(() => client.Search(new PncpQuery { To = new DateTime(2025, 6, 30), State = "XX" }, null, null));
         }
 
-        // O6 (PNCP): the exact record is re-read with its items and document list.
+        // PNCP: the exact record is re-read with its items and document list.
         [Fact]
         public void PncpDetailsLoadsItemsAndDocuments()
         {
@@ -70,7 +70,7 @@ namespace ValroLor.Tests
                 "\"deadline-receipt-tender-date-lot\":[\"2025-05-10+02:00\"],\"deadline-receipt-tender-time-lot\":[\"12:00:00+02:00\"]" + (extra ?? "") + "}";
         }
 
-        // O3: TED competition notices; a later publication of the same procedure that ends the
+        // TED competition notices; a later publication of the same procedure that ends the
         // competition closes its predecessor.
         [Fact]
         public void TedSearchPostsTheQueryAndReconcilesLinkedNotices()
@@ -103,7 +103,7 @@ namespace ValroLor.Tests
                 "\"description\":\"https://api.sam.gov/prod/opportunities/v1/noticedesc?noticeid=" + id + "&api_key=SECRET-KEY-123\",\"resourceLinks\":[\"https://sam.gov/api/prod/opps/v3/opportunities/resources/files/1/download\"]}";
         }
 
-        // O4: SAM.gov notices: the key only goes to the transport and never reaches evidence.
+        // SAM.gov notices: the key only goes to the transport and never reaches evidence.
         [Fact]
         public void SamSearchKeepsTheKeyOutOfEvidence()
         {
@@ -133,7 +133,7 @@ namespace ValroLor.Tests
             Assert.Throws<InvalidOperationException>(() => new SamClient("k", (u, k, c) => new UsSourceResponse { StatusCode = 200, ContentType = "text/html", Body = "<html/>" }).Search(query, null, null));
         }
 
-        // O15: US Census monthly imports, one request per month; a header-only month is unavailable, not zero.
+        // US Census monthly imports, one request per month; a header-only month is unavailable, not zero.
         [Fact]
         public void CensusDownloadReadsEachMonthAndSavesTheScope()
         {
@@ -181,7 +181,7 @@ namespace ValroLor.Tests
                 "\"items\":[{\"id\":\"1\",\"description\":\"Oil filter\",\"quantity\":40,\"unit\":{\"name\":\"each\"}}],\"documents\":[{\"id\":\"d1\",\"url\":\"https://www.find-tender.service.gov.uk/doc/1\",\"title\":\"Spec\"}]}}";
         }
 
-        // O5: a national source (Find a Tender) read page by page through its cursor, then reconciled and
+        // A national source (Find a Tender) read page by page through its cursor, then reconciled and
         // filtered as the National tab does; an unverified continuation URL stops paging.
         [Fact]
         public void NationalSourceSearchFollowsCursorThenReconcilesAndFilters()
@@ -214,7 +214,7 @@ namespace ValroLor.Tests
             return "{\"label\":\"" + label + "\",\"category\":{\"index\":{" + string.Join(",", codes.Select((c, i) => "\"" + c + "\":" + i)) + "},\"label\":{" + string.Join(",", codes.Select(c => "\"" + c + "\":\"" + (c == "1" ? "IMPORT" : c + " label") + "\"")) + "}}}";
         }
 
-        // O14: Eurostat Comext monthly imports: the JSON-stat cube is read cell by cell, saved and loaded back.
+        // Eurostat Comext monthly imports: the JSON-stat cube is read cell by cell, saved and loaded back.
         [Fact]
         public void EurostatCubeIsParsedSavedAndLoaded()
         {
@@ -257,7 +257,7 @@ namespace ValroLor.Tests
 
         const string ComexHeader = "CO_ANO;CO_MES;CO_NCM;CO_UNID;CO_PAIS;SG_UF_NCM;CO_VIA;CO_URF;QT_ESTAT;KG_LIQUIDO;VL_FOB;VL_FRETE;VL_SEGURO";
 
-        // O13: a local Comex Stat CSV: rows of one NCM scope are summed over states and ports; the result is saved.
+        // A local Comex Stat CSV: rows of one NCM scope are summed over states and ports; the result is saved.
         [Fact]
         public void ComexCsvImportSumsTheScopeAndSaves()
         {
@@ -285,7 +285,7 @@ namespace ValroLor.Tests
             finally { Directory.Delete(dir, true); }
         }
 
-        // O1 and O9: the business profile keeps versions; a saved notice keeps its notes and an older
+        // The business profile keeps versions; a saved notice keeps its notes and an older
         // snapshot can't replace a newer one.
         [Fact]
         public void ProfileAndSavedNoticesKeepTheirRevisions()
@@ -320,7 +320,7 @@ namespace ValroLor.Tests
             finally { Directory.Delete(dir, true); }
         }
 
-        // O10: the export workbook carries one row per notice on the Tenders sheet.
+        // The export workbook carries one row per notice on the Tenders sheet.
         [Fact]
         public void ExportBuildsTheWorkbook()
         {
@@ -340,7 +340,7 @@ namespace ValroLor.Tests
             finally { File.Delete(file); }
         }
 
-        // O16: a SAM_API_KEY=/CENSUS_API_KEY= file is imported into the protected key store; an
+        // A SAM_API_KEY=/CENSUS_API_KEY= file is imported into the protected key store; an
         // import with an unknown field changes nothing.
         [Fact]
         public void UsKeyFileIsImportedIntoTheProtectedStore()
@@ -365,7 +365,7 @@ namespace ValroLor.Tests
             finally { Directory.Delete(dir, true); }
         }
 
-        // O7: an attachment that is not a PDF is not read (a PDF's text through Read document: OpportunitySourceTests).
+        // An attachment that is not a PDF is not read (a PDF's text through Read document: OpportunitySourceTests).
         [Fact]
         public void AttachmentThatIsNoPdfIsNotRead()
         {

@@ -43,7 +43,7 @@ namespace ValroLor.Tests
             return parent == null ? IntPtr.Zero : (IntPtr)hwnd.GetField("handle", flags).GetValue(parent);
         }
 
-        // O2, O6, O7: Brazil PNCP open proposals for one state, then the exact record with its items and
+        // Brazil PNCP open proposals for one state, then the exact record with its items and
         // documents, then the text of its PDF edital.
         [Fact]
         public void PncpSearchDetailsAndDocument()
@@ -69,7 +69,7 @@ namespace ValroLor.Tests
             }
         }
 
-        // O13: Brazil Comex Stat: the annual file of the year asked, summed for the NCM and months asked.
+        // Brazil Comex Stat: the annual file of the year asked, summed for the NCM and months asked.
         [Fact]
         public void ComexDownloadShowsTheScopeAsked()
         {
@@ -87,7 +87,7 @@ namespace ValroLor.Tests
             }
         }
 
-        // O3: Europe TED competition notices for one buyer country and the keywords asked.
+        // Europe TED competition notices for one buyer country and the keywords asked.
         [Fact]
         public void TedSearchShowsTheFilteredNotices()
         {
@@ -105,7 +105,7 @@ namespace ValroLor.Tests
             }
         }
 
-        // O14: Europe Eurostat Comext: the cells of the reporter, partner, product and months asked; an
+        // Europe Eurostat Comext: the cells of the reporter, partner, product and months asked; an
         // unpublished month stays missing.
         [Fact]
         public void EurostatDownloadShowsTheScopeAsked()
@@ -141,7 +141,7 @@ namespace ValroLor.Tests
             finally { Environment.SetEnvironmentVariable("XDG_DATA_HOME", old); System.IO.Directory.Delete(dir, true); }
         }
 
-        // O4: US SAM.gov competition notices for the types, state and title words asked.
+        // US SAM.gov competition notices for the types, state and title words asked.
         [Fact]
         public void SamSearchShowsTheFilteredNotices()
         {
@@ -161,7 +161,7 @@ namespace ValroLor.Tests
             });
         }
 
-        // O15: US Census monthly imports for the commodity, partner and months asked; a month without a
+        // US Census monthly imports for the commodity, partner and months asked; a month without a
         // record stays unavailable.
         [Fact]
         public void CensusDownloadShowsTheScopeAsked()
@@ -184,7 +184,7 @@ namespace ValroLor.Tests
             });
         }
 
-        // O5: each national source (in the order of the source list) searched for the last 30 days and
+        // Each national source (in the order of the source list) searched for the last 30 days and
         // a keyword shows the one open notice its stand-in holds for them.
         [Fact]
         public void NationalSourcesShowTheFilteredNotices()
