@@ -4,6 +4,7 @@ using System.Text;
 using System.Collections;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 
@@ -11,17 +12,17 @@ namespace ValroLor
 {
     public static partial class TrackTests
     {
-        private sealed partial class bfa
+        private sealed partial class DocumentsWindowCheck
         {
             /// <summary>
             /// Polls on each timer tick for the documents window. The window is found by its
-            /// localized title, and the main form tgn.m is excluded in case it carries the same
+            /// localized title, and the main form (main.m) is excluded in case it carries the same
             /// title.
             /// </summary>
-            public void tgv(object param0, EventArgs param1)
+            public void CheckWindow(object sender, EventArgs args)
             {
                 ticks++;
-                Form f = System.Linq.Enumerable.FirstOrDefault<Form>(System.Linq.Enumerable.Cast<Form>((System.Collections.IEnumerable)Application.OpenForms), (System.Func<Form, bool>)((Form x) => ((object)x != (object)tgn.m && x.Text == L.T("docTitle"))));
+                Form f = Application.OpenForms.Cast<Form>().FirstOrDefault(x => x != main.m && x.Text == L.T("docTitle"));
                 if (f == null)
                 {
                     // The timer gives up after 150 ticks without the window. In that case seen
@@ -44,35 +45,35 @@ namespace ValroLor
                     // so the lambda can call itself.
                     all = delegate(Control c)
                     {
-                        return System.Linq.Enumerable.SelectMany<Control, Control>(System.Linq.Enumerable.Cast<Control>((System.Collections.IEnumerable)c.Controls), (System.Func<Control, IEnumerable<Control>>)((Control x) => System.Linq.Enumerable.Concat<Control>((IEnumerable<Control>)new Control[1] { x }, all(x))));
+                        return c.Controls.Cast<Control>().SelectMany(x => new Control[1] { x }.Concat(all(x)));
                     };
-                    System.Collections.Generic.List<Control> a = System.Linq.Enumerable.ToList<Control>(all((Control)f));
+                    List<Control> a = all(f).ToList();
                     // The window is expected to hold exactly one list view (the files) and one
                     // list box (the suppliers). First throws if either is missing, and the catch
                     // below records that as an error.
-                    ListView d = System.Linq.Enumerable.First<ListView>(System.Linq.Enumerable.OfType<ListView>((System.Collections.IEnumerable)a));
-                    ListBox e = System.Linq.Enumerable.First<ListBox>(System.Linq.Enumerable.OfType<ListBox>((System.Collections.IEnumerable)a));
-                    System.Collections.Generic.List<Button> btns = System.Linq.Enumerable.ToList<Button>(System.Linq.Enumerable.OfType<Button>((System.Collections.IEnumerable)a));
-                    Func<string, Button> get = (Func<string, Button>)((string t) => System.Linq.Enumerable.First<Button>((IEnumerable<Button>)btns, (System.Func<Button, bool>)((Button b) => b.Text == L.T(t))));
+                    ListView d = a.OfType<ListView>().First();
+                    ListBox e = a.OfType<ListBox>().First();
+                    List<Button> btns = a.OfType<Button>().ToList();
+                    Func<string, Button> get = t => btns.First(b => b.Text == L.T(t));
                     // With UseMnemonic on, an '&' in this caption would be taken as an Alt key
                     // marker rather than shown as text.
-                    if (get.Invoke("palBtn2").UseMnemonic)
+                    if (get("palBtn2").UseMnemonic)
                     {
                         docBad.Add("'" + L.T("palBtn2") + "' takes an '&' as an Alt mnemonic");
                     }
                     // The two bottom-docked labels are told apart only by AutoEllipsis. The one
                     // with ellipsis is the tracking status line, and the other is the checklist.
-                    Label label = System.Linq.Enumerable.First<Label>(System.Linq.Enumerable.OfType<Label>((System.Collections.IEnumerable)a), (System.Func<Label, bool>)((Label l) => (l.Dock == DockStyle.Bottom && l.AutoEllipsis)));
-                    Label label2 = System.Linq.Enumerable.First<Label>(System.Linq.Enumerable.OfType<Label>((System.Collections.IEnumerable)a), (System.Func<Label, bool>)((Label l) => (l.Dock == DockStyle.Bottom && !l.AutoEllipsis)));
+                    Label label = a.OfType<Label>().First(l => l.Dock == DockStyle.Bottom && l.AutoEllipsis);
+                    Label label2 = a.OfType<Label>().First(l => l.Dock == DockStyle.Bottom && !l.AutoEllipsis);
                     Pump();
                     Screen[] screens = Screen.AllScreens;
                     // In a test run the window is expected to sit off every screen, so touching
                     // any screen's bounds counts as a failure.
-                    if (System.Linq.Enumerable.Any<Screen>((IEnumerable<Screen>)screens, (System.Func<Screen, bool>)((Screen s) => (s.Bounds.IntersectsWith(f.Bounds)))))
+                    if (screens.Any(s => s.Bounds.IntersectsWith(f.Bounds)))
                     {
                         docBad.Add("the window is on a screen at " + f.Bounds.ToString());
                     }
-                    int width = System.Linq.Enumerable.Sum<ColumnHeader>(System.Linq.Enumerable.Cast<ColumnHeader>((System.Collections.IEnumerable)d.Columns), (System.Func<ColumnHeader, int>)((ColumnHeader c) => (c.Width)));
+                    int width = d.Columns.Cast<ColumnHeader>().Sum(c => c.Width);
                     // -16 is GWL_STYLE and 1048576 (0x100000) is WS_HSCROLL. The file columns must
                     // fit the client width with no horizontal scroll bar.
                     bool sideways = (GetWindowLong(d.Handle, -16) & 1048576) != 0;
@@ -92,11 +93,11 @@ namespace ValroLor
                     {
                         docBad.Add("supplier selected '" + (string)e.SelectedItem + "'");
                     }
-                    System.Collections.Generic.List<ListViewItem> items = System.Linq.Enumerable.ToList<ListViewItem>(System.Linq.Enumerable.Cast<ListViewItem>((System.Collections.IEnumerable)d.Items));
+                    List<ListViewItem> items = d.Items.Cast<ListViewItem>().ToList();
                     // Rows are matched through the DossierFile in Tag, not by row text. The row
                     // text holds the detected document type, which is checked next.
-                    ListViewItem inv = System.Linq.Enumerable.FirstOrDefault(items, (System.Func<ListViewItem, bool>)((ListViewItem r) => (((DossierFile)r.Tag).Name == "PI 2026-018.txt")));
-                    ListViewItem bl = System.Linq.Enumerable.FirstOrDefault(items, (System.Func<ListViewItem, bool>)((ListViewItem r) => (((DossierFile)r.Tag).Name.StartsWith("BILL OF LADING"))));
+                    ListViewItem inv = items.FirstOrDefault(r => ((DossierFile)r.Tag).Name == "PI 2026-018.txt");
+                    ListViewItem bl = items.FirstOrDefault(r => ((DossierFile)r.Tag).Name.StartsWith("BILL OF LADING"));
                     if (inv == null || bl == null)
                     {
                         docBad.Add(items.Count.ToString() + " files listed");
@@ -125,9 +126,9 @@ namespace ValroLor
                         }
                         // Every required document name must appear whole on one line. If any name
                         // is found on no single line, word wrap has split it.
-                        if (System.Linq.Enumerable.Any<string>((IEnumerable<string>)Dossiers.Required, (System.Func<string, bool>)((string t) => (!System.Linq.Enumerable.Any<string>((IEnumerable<string>)label2.Text.Split(new string[1] {
+                        if (Dossiers.Required.Any(t => !label2.Text.Split(new string[1] {
                             "\r\n"
-                        }, StringSplitOptions.None), (System.Func<string, bool>)((string ln) => (ln.Contains(L.T("docT_" + t)))))))))
+                        }, StringSplitOptions.None).Any(ln => ln.Contains(L.T("docT_" + t)))))
                         {
                             docBad.Add("a checklist name broken over two lines: '" + label2.Text + "'");
                         }
@@ -136,7 +137,7 @@ namespace ValroLor
                         // file.
                         inv.Selected = true;
                         Pump();
-                        get.Invoke("docTrack").PerformClick();
+                        get("docTrack").PerformClick();
                         Pump();
                         // The expected status is the "from BL" prefix, two spaces, then the
                         // formatted tracking text. For this data that gives container MEDUHT123456
@@ -147,7 +148,7 @@ namespace ValroLor
                         {
                             docBad.Add("track with the invoice selected: '" + label.Text + "' (want '" + want + "')");
                         }
-                        System.Windows.Forms.ListViewItem order = System.Linq.Enumerable.FirstOrDefault<ListViewItem>((IEnumerable<ListViewItem>)items, (System.Func<ListViewItem, bool>)((ListViewItem r) => (((DossierFile)r.Tag).Name == "Sunon order 2.xlsx")));
+                        ListViewItem order = items.FirstOrDefault(r => ((DossierFile)r.Tag).Name == "Sunon order 2.xlsx");
                         if (order == null)
                         {
                             docBad.Add("the order is not listed");
@@ -164,7 +165,7 @@ namespace ValroLor
                             // The status text is blanked first, so a click that writes nothing
                             // cannot pass on the text left from the invoice run.
                             label.Text = "";
-                            get.Invoke("docTrack").PerformClick();
+                            get("docTrack").PerformClick();
                             Pump();
                             docInfo.Add("track (order): " + label.Text);
                             if (label.Text != want)
@@ -184,10 +185,10 @@ namespace ValroLor
                         int shown = Quiet.Boxes.Count;
                         inv.Selected = true;
                         Pump();
-                        get.Invoke("docRemove").PerformClick();
+                        get("docRemove").PerformClick();
                         Pump();
                         bool fileKept = File.Exists(Path.Combine(sup, "PI 2026-018.txt")) && !Directory.Exists(Path.Combine(sup, "_removed"));
-                        if (Quiet.Boxes.Count != shown + 1 || (System.Linq.Enumerable.Last<string>((IEnumerable<string>)Quiet.Boxes) != L.F("docRemoveAsk", new object[1] { "PI 2026-018.txt" })) || !fileKept)
+                        if (Quiet.Boxes.Count != shown + 1 || (Quiet.Boxes.Last() != L.F("docRemoveAsk", new object[1] { "PI 2026-018.txt" })) || !fileKept)
                         {
                             docBad.Add("remove in a test run: boxes " + (Quiet.Boxes.Count - shown).ToString() + ", file kept " + fileKept.ToString());
                         }
@@ -202,7 +203,7 @@ namespace ValroLor
                         int before = d.Items.Count;
                         // Control.OnDragDrop is protected, so it is called through reflection to
                         // simulate a real drop without mouse input.
-                        typeof(Control).GetMethod("OnDragDrop", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(d, new object[1] { new DragEventArgs(dd, 0, 0, 0, DragDropEffects.Copy, DragDropEffects.Copy) });
+                        typeof(Control).GetMethod("OnDragDrop", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(d, new object[1] { new DragEventArgs(dd, 0, 0, 0, DragDropEffects.Copy, DragDropEffects.Copy) });
                         int during = d.Items.Count;
                         Pump();
                         int after = d.Items.Count;
@@ -235,19 +236,19 @@ namespace ValroLor
         /// next character, the character removed, and "7" then "X" inserted before it. Last come
         /// the code with "7" appended and the code with "X" appended.
         /// </summary>
-        private sealed class bfg : IEnumerable<string>, IEnumerable, IEnumerator<string>, IEnumerator, IDisposable
+        private sealed class SlipVariants : IEnumerable<string>, IEnumerable, IEnumerator<string>, IEnumerator, IDisposable
         {
             private string current;
             private int state;
             private int threadId;
             public string box;
-            public string tia;
+            public string givenBox;
             public int index;
             public int pairAt;
             [System.Diagnostics.DebuggerHidden]
             IEnumerator<string> IEnumerable<string>.GetEnumerator()
             {
-                TrackTests.bfg a;
+                SlipVariants a;
                 // An enumeration on the creating thread reuses this object only once, from state
                 // -2. Any other call gets a fresh instance starting at state 0.
                 if (Environment.CurrentManagedThreadId == threadId && state == -2)
@@ -257,11 +258,11 @@ namespace ValroLor
                 }
                 else
                 {
-                    a = new TrackTests.bfg(0);
+                    a = new SlipVariants(0);
                 }
-                // The code is copied from tia into box so each enumeration starts from the same
-                // input.
-                a.box = tia;
+                // The code is copied from givenBox into box so each enumeration starts from the
+                // same input.
+                a.box = givenBox;
                 return a;
             }
             [System.Diagnostics.DebuggerHidden]
@@ -381,7 +382,7 @@ namespace ValroLor
                 }
             }
             [System.Diagnostics.DebuggerHidden]
-            public bfg(int a)
+            public SlipVariants(int a)
             {
                 state = a;
                 threadId = Environment.CurrentManagedThreadId;
@@ -392,20 +393,20 @@ namespace ValroLor
         /// yields "ABCD1234567", then "ABCD 123456 7", "ABCD 1234567", "ABCD-123456-7", "ABCD 123
         /// 4567" and "abcd1234567".
         /// </summary>
-        private sealed class bfh : IEnumerable<string>, IEnumerable, IEnumerator<string>, IEnumerator, IDisposable
+        private sealed class SpacingVariants : IEnumerable<string>, IEnumerable, IEnumerator<string>, IEnumerator, IDisposable
         {
             private string current;
             private int state;
             private int threadId;
             public string n;
-            public string tig;
+            public string givenNumber;
             public int length;
             [System.Diagnostics.DebuggerHidden]
             IEnumerator<string> IEnumerable<string>.GetEnumerator()
             {
-                TrackTests.bfh a;
+                SpacingVariants a;
                 // The object is reused on the first enumeration from its own thread, the same rule
-                // as in bfg.
+                // as in SlipVariants.
                 if (Environment.CurrentManagedThreadId == threadId && state == -2)
                 {
                     state = 0;
@@ -413,9 +414,9 @@ namespace ValroLor
                 }
                 else
                 {
-                    a = new TrackTests.bfh(0);
+                    a = new SpacingVariants(0);
                 }
-                a.n = tig;
+                a.n = givenNumber;
                 return a;
             }
             [System.Diagnostics.DebuggerHidden]
@@ -529,118 +530,118 @@ namespace ValroLor
                 }
             }
             [System.Diagnostics.DebuggerHidden]
-            public bfh(int a)
+            public SpacingVariants(int a)
             {
                 state = a;
                 threadId = Environment.CurrentManagedThreadId;
             }
         }
-        private sealed class bfk
+        private sealed class SpanText
         {
             public string text;
-            public bfk()
+            public SpanText()
             {
             }
-            public string tim(int[] sp)
+            public string NormalizedAt(int[] sp)
             {
                 // sp holds a [start, end) span of text. The span is normalized as a container
                 // code.
                 return Iso6346.Normalize(text.Substring(sp[0], sp[1] - sp[0]));
             }
-            public string tin(int[] sp)
+            public string TrimmedAt(int[] sp)
             {
                 return text.Substring(sp[0], sp[1] - sp[0]).Trim();
             }
         }
-        private sealed class bfl
+        private sealed class PieceMapper
         {
-            public bfk tio;
+            public SpanText spans;
             public List<int> map;
-            public bfl()
+            public PieceMapper()
             {
             }
-            public bfj<BoxText.Piece, int, int> tiq(BoxText.Piece p)
+            public PieceRange<BoxText.Piece, int, int> RangeOf(BoxText.Piece p)
             {
                 // Maps a piece's start and its last character (End - 1) through map, giving an
                 // inclusive From..To range.
-                return new bfj<BoxText.Piece, int, int>(p, map[p.Start], map[p.End - 1]);
+                return new PieceRange<BoxText.Piece, int, int>(p, map[p.Start], map[p.End - 1]);
             }
         }
-        private sealed class bfm
+        private sealed class PieceAtIndex
         {
-            public TrackTests.bfl tir;
-            public TrackTests.bfk tis;
+            public PieceMapper mapper;
+            public SpanText spans;
             public int k;
-            public bfm()
+            public PieceAtIndex()
             {
             }
-            public bool tit(bfj<BoxText.Piece, int, int> x)
+            public bool Covers(PieceRange<BoxText.Piece, int, int> x)
             {
                 // Both bounds are inclusive.
                 return x.From <= k && k <= x.To;
             }
         }
-        private sealed class bfn
+        private sealed class SpanCover
         {
-            public TrackTests.bfl tiu;
-            public TrackTests.bfk tiv;
+            public PieceMapper mapper;
+            public SpanText spans;
             public int[] sp;
-            public bfn()
+            public SpanCover()
             {
             }
-            public bool tiw(bfj<BoxText.Piece, int, int> x)
+            public bool CoversSpan(PieceRange<BoxText.Piece, int, int> x)
             {
                 // Only 'R' pieces match, and only when they cover the whole [start, end) span, so
                 // the last index is sp[1] - 1.
                 return x.P.Kind == 'R' && x.From <= sp[0] && sp[1] - 1 <= x.To;
             }
         }
-        private sealed class bfo
+        private sealed class FieldPieceMatch
         {
-            public TrackTests.bfn tix;
-            public TrackTests.bfl tiy;
-            public TrackTests.bfk tiz;
+            public SpanCover cover;
+            public PieceMapper mapper;
+            public SpanText spans;
             public string n;
-            public bfo()
+            public FieldPieceMatch()
             {
             }
-            public bool tja(BoxText.Piece p)
+            public bool Matches(BoxText.Piece p)
             {
                 return p.Kind == 'F' && p.Text == n;
             }
         }
-        private sealed class bfq
+        private sealed class ChangeCounter
         {
             public int changed;
-            public bfq()
+            public ChangeCounter()
             {
             }
-            public void tji(object param0, EventArgs param1)
+            public void Count(object s, EventArgs e)
             {
                 changed++;
             }
         }
-        private sealed class bft
+        private sealed class FormAccess
         {
             public Func<string, object> get;
             public Func<string, object[], object> call;
-            public bft()
+            public FormAccess()
             {
             }
-            public Control tjw(string nm)
+            public Control ControlNamed(string nm)
             {
                 return (Control)get(nm);
             }
-            public void tjx(int li)
+            public void SetLanguage(int li)
             {
                 L.Cur = li;
                 call("ApplyLanguage", new object[0]);
                 Pump();
             }
         }
-        private sealed class bfu
+        private sealed class LayoutProbe
         {
-            public TrackTests.bft tjy;
+            public FormAccess access;
             public StringBuilder seen1;
             public StringBuilder seen2;
             public TabPage pg;
@@ -650,48 +651,48 @@ namespace ValroLor
             public TabControl mainT;
             public ListView trl;
             public FlowLayoutPanel prow;
-            public System.Collections.Generic.List<Control> lists;
+            public List<Control> lists;
             public Action<Control> walk;
             public PropertyInfo dbProp;
-            public bfu()
+            public LayoutProbe()
             {
             }
-            public void tjz(object s, KeyPressEventArgs e)
+            public void RecordFirstKey(object s, KeyPressEventArgs e)
             {
                 seen1.Append((int)e.KeyChar + " ");
             }
-            public void tka(object s, KeyPressEventArgs e)
+            public void RecordSecondKey(object s, KeyPressEventArgs e)
             {
                 seen2.Append((int)e.KeyChar + " ");
             }
-            public string tkb()
+            public string ScrollReport()
             {
                 return "body " + body.Height.ToString() + ", range " + pg.DisplayRectangle.Height.ToString() + ", visible " + pg.ClientSize.Height.ToString() + (pg.VerticalScroll.Visible ? " V" : "") + (pg.HorizontalScroll.Visible ? " H" : "");
             }
-            public bool tkc()
+            public bool ScrollFits()
             {
                 // The layout passes when the scroll range covers the whole body, no horizontal bar
                 // shows, and the vertical bar shows exactly when the body is taller than the
                 // visible area.
                 return pg.DisplayRectangle.Height >= body.Height && !pg.HorizontalScroll.Visible && pg.VerticalScroll.Visible == (body.Height > pg.ClientSize.Height);
             }
-            public void tkd()
+            public void SelectItemRow()
             {
                 foreach (ListViewItem r in inv.Items)
                 {
                     r.Selected = (r.Text == it.Number);
                 }
             }
-            public int tke(string s)
+            public int TextWidth(string s)
             {
                 // Adds 12 pixels to the measured text width.
                 return TextRenderer.MeasureText(s, trl.Font).Width + 12;
             }
-            public bool tkf(Control c)
+            public bool PastRowEnd(Control c)
             {
                 return c.Right > prow.ClientSize.Width;
             }
-            public void tkg(Control c)
+            public void CollectAll(Control c)
             {
                 foreach (Control x in c.Controls)
                 {
@@ -700,7 +701,7 @@ namespace ValroLor
                     walk(x);
                 }
             }
-            public bool tkh(Control c)
+            public bool LacksDoubleBuffer(Control c)
             {
                 // 4151 is LVM_GETEXTENDEDLISTVIEWSTYLE and 65536 is LVS_EX_DOUBLEBUFFER. A list
                 // view is flagged if it lacks double buffering, and so is a grid whose property
@@ -708,78 +709,78 @@ namespace ValroLor
                 return (c is ListView && c.IsHandleCreated && (((IntPtr)SendMessage(c.Handle, 4151, IntPtr.Zero, IntPtr.Zero)).ToInt64() & 65536L) == 0L) || (c is DataGridView && !(bool)dbProp.GetValue(c, null));
             }
         }
-        private sealed class bfv
+        private sealed class SizeSlot
         {
             public Size sz;
-            public bfv()
+            public SizeSlot()
             {
             }
         }
-        private sealed class bfw
+        private sealed class SizeKeyMatch
         {
-            public TrackTests.bfv tki;
-            public TrackTests.bfu tkj;
-            public TrackTests.bft tkk;
+            public SizeSlot size;
+            public LayoutProbe layout;
+            public FormAccess access;
             public int li;
-            public bfw()
+            public SizeKeyMatch()
             {
             }
-            public bool tkl(string x)
+            public bool Matches(string x)
             {
                 // Matches entries whose key begins with language code, "@", then width "x" height,
                 // for example "code@800x600".
-                return x.StartsWith(L.Codes[li] + "@" + tki.sz.Width + "x" + tki.sz.Height);
+                return x.StartsWith(L.Codes[li] + "@" + size.sz.Width + "x" + size.sz.Height);
             }
         }
-        private sealed class bfx
+        private sealed class MainTabHold
         {
-            public TrackTests.bfu tkm;
-            public TrackTests.bft tkn;
+            public LayoutProbe layout;
+            public FormAccess access;
             public bool[] heldAt;
-            public bfx()
+            public MainTabHold()
             {
             }
-            public void tko(object s, TabControlEventArgs e)
+            public void RecordHold(object s, TabControlEventArgs e)
             {
                 // Records whether the tab hold was active and the tab control was hidden when the
                 // tab changed.
-                heldAt[0] = TabHold.Holding(tkm.mainT) && !IsWindowVisible(tkm.mainT.Handle);
+                heldAt[0] = TabHold.Holding(layout.mainT) && !IsWindowVisible(layout.mainT.Handle);
             }
         }
-        private sealed class bfy
+        private sealed class LineWrapProbe
         {
-            public TrackTests.bfu tkp;
-            public TrackTests.bft tkq;
+            public LayoutProbe layout;
+            public FormAccess access;
             public int lineTop;
-            public bfy()
+            public LineWrapProbe()
             {
             }
-            public bool tkr(Control c)
+            public bool Wrapped(Control c)
             {
                 // A control more than 8 pixels below the first line's top counts as having wrapped
                 // to a new line.
                 return c.Top > lineTop + 8;
             }
         }
-        private sealed class bfz
+        private sealed class TabsSlot
         {
             public TabControl tabsK;
-            public bfz()
+            public TabsSlot()
             {
             }
         }
-        private sealed class bga
+        private sealed class TabHoldProbe
         {
-            public TrackTests.bfz tks;
-            public TrackTests.bfu tkt;
-            public TrackTests.bft tku;
+            public TabsSlot tabs;
+            public LayoutProbe layout;
+            public FormAccess access;
             public bool[] heldAt;
-            public bga()
+            public TabHoldProbe()
             {
             }
-            public void tkv(object s, TabControlEventArgs e)
+            public void RecordHold(object s, TabControlEventArgs e)
             {
-                heldAt[0] = TabHold.Holding(tks.tabsK) && !IsWindowVisible(tks.tabsK.Handle);
+                heldAt[0] = TabHold.Holding(tabs.tabsK) && !IsWindowVisible(tabs.tabsK.Handle);
             }
         }
     }
