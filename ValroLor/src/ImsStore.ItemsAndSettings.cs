@@ -459,9 +459,9 @@ namespace ValroLor
             Guard();
             // The shipment number identifies the receipt and must not be blank.
             if ((shipmentNo ?? "").Trim() == "") throw new Exception(L.T("imsErrNumber"));
-            // A shipment already present under this exact document reference is refused.
-            // References with a warehouse suffix are not matched here.
-            if (Moves.Any(m => m.Doc == shipmentNo)) throw new Exception(L.F("lcErrReceived", shipmentNo));
+            // A shipment already present under this document reference, or under it with a
+            // warehouse suffix (shipmentNo + ":" + warehouse), is refused.
+            if (Moves.Any(m => m.Doc == shipmentNo || (m.Doc ?? "").StartsWith(shipmentNo + ":", StringComparison.Ordinal))) throw new Exception(L.F("lcErrReceived", shipmentNo));
             // Every line is validated before anything is written, so a bad line rejects the whole
             // shipment.
             foreach (var rl in lines)

@@ -108,13 +108,13 @@ public partial class ImsStore {
         string final=P("moves.tsv");
         var rows=string.Join("\r\n",missing.Select(MoveRow).ToArray())+"\r\n";
         string temp=final+".landed-"+Guid.NewGuid().ToString("N")+".tmp";
-        Directory.CreateDirectory(Folder);
+        Directory.CreateDirectory(Folder);long copied=-1;
         try{
             using(var output=new FileStream(temp,FileMode.CreateNew,FileAccess.Write,FileShare.None)){
-                // The live journal is opened with no sharing while it is copied, so no other
-                // writer can slip rows in between the copy and the replacement.
+                // The live journal is opened with no sharing while it is copied; its length is
+                // kept so rows another writer slips in before the replacement are caught below.
                 if(File.Exists(final))using(var input=new FileStream(final,FileMode.Open,FileAccess.Read,FileShare.None)){
-                    input.CopyTo(output);
+                    input.CopyTo(output);copied=input.Length;
                     // When the journal's last byte is not LF, a CRLF is written first so the first
                     // new row does not run into the last old one.
                     if(input.Length>0){input.Seek(-1,SeekOrigin.End);if(input.ReadByte()!=10){output.WriteByte(13);output.WriteByte(10);}}
@@ -129,8 +129,9 @@ public partial class ImsStore {
             // state may have changed while the file was being copied.
             LandedJournalGuard(cost);foreach(var m in missing)RequireItemForNewTransaction(m.ItemId);
             // File.Replace keeps the previous journal as .bak; when there is no journal yet the
-            // temp file is simply moved into place.
-            if(File.Exists(final))File.Replace(temp,final,final+".bak",true);else File.Move(temp,final);
+            // temp file is simply moved into place. The live journal is held against writers
+            // during the replace, which is refused if its length is no longer the copied one.
+            if(File.Exists(final))using(var held=new FileStream(final,FileMode.Open,FileAccess.Read,FileShare.Read|FileShare.Delete)){if(held.Length!=copied)throw new IOException(L.F("imsErrFileBusy","moves.tsv"));File.Replace(temp,final,final+".bak",true);}else File.Move(temp,final);
             Moves.Clear();Moves.AddRange(existing);Moves.AddRange(missing);Recompute();
         }catch{try{var restored=ReadLandedJournal();Moves.Clear();Moves.AddRange(restored);Recompute();}catch(Exception){}throw;}finally{try{if(File.Exists(temp))File.Delete(temp);}catch(Exception){}}
         // The audit entry is written only after a successful publication.

@@ -140,17 +140,18 @@ namespace ValroLor {
             // The new journal is built in a uniquely named temp file and then swapped in, so a
             // crash mid-write leaves the old moves.tsv intact.
             string tmp = path + ".purchase-" + Guid.NewGuid().ToString("N") + ".tmp";
+            long copied = -1;
             try
             {
                 using (var output = new FileStream(tmp, FileMode.CreateNew, FileAccess.Write, FileShare.None))
                 {
                     if (File.Exists(path))
                     {
-                        // FileShare.None holds the live journal exclusively while it is copied, so
-                        // no other writer can append between the copy and the replace.
+                        // FileShare.None holds the live journal exclusively while it is copied; its
+                        // length is kept so rows appended before the replace are caught below.
                         using (var current = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.None))
                         {
-                            current.CopyTo(output);
+                            current.CopyTo(output); copied = current.Length;
                             // If the existing file does not end in a newline, a CRLF is added.
                             // Otherwise the first appended row would be glued onto the last
                             // existing row.
@@ -178,8 +179,14 @@ namespace ValroLor {
                     output.Flush(true);
                 }
                 // File.Replace keeps the previous journal as moves.tsv.bak. File.Move is used only
-                // when no journal exists yet.
-                if (File.Exists(path)) File.Replace(tmp, path, path + ".bak", true);
+                // when no journal exists yet. The live journal is held against writers during the
+                // replace, and a length other than the copied one means another writer appended
+                // after the copy, so the replace is refused rather than losing its rows.
+                if (File.Exists(path)) using (var held = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Delete))
+                {
+                    if (held.Length != copied) throw new IOException(L.F("imsErrFileBusy", "moves.tsv"));
+                    File.Replace(tmp, path, path + ".bak", true);
+                }
                 else File.Move(tmp, path);
                 Moves.Clear(); Moves.AddRange(journal); Moves.AddRange(fresh); Recompute();
             }

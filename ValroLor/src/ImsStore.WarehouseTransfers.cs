@@ -123,6 +123,7 @@ namespace ValroLor
         {
             string path = P("moves.tsv");
             string temp = path + ".warehouse-" + Guid.NewGuid().ToString("N") + ".tmp";
+            long copied = -1;
             try
             {
                 using (var output = new FileStream(temp, FileMode.CreateNew, FileAccess.Write, FileShare.None))
@@ -136,7 +137,7 @@ namespace ValroLor
                             // Skips the journal's own header line, up to and including the first
                             // LF, since a fresh header was already written; a file with no LF
                             // contributes no rows.
-                            int first; do { first = input.ReadByte(); } while (first >= 0 && first != 10); input.CopyTo(output);
+                            int first; do { first = input.ReadByte(); } while (first >= 0 && first != 10); input.CopyTo(output); copied = input.Length;
                             // Ends the last copied row with CRLF when the file lacks a trailing
                             // LF, so the new rows never join onto it.
                             if (input.Length > 0) { input.Seek(-1, SeekOrigin.End); if (input.ReadByte() != 10) { output.WriteByte(13); output.WriteByte(10); } }
@@ -148,7 +149,9 @@ namespace ValroLor
                 // Access and the target warehouse are checked again just before the swap, so
                 // rights lost while the copy was built still stop the post.
                 PlanAccess.Require("warehouses"); EmployeeAccess.Require("warehouses.write"); CheckWarehouseWrite(add[1].WarehouseId);
-                if (File.Exists(path)) File.Replace(temp, path, path + ".bak", true); else File.Move(temp, path);
+                // The live journal is held against writers during the replace, which is refused
+                // if another writer changed its length after the copy.
+                if (File.Exists(path)) using (var held = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Delete)) { if (held.Length != copied) throw new IOException(L.F("imsErrFileBusy", "moves.tsv")); File.Replace(temp, path, path + ".bak", true); } else File.Move(temp, path);
                 Moves.Clear(); Moves.AddRange(ReadWarehouseJournal()); Recompute();
             }
             catch { try { Moves.Clear(); Moves.AddRange(ReadWarehouseJournal()); Recompute(); } catch {} throw; }

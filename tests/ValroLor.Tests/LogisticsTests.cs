@@ -417,6 +417,13 @@ namespace ValroLor.Tests
                 asked = Boxes();
                 m.Call("ReceiveShipment");
                 Assert.True(Boxes() > asked && ims.Moves.Count(x => x.Type == "IN" && x.Doc == id) == 1);
+
+                // So is one whose lines all went to another warehouse (references "shipment:warehouse").
+                var depot = ims.CreateWarehouse("Depot Oran");
+                var lines = new List<ImsReceiptLine> { new ImsReceiptLine { ItemId = move.ItemId, Qty = 4, UnitCost = 100m, WarehouseId = depot.Id } };
+                Assert.Equal(1, ims.ReceiveShipment(lines, "Shanghai Bearings", "SHP-2026-0002", "depot"));
+                Assert.ThrowsAny<Exception>(() => ims.ReceiveShipment(lines, "Shanghai Bearings", "SHP-2026-0002", "depot"));
+                Assert.Equal(4, ims.WarehouseQuantity(move.ItemId, depot.Id));
             }
         }
 
