@@ -130,7 +130,7 @@ namespace ValroLor
             if (lcCur.InvoiceCurrency != cc) curs.Add(lcCur.InvoiceCurrency);
             foreach (Expense e in lcCur.Expenses.Where(x => x.Currency != cc)) if (!curs.Contains(e.Currency)) curs.Add(e.Currency);
             foreach (FxRate x in lcCur.CustomsRates.Where(x => x.To == cc)) if (!curs.Contains(x.From)) curs.Add(x.From);
-            List<object[]> rows = (from c in curs select (object[])new object[] { c, RateTxt(lcCur.CustomsRate(c, cc)), "",
+            List<object[]> rows = (from c in curs select (object[])new object[] { c, RateTxt(lcCur.CustomsRate(c, cc)), lcCur.CustomsRates.FirstOrDefault(x => x.From == c && x.To == cc)?.Date ?? "",
                                                                                  lcCur.CustomsRates.FirstOrDefault(x => x.From == c && x.To == cc)?.Source ?? "" }).ToList();
             string title = L.T("lcCustRates").TrimEnd('.');
             DataGridView g = GridDialog(title, L.F("lcCustRatesTitle", cc),

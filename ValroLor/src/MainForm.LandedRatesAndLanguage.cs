@@ -125,7 +125,7 @@ namespace ValroLor
             lcLPref.Text = L.T("lcPrefOrigin");
             lcProof.Text = L.T("lcProof"); lcResale.Text = L.T("lcResale"); lcVatReg.Text = L.T("lcVatReg");
             lcSellerReg.Text = L.T("lcSellerReg");
-            lcDdpVat.Text = L.T("");
+            lcDdpVat.Text = L.T("lcDdpVat");
             lcLFiles.Text = L.T("lcFiles");
             lcLCustRate.Text = L.T("lcCustRate"); lcCustRatesB.Text = L.T("lcCustRates");
             lcActualsB.Text = L.T("lcActuals");

@@ -224,6 +224,7 @@ namespace ValroLor.Tests
             using (var m = new Main())
             {
                 m.Call("NewShipment");
+                Assert.Equal(L.T("lcDdpVat"), m.Get<CheckBox>("lcDdpVat").Text);
                 m.Get<ComboBox>("lcTerm").SelectedIndex = Array.IndexOf(LandedRules.Incoterms, "CIF");
                 m.Get<TextBox>("lcPlace").Text = "Alger";
                 m.Get<ComboBox>("lcInvCur").Text = "peso mexicain";
@@ -325,6 +326,13 @@ namespace ValroLor.Tests
                 Expense added = s.Expenses.Last();
                 Assert.True(s.Expenses.Count == before + 1 && added.Type == "CARRIER_SURCHARGES" && added.Stage == Stage.MainCarriage
                     && added.Id == "E" + (before + 1) && added.Currency == "DZD");
+
+                // The customs rate table answered OK keeps the date a rate was stored with.
+                s.CustomsRates.Add(new FxRate { From = "EUR", To = "DZD", Rate = 150m, Date = "2026-01-05", Source = "bank" });
+                using (AnswerDialog(L.T("lcCustRates").TrimEnd('.'), f => f.DialogResult = DialogResult.OK))
+                    m.Call("EditCustomsRates");
+                FxRate eur = m.Cur.CustomsRates.Single(x => x.From == "EUR");
+                Assert.True(eur.Rate == 150m && eur.Date == "2026-01-05", eur.Rate + " " + eur.Date + " / " + LastBox());
             }
         }
 
