@@ -94,7 +94,7 @@ public partial class MainForm : Form {
         int nOther, nBlank;
         counts.TryGetValue(-1, out nOther);
         int oi = Array.IndexOf(data.CatCode, "other");
-        counts.TryGetValue(oi, out nBlank);
+        if (oi >= 0) counts.TryGetValue(oi, out nBlank); else nBlank = 0;
         if (nBlank + nOther > 0)
             add(oi >= 0 ? oi : -1, oi >= 0 ? AdditionalUiLanguages.Select(data.CatName[oi], L.Cur) : "?", nBlank + nOther);
         catPanel.ResumeLayout();

@@ -95,7 +95,7 @@ namespace ValroLor
                     // A source failure on the first page is rethrown, so an empty result is never
                     // reported as a partial success. Later failures keep the pages already read
                     // and are reported as a warning.
-                    if (!OpportunityAmericasData.SourceFailure(ex) || r.PagesRead == 0) throw;
+                    if (!OpportunityAmericasData.SourceFailure(ex) || page == 1) throw;
                     r.Limited = true;
                     r.Warnings.Add("SERCOP record/page could not be verified: " + ex.Message);
                     break;

@@ -565,6 +565,10 @@ namespace ValroLor.Tests
                 Assert.Equal(2, rows.Items.Count);
                 Assert.Contains(rows.Items[0].SubItems.Cast<ListViewItem.ListViewSubItem>(), c => c.Text == "Cummins");
                 Assert.DoesNotContain(rows.Items[1].SubItems.Cast<ListViewItem.ListViewSubItem>(), c => c.Text == "Cummins");
+                // With no "other" category code, the last button counts an uncategorised fitting part once.
+                loaded.PCat[2] = -1;
+                typeof(MainForm).GetMethod("EngineSelected", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(main, new object[] { loaded.Machines[0] });
+                Assert.Equal("? (1)", ((Control)Member(main, "catPanel")).Controls.Cast<Control>().Last().Text);
                 main.Close();
             }
         }

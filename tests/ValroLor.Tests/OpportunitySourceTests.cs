@@ -214,5 +214,19 @@ namespace ValroLor.Tests
                 Assert.Empty(failures);
             }
         }
+
+        // SERCOP: a first page whose exact record cannot be read fails the search instead of
+        // returning an empty partial report.
+        [Fact]
+        public void SercopFirstPageRecordFailureFailsTheSearch()
+        {
+            Lease.Grant();
+            var source = new OpportunityEcuadorSource((url, cancel) => {
+                if (url.Contains("search_ocds")) return "{\"page\":1,\"pages\":1,\"total\":1,\"data\":[{\"ocid\":\"ocds-5wno2w-1\"}]}";
+                throw new System.Net.WebException("record unavailable");
+            });
+            var query = new OpportunityNationalQuery { Source = "ec-sercop", From = new DateTime(2025, 3, 1), To = new DateTime(2025, 3, 31), Keywords = "filtros" };
+            Assert.Throws<System.Net.WebException>(() => source.Search(query, null, null));
+        }
     }
 }
