@@ -428,7 +428,7 @@ public sealed class PalWindow:Form{
     try{jpath=PalJournal.PathFor(dir,PalFiles.Stem(dir,Path.GetFileNameWithoutExtension(ctx.ListPath)," - palettes",".xlsx"));}
     catch(Exception){jpath=null;}
     int skipped;
-    if(jpath!=null)try{jrows=PalJournal.Read(jpath,out skipped);}catch(Exception){jrows=new List<PalJournalRow>();}
+    if(jpath!=null)try{jrows=PalJournal.Read(jpath,out skipped);}catch(Exception e){Bad(L.F("palReadFail",Path.GetFileName(jpath),InvoiceImport.Reason(e)));}
     Func<string,string> plan=f=>{PalJournalRow r=jrows.Where(x=>x.Kind=="plan"&&x.Field==f).LastOrDefault();
       return r==null?null:r.Value;};
     List<DossierFile> files;
@@ -592,7 +592,7 @@ public sealed class PalWindow:Form{
     Rebuild();Stale();Fill(L.Codes[L.Cur]);
   }
   void ReadJournal(){
-    if(jpath!=null){try{int h;jrows=PalJournal.Read(jpath,out h);}catch(Exception){jrows=new List<PalJournalRow>();}}
+    if(jpath!=null){try{int h;jrows=PalJournal.Read(jpath,out h);}catch(Exception e){Bad(L.F("palReadFail",Path.GetFileName(jpath),InvoiceImport.Reason(e)));}}
     corr=PalCorr.From(jrows.Concat(pending),ctx.List.Sha256);
   }
   void Rebuild(){items=PalModel.Items(ctx.List,st,corr,moment);}

@@ -735,6 +735,36 @@ namespace ValroLor.Tests
             finally { PlanAccess.Revoke(); }
         }
 
+        // A journal held open by another user keeps the corrections already read, and says why.
+        [Fact]
+        public void JournalHeldOpenKeepsTheCorrections()
+        {
+            string dir = Lease.TempDir("paljournal");
+            try
+            {
+                Lease.Grant();
+                string list = PalTests.DemoList(Path.Combine(dir, "PL_DEMO.xlsx"));
+                using (var w = new PalWindow(new PalContext { Dir = dir, ListPath = list, List = PalImport.Read(list) }))
+                {
+                    w.Show();
+                    string added = w.AddPackage(), journal = (string)ShellTests.Private(w, "jpath");
+                    using (new FileStream(journal, FileMode.Open, FileAccess.Read, FileShare.None))
+                    {
+                        Exception e = Assert.ThrowsAny<Exception>(() => { int bad; PalJournal.Read(journal, out bad); });
+                        w.Reload();
+                        Assert.Equal(L.F("palReadFail", Path.GetFileName(journal), InvoiceImport.Reason(e)), w.StatusText);
+                        Assert.Contains(w.Items, i => i.Key == added);
+                        Assert.NotEqual(added, w.AddPackage());
+                    }
+                }
+            }
+            finally
+            {
+                PlanAccess.Revoke();
+                Directory.Delete(dir, true);
+            }
+        }
+
         [Fact]
         public void ContainerNumberWrittenTwiceIsOneBox()
         {
