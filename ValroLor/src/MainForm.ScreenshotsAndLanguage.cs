@@ -309,7 +309,7 @@ namespace ValroLor
             if (lcTip != null) lcTip.SetToolTip(shopBtn, L.T("shopBtn"));
             hintList.Text = L.T("hintList") + "  " + L.T("dropHint") + "  " + L.T("clickForAll");
             lookupBtn.Text = L.T("btnLookup"); copyBtn.Text = L.T("btnCopy"); openInvBtn.Text = L.T("btnOpenInvoice");
-            saveXlsBtn.Text = L.T(""); rfqBtn.Text = L.T(""); sellerBtn.Text = L.T("btnSeller");
+            saveXlsBtn.Text = L.T("btnSaveXlsx"); rfqBtn.Text = L.T("btnRfq"); sellerBtn.Text = L.T("btnSeller");
             docsBtn.Text = L.T("btnDocs");
 
             // Column headers (e.g. "KEIN TREFFER" was truncated to "KEIN ...").

@@ -561,6 +561,7 @@ namespace ValroLor.Tests
                 ((TabControl)Member(main, "tabs")).SelectedIndex = 2;
                 ((TextBox)Member(main, "listBox")).Text = "1\t3908121\tFuel filter head\t2\r\n9999999\tUnknown part";
                 Click((Control)Member(main, "lookupBtn"));
+                Assert.Equal(new[] { L.T("btnSaveXlsx"), L.T("btnRfq") }, new[] { ((Control)Member(main, "saveXlsBtn")).Text, ((Control)Member(main, "rfqBtn")).Text });
                 var rows = (ListView)Member(main, "listView");
                 Assert.Equal(2, rows.Items.Count);
                 Assert.Contains(rows.Items[0].SubItems.Cast<ListViewItem.ListViewSubItem>(), c => c.Text == "Cummins");
